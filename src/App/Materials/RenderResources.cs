@@ -1,0 +1,46 @@
+using System;
+using UnityEngine;
+
+#nullable enable
+namespace App.Materials
+{
+    internal class RenderResources : IDisposable
+    {
+        public StreamedNode root;
+        public int count;
+        public ReferenceHandle<MeshData2>? meshes;
+        public ReferenceHandle<Material>? materials;
+        public ReferenceHandle<Matrix4x4[]>? boneMatrices;
+        public Valsafen.XrgcMaterial? shaderMaterial;
+        
+        /// <summary>
+        /// Finalizer only warns. It never frees the handles, because they must be released
+        /// explicitly through Dispose.
+        /// </summary>
+        ~RenderResources() {
+            if (meshes != null || materials != null)
+            {
+                Debug.LogWarning("Seems like the resource wasn't cleaned up properly as it wasn't destroyed explicitly");
+            }
+        }
+        
+        /// <summary>
+        /// Safe to call more than once for meshes and materials, which are nulled. boneMatrices is
+        /// disposed but not nulled, so a second call disposes it again.
+        /// </summary>
+        public void Dispose() {
+            materials?.Dispose();
+            meshes?.Dispose();
+            boneMatrices?.Dispose();
+            
+            materials = null;
+            meshes = null;
+            GC.SuppressFinalize(this);
+        }
+
+        public MaterialTextures CreateView() {
+            return new MaterialTextures();
+        }
+    }
+    
+}

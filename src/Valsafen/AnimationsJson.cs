@@ -1,0 +1,10 @@
+namespace Valsafen
+{
+    /// <summary>
+    /// Names the animation file referenced by a model node.
+    /// </summary>
+    public class AnimationsJson
+    {
+        public string file;
+    }
+}

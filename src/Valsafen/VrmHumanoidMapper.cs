@@ -1,0 +1,442 @@
+using System;
+using System.Collections.Generic;
+using Strings;
+using UnityEngine;
+
+namespace Valsafen
+{
+    /// <summary>
+    /// Maps VRM bones to Unity Humanoid Avatar
+    /// Uses the UniVRM bridge when available, otherwise builds a HumanDescription
+    /// </summary>
+    public class VrmHumanoidMapper : MonoBehaviour
+    {
+        /// <summary>
+        /// Set only by Initialize; InitializeFromSkeleton leaves it untouched, so the manual path
+        /// then has no instance to read bones from.
+        /// </summary>
+        private VrmInstance vrmInstance;
+        private Animator animator;
+        private Avatar avatar;
+        /// <summary>
+        /// Recreated on every Initialize call, so a second initialization never keeps bones from
+        /// the first.
+        /// </summary>
+        private Dictionary<HumanBodyBones, Transform> boneMapping;
+        private bool isUsingUniVrm;
+        private IUniVrmHumanoidBridge univrmBridge;
+        
+        public bool IsInitialized { get; private set; }
+        public bool IsUsingUniVrm => isUsingUniVrm;
+        /// <summary>
+        /// While the bridge is in use, the bridge's animator and avatar win over the local fields.
+        /// </summary>
+        public Animator Animator => isUsingUniVrm && univrmBridge != null ? univrmBridge.Animator : animator;
+        public Avatar Avatar => isUsingUniVrm && univrmBridge != null ? univrmBridge.Avatar : avatar;
+
+        /// <summary>
+        /// Initializes the humanoid mapper with a VrmInstance
+        /// </summary>
+        public void Initialize(VrmInstance vrmInstance)
+        {
+            this.vrmInstance = vrmInstance;
+            // Cleared before the null check so GetBoneMapping returns an empty map, not a stale
+            // one, when initialization is rejected.
+            boneMapping = new Dictionary<HumanBodyBones, Transform>();
+
+            if (this.vrmInstance == null || !this.vrmInstance.IsVrm)
+            {
+                IsInitialized = false;
+                return;
+            }
+
+            // Try to use UniVRM if available
+            univrmBridge = UniVrmBridgeRegistry.CreateHumanoidBridge(this.vrmInstance, this);
+
+            // A bridge that exists but reports itself uninitialized is ignored, and the manual
+            // path runs instead.
+            if (univrmBridge != null && univrmBridge.IsInitialized)
+            {
+                isUsingUniVrm = true;
+                animator = univrmBridge.Animator;
+                avatar = univrmBridge.Avatar;
+                IsInitialized = true;
+                return;
+            }
+
+            // Fallback: build mapping manually
+            BuildBoneMappingManual();
+            // Any single mapped bone counts as success here, unlike InitializeFromSkeleton, which
+            // needs at least 15.
+            IsInitialized = boneMapping.Count > 0;
+        }
+
+        /// <summary>
+        /// Initializes the humanoid mapper directly from a GameObject containing VRM bones
+        /// </summary>
+        public void InitializeFromSkeleton(Transform root)
+        {
+            // This path never consults the UniVRM bridge, so it works on a bare skeleton with no
+            // VRM metadata.
+            boneMapping = new Dictionary<HumanBodyBones, Transform>();
+            
+            var allTransforms = root.GetComponentsInChildren<Transform>(true);
+            var nameMap = new Dictionary<string, Transform>();
+            foreach (var t in allTransforms)
+            {
+                if (t != null && !string.IsNullOrEmpty(t.name))
+                {
+                    // When names repeat, the transform found last overwrites earlier ones, so only
+                    // one transform per name can be mapped.
+                    nameMap[t.name] = t;
+                }
+            }
+
+            MapBonesByName(nameMap);
+            
+            // Fewer than 15 name matches leaves the mapper uninitialized, and GetBone then returns
+            // null for every bone.
+            IsInitialized = boneMapping.Count >= 15;
+        }
+
+        /// <summary>
+        /// Creates a Humanoid Avatar from mapped bones
+        /// When the UniVRM bridge is in use, reports whether its avatar is a valid humanoid
+        /// </summary>
+        public bool CreateHumanoidAvatar(string avatarName = "VrmAvatar")
+        {
+            // If using UniVRM, avatar is already available
+            if (isUsingUniVrm && univrmBridge != null)
+            {
+                // No avatar is built on this path; the result only reports whether the bridge's
+                // avatar is a valid humanoid.
+                return univrmBridge.Avatar != null && univrmBridge.Avatar.isValid && univrmBridge.Avatar.isHuman;
+            }
+
+            if (!IsInitialized || boneMapping.Count == 0)
+            {
+                return false;
+            }
+
+            var humanBones = new List<HumanBone>();
+            var skeletonBones = new List<SkeletonBone>();
+
+            // Get root bone (Hips)
+            var hipsBone = GetBone(HumanBodyBones.Hips);
+            if (hipsBone == null)
+            {
+                return false;
+            }
+
+            // Find root transform (ancestor of Hips)
+            var rootTransform = hipsBone;
+            // The skeleton must start at the topmost ancestor, so the avatar is built on the scene
+            // root above the hips, not on this component's GameObject.
+            while (rootTransform.parent != null)
+            {
+                rootTransform = rootTransform.parent;
+            }
+
+            // Build skeleton bones from root
+            BuildSkeletonBones(rootTransform, skeletonBones);
+
+            // Build human bones from mapping
+            foreach (var kvp in boneMapping)
+            {
+                // Destroyed transforms compare equal to null in Unity, so bones removed since
+                // mapping are skipped.
+                if (kvp.Value == null) continue;
+
+                var humanBoneName = HumanBodyBonesToString(kvp.Key);
+                // Bones with no humanoid name here are left out of the description, so they do not
+                // reach the avatar.
+                if (string.IsNullOrEmpty(humanBoneName)) continue;
+
+                humanBones.Add(new HumanBone
+                {
+                    humanName = humanBoneName,
+                    boneName = kvp.Value.name,
+                    limit = new HumanLimit { useDefaultValues = true }
+                });
+            }
+
+            // Create HumanDescription
+            var description = new HumanDescription
+            {
+                human = humanBones.ToArray(),
+                skeleton = skeletonBones.ToArray(),
+                upperArmTwist = 0.5f,
+                lowerArmTwist = 0.5f,
+                upperLegTwist = 0.5f,
+                lowerLegTwist = 0.5f,
+                armStretch = 0.05f,
+                legStretch = 0.05f,
+                feetSpacing = 0f,
+                hasTranslationDoF = false
+            };
+
+            // Build Avatar
+            avatar = AvatarBuilder.BuildHumanAvatar(rootTransform.gameObject, description);
+            // BuildHumanAvatar returns an avatar object even on failure, so the name is set before
+            // the validity check.
+            avatar.name = avatarName;
+
+            // An invalid avatar is still kept in the field so OnDestroy can release it.
+            if (!avatar.isValid || !avatar.isHuman)
+            {
+                Debug.LogWarning("[VRM HUMANOID] Avatar creation failed or invalid");
+                return false;
+            }
+
+            // Set up Animator
+            animator = gameObject.GetComponent<Animator>();
+            if (animator == null)
+            {
+                animator = gameObject.AddComponent<Animator>();
+            }
+            // The animator goes on this component's GameObject, which may differ from the root the
+            // avatar was built on.
+            animator.avatar = avatar;
+
+            return true;
+        }
+
+        /// <summary>
+        /// Gets a mapped bone by HumanBodyBones
+        /// </summary>
+        public Transform GetBone(HumanBodyBones bone)
+        {
+            if (isUsingUniVrm && univrmBridge != null)
+            {
+                return univrmBridge.GetBone(bone);
+            }
+
+            if (!IsInitialized)
+            {
+                return null;
+            }
+
+            return boneMapping.TryGetValue(bone, out var transform) ? transform : null;
+        }
+
+        /// <summary>
+        /// Gets all mapped bones
+        /// </summary>
+        public IReadOnlyDictionary<HumanBodyBones, Transform> GetBoneMapping()
+        {
+            return boneMapping ?? new Dictionary<HumanBodyBones, Transform>();
+        }
+
+        private void OnDestroy()
+        {
+            // Avatars from the bridge belong to the bridge and are not destroyed here.
+            if (isUsingUniVrm)
+            {
+                return;
+            }
+
+            // Only cleanup avatar if we created it manually
+            if (avatar != null)
+            {
+                // Destroy is deferred and only allowed in play mode; in edit mode DestroyImmediate
+                // is required.
+                if (Application.isPlaying)
+                {
+                    UnityEngine.Object.Destroy(avatar);
+                }
+                else
+                {
+                    UnityEngine.Object.DestroyImmediate(avatar);
+                }
+                avatar = null;
+            }
+        }
+
+        #region Private Methods
+
+        private void BuildBoneMappingManual()
+        {
+            // Get all HumanBodyBones
+            foreach (HumanBodyBones bone in Enum.GetValues(typeof(HumanBodyBones)))
+            {
+                // LastBone is a count marker, not a bone, and GetHumanBone would reject it.
+                if (bone == HumanBodyBones.LastBone) continue;
+
+                var transform = vrmInstance.GetHumanBone(bone);
+                if (transform != null)
+                {
+                    boneMapping[bone] = transform;
+                }
+            }
+        }
+
+        private void MapBonesByName(Dictionary<string, Transform> nameMap)
+        {
+            foreach (HumanBodyBones bone in Enum.GetValues(typeof(HumanBodyBones)))
+            {
+                if (bone == HumanBodyBones.LastBone) continue;
+
+                // Check all possible name variations
+                var possibleNames = GetPossibleBoneNames(bone);
+                // Only body, limb and toe bones have name candidates; fingers, eyes and jaw are
+                // never matched by name.
+                if (possibleNames == null) continue;
+
+                bool found = false;
+                // Candidates are tried in array order and the first match wins, so earlier names
+                // take priority over later ones.
+                foreach (var possibleName in possibleNames)
+                {
+                    // Compare against the name with its prefix removed
+                    foreach (var kvp in nameMap)
+                    {
+                        // Matching is case-insensitive and made after removing the prefix, so
+                        // "J_Bip_C_Hips" and "hips" both match "Hips".
+                        if (string.Equals(CleanBoneName(kvp.Key), possibleName, StringComparison.OrdinalIgnoreCase))
+                        {
+                            boneMapping[bone] = kvp.Value;
+                            found = true;
+                            break;
+                        }
+                    }
+
+                    if (found) break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Only one prefix is removed, and the checks are case-sensitive.
+        /// </summary>
+        private static string CleanBoneName(string name)
+        {
+            // Remove common prefixes
+            if (name.StartsWith("J_Bip_C_")) return name.Substring("J_Bip_C_".Length);
+            if (name.StartsWith("J_Bip_L_")) return name.Substring("J_Bip_L_".Length);
+            if (name.StartsWith("J_Bip_R_")) return name.Substring("J_Bip_R_".Length);
+            return name;
+        }
+
+        private static string[] GetPossibleBoneNames(HumanBodyBones bone)
+        {
+            return bone switch
+            {
+                HumanBodyBones.Hips => new[] { "Hips", Localization.StringTable.Text427() },
+                HumanBodyBones.Spine => new[] { "Spine", Localization.StringTable.Text429() },
+                HumanBodyBones.Chest => new[] { "Chest", Localization.StringTable.Text429(), Localization.StringTable.Text431() },
+                HumanBodyBones.UpperChest => new[] { "UpperChest", Localization.StringTable.Text431(), Localization.StringTable.Text433() },
+                HumanBodyBones.Neck => new[] { "Neck" },
+                HumanBodyBones.Head => new[] { "Head" },
+                HumanBodyBones.LeftShoulder => new[] { "LeftShoulder", Localization.StringTable.Text436(), Localization.StringTable.Text437() },
+                HumanBodyBones.LeftUpperArm => new[] { "LeftUpperArm", Localization.StringTable.Text439(), Localization.StringTable.Text440(), Localization.StringTable.Text441(), Localization.StringTable.Text442() },
+                HumanBodyBones.LeftLowerArm => new[] { "LeftLowerArm", Localization.StringTable.Text444(), Localization.StringTable.Text445(), Localization.StringTable.Text446(), Localization.StringTable.Text447() },
+                HumanBodyBones.LeftHand => new[] { "LeftHand", Localization.StringTable.Text449(), Localization.StringTable.Text450() },
+                HumanBodyBones.RightShoulder => new[] { "RightShoulder", Localization.StringTable.Text452(), Localization.StringTable.Text453() },
+                HumanBodyBones.RightUpperArm => new[] { "RightUpperArm", Localization.StringTable.Text455(), Localization.StringTable.Text456(), Localization.StringTable.Text457(), Localization.StringTable.Text458() },
+                HumanBodyBones.RightLowerArm => new[] { "RightLowerArm", Localization.StringTable.Text460(), Localization.StringTable.Text461(), Localization.StringTable.Text462(), Localization.StringTable.Text463() },
+                HumanBodyBones.RightHand => new[] { "RightHand", Localization.StringTable.Text465(), Localization.StringTable.Text466() },
+                HumanBodyBones.LeftUpperLeg => new[] { "LeftUpperLeg", Localization.StringTable.Text468(), Localization.StringTable.Text469(), Localization.StringTable.Text470() },
+                HumanBodyBones.LeftLowerLeg => new[] { "LeftLowerLeg", Localization.StringTable.Text472(), Localization.StringTable.Text473(), Localization.StringTable.Text474() },
+                HumanBodyBones.LeftFoot => new[] { "LeftFoot", Localization.StringTable.Text476(), Localization.StringTable.Text477() },
+                HumanBodyBones.LeftToes => new[] { Localization.StringTable.Text478(), "LeftToes", Localization.StringTable.Text480() },
+                HumanBodyBones.RightUpperLeg => new[] { "RightUpperLeg", Localization.StringTable.Text482(), Localization.StringTable.Text483(), Localization.StringTable.Text484() },
+                HumanBodyBones.RightLowerLeg => new[] { "RightLowerLeg", Localization.StringTable.Text486(), Localization.StringTable.Text487(), Localization.StringTable.Text488() },
+                HumanBodyBones.RightFoot => new[] { "RightFoot", Localization.StringTable.Text490(), Localization.StringTable.Text491() },
+                HumanBodyBones.RightToes => new[] { Localization.StringTable.Text492(), "RightToes", Localization.StringTable.Text494() },
+                _ => null
+            };
+        }
+
+        /// <summary>
+        /// Depth-first, parent before children, so every ancestor of the hips appears in the
+        /// skeleton list before them.
+        /// </summary>
+        private void BuildSkeletonBones(Transform root, List<SkeletonBone> skeletonBones)
+        {
+            // Add root bone
+            skeletonBones.Add(new SkeletonBone
+            {
+                name = root.name,
+                position = root.localPosition,
+                rotation = root.localRotation,
+                scale = root.localScale
+            });
+
+            // Recursively add children
+            foreach (Transform child in root)
+            {
+                BuildSkeletonBones(child, skeletonBones);
+            }
+        }
+
+        /// <summary>
+        /// These strings must match the names Mecanim expects for human bones; a null result drops
+        /// the bone from the avatar.
+        /// </summary>
+        private static string HumanBodyBonesToString(HumanBodyBones bone)
+        {
+            return bone switch
+            {
+                HumanBodyBones.Hips => "Hips",
+                HumanBodyBones.Spine => "Spine",
+                HumanBodyBones.Chest => "Chest",
+                HumanBodyBones.UpperChest => "UpperChest",
+                HumanBodyBones.Neck => "Neck",
+                HumanBodyBones.Head => "Head",
+                HumanBodyBones.LeftShoulder => "LeftShoulder",
+                HumanBodyBones.LeftUpperArm => "LeftUpperArm",
+                HumanBodyBones.LeftLowerArm => "LeftLowerArm",
+                HumanBodyBones.LeftHand => "LeftHand",
+                HumanBodyBones.RightShoulder => "RightShoulder",
+                HumanBodyBones.RightUpperArm => "RightUpperArm",
+                HumanBodyBones.RightLowerArm => "RightLowerArm",
+                HumanBodyBones.RightHand => "RightHand",
+                HumanBodyBones.LeftUpperLeg => "LeftUpperLeg",
+                HumanBodyBones.LeftLowerLeg => "LeftLowerLeg",
+                HumanBodyBones.LeftFoot => "LeftFoot",
+                HumanBodyBones.LeftToes => "LeftToes",
+                HumanBodyBones.RightUpperLeg => "RightUpperLeg",
+                HumanBodyBones.RightLowerLeg => "RightLowerLeg",
+                HumanBodyBones.RightFoot => "RightFoot",
+                HumanBodyBones.RightToes => "RightToes",
+                HumanBodyBones.LeftEye => Localization.StringTable.Text495(),
+                HumanBodyBones.RightEye => Localization.StringTable.Text496(),
+                HumanBodyBones.Jaw => Localization.StringTable.Text497(),
+                // Fingers
+                HumanBodyBones.LeftThumbProximal => "LeftThumbProximal",
+                HumanBodyBones.LeftThumbIntermediate => "LeftThumbIntermediate",
+                HumanBodyBones.LeftThumbDistal => "LeftThumbDistal",
+                HumanBodyBones.LeftIndexProximal => "LeftIndexProximal",
+                HumanBodyBones.LeftIndexIntermediate => "LeftIndexIntermediate",
+                HumanBodyBones.LeftIndexDistal => "LeftIndexDistal",
+                HumanBodyBones.LeftMiddleProximal => "LeftMiddleProximal",
+                HumanBodyBones.LeftMiddleIntermediate => "LeftMiddleIntermediate",
+                HumanBodyBones.LeftMiddleDistal => "LeftMiddleDistal",
+                HumanBodyBones.LeftRingProximal => "LeftRingProximal",
+                HumanBodyBones.LeftRingIntermediate => "LeftRingIntermediate",
+                HumanBodyBones.LeftRingDistal => "LeftRingDistal",
+                HumanBodyBones.LeftLittleProximal => "LeftLittleProximal",
+                HumanBodyBones.LeftLittleIntermediate => "LeftLittleIntermediate",
+                HumanBodyBones.LeftLittleDistal => "LeftLittleDistal",
+                HumanBodyBones.RightThumbProximal => "RightThumbProximal",
+                HumanBodyBones.RightThumbIntermediate => "RightThumbIntermediate",
+                HumanBodyBones.RightThumbDistal => "RightThumbDistal",
+                HumanBodyBones.RightIndexProximal => "RightIndexProximal",
+                HumanBodyBones.RightIndexIntermediate => "RightIndexIntermediate",
+                HumanBodyBones.RightIndexDistal => "RightIndexDistal",
+                HumanBodyBones.RightMiddleProximal => "RightMiddleProximal",
+                HumanBodyBones.RightMiddleIntermediate => "RightMiddleIntermediate",
+                HumanBodyBones.RightMiddleDistal => "RightMiddleDistal",
+                HumanBodyBones.RightRingProximal => "RightRingProximal",
+                HumanBodyBones.RightRingIntermediate => "RightRingIntermediate",
+                HumanBodyBones.RightRingDistal => "RightRingDistal",
+                HumanBodyBones.RightLittleProximal => "RightLittleProximal",
+                HumanBodyBones.RightLittleIntermediate => "RightLittleIntermediate",
+                HumanBodyBones.RightLittleDistal => "RightLittleDistal",
+                _ => null
+            };
+        }
+
+        #endregion
+    }
+}
