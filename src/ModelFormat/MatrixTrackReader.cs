@@ -131,7 +131,7 @@ namespace ModelFormat {
 
         public static global::System.Threading.Tasks.Task<Matrix4x4[]> DecodeMatricesAsync(byte[] bytes,
             global::System.Threading.CancellationToken cancellationToken = default) {
-            return global::App.Materials.BackgroundTasks.A<Matrix4x4[]>(
+            return global::App.Materials.BackgroundTasks.RunAsync<Matrix4x4[]>(
                 new Func<Matrix4x4[]>(new MatrixTrackReader.DecodeRequest {
                     Bytes = bytes
                 }.Run

@@ -28,7 +28,10 @@ namespace ModelFormat
 		/// </summary>
 		internal List<BoneWeight> BoneWeights;
 
-		internal List<MeshPart> SubMeshes;
+		/// <summary>
+		/// Morph targets: one MeshPart per blend shape, each with one frame.
+		/// </summary>
+		internal List<MeshPart> BlendShapes;
 
 		internal Valsafen.BoundingBox Bounds;
 	}

@@ -327,7 +327,7 @@ namespace ModelFormat
 
 			int pos = (int)start * 8;
 			int lastFaceIndex = -1;
-			int dataend = (int)size * 8;
+			int dataend = (int)(start + size) * 8;
 
 			BoundingBox bounds = overrideBounds;
 			if (kind >= 0)
@@ -618,7 +618,7 @@ namespace ModelFormat
 			}
 
 			mesh.Material = material;
-			mesh.Indices = indices.ToArray();
+			mesh.Triangles = indices.ToArray();
 			mesh.Normals = normals.ToArray();
 			mesh.Bounds = bounds;
 
@@ -630,7 +630,7 @@ namespace ModelFormat
 				mesh.Vertices[i].z = verts[3 * i + 2];
 			}
 
-			mesh.Uvs = new List<Vector2[]>();
+			mesh.UvChannels = new List<Vector2[]>();
 			for (int i = 0; i < uvs.Count; ++i)
 			{
 				var channel = new Vector2[uvs[i].Count / 2];
@@ -639,7 +639,7 @@ namespace ModelFormat
 					channel[j].x = uvs[i][2 * j];
 					channel[j].y = uvs[i][2 * j + 1];
 				}
-				mesh.Uvs.Add(channel);
+				mesh.UvChannels.Add(channel);
 			}
 
 			mesh.Colors = colors.Count > 0 ? colors.ToArray() : null;
@@ -701,8 +701,13 @@ namespace ModelFormat
 				var weightCount = 0;
 				ulong weightBytes = array[chunkStartOffset + offset++];
 				ulong countBytes = array[chunkStartOffset + offset++];
-				float scale = (1 << (int)weightBytes * 8) - 1;
+				float scale = (float)((1UL << (int)weightBytes * 8) - 1);
 				ulong entrySize = 4UL * weightBytes + countBytes;
+
+				if (mesh.BoneWeights == null)
+				{
+					mesh.BoneWeights = new List<BoneWeight>(mesh.Vertices == null ? 0 : mesh.Vertices.Length);
+				}
 
 				while (entrySize > 0 && offset < chunkHeader.Size)
 				{
@@ -759,7 +764,7 @@ namespace ModelFormat
 
 					if (hasFlagVisible)
 					{
-						readString(ref offsetScale, array);
+						shapeChunk.Name = readString(ref offsetScale, array);
 					}
 
 					if (hasFlagCompressed)
@@ -794,7 +799,7 @@ namespace ModelFormat
 					shapeChunks.Add(shapeChunk);
 				}
 
-				mesh.MorphTargets = shapeChunks;
+				mesh.BlendShapes = shapeChunks;
 			}
 		}
 
@@ -879,7 +884,7 @@ namespace ModelFormat
 
 		public static Task<MeshData> LoadAsync(byte[] data, BoundingBox overrideBounds, CancellationToken token = default(CancellationToken))
 		{
-			return BackgroundTasks.RunInBackground<MeshData>(() => Load(data, overrideBounds), token);
+			return BackgroundTasks.RunAsync<MeshData>(() => Load(data, overrideBounds), token);
 		}
 	}
 }

@@ -40,20 +40,40 @@ namespace Streaming
         DownloadRange(long position, long numBytes, System.Threading.CancellationToken ct)
         {
             // ReadAsync reads from the current position, which this method shares with ReadBytes
-            // and the Position setter.
-            this.HP.Seek(position, SeekOrigin.Begin);
-
-            var bytes = new byte[numBytes];
-            // numBytes is cast to int here, while the array above is sized by the long value.
-            var ret = await this.HP.ReadAsync(bytes, 0, (int)numBytes, ct);
-
-            // A single read may return fewer bytes, so the array is trimmed to what was actually
-            // read.
-            if (ret < numBytes)
+            // and the Position setter, so concurrent ranges take turns.
+            await this.gate.WaitAsync(ct);
+            try
             {
-                System.Array.Resize(ref bytes, ret);
+                // A non-seekable stream is read on from where it stands.
+                if (this.HP.CanSeek)
+                {
+                    this.HP.Seek(position, SeekOrigin.Begin);
+                    numBytes = System.Math.Max(0, System.Math.Min(numBytes, this.HP.Length - position));
+                }
+
+                var bytes = new byte[numBytes];
+                // A single read may return fewer bytes, so reading goes on until the range is
+                // full or the stream ends; the array is then trimmed to what was actually read.
+                int ret = 0;
+                while (ret < numBytes)
+                {
+                    int n = await this.HP.ReadAsync(bytes, ret, (int)(numBytes - ret), ct);
+                    if (n == 0)
+                    {
+                        break;
+                    }
+                    ret += n;
+                }
+                if (ret < numBytes)
+                {
+                    System.Array.Resize(ref bytes, ret);
+                }
+                return bytes;
             }
-            return bytes;
+            finally
+            {
+                this.gate.Release();
+            }
         }
 
         public void Dispose()

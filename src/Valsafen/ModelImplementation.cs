@@ -88,9 +88,9 @@ namespace Valsafen
         private VrmInstance? vrmInstance;
         public bool IsVrm => vrmInstance != null && vrmInstance.IsVrm;
 
-        private BackgroundTasks.RenderData? renderData;
+        private BackgroundTasks.LoadedModel? renderData;
 
-        internal BackgroundTasks.RenderData? GetRenderData()
+        internal BackgroundTasks.LoadedModel? GetRenderData()
         {
             return renderData;
         }
@@ -201,11 +201,12 @@ namespace Valsafen
                 dataSource = await StreamingAssetsLoader.OpenDataSourceAsync(source, actualCancellationToken);
                 this.CachePrefix = dataSource.ID;
 
-                BackgroundTasks.ParseResult result = await BackgroundTasks.DeserializeProtobuf(dataSource, this,
+                BackgroundTasks.ModelData result = await BackgroundTasks.LoadFromDataSourceAsync(dataSource, this,
                     materialFlags, actualCancellationToken, false, false);
 
-                // Cancellation or an empty parse is not reported through OnLoadFail; the data
-                // source is released and the task cleared so a later StartInitialize can retry.
+                // The data source is released and the task cleared so a later StartInitialize can
+                // retry. An empty parse (missing or broken file, hash mismatch, unsupported
+                // version) is reported through OnLoadFail; a cancellation is not.
                 if (actualCancellationToken.IsCancellationRequested || result.RootNode == null)
                 {
                     dataSource.CleanUp();
@@ -216,16 +217,20 @@ namespace Valsafen
                         initializationTask = null;
                     }
 
+                    if (!actualCancellationToken.IsCancellationRequested)
+                    {
+                        OnLoadFail?.Invoke(new System.IO.InvalidDataException(source));
+                    }
                     return;
                 }
 
                 rootNode = result.RootNode;
 
-                if (result.VrmInformation != null)
+                if (result.Vrm != null)
                 {
-                    vrmInstance = new VrmInstance(result.VrmInformation, result.StubTexture);
+                    vrmInstance = new VrmInstance(result.Vrm, result.Bones);
                     vrmInstance.Initialize();
-                    this.renderData = result.RenderData;
+                    this.renderData = result.FaceMeshResult;
                 }
 
 
@@ -239,17 +244,17 @@ namespace Valsafen
 
                 // The cache version is the recursive dependency count of the tree, so a changed
                 // node structure yields a different version under the same hash.
-                SetCacheVersion((uint) BackgroundTasks.NumberOfDependenciesRecursive(rootNode));
+                SetCacheVersion((uint) BackgroundTasks.CountNodes(rootNode));
 
                 List<StreamedNode> figureDistanceNodes = new();
-                BackgroundTasks.ListNodes(rootNode, figureDistanceNodes);
+                BackgroundTasks.CollectMatchingNodes(rootNode, figureDistanceNodes);
 
-                List<ModelNodeWithDistanceInformation> nodeInfo = new();
+                List<NodeRef> nodeInfo = new();
                 foreach (StreamedNode modelNode in figureDistanceNodes)
                 {
                     // Each node's initial LOD is chosen once, from the camera state at load time;
                     // a later camera change resets node states instead.
-                    nodeInfo.Add(new ModelNodeWithDistanceInformation(modelNode,
+                    nodeInfo.Add(new NodeRef(modelNode,
                         modelNode.SelectLodLevel(),
                         modelNode.LodLevels[modelNode.SelectLodLevel()].GetSize()));
                 }
@@ -257,9 +262,9 @@ namespace Valsafen
                 List<RenderResources>? newModelNodes = null;
                 try
                 {
-                    newModelNodes = await BackgroundTasks.PrioritizeNodes(nodeInfo, actualCancellationToken);
+                    newModelNodes = await BackgroundTasks.LoadNodesAsync(nodeInfo, actualCancellationToken);
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
                     dataSource?.CleanUp();
                     rootNode?.Teardown();
@@ -270,6 +275,11 @@ namespace Valsafen
                         initializationTask = null;
                     }
 
+                    // A node that fails to load fails the model; a cancellation is not reported.
+                    if (!actualCancellationToken.IsCancellationRequested)
+                    {
+                        OnLoadFail?.Invoke(e);
+                    }
                     return;
                 }
 

@@ -48,7 +48,7 @@ namespace Valsafen
         private List<RenderResources> m_meshNodes;
         private Transform[] m_bones;
         private AnimationData m_animationData;
-        private BackgroundTasks.SkinnedMeshProcessingResult m_skinnedMeshProcessingResult;
+        private BackgroundTasks.LoadedModel m_skinnedMeshProcessingResult;
         private Dictionary<Mesh, Mesh> meshBindPoseMeshes;
         private GameObject m_geometryTransform;
         private CancellationTokenSource m_linkedCancellationTokenSource;
@@ -166,7 +166,7 @@ namespace Valsafen
                 
                 parser.GeometryTransform = m_geometryTransform.transform;
 
-                var result = await BackgroundTasks.ParseJson(m_dataSource, parser, defaultFlags,
+                var result = await BackgroundTasks.LoadFromDataSourceAsync(m_dataSource, parser, defaultFlags,
                     cancellationToken, true, true);
 
 
@@ -175,22 +175,22 @@ namespace Valsafen
                 cancellationToken.ThrowIfCancellationRequested();
 
                 SetupDirectory();
-                m_Writer = result.Writer;
+                m_Writer = result.RootNode;
 
                 List<StreamedNode> tmp = new List<StreamedNode>();
-                BackgroundTasks.LoadNodes(m_Writer, tmp);
+                BackgroundTasks.CollectMatchingNodes(m_Writer, tmp);
 
-                List<GltfPrimitive> primitives = new List<GltfPrimitive>();
+                List<NodeRef> primitives = new List<NodeRef>();
                 foreach (var node in tmp)
                 {
                     // Nodes with renderable meshes always use their highest LOD index. Other nodes
                     // are capped at qualityLevel, so a qualityLevel of 1 with a maximum of 3 gives
                     // 1.
                     int lodLevel = node.HasRenderableMeshes ? node.GetMaxLodIndex() : Math.Min(node.GetMaxLodIndex(), qualityLevel);
-                    primitives.Add(new GltfPrimitive(node, lodLevel, 0));
+                    primitives.Add(new NodeRef(node, lodLevel, 0));
                 }
 
-                List<RenderResources> primNodes = await BackgroundTasks.CheckForPrimitive(primitives, cancellationToken);
+                List<RenderResources> primNodes = await BackgroundTasks.LoadNodesAsync(primitives, cancellationToken);
                 m_meshNodes = primNodes;
 
                 cancellationToken.ThrowIfCancellationRequested();
@@ -198,7 +198,7 @@ namespace Valsafen
                 SetupDirectory();
 
                 m_bones = result.Bones;
-                m_animationData = result.animationData;
+                m_animationData = result.Animation;
                 // This must run after m_bones and m_animationData are set, because it reads the
                 // animation data to bake skinned meshes.
                 ConfigureNodes();
@@ -210,14 +210,14 @@ namespace Valsafen
 
                 foreach (var node in m_meshNodes)
                 {
-                    if (node.materials.IsReady)
+                    if (node.materials.HasValue)
                     {
-                        SetupMaterialKeywords(node.materials.Get());
+                        SetupMaterialKeywords(node.materials.Value);
                     }
 
-                    if (node.meshes.IsReady && node.meshes.Get().mesh != null)
+                    if (node.meshes.HasValue && node.meshes.Value.Mesh != null)
                     {
-                        Mesh mesh = node.meshes.Get().mesh;
+                        Mesh mesh = node.meshes.Value.Mesh;
 
                         Mesh bakedMesh = null;
                         // Baked meshes are already in the rest pose in preview space, so they skip
@@ -239,9 +239,9 @@ namespace Valsafen
 
                         // For instanced nodes, each instance matrix adds its own transformed copy
                         // of the mesh bounds.
-                        if (node.boneMatrices != null && node.boneMatrices.Get().Length != 0)
+                        if (node.boneMatrices != null && node.boneMatrices.Value.Length != 0)
                         {
-                            foreach (var matrix in node.boneMatrices.Get())
+                            foreach (var matrix in node.boneMatrices.Value)
                             {
                                 Bounds expandedMeshBounds = TransformBounds(meshBounds, matrix);
                                 if (!hasBounds)
@@ -278,11 +278,11 @@ namespace Valsafen
                     gInstanceMap.Add(cacheKey, new PreviewCacheEntry { CachedNodes = m_meshNodes, CachedBones = m_bones, CachedAnimation = m_animationData, CachedMeshes = meshBindPoseMeshes, CachedBounds = Bounds, RefCount = 1 });
                 }
 
-                if (result.updatedKsplBinding != null)
+                if (result.FaceMeshInput != null)
                 {
                     Debug.Log(StringTable.Text663());
                     // Fire and forget. Bounds grow later, after IsLoaded is already true.
-                    ApplyKsplBinding(result.updatedKsplBinding, result.Bones, cancellationToken);
+                    ApplyKsplBinding(result.FaceMeshInput, result.Bones, cancellationToken);
                 }
             }
             catch (OperationCanceledException)
@@ -299,11 +299,11 @@ namespace Valsafen
         /// Binds the skinned renderers and grows Bounds by their world-space bounds. Errors are
         /// swallowed, so a failure leaves Bounds as it was.
         /// </summary>
-        private async Task ApplyKsplBinding(BackgroundTasks.KsplBinding binding, Transform[] bones, CancellationToken cancellationToken)
+        private async Task ApplyKsplBinding(BackgroundTasks.FaceMeshContext binding, Transform[] bones, CancellationToken cancellationToken)
         {
             try
             {
-                m_skinnedMeshProcessingResult = await BackgroundTasks.ApplyKsplBinding(binding, m_geometryTransform.transform, bones, cancellationToken);
+                m_skinnedMeshProcessingResult = await BackgroundTasks.ApplyFaceMeshAsync(binding, m_geometryTransform.transform, bones, cancellationToken);
 
                 if (m_skinnedMeshProcessingResult?.Renderers != null)
                 {
@@ -376,27 +376,27 @@ namespace Valsafen
 
         private static Mesh GetMeshForNode(RenderResources node)
         {
-            if (node.meshes != null && node.meshes.IsReady && node.meshes.Get() != null)
+            if (node.meshes != null && node.meshes.HasValue && node.meshes.Value != null)
             {
-                return node.meshes.Get().mesh;
+                return node.meshes.Value.Mesh;
             }
             return null;
         }
 
         private static Material GetMaterialForNode(RenderResources node)
         {
-            if (node.materials != null && node.materials.IsReady)
+            if (node.materials != null && node.materials.HasValue)
             {
-                return node.materials.Get();
+                return node.materials.Value;
             }
             return null;
         }
 
         private static Matrix4x4[] GetMaterialTransformsForNode(RenderResources node)
         {
-            if (node.boneMatrices != null && node.boneMatrices.IsReady)
+            if (node.boneMatrices != null && node.boneMatrices.HasValue)
             {
-                return node.boneMatrices.Get();
+                return node.boneMatrices.Value;
             }
             return null;
         }
@@ -435,10 +435,10 @@ namespace Valsafen
             {
                 // Skips nodes that have no skin or no ready mesh. The ContainsKey check below
                 // bakes a shared mesh only once.
-                if (node.root == null || node.root.SkinIndex < 0 || !node.meshes.IsReady || node.meshes.Get().mesh == null)
+                if (node.root == null || node.root.SkinIndex < 0 || !node.meshes.HasValue || node.meshes.Value.Mesh == null)
                     continue;
 
-                Mesh originalMesh = node.meshes.Get().mesh;
+                Mesh originalMesh = node.meshes.Value.Mesh;
                 if (meshBindPoseMeshes.ContainsKey(originalMesh))
                     continue;
 
@@ -619,9 +619,9 @@ namespace Valsafen
             m_meshNodes?.ForEach(m => m.Dispose());
             m_meshNodes = null;
             m_animationData = null;
-            if (m_skinnedMeshProcessingResult?.Binding != null)
+            if (m_skinnedMeshProcessingResult?.Root != null)
             {
-                Object.DestroyImmediate(m_skinnedMeshProcessingResult.Binding);
+                Object.DestroyImmediate(m_skinnedMeshProcessingResult.Root);
             }
             m_skinnedMeshProcessingResult = null;
             if (m_geometryTransform != null)

@@ -62,7 +62,7 @@ namespace Valsafen{
         internal static readonly int ProgressIntervalSeconds = 20;
 
         public async Task<WebRequestResponse> SendRequestAsync(WebRequestInfo requestInfo, CancellationToken ct){
-            using UnityWebRequest unityWebRequest = new UnityWebRequest(requestInfo.Url, "POST", new DownloadHandlerBuffer(), null);
+            using UnityWebRequest unityWebRequest = new UnityWebRequest(requestInfo.Url, requestInfo.Method.ToString(), new DownloadHandlerBuffer(), null);
 
             if(requestInfo.Headers != null){
                 foreach(var kv in requestInfo.Headers){
@@ -89,12 +89,12 @@ namespace Valsafen{
             // lib2077105c1c: 외부 프리엠션 감지용 (iOS 백그라운드 진입 시 Dispose 경로에서 Abort() 실행 시 취소된 것으로 보이는 문제가 있으므로 별도 감지)
             bool preempted = false;
 
-            ct.Register(() => {
+            // Disposed before the request is, so a late cancel cannot reach a disposed request.
+            using CancellationTokenRegistration registration = ct.Register(() => {
                 try {
-                    // Only a request that has started, where responseCode is no longer -1, is
-                    // flagged and aborted. A request that has not started is left for the
-                    // IsCancellationRequested check.
-                    if (unityWebRequest is not null && unityWebRequest.responseCode != -1L) {
+                    // Aborts whether or not a response has arrived yet (responseCode stays -1
+                    // until one does), so a cancel while waiting for the server ends the request.
+                    if (unityWebRequest is not null) {
                         preempted = true;
                         unityWebRequest?.Abort();
                     }

@@ -9,7 +9,8 @@ namespace Valsafen
     /// - UniVrm-Addonsがインストールされている環境でのみ動作
     /// - LateUpdateで毎フレーム処理される
     /// </summary>
-    [DefaultExecutionOrder(11001)]
+    // One before VrmSpringBoneController (11001): VRM 1.0 updates constraints before spring bones.
+    [DefaultExecutionOrder(11000)]
     public class VrmConstraintController : MonoBehaviour
     {
         private IUniVrmConstraintBridge _constraintBridge;

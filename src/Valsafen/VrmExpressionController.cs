@@ -281,6 +281,7 @@ namespace Valsafen
             {
                 CacheRenderers(cachedGeometryRoot);
             }
+            CacheMaterials(cachedGeometryRoot);
         }
 
         /// <summary>
@@ -677,8 +678,8 @@ namespace Valsafen
 
         private void ApplyMaterialColorBind(VrmGltfParser.VrmMaterialColorBind bind, float weight)
         {
-            // Four components are required to build an RGBA colour.
-            if (bind == null || bind.targetValue == null || bind.targetValue.Length < 4 || cachedMaterials == null)
+            // Four components are required to build an RGBA colour, and a type to map.
+            if (bind == null || bind.type == null || bind.targetValue == null || bind.targetValue.Length < 4 || cachedMaterials == null)
             {
                 return;
             }

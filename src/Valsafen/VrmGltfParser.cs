@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using App.Materials;
 using ModelFormat;
 using Strings;
-using Timekeeping;
 using UnityEngine;
 
 namespace Valsafen
@@ -541,7 +540,7 @@ namespace Valsafen
 
 		public static async Task<RootNode> Parse(Stream stream, bool compressed, CancellationToken ct)
 		{
-			return await BackgroundTasks.RunOnThreadPoolAsync(() =>
+			return await BackgroundTasks.RunAsync(() =>
 			{
 				string text;
 				if (compressed)
@@ -568,7 +567,7 @@ namespace Valsafen
 
 				// Calculate triangle counts based on surface area for LOD models
 				// A parser version of 3 or higher will have this already set.
-				if (BackgroundTasks.Compare(BackgroundTasks.Parse(root.version), new Vector3Int(0, 0, 3)) == false)
+				if (BackgroundTasks.IsVersionAtLeast(BackgroundTasks.ParseVersion(root.version), new Vector3Int(0, 0, 3)) == false)
 				{
 					// surfaceArea is set on the root only while the counts are computed, so the
 					// children can split it, and then it is reset to 0.
@@ -854,6 +853,9 @@ namespace Valsafen
 		{
 			public string name;
 			public int[] colliderIndices;
+			// VRMC_springBone names this list "colliders"; the config JSON keeps "colliderIndices".
+			[Newtonsoft.Json.JsonProperty("colliders")]
+			private int[] colliders { set { colliderIndices = value; } }
 		}
 
 		public class RawVrmMorphTargetBind
@@ -895,6 +897,7 @@ namespace Valsafen
 			public string name;
 			public int center = -1;
 			public RawVrmSpringJoint[] joints;
+			[Newtonsoft.Json.JsonProperty("colliderGroups")]
 			public int[] colliderGroupIndices;
 		}
 

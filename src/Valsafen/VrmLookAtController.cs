@@ -1,5 +1,5 @@
 using UnityEngine;
-using Valsafen.VrmGltfParser;
+using static Valsafen.VrmGltfParser;
 
 namespace Valsafen
 {
@@ -117,9 +117,7 @@ namespace Valsafen
                 // sent next.
                 univrmBridge.LookAtTarget = null; // Clear transform target
                 // Calculate yaw/pitch and use those
-                float yaw = CalculateYaw(worldPosition);
-                float pitch = CalculatePitch(worldPosition);
-                univrmBridge.SetYawPitch(yaw, pitch);
+                univrmBridge.SetYawPitch(CalculateYaw(worldPosition), CalculatePitch(worldPosition));
                 return;
             }
 
@@ -242,8 +240,9 @@ namespace Valsafen
 
         private void ApplyLookAt(float yaw, float pitch)
         {
-            // Only the "Bone" type rotates anything; any other type leaves the eyes untouched.
-            if (lookAtType == "Bone")
+            // Only the bone type rotates anything; any other type leaves the eyes untouched. VRM 1.0
+            // writes the type in lower case ("bone"), so the test ignores case.
+            if (string.Equals(lookAtType, "Bone", System.StringComparison.OrdinalIgnoreCase))
             {
                 ApplyBoneLookAt(yaw, pitch);
             }

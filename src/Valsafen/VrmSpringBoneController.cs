@@ -111,9 +111,8 @@ namespace Valsafen
             
             // Try to use UniVRM's native SpringBone first
             springBoneBridge = UniVrmBridgeRegistry.CreateSpringBoneBridge(this.vrmInstance, this);
-            // A bridge that was created but did not initialize is still kept in springBoneBridge.
-            // SetEnabled and SetPause then route to that bridge even though usingUniVrm stays
-            // false and the manual chains run.
+            // A bridge that was created but did not initialize is still kept in springBoneBridge,
+            // but usingUniVrm stays false, so every call takes the manual path.
             if (springBoneBridge != null && springBoneBridge.IsInitialized)
             {
                 usingUniVrm = true;
@@ -133,10 +132,10 @@ namespace Valsafen
         public bool SetEnabled(bool enabled)
         {
             // If using UniVRM's native bridge, delegate the call
-            if (springBoneBridge != null)
+            if (usingUniVrm && springBoneBridge != null)
             {
-                // Whenever any bridge object exists, the bridge's result is returned and the
-                // component's own enabled flag is left untouched.
+                // The bridge's result is returned and the component's own enabled flag is left
+                // untouched.
                 return springBoneBridge.SetEnabled(enabled);
             }
 
@@ -164,7 +163,7 @@ namespace Valsafen
             {
                 springBoneBridge.Reset();
             }
-            else
+            else if (springBoneChains != null)
             {
                 // Fallback: Reset all custom chains to bind pose
                 foreach (var chain in springBoneChains)
@@ -176,11 +175,11 @@ namespace Valsafen
         
         /// <summary>
         /// Pauses or unpauses SpringBone simulation.
-        /// Uses the bridge's SetEnabled if a bridge exists, otherwise fallback implementation.
+        /// Uses the bridge's SetEnabled when the bridge is in use, otherwise fallback implementation.
         /// </summary>
         public void SetPause(bool pause)
         {
-            if (springBoneBridge != null)
+            if (usingUniVrm && springBoneBridge != null)
             {
                 // Pausing is the inverse of enabling, so pause=true sends SetEnabled(false).
                 springBoneBridge.SetEnabled(!pause);
@@ -325,7 +324,7 @@ namespace Valsafen
             // Update collider world positions
             foreach (var collider in colliders)
             {
-                collider.UpdateWorldPoints();
+                collider?.UpdateWorldPoints();
             }
 
             // Update all manual spring bone chains with multipliers
@@ -362,11 +361,11 @@ namespace Valsafen
 
             foreach (var vrmCollider in vrmSpringBone.colliders)
             {
-                // Colliders that are skipped are not added, so later entries shift down. A group
-                // index in the source data then points at the next collider that was added, not
-                // the one originally listed at that position.
+                // A collider that cannot be resolved keeps its slot as null, so group indices in
+                // the source data still point at the collider listed at that position.
                 if (vrmCollider?.node == null)
                 {
+                    colliders.Add(null);
                     continue;
                 }
 
@@ -374,6 +373,7 @@ namespace Valsafen
                 if (boneTransform == null)
                 {
                     Debug.LogWarning($"[SpringBoneController] Collider bone not found at index {vrmCollider.node.gltfNode}");
+                    colliders.Add(null);
                     continue;
                 }
 
@@ -396,9 +396,9 @@ namespace Valsafen
                 {
                     foreach (int colliderIdx in colliderGroup.colliderIndices)
                     {
-                        // Indices out of range are dropped silently, and the group is still added
-                        // so that group indices stay aligned.
-                        if (colliderIdx >= 0 && colliderIdx < colliders.Count)
+                        // Indices out of range or of unresolved colliders are dropped silently, and
+                        // the group is still added so that group indices stay aligned.
+                        if (colliderIdx >= 0 && colliderIdx < colliders.Count && colliders[colliderIdx] != null)
                         {
                             group.memberColliders.Add(colliders[colliderIdx]);
                         }
@@ -574,9 +574,9 @@ namespace Valsafen
                 
                 if (shape != null)
                 {
-                    // Any type other than "capsule", compared without regard to case, including a
-                    // missing type, is treated as a sphere.
-                    if (shape.type?.ToLowerInvariant() == "capsule")
+                    // Any type other than the capsule type the parser writes (compared without
+                    // regard to case), including a missing type, is treated as a sphere.
+                    if (string.Equals(shape.type, Strings.StringTable.Text559(), StringComparison.OrdinalIgnoreCase))
                     {
                         isCapsule = true;
                         if (shape.tail != null && shape.tail.Length >= 3)

@@ -277,9 +277,11 @@ namespace Valsafen
                 // UniVrmBridgeがある場合（UniVrm-Addonsインストール時）
                 if (_animationBridge != null && _animationBridge.IsInitialized)
                 {
-                    // The bridge decides success on its own; Loop, Speed and BlendWeight are not
-                    // reapplied after loading.
-                    return await _animationBridge.LoadFromBytesAsync(data, ct);
+                    // The bridge decides success on its own; Loop, Speed and BlendWeight set
+                    // before loading are pushed to it once it has loaded.
+                    bool loaded = await _animationBridge.LoadFromBytesAsync(data, ct);
+                    if (loaded) ApplySettings();
+                    return loaded;
                 }
 
                 // フォールバック: Animation System使用

@@ -219,10 +219,10 @@ namespace Valsafen
 
                     if (requestQueueHandlingTasks.Count > 0)
                     {
-                        // Only one finished task is removed per pass, which frees one provider for
-                        // the next call to StartProcessQueue. Awaiting it surfaces any exception
-                        // it did not handle itself.
-                        Task completedTask = await Task.WhenAny(requestQueueHandlingTasks);
+                        // Waits for a finished task or a 1 ms tick, so requests queued meanwhile
+                        // reach the idle providers. A finished task is removed, and awaiting it
+                        // surfaces any exception it did not handle itself.
+                        Task completedTask = await Task.WhenAny(requestQueueHandlingTasks.Append(Task.Delay(1, queueCt)));
                         requestQueueHandlingTasks.Remove(completedTask);
                         await completedTask.ConfigureAwait(false);
                     }
@@ -413,7 +413,6 @@ namespace Valsafen
             CancellationToken linkedCancellationToken = default;
             try
             {
-                IsDisposedOrThrow();
                 if (m_isDisposed)
                 {
                     return EmptyResponse;

@@ -49,7 +49,7 @@ namespace App.Materials
         public async Task<ReferenceHandle<T0>> GetAsync(LoadRequest fp, CancellationToken ct)
         {
             // The counters are not synchronised, so every call has to come from the main thread.
-            BackgroundTasks.AssertIsMainThread();
+            BackgroundTasks.EnsureSingleThread();
 
             ct.ThrowIfCancellationRequested();
 
@@ -149,7 +149,7 @@ namespace App.Materials
         /// </summary>
         public void Release()
         {
-            BackgroundTasks.AssertIsMainThread();
+            BackgroundTasks.EnsureSingleThread();
             // A release while the load is still running is ignored, so the count is left
             // unchanged.
             if (_loadingTask == null || !_loadingTask.IsCompleted)

@@ -13,7 +13,6 @@ using Valsafen;
 using Valsafen.GLTFast;
 using Valsafen.GLTFast.Materials;
 using Strings;
-using Timekeeping;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -57,7 +56,7 @@ namespace App.Materials
 
             // All nodes share one range request built from the first node's data source, so every
             // node is expected to come from the same model.
-            var request = new SearchRequest(nodes[0].Node.model.GetDataSource());
+            var request = new LoadRequest(nodes[0].Node.model.GetDataSource());
             var tasks = new List<Task<RenderResources>>();
             var loaded = new List<RenderResources>();
 
@@ -391,7 +390,9 @@ namespace App.Materials
             // not run.
             for (int jointsIndex = 0; jointsIndex < sourceSkins?.Count; jointsIndex++)
             {
-                var bindPoses = gltf.GetBindPoses(jointsIndex);
+                // The instantiated skeleton is mirrored into left-handed space, and so are the
+                // meshes bound to it, so the document's bind poses are mirrored to match.
+                var bindPoses = gltf.GetBindPoses(jointsIndex)?.Select(GltfInstantiator.MirrorMatrix).ToArray();
                 animationData.bindposes.Add(bindPoses);
 
                 // Bone index transform
@@ -574,7 +575,7 @@ namespace App.Materials
             return buffers;
         }
 
-        private static async Task<Texture2D[]> LoadTexturesAsync(byte[][] textureBuffers)
+        internal static async Task<Texture2D[]> LoadTexturesAsync(byte[][] textureBuffers)
         {
             if (textureBuffers == null || textureBuffers.Length == 0) return null;
 
@@ -1227,10 +1228,9 @@ namespace App.Materials
                         faceMeshView = null;
 
                     bool hasModelView = modelView.HasValue;
-                    // Only the end of the chosen model view is required, or the configuration
-                    // view's end when there is no model view. The face mesh view extends this when
-                    // it ends later.
-                    long requiredLength = hasModelView ? modelView.Value.GetEnd() : configView.GetEnd();
+                    // The ends of the configuration view and of the chosen model view are
+                    // required. The face mesh view extends this when it ends later.
+                    long requiredLength = hasModelView ? Math.Max(modelView.Value.GetEnd(), configView.GetEnd()) : configView.GetEnd();
 
                     if (faceMeshView.HasValue && faceMeshView.Value.GetEnd() > requiredLength)
                     {
@@ -1243,7 +1243,8 @@ namespace App.Materials
                         long loadedLength = buffer.Length;
                         long missing = requiredLength - loadedLength;
 
-                        // With a data source, the missing range is downloaded and appended.
+                        // With a data source, the missing range is downloaded and appended, and
+                        // the source stream skips past it so later reads meet their offsets.
                         // Without one, the stream is read further. Either way the buffer may still
                         // be shorter than required afterwards.
                         if (dataSource != null)
@@ -1254,6 +1255,7 @@ namespace App.Materials
                                 buffer.Position = buffer.Length;
                                 await buffer.WriteAsync(extraData, 0, extraData.Length, cancellationToken);
                             }
+                            source.Position = buffer.Length;
                         }
                         else
                         {

@@ -1,4 +1,3 @@
-using Timekeeping;
 using Strings;
 using Valsafen;
 using UnityEngine;
@@ -205,9 +204,9 @@ namespace App.Materials
                 }
             }
 
-            // Only the value 2 writes a cutoff here. Other alpha modes leave the material's
-            // existing cutoff untouched.
-            if (properties.alphaMode == 2) // Mask mode
+            // Only Mask writes a cutoff here. Other alpha modes leave the material's existing
+            // cutoff untouched.
+            if (properties.alphaMode == (byte)AlphaMode.Mask)
             {
                 material.SetFloat(StringTable.Text101(), properties.alphaCutoff);
             }
@@ -522,7 +521,7 @@ namespace App.Materials
                             w = properties.diffuseUvOffset.y
                         });
                     var (sinRot, cosRot) =
-                        GetUvRotation(properties.albedoUvRotation);
+                        GetUvRotation(properties.diffuseUvRotation);
                     material.SetVector(StringTable.Text110(),
                         new Vector2(sinRot, cosRot));
                 }
@@ -788,7 +787,7 @@ namespace App.Materials
                             w = properties.diffuseUvOffset.y
                         });
                     var (sinRot, cosRot) =
-                        GetUvRotation(properties.albedoUvRotation);
+                        GetUvRotation(properties.diffuseUvRotation);
                     material.SetVector(StringTable.Text110(), 
                         new Vector2(sinRot, cosRot));
                 }

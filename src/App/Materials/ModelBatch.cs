@@ -38,21 +38,36 @@ namespace App.Materials
             return this.Parts[this.selectedIndex];
         }
 
+        /// <summary>
+        /// Chooses the material part the next load uses; NodeRef carries it as its third value.
+        /// </summary>
+        public void UpdateRevision(int part) => this.SelectPart(part);
+
+        /// <summary>
+        /// The material part the next load uses: 0 until UpdateRevision chooses another.
+        /// </summary>
+        public int GetSize() => this.selectedIndex;
+
+        /// <summary>
+        /// The batch's geometry, or null when the model has no view for it.
+        /// </summary>
+        public MeshLoader Resource => this.Geometry;
+
         public int SourceIndex;
         public int TriangleCount;
         public int InstanceTriangleCount;
         public int InstanceCount;
-        public GeometryAsset Geometry;
+        public MeshLoader Geometry;
         public XrgcMaterial Material;
         public List<MaterialBinding> Parts;
         public int FormatAttribute() => this.Parts.Count - 1;
 
-        public AnimationRig Instances;
+        public MatrixLoader Instances;
         public Matrix4x4[] InstanceMatrices;
         public long ResourceCost;
         private int selectedIndex;
 
-        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> geometryData, Dictionary<string, GeometryAsset> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, AnimationRig> rigs, Matrix4x4[] instanceMatrices)
+        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, MatrixLoader> rigs, Matrix4x4[] instanceMatrices)
         {
             this.Source = node;
             this.SourceIndex = index;
@@ -98,8 +113,8 @@ namespace App.Materials
 
             try
             {
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Geometry?.a());
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Instances?.a());
+                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Geometry?.Release());
+                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Instances?.Release());
             }
             finally
             {
@@ -119,15 +134,15 @@ namespace App.Materials
             return values[index];
         }
 
-        private static GeometryAsset FindGeometry(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryAsset> geometries)
+        private static MeshLoader FindGeometry(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, MeshLoader> geometries)
         {
             var geomName = GetAt(modelNode.geometry, index);
 
-            if (!string.IsNullOrWhiteSpace(geomName) && geometries.TryGetValue(geomName, out GeometryAsset geometry))
+            if (!string.IsNullOrWhiteSpace(geomName) && geometries.TryGetValue(geomName, out MeshLoader geometry))
             {
                 // The node's bounding box is applied to the shared geometry as a side effect of
                 // finding it.
-                geometry.A(modelNode.boundingBox);
+                geometry.SetBounds(modelNode.boundingBox);
                 return geometry;
             }
             return null;
@@ -143,7 +158,7 @@ namespace App.Materials
             return null;
         }
 
-        private static AnimationRig FindInstances(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, AnimationRig> rigs)
+        private static MatrixLoader FindInstances(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, MatrixLoader> rigs)
         {
             var name = GetAt(modelNode.instances, index);
 
@@ -171,37 +186,36 @@ namespace App.Materials
         public async Task<RenderResources> LoadAsync(LoadRequest request, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // Matrices are handed to the geometry before its load starts, so the mesh request can
-            // use them.
-            this.Geometry.A(this.InstanceMatrices);
-
-            var meshTask = this.Geometry.a(request, cancellationToken);
-
-            // The mesh task is already running when this throws, so its result is not awaited or
-            // disposed on this path.
+            // Checked before the mesh load starts, so no mesh reference is left behind.
             if (this.Parts == null || this.Parts.Count == 0)
                 throw new InvalidOperationException(StringTable.Text647() + (this.Parts == null ? StringTable.Text568() : StringTable.Text648()) + StringTable.Text649() + (this.Source?.NodeName ?? StringTable.Text650()) + StringTable.Text651());
+
+            // Matrices are handed to the geometry before its load starts, so the mesh request can
+            // use them.
+            this.Geometry.SetInstanceMatrices(this.InstanceMatrices);
+
+            var meshTask = this.Geometry.GetAsync(request, cancellationToken);
 
             // Clamps the selected part into range, so an unset or negative selection falls back to
             // part zero and an index past the end uses the last part; with three parts, a
             // selection of 7 loads part 2.
             var highestDetailIndex = Math.Max(0, Math.Min(this.selectedIndex, this.Parts.Count - 1));
-            var materialTask = this.Parts[highestDetailIndex].a(request, cancellationToken);
-            var matricesTask = this.Instances?.a(request, cancellationToken);
-            ReferenceHandle<MeshData2> mesh = null; ReferenceHandle<Material> material = null; ReferenceHandle<Matrix4x4[]> matrices = null;
+            var materialTask = this.Parts[highestDetailIndex].GetAsync(request, cancellationToken);
+            var matricesTask = this.Instances?.GetAsync(request, cancellationToken);
+            ReferenceHandle<LoadedMesh> mesh = null; ReferenceHandle<Material> material = null; ReferenceHandle<Matrix4x4[]> matrices = null;
 
             // A missing mesh only logs a warning here; the combined check below is what rejects
             // the batch.
-            try { mesh = await meshTask; if (!mesh.HasValue()) Debug.LogWarning(StringTable.Text652()); if (mesh.Value().be != null) this.Parts[highestDetailIndex].A(mesh.Value().be); }
+            try { mesh = await meshTask; if (mesh == null || !mesh.HasValue) Debug.LogWarning(StringTable.Text652()); else if (mesh.Value.Material != null) this.Parts[highestDetailIndex].SetEmbeddedMaterial(mesh.Value.Material); }
             catch (Exception ex) { if (!cancellationToken.IsCancellationRequested) Debug.LogWarning(StringTable.Text653() + ex.Message); }
 
             if (matricesTask != null)
-                try { matrices = await matricesTask; if (!matrices.HasValue()) Debug.LogWarning(StringTable.Text654()); }
+                try { matrices = await matricesTask; if (matrices == null || !matrices.HasValue) Debug.LogWarning(StringTable.Text654()); }
                 catch (Exception ex) { if (!cancellationToken.IsCancellationRequested) Debug.LogWarning(StringTable.Text653() + ex.Message); }
 
             // The current index is updated only after the material actually loads, so it always
             // names a part whose material is in memory.
-            try { material = await materialTask; if (!material.HasValue()) Debug.LogWarning(StringTable.Text655()); else this.SetCurrentIndex(highestDetailIndex); }
+            try { material = await materialTask; if (material == null || !material.HasValue) Debug.LogWarning(StringTable.Text655()); else this.SetCurrentIndex(highestDetailIndex); }
             catch (Exception ex) { if (!cancellationToken.IsCancellationRequested) Debug.LogWarning(StringTable.Text656() + ex.Message); }
 
             // On cancellation every handle acquired so far is released before throwing, because
@@ -216,7 +230,7 @@ namespace App.Materials
 
             // Matrices are required only when the batch has instance data; a batch without
             // instances may return null matrices.
-            if (mesh == null || !mesh.HasValue() || material == null || !material.HasValue() || (matrices == null && this.Instances != null))
+            if (mesh == null || !mesh.HasValue || material == null || !material.HasValue || (matrices == null && this.Instances != null))
             {
                 mesh?.Dispose();
                 matrices?.Dispose();
@@ -231,7 +245,7 @@ namespace App.Materials
                 meshes = mesh,
                 materials = material,
                 boneMatrices = matrices,
-                shaderMaterial = mesh.Value().be != null ? mesh.Value().be : this.Material,
+                shaderMaterial = mesh.Value.Material != null ? mesh.Value.Material : this.Material,
             };
         }
     }

@@ -8,7 +8,7 @@ namespace App.Materials
     {
         public StreamedNode root;
         public int count;
-        public ReferenceHandle<MeshData2>? meshes;
+        public ReferenceHandle<LoadedMesh>? meshes;
         public ReferenceHandle<Material>? materials;
         public ReferenceHandle<Matrix4x4[]>? boneMatrices;
         public Valsafen.XrgcMaterial? shaderMaterial;

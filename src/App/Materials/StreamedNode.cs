@@ -617,7 +617,7 @@ namespace App.Materials
             return StringTable.Text26();
         }
 
-        public StreamedNode(StreamedNode parentNode, ModelImplementation owner, string nodeName, VrmGltfParser.ModelNode source, Dictionary<string, GeometryData> geometryData, Dictionary<string, GeometryAsset> geometryAssets, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, AnimationRig> animationRigs, AnimationData animation, MaterialFlags flags)
+        public StreamedNode(StreamedNode parentNode, ModelImplementation owner, string nodeName, VrmGltfParser.ModelNode source, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometryAssets, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, MatrixLoader> animationRigs, AnimationData animation, MaterialFlags flags)
         {
             model = owner;
             parent = parentNode;
@@ -838,10 +838,10 @@ namespace App.Materials
             {
                 return false;
             }
-            GeometryAsset geometry = LodLevels[lod].Geometry;
-            // Geometry with fewer than MinGeometrySize vertices is skipped as not worth drawing. A
-            // null LOD entry throws here.
-            if (geometry != null && geometry.GetData().VertexCount < MinGeometrySize)
+            MeshLoader geometry = LodLevels[lod].Geometry;
+            // Geometry whose view holds fewer than MinGeometrySize bytes is skipped as not worth
+            // drawing. A null LOD entry throws here.
+            if (geometry != null && geometry.Release().Length < MinGeometrySize)
             {
                 return false;
             }
@@ -865,14 +865,14 @@ namespace App.Materials
 
         public void ReplaceMaterial(RenderResources resources, DebugSettings debugSettings)
         {
-            if (nodeRenderer == null || resources.materials.Get() == null)
+            if (nodeRenderer == null || resources.materials.Value == null)
             {
                 return;
             }
             // The old resources are disposed before the new ones are stored; renderResources must
             // be non-null here.
             renderResources.Dispose();
-            nodeRenderer.material = resources.materials.Get();
+            nodeRenderer.material = resources.materials.Value;
             renderResources = resources;
         }
 
@@ -928,7 +928,7 @@ namespace App.Materials
                 return false;
             }
             renderResources = resources;
-            Mesh mesh = resources.meshes.Get().mesh;
+            Mesh mesh = resources.meshes.Value.Mesh;
             if (flags.normals == NormalsMode.None)
             {
                 mesh.normals = null;
@@ -988,7 +988,7 @@ namespace App.Materials
                 originalBones = existing.bones;
                 originalRootBone = existing.rootBone;
                 existing.sharedMesh = mesh;
-                existing.material = resources.materials.Get();
+                existing.material = resources.materials.Value;
                 // Skinned bounds move with the animated bones, so updating offscreen keeps the
                 // renderer from being culled on its stale bind-pose bounds.
                 existing.updateWhenOffscreen = true;
@@ -1011,7 +1011,7 @@ namespace App.Materials
                 }
                 forceHidden = false;
                 frustumVisible = true;
-                if (animationControl.autoPlayLoop)
+                if (animationControl != null && animationControl.autoPlayLoop)
                 {
                     Animation animation = animationData?.animationComponent;
                     if (animation != null)
@@ -1037,7 +1037,7 @@ namespace App.Materials
             }
             bool hideProxy = isMorphProxy && hasBlendShapes && !expressionAlreadyRegistered;
             NodeObject.name = hideProxy ? StringTable.Text64() : string.Format(StringTable.Text63(), NodeName, resources.count);
-            bool hasInstances = resources.boneMatrices != null && resources.boneMatrices.Get() != null && resources.boneMatrices.Get().Length != 0;
+            bool hasInstances = resources.boneMatrices != null && resources.boneMatrices.Value != null && resources.boneMatrices.Value.Length != 0;
             if (HasRenderableMeshes)
             {
                 NodeObject.name += StringTable.Text65();
@@ -1078,8 +1078,8 @@ namespace App.Materials
             {
                 // Instanced draws need instancing turned on in the shared material; this mutates
                 // the material held by resources.
-                resources.materials.Get().enableInstancing = true;
-                NodeObject.AddComponent<InstancedMeshRenderer>().SetInstances(mesh, resources.materials.Get(), resources.boneMatrices.Get(), flags);
+                resources.materials.Value.enableInstancing = true;
+                NodeObject.AddComponent<InstancedMeshRenderer>().SetInstances(mesh, resources.materials.Value, resources.boneMatrices.Value, flags);
             }
             else
             {
@@ -1089,7 +1089,7 @@ namespace App.Materials
             }
             if (renderer != null)
             {
-                renderer.material = resources.materials.Get();
+                renderer.material = resources.materials.Value;
                 if (!flags.lightProbeUsage)
                 {
                     renderer.lightProbeUsage = LightProbeUsage.Off;
@@ -1097,7 +1097,7 @@ namespace App.Materials
             }
             // For instanced nodes nodeRenderer is null, so this relies on HasRenderableMeshes to
             // pick the InstancedMeshRenderer path.
-            ApplyMaterial(renderResources.materials.Get());
+            ApplyMaterial(renderResources.materials.Value);
 
             bool parentToModel = useSkinnedRenderer && GlbParentIndex != -1 && !attachToProxy;
             Transform attachTo;
@@ -1121,7 +1121,7 @@ namespace App.Materials
             }
             forceHidden = false;
             frustumVisible = true;
-            if (animationControl.autoPlayLoop && !isStaticAttachment)
+            if (animationControl != null && animationControl.autoPlayLoop && !isStaticAttachment)
             {
                 Animation animation = animationData?.animationComponent;
                 if (animation != null)
@@ -1137,7 +1137,7 @@ namespace App.Materials
                 occlusionObject = NodeObject.AddComponent<StreamingOcclusionCullingObject>();
                 if (!ReferenceEquals(model.GeometryTransform, null) && !ReferenceEquals(NodeObject, null))
                 {
-                    Mesh bakeMesh = resources.meshes.Get().mesh;
+                    Mesh bakeMesh = resources.meshes.Value.Mesh;
                     // The collider mesh is baked on a job; the handle is handed to the occlusion
                     // object, which must complete it before it uses the collider.
                     JobHandle bakeHandle = new PhysicsMeshBakeJob(bakeMesh.GetInstanceID()).Schedule();

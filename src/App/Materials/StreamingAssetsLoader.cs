@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Better.StreamingAssets;
 using Valsafen;
 using Strings;
-using Timekeeping;
 using UnityEngine;
 using UnityEngine.Networking;
 namespace App.Materials

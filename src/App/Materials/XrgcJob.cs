@@ -21,7 +21,7 @@ namespace App.Materials
     // Read through Cache or download and decode to complete mesh
     internal class MeshLoader : AsyncResourceLoader<LoadedMesh>
     {
-        private readonly XrayStore _Store;
+        private readonly ResourceHandle _Store;
         private readonly string _FileName;
         private uint _Revision;
 
@@ -29,12 +29,12 @@ namespace App.Materials
         private Matrix4x4[] _InstanceMatrices;
         private Mesh _Mesh;
 
-        internal XrayStore Release() => _Store;
+        internal ResourceHandle Release() => _Store;
         internal string GetAssetPath() => _FileName;
         internal uint GetRevision() => _Revision;
         private void SetRevision(uint revision) => _Revision = revision;
 
-        internal MeshLoader(string fileName, XrayStore store)
+        internal MeshLoader(string fileName, ResourceHandle store)
         {
             _FileName = fileName;
             _Store = store;
@@ -79,6 +79,11 @@ namespace App.Materials
 
                 // Generate mesh
                 _Mesh = MeshFactory.BuildMesh(decoded, _InstanceMatrices);
+                // Counted as soon as it exists, so OnLastRelease's decrement always matches.
+                if (_Mesh != null)
+                {
+                    GlobalMeshCount.Count++;
+                }
 
                 // Set
                 completeMesh.Mesh = _Mesh;
@@ -92,7 +97,7 @@ namespace App.Materials
                 decoded.UvChannels = null;
                 decoded.Colors = null;
                 decoded.BoneWeights = null;
-                decoded.SubMeshes = null;
+                decoded.BlendShapes = null;
             }
             catch (OperationCanceledException)
             {
@@ -102,10 +107,12 @@ namespace App.Materials
             }
             catch (Exception ex)
             {
-                // Other failures are only logged; the method goes on and can return a LoadedMesh
-                // whose Mesh and Material are null.
+                // Other failures are logged and rethrown, so the load fails instead of giving a
+                // LoadedMesh without a mesh.
                 Debug.LogError(
                     string.Format(StringTable.Text637(), GetAssetPath(), ex));
+                OnLastRelease();
+                throw;
             }
 
             // A cancellation that arrives after the mesh was built destroys it here before
@@ -116,7 +123,6 @@ namespace App.Materials
                 cancellationToken.ThrowIfCancellationRequested();
             }
 
-            GlobalMeshCount.Count++;
             return completeMesh;
         }
 

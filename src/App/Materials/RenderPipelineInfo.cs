@@ -1,0 +1,13 @@
+namespace App.Materials
+{
+    internal static class RenderPipelineInfo
+    {
+        /// <summary>
+        /// True when a scriptable render pipeline is active, false on the built-in pipeline.
+        /// </summary>
+        internal static bool A()
+        {
+            return BackgroundTasks.IsRenderPipelineActive();
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using UnityEngine;
+
+namespace Valsafen
+{
+    /// <summary>
+    /// A bounding sphere in world space: its centre and radius.
+    /// </summary>
+    public struct AbsoluteBoundingBox
+    {
+        public Vector3 Center;
+        public float Radius;
+
+        public AbsoluteBoundingBox(Vector3 center, float radius)
+        {
+            Center = center;
+            Radius = radius;
+        }
+    }
+}

@@ -1,0 +1,125 @@
+// Stand-in for the Unity engine: Plane and GeometryUtility. Not Unity's code.
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>A plane: points p with Dot(normal, p) + distance == 0; the normal side is positive.</summary>
+    [Serializable]
+    public struct Plane
+    {
+        private Vector3 m_Normal;
+        private float m_Distance;
+
+        public Plane(Vector3 inNormal, Vector3 inPoint)
+        {
+            m_Normal = inNormal.normalized;
+            m_Distance = -Vector3.Dot(m_Normal, inPoint);
+        }
+
+        public Plane(Vector3 inNormal, float d)
+        {
+            m_Normal = inNormal.normalized;
+            m_Distance = d;
+        }
+
+        public Plane(Vector3 a, Vector3 b, Vector3 c)
+        {
+            m_Normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
+            m_Distance = -Vector3.Dot(m_Normal, a);
+        }
+
+        public Vector3 normal
+        {
+            get => m_Normal;
+            set => m_Normal = value;
+        }
+
+        public float distance
+        {
+            get => m_Distance;
+            set => m_Distance = value;
+        }
+
+        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
+
+        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
+
+        public Vector3 ClosestPointOnPlane(Vector3 point) => point - m_Normal * GetDistanceToPoint(point);
+
+        public override string ToString() => string.Format("(normal:{0}, distance:{1})", m_Normal, m_Distance.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    public static class GeometryUtility
+    {
+        /// <summary>The six planes (left, right, bottom, top, near, far) of the camera's view, normals inwards.</summary>
+        public static Plane[] CalculateFrustumPlanes(Camera camera)
+        {
+            return CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix);
+        }
+
+        /// <summary>The six planes of a world-to-clip matrix (OpenGL-style clip space).</summary>
+        public static Plane[] CalculateFrustumPlanes(Matrix4x4 worldToProjectionMatrix)
+        {
+            Plane[] planes = new Plane[6];
+            CalculateFrustumPlanes(worldToProjectionMatrix, planes);
+            return planes;
+        }
+
+        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
+        {
+            CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
+        }
+
+        public static void CalculateFrustumPlanes(Matrix4x4 m, Plane[] planes)
+        {
+            if (planes == null)
+            {
+                throw new ArgumentNullException(nameof(planes));
+            }
+            if (planes.Length != 6)
+            {
+                throw new ArgumentException("Planes array must be of length 6.", nameof(planes));
+            }
+            Vector4 r0 = m.GetRow(0);
+            Vector4 r1 = m.GetRow(1);
+            Vector4 r2 = m.GetRow(2);
+            Vector4 r3 = m.GetRow(3);
+            planes[0] = MakePlane(r3 + r0);
+            planes[1] = MakePlane(r3 - r0);
+            planes[2] = MakePlane(r3 + r1);
+            planes[3] = MakePlane(r3 - r1);
+            planes[4] = MakePlane(r3 + r2);
+            planes[5] = MakePlane(r3 - r2);
+        }
+
+        private static Plane MakePlane(Vector4 p)
+        {
+            Vector3 n = new Vector3(p.x, p.y, p.z);
+            float len = n.magnitude;
+            Plane plane = new Plane();
+            if (len > 0f)
+            {
+                plane.normal = n / len;
+                plane.distance = p.w / len;
+            }
+            return plane;
+        }
+
+        /// <summary>False when the box lies wholly on the negative side of any plane.</summary>
+        public static bool TestPlanesAABB(Plane[] planes, Bounds bounds)
+        {
+            Vector3 c = bounds.center;
+            Vector3 e = bounds.extents;
+            for (int i = 0; i < planes.Length; i++)
+            {
+                Vector3 n = planes[i].normal;
+                float r = e.x * Math.Abs(n.x) + e.y * Math.Abs(n.y) + e.z * Math.Abs(n.z);
+                if (Vector3.Dot(n, c) + planes[i].distance + r < 0f)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,159 @@
+// Stand-in for the Unity engine: Graphics and RenderParams. Nothing is drawn; each draw call is
+// recorded in Graphics.Recorded so a run can be read. Not Unity's code.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public struct RenderParams
+    {
+        public RenderParams(Material mat)
+        {
+            material = mat;
+            layer = 0;
+            camera = null;
+            lightProbeUsage = LightProbeUsage.BlendProbes;
+        }
+
+        public Material material { get; set; }
+
+        public int layer { get; set; }
+
+        public Camera camera { get; set; }
+
+        public LightProbeUsage lightProbeUsage { get; set; }
+    }
+
+    public static class Graphics
+    {
+        /// <summary>
+        /// One draw call: the mesh, sub-mesh and material asked for, and one matrix per instance.
+        /// </summary>
+        public sealed class DrawRecord
+        {
+            public Mesh mesh;
+            public Material material;
+            public int subMeshIndex;
+            public Matrix4x4[] matrices;
+            public int layer;
+        }
+
+        private const int MaxInstances = 1023;
+
+        /// <summary>
+        /// The draw calls of the current frame; cleared when a frame begins.
+        /// </summary>
+        public static readonly List<DrawRecord> Recorded = new List<DrawRecord>();
+
+        internal static void BeginFrame()
+        {
+            lock (Recorded)
+            {
+                Recorded.Clear();
+            }
+        }
+
+        public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer, Camera camera = null, int submeshIndex = 0)
+        {
+            if (mesh == null)
+            {
+                throw new ArgumentNullException(nameof(mesh));
+            }
+            Record(mesh, submeshIndex, material, new[] { matrix }, layer);
+        }
+
+        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera = null, int submeshIndex = 0)
+        {
+            DrawMesh(mesh, Matrix4x4.TRS(position, rotation, Vector3.one), material, layer, camera, submeshIndex);
+        }
+
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices)
+        {
+            DrawMeshInstanced(mesh, submeshIndex, material, matrices, matrices != null ? matrices.Length : 0);
+        }
+
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count)
+        {
+            if (matrices == null)
+            {
+                throw new ArgumentNullException(nameof(matrices));
+            }
+            CheckInstanced(mesh, material, count, matrices.Length);
+            var copy = new Matrix4x4[count];
+            Array.Copy(matrices, copy, count);
+            Record(mesh, submeshIndex, material, copy, 0);
+        }
+
+        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices)
+        {
+            if (matrices == null)
+            {
+                throw new ArgumentNullException(nameof(matrices));
+            }
+            CheckInstanced(mesh, material, matrices.Count, matrices.Count);
+            Record(mesh, submeshIndex, material, matrices.ToArray(), 0);
+        }
+
+        public static void RenderMeshInstanced(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4[] instanceData, int instanceCount = -1, int startInstance = 0)
+        {
+            if (instanceData == null)
+            {
+                throw new ArgumentNullException(nameof(instanceData));
+            }
+            int count = instanceCount < 0 ? instanceData.Length - startInstance : instanceCount;
+            if (startInstance < 0 || count < 0 || startInstance + count > instanceData.Length)
+            {
+                throw new ArgumentOutOfRangeException(nameof(instanceCount));
+            }
+            CheckInstanced(mesh, rparams.material, count, count);
+            var copy = new Matrix4x4[count];
+            Array.Copy(instanceData, startInstance, copy, 0, count);
+            Record(mesh, submeshIndex, rparams.material, copy, rparams.layer);
+        }
+
+        public static void RenderMeshInstanced(in RenderParams rparams, Mesh mesh, int submeshIndex, List<Matrix4x4> instanceData, int instanceCount = -1, int startInstance = 0)
+        {
+            if (instanceData == null)
+            {
+                throw new ArgumentNullException(nameof(instanceData));
+            }
+            RenderMeshInstanced(rparams, mesh, submeshIndex, instanceData.ToArray(), instanceCount, startInstance);
+        }
+
+        /// <summary>
+        /// The checks Unity makes before an instanced draw.
+        /// </summary>
+        private static void CheckInstanced(Mesh mesh, Material material, int count, int available)
+        {
+            if (mesh == null)
+            {
+                throw new ArgumentNullException(nameof(mesh));
+            }
+            if (material == null)
+            {
+                throw new ArgumentNullException(nameof(material));
+            }
+            if (!material.enableInstancing)
+            {
+                throw new InvalidOperationException("Material needs to enable instancing for use with DrawMeshInstanced.");
+            }
+            if (count < 0 || count > available || count > MaxInstances)
+            {
+                throw new ArgumentOutOfRangeException(nameof(count), "Count must be in the range of 0 to " + MaxInstances + ".");
+            }
+        }
+
+        private static void Record(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int layer)
+        {
+            if (submeshIndex < 0 || submeshIndex >= mesh.subMeshCount)
+            {
+                throw new ArgumentOutOfRangeException(nameof(submeshIndex));
+            }
+            lock (Recorded)
+            {
+                Recorded.Add(new DrawRecord { mesh = mesh, material = material, subMeshIndex = submeshIndex, matrices = matrices, layer = layer });
+            }
+        }
+    }
+}
