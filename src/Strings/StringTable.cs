@@ -1,6 +1,7 @@
 // The project's hidden strings. Each member returns a neutral token, never the hidden text:
 // its own name, with one placeholder for each argument its callers format into it; where a caller
-// compares it with data of a fixed length, a token of that length made from its name.
+// compares it with data of a fixed length, a token of that length made from its name; where it must
+// parse as an absolute URI, its name as a URI scheme.
 namespace Strings
 {
     internal static class StringTable
@@ -496,7 +497,7 @@ namespace Strings
         internal static string Text698() => "Text698";
         internal static string Text699() => "Text699";
         internal static string Text700() => "Text700{0}";
-        internal static string Text701() => "Text701";
+        internal static string Text701() => "Text701:";
         internal static string Text702() => "Text702";
         internal static string Text703() => "Text703";
         internal static string Text704() => "Text704";

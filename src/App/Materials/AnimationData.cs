@@ -10,7 +10,7 @@ namespace App.Materials
     /// </summary>
     internal class AnimationData
     {
-        /// <summary>Per skin, the bind pose of each joint.</summary>
+        /// <summary>Per skin, the bind pose of each joint, mirrored on X like the skeleton.</summary>
         public List<Matrix4x4[]> bindposes;
         /// <summary>Per skin, the transform of each joint.</summary>
         public List<Transform[]> bones;

@@ -14,8 +14,6 @@ namespace App.Materials
         private BoundingBox[] boxes;
         private int count;
 
-        public int Count => count;
-
         public static BoundingBoxCollector Create(int capacity)
         {
             return new BoundingBoxCollector

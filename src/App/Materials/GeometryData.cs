@@ -21,8 +21,6 @@ namespace App.Materials
             _view = view;
         }
 
-        internal ResourceHandle GetView() => _view;
-
         protected override async Task<Texture2D> LoadAsync(LoadRequest request, CancellationToken ct)
         {
             // The read registers its range on the shared request before the first await.

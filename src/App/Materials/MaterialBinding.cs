@@ -102,8 +102,6 @@ namespace App.Materials
             _flags = flags;
         }
 
-        internal string GetName() => _name;
-
         /// <summary>
         /// The material description stored in the mesh file. It takes precedence over the one
         /// from the configuration, and is applied at once if the material is already built.

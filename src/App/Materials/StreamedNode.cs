@@ -1079,7 +1079,8 @@ namespace App.Materials
                 // Instanced draws need instancing turned on in the shared material; this mutates
                 // the material held by resources.
                 resources.materials.Value.enableInstancing = true;
-                NodeObject.AddComponent<InstancedMeshRenderer>().SetInstances(mesh, resources.materials.Value, resources.boneMatrices.Value, flags);
+                instancedRenderer = NodeObject.AddComponent<InstancedMeshRenderer>();
+                instancedRenderer.SetInstances(mesh, resources.materials.Value, resources.boneMatrices.Value, flags);
             }
             else
             {
