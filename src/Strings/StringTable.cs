@@ -1,7 +1,8 @@
 // The project's hidden strings. Each member returns a neutral token, never the hidden text:
 // its own name, with one placeholder for each argument its callers format into it; where a caller
 // compares it with data of a fixed length, a token of that length made from its name; where it must
-// parse as an absolute URI, its name as a URI scheme.
+// parse as an absolute URI, its name as a URI scheme; where it is compared with lower-cased data, its
+// name in lower case.
 namespace Strings
 {
     internal static class StringTable
@@ -365,9 +366,9 @@ namespace Strings
         internal static string Text416() => "Text416";
         internal static string Text417() => "Text417";
         internal static string Text418() => "Text418";
-        internal static string Text419() => "Text419";
-        internal static string Text420() => "Text420";
-        internal static string Text421() => "Text421";
+        internal static string Text419() => "text419";
+        internal static string Text420() => "text420";
+        internal static string Text421() => "text421";
         internal static string Text427() => "Text427";
         internal static string Text429() => "Text429";
         internal static string Text431() => "Text431";

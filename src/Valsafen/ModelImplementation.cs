@@ -395,9 +395,12 @@ namespace Valsafen
         {
             using UnityWebRequest www = new UnityWebRequest(url, UnityWebRequest.kHttpVerbGET, new DownloadHandlerBuffer(), null);
             await www.SendWebRequest();
-            // Returns null instead of throwing on any request error, so FetchColliderMesh passes
-            // null data on to the loader.
-            return www.error != null ? null : ((DownloadHandlerBuffer)www.downloadHandler).data;
+            // A request error is thrown with its message, so the loader never gets null data.
+            if (www.error != null)
+            {
+                throw new System.Net.Http.HttpRequestException(www.error);
+            }
+            return ((DownloadHandlerBuffer)www.downloadHandler).data;
         }
 
         internal bool HasUrl()

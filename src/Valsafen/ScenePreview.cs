@@ -35,6 +35,8 @@ namespace Valsafen
             public AnimationData CachedAnimation;
             public Dictionary<Mesh, Mesh> CachedMeshes;
             public int RefCount;
+            // The preview that loaded the entry and made its hidden objects; its CleanUp frees them.
+            public ScenePreview Owner;
         }
         /// <summary>
         /// Static and not locked, so it is only meant to be touched from the Unity main thread.
@@ -53,6 +55,7 @@ namespace Valsafen
         private GameObject m_geometryTransform;
         private CancellationTokenSource m_linkedCancellationTokenSource;
         private Matrix4x4[] reusableDrawMatrices;
+        private PreviewCacheEntry m_cacheEntry;
 
         public ScenePreview(string sourceUrl, string hashCode, Transform transform, int qualityLevel, CancellationToken cancellationToken)
         {
@@ -117,6 +120,7 @@ namespace Valsafen
                     // Shared resources are not copied. Another holder must not dispose them while
                     // RefCount is above zero.
                     cachedData.RefCount++;
+                    m_cacheEntry = cachedData;
                     m_meshNodes = cachedData.CachedNodes;
                     m_bones = cachedData.CachedBones;
                     m_animationData = cachedData.CachedAnimation;
@@ -275,7 +279,8 @@ namespace Valsafen
                 // Cache data for reuse if it wasn't already in the dictionary
                 if (!gInstanceMap.ContainsKey(cacheKey))
                 {
-                    gInstanceMap.Add(cacheKey, new PreviewCacheEntry { CachedNodes = m_meshNodes, CachedBones = m_bones, CachedAnimation = m_animationData, CachedMeshes = meshBindPoseMeshes, CachedBounds = Bounds, RefCount = 1 });
+                    m_cacheEntry = new PreviewCacheEntry { CachedNodes = m_meshNodes, CachedBones = m_bones, CachedAnimation = m_animationData, CachedMeshes = meshBindPoseMeshes, CachedBounds = Bounds, RefCount = 1, Owner = this };
+                    gInstanceMap.Add(cacheKey, m_cacheEntry);
                 }
 
                 if (result.FaceMeshInput != null)
@@ -578,15 +583,19 @@ namespace Valsafen
             m_linkedCancellationTokenSource?.Dispose();
             m_linkedCancellationTokenSource = null;
 
-            if (gInstanceMap.ContainsKey(String.Format(StringTable.Text251(), url, hashCode, qualityLevel)))
+            // Only the entry this preview registered or joined is counted down; a preview that
+            // loaded alongside it holds its own resources.
+            PreviewCacheEntry data = m_cacheEntry;
+            m_cacheEntry = null;
+            if (data != null)
             {
-                PreviewCacheEntry data = gInstanceMap[String.Format(StringTable.Text251(), url, hashCode, qualityLevel)];
                 data.RefCount--;
                 if (data.RefCount <= 0)
                 {
-                    // This is the last reference, destroy the files.
-                    CleanUp();
-                    gInstanceMap.Remove(String.Format(StringTable.Text251(), url, hashCode, qualityLevel));
+                    // This is the last reference, destroy the files and the loader's objects.
+                    data.Owner.CleanUp();
+                    if (gInstanceMap.TryGetValue(String.Format(StringTable.Text251(), url, hashCode, qualityLevel), out PreviewCacheEntry current) && current == data)
+                        gInstanceMap.Remove(String.Format(StringTable.Text251(), url, hashCode, qualityLevel));
                 }
                 else
                 {

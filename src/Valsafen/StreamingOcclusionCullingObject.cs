@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using App.Materials;
 using Unity.Jobs;
 using UnityEngine;
@@ -6,12 +5,10 @@ using UnityEngine;
 namespace Valsafen
 {
     /// <summary>
-    /// Sits on a large opaque node and estimates, once per frame, how much of the node the viewer
-    /// can see (VisibilityPoint, 0 to 1). The occluders are the other occlusion objects of the
-    /// same model whose layer is in the occlusion mask, each standing in by its boxes in model
-    /// space (its bounding-box-only partitions when the config uses them). A sample point of the
-    /// node (its centre and its corners, pulled slightly inward) counts as seen when the line
-    /// from the viewer to it crosses no occluder box.
+    /// Sits on a large opaque node for occlusion culling: it holds the node's bounds, its model,
+    /// the baked collider mesh and the occlusion settings. VisibilityPoint (0 to 1) is read through
+    /// StreamedNode.GetVisibilityPoint, which only the run-time LOD re-selection (left out of the
+    /// build) calls; until something estimates it, the node counts as fully visible.
     /// </summary>
     public class StreamingOcclusionCullingObject : MonoBehaviour
     {
@@ -24,8 +21,6 @@ namespace Valsafen
             public Mesh MeshColliderMeshRef;
             public JobHandle BakeMeshJobHandle;
         }
-
-        private static readonly List<StreamingOcclusionCullingObject> active = new List<StreamingOcclusionCullingObject>();
 
         public float VisibilityPoint { get; private set; } = 1f;
 
@@ -44,126 +39,11 @@ namespace Valsafen
             this.config = config;
             this.mask = mask;
             colliderData?.BakeMeshJobHandle.Complete();
-            if (!active.Contains(this))
-            {
-                active.Add(this);
-            }
         }
 
         internal void SetNode(StreamedNode node)
         {
             this.node = node;
-        }
-
-        private void Update()
-        {
-            VisibilityPoint = ComputeVisibility();
-        }
-
-        private void OnDestroy()
-        {
-            active.Remove(this);
-        }
-
-        private float ComputeVisibility()
-        {
-            if (model == null || model.ViewerCamera == null || model.GeometryTransform == null)
-            {
-                return 1f;
-            }
-            Vector3 viewer = model.GetViewerLocalPosition();
-            if (localBounds.Contains(viewer))
-            {
-                return 1f;
-            }
-            Vector3 centre = localBounds.GetCentre();
-            int seen = 0;
-            for (int sample = 0; sample < 9; sample++)
-            {
-                Vector3 point = centre;
-                if (sample > 0)
-                {
-                    int corner = sample - 1;
-                    Vector3 cornerPoint = new Vector3(
-                        (corner & 1) == 0 ? localBounds.minX : localBounds.maxX,
-                        (corner & 2) == 0 ? localBounds.minY : localBounds.maxY,
-                        (corner & 4) == 0 ? localBounds.minZ : localBounds.maxZ);
-                    point = cornerPoint + (centre - cornerPoint) * 0.05f;
-                }
-                if (!IsBlocked(viewer, point))
-                {
-                    seen++;
-                }
-            }
-            return seen / 9f;
-        }
-
-        private bool IsBlocked(Vector3 from, Vector3 to)
-        {
-            foreach (StreamingOcclusionCullingObject other in active)
-            {
-                if (other == null || other == this || other.model != model || (mask.value & (1 << other.gameObject.layer)) == 0)
-                {
-                    continue;
-                }
-                foreach (BoundingBox box in other.GetOccluderBoxes())
-                {
-                    // A box around the viewer or around the sample point hides nothing.
-                    if (!box.Contains(from) && !box.Contains(to) && SegmentCrosses(from, to, box))
-                    {
-                        return true;
-                    }
-                }
-            }
-            return false;
-        }
-
-        private IEnumerable<BoundingBox> GetOccluderBoxes()
-        {
-            if (config.useBboxOnlyPartitions && node != null)
-            {
-                return node.GetBoundingBoxes();
-            }
-            return new[] { localBounds };
-        }
-
-        /// <summary>
-        /// Slab test of the segment against the box.
-        /// </summary>
-        private static bool SegmentCrosses(Vector3 from, Vector3 to, BoundingBox box)
-        {
-            float enter = 0f;
-            float exit = 1f;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                float start = from[axis];
-                float delta = to[axis] - start;
-                float min = box.getMin(axis);
-                float max = box.getMax(axis);
-                if (Mathf.Abs(delta) < 1e-9f)
-                {
-                    if (start < min || start > max)
-                    {
-                        return false;
-                    }
-                    continue;
-                }
-                float t0 = (min - start) / delta;
-                float t1 = (max - start) / delta;
-                if (t0 > t1)
-                {
-                    float swap = t0;
-                    t0 = t1;
-                    t1 = swap;
-                }
-                enter = Mathf.Max(enter, t0);
-                exit = Mathf.Min(exit, t1);
-                if (enter > exit)
-                {
-                    return false;
-                }
-            }
-            return true;
         }
     }
 }

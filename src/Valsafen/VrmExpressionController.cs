@@ -509,6 +509,12 @@ namespace Valsafen
                 return;
             }
 
+            // VRM 1.0 isBinary: a weight above 0.5 counts as 1, any other as 0.
+            if (targetExpression.isBinary)
+            {
+                weight = weight > 0.5f ? 1f : 0f;
+            }
+
             if (targetExpression.morphTargetBinds != null)
             {
                 foreach (VrmGltfParser.VrmMorphTargetBind bind in targetExpression.morphTargetBinds)

@@ -250,9 +250,10 @@ namespace Valsafen
 
         private void ApplyBoneLookAt(float yaw, float pitch)
         {
-            // Calculate horizontal angles for each eye
-            float leftYaw = ApplyRangeMap(yaw, yaw < 0 ? rangeMapHorizontalInner : rangeMapHorizontalOuter);
-            float rightYaw = ApplyRangeMap(yaw, yaw > 0 ? rangeMapHorizontalInner : rangeMapHorizontalOuter);
+            // Calculate horizontal angles for each eye. Positive yaw is to the avatar's right
+            // (Unity +X), where the left eye turns inward and the right eye outward.
+            float leftYaw = ApplyRangeMap(yaw, yaw > 0 ? rangeMapHorizontalInner : rangeMapHorizontalOuter);
+            float rightYaw = ApplyRangeMap(yaw, yaw < 0 ? rangeMapHorizontalInner : rangeMapHorizontalOuter);
             
             // Calculate vertical angle (same for both eyes)
             float verticalPitch = ApplyRangeMap(pitch, pitch > 0 ? rangeMapVerticalUp : rangeMapVerticalDown);

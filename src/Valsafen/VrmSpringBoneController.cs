@@ -473,7 +473,8 @@ namespace Valsafen
                     Vector3 gravityDirection = Vector3.down;
                     if (headJoint.gravityDir != null && headJoint.gravityDir.Length >= 3)
                     {
-                        gravityDirection = new Vector3(headJoint.gravityDir[0], headJoint.gravityDir[1], headJoint.gravityDir[2]);
+                        // glTF space; the importer mirrors X into Unity space.
+                        gravityDirection = new Vector3(-headJoint.gravityDir[0], headJoint.gravityDir[1], headJoint.gravityDir[2]);
                     }
 
                     var segment = new SpringJoint(
@@ -581,7 +582,7 @@ namespace Valsafen
                         isCapsule = true;
                         if (shape.tail != null && shape.tail.Length >= 3)
                         {
-                            localTail = new Vector3(shape.tail[0], shape.tail[1], shape.tail[2]);
+                            localTail = new Vector3(-shape.tail[0], shape.tail[1], shape.tail[2]);
                         }
                         else
                         {
@@ -598,7 +599,8 @@ namespace Valsafen
                     
                     if (shape.offset != null && shape.offset.Length >= 3)
                     {
-                        localOffset = new Vector3(shape.offset[0], shape.offset[1], shape.offset[2]);
+                        // glTF space, like the tail; the importer mirrors X into Unity space.
+                        localOffset = new Vector3(-shape.offset[0], shape.offset[1], shape.offset[2]);
                     }
                     else
                     {

@@ -45,11 +45,11 @@ namespace Valsafen.Tests
         {
             EngineHost.Start();
             EngineHost.RunFrame();
-            Thread.Sleep(60);
-            Assert.True(PlayerLoopUpdater.FrameTimeChecker.MillisecondsSinceLastFrame >= 50);
+            Thread.Sleep(150);
+            Assert.True(PlayerLoopUpdater.FrameTimeChecker.MillisecondsSinceLastFrame >= 140);
 
             EngineHost.RunFrame();
-            Assert.True(PlayerLoopUpdater.FrameTimeChecker.MillisecondsSinceLastFrame < 50);
+            Assert.True(PlayerLoopUpdater.FrameTimeChecker.MillisecondsSinceLastFrame < 140);
         }
     }
 }

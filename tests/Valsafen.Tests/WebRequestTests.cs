@@ -36,8 +36,7 @@ namespace Valsafen.Tests
 
         private static T Await<T>(Task<T> task)
         {
-            Assert.True(EngineHost.RunUntil(() => task.IsCompleted, 30000), "the task did not finish");
-            return task.GetAwaiter().GetResult();
+            return EngineRun.Await(task, 30000);
         }
 
         // The request StreamingAssetsLoader.DownloadRangeFromRequest sends.
@@ -290,6 +289,33 @@ namespace Valsafen.Tests
                 UnityEngine.Object.Destroy(gameObject);
                 UniVrmBridgeRegistry.Register(previous);
             }
+        }
+
+        [Fact]
+        public void FetchColliderMesh_ReturnsTheEncodedMesh_AFailedUrlGivesItsError()
+        {
+            var input = new MeshInput
+            {
+                Vertices = new[] { new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(1f, 2f, 0f), new Vector3(0f, 2f, 0.5f) },
+                Triangles = new[] { 0, 1, 2, 0, 2, 3 }
+            };
+            using var server = new LocalHttpServer();
+            string url = server.Serve("collider.bin", MeshEncoder.Encode(input, 7, out _));
+
+            Mesh mesh = Await(ModelImplementation.FetchColliderMesh(url));
+            Task<Mesh> failed = ModelImplementation.FetchColliderMesh(server.BaseUrl + "missing.bin");
+            EngineHost.RunUntil(() => failed.IsCompleted, 30000);
+
+            Assert.Equal(4, mesh.vertices.Length);
+            Assert.Equal(input.Triangles.Length, mesh.triangles.Length);
+            for (int i = 0; i < input.Triangles.Length; i++)
+            {
+                Vector3 expected = input.Vertices[input.Triangles[i]];
+                Vector3 actual = mesh.vertices[mesh.triangles[i]];
+                Assert.True((expected - actual).magnitude < 1e-3f, "corner " + i + ": " + actual + " instead of " + expected);
+            }
+            var error = Assert.IsType<HttpRequestException>(failed.Exception?.InnerException);
+            Assert.Contains("404", error.Message);
         }
     }
 }

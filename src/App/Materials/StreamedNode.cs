@@ -1241,7 +1241,7 @@ namespace App.Materials
                     }
                     index++;
                 }
-                animationClipName = !string.IsNullOrEmpty(matched) ? matched : first;
+                animationClipName = matched != StringTable.Text26() ? matched : first;
             }
             if (!string.IsNullOrEmpty(animationClipName))
             {

@@ -1,0 +1,339 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using App.Materials;
+using Strings;
+using UnityEngine;
+using Valsafen.Tests.Support;
+using Xunit;
+
+namespace Valsafen.Tests
+{
+    /// <summary>
+    /// Issue 4: a GameObject with StreamControllerImplementation streams a container into the
+    /// scene (plain and instanced nodes, their meshes and materials), draws the instances, follows
+    /// a camera change and is discarded.
+    /// </summary>
+    public class StartTests : IDisposable
+    {
+        private readonly List<GameObject> created = new List<GameObject>();
+        private readonly List<string> files = new List<string>();
+
+        public void Dispose()
+        {
+            foreach (GameObject gameObject in created)
+            {
+                UnityEngine.Object.Destroy(gameObject);
+            }
+            EngineHost.RunFrame();
+            foreach (string file in files)
+            {
+                File.Delete(file);
+            }
+        }
+
+        private static readonly string MeshView0 = "n0" + StringTable.Text69();
+        private static readonly string MeshView1 = "n1" + StringTable.Text69();
+        private static readonly string MatrixView1 = "i1" + StringTable.Text671();
+        private static readonly string TextureView0 = "t0" + StringTable.Text261();
+
+        // A quad facing -Z (the plain node) and a triangle (the instanced node), in Unity space.
+        private static readonly MeshInput Quad = new MeshInput
+        {
+            Vertices = new[] { new Vector3(-1f, 0f, 0f), new Vector3(1f, 0f, 0f), new Vector3(-1f, 2f, 0f), new Vector3(1f, 2f, 0f) },
+            Normals = new[] { Vector3.back, Vector3.back, Vector3.back, Vector3.back },
+            Uvs = new List<Vector2[]> { new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(1f, 1f) } },
+            Triangles = new[] { 0, 2, 1, 1, 2, 3 },
+        };
+
+        private static readonly MeshInput Triangle = new MeshInput
+        {
+            Vertices = new[] { new Vector3(0f, 0f, 0f), new Vector3(0.5f, 0f, 0f), new Vector3(0f, 0.5f, 0.25f) },
+            Normals = new[] { Vector3.up, Vector3.up, Vector3.right },
+            Uvs = new List<Vector2[]> { new[] { new Vector2(0.25f, 0.5f), new Vector2(0.75f, 0.5f), new Vector2(0.5f, 1f) } },
+            Triangles = new[] { 0, 2, 1 },
+        };
+
+        private static readonly Color Albedo = new Color(0.8f, 0.4f, 0.2f, 1f);
+
+        private static Matrix4x4[] Instances(int count)
+        {
+            return Enumerable.Range(0, count)
+                .Select(i => Matrix4x4.TRS(new Vector3(i * 0.5f, 0f, -(i % 7)), Quaternion.Euler(0f, i * 10f, 0f), Vector3.one * (1f + i % 3)))
+                .ToArray();
+        }
+
+        private static object Box(float minX, float minY, float minZ, float maxX, float maxY, float maxZ)
+        {
+            return new { minX, minY, minZ, maxX, maxY, maxZ };
+        }
+
+        /// <summary>
+        /// A container of format 0.0.6: a plain node (the quad, with one material whose albedo
+        /// map is a 2x2 PNG) and an instanced node (the triangle at each matrix); with a GLB,
+        /// also the primary model view (a VRM model).
+        /// </summary>
+        internal static byte[] BuildContainer(Matrix4x4[] instances, byte[] vrmGlb = null, byte[] quadMesh = null)
+        {
+            var config = new
+            {
+                version = "0.0.6",
+                boundingBox = Box(-1f, 0f, -7f, 400f, 4f, 1f),
+                children = new object[]
+                {
+                    new
+                    {
+                        boundingBox = Box(-1f, 0f, 0f, 1f, 2f, 0f),
+                        geometry = new[] { MeshView0 },
+                        material = new[] { "mat0" },
+                        triangleCounts = new[] { 2 },
+                    },
+                    new
+                    {
+                        boundingBox = Box(-400f, 0f, -7f, 0f, 4f, 1f),
+                        geometry = new[] { MeshView1 },
+                        material = new[] { "mat1" },
+                        instances = new[] { MatrixView1 },
+                        triangleCounts = new[] { 1 },
+                        instanceCounts = new[] { instances.Length },
+                    },
+                },
+                materials = new Dictionary<string, object>
+                {
+                    ["mat0"] = new { albedo = new { x = Albedo.r, y = Albedo.g, z = Albedo.b, w = Albedo.a }, albedoMap = 0, metalness = 0.25f, roughness = 0.75f },
+                    ["mat1"] = new { albedo = new { x = 0.1f, y = 0.9f, z = 0.3f, w = 1f } },
+                },
+                textures = new[] { new { index = 0, lods = new[] { new { file = TextureView0, width = 2, height = 2 } } } },
+            };
+            var writer = new ContainerWriter()
+                .AddConfig(config)
+                .Add(MeshView0, quadMesh ?? MeshEncoder.Encode(Quad, 7, out _))
+                .Add(MeshView1, MeshEncoder.Encode(Triangle, 7, out _))
+                .Add(MatrixView1, MatrixTrackEncoder.Encode(instances))
+                .Add(TextureView0, ContainerWriter.SolidPng(2, 2, 255, 128, 0));
+            if (vrmGlb != null)
+            {
+                writer.Add(StringTable.Text673(), vrmGlb);
+            }
+            return writer.ToBytes();
+        }
+
+        private string TempPath()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "valsafen-start-" + Guid.NewGuid().ToString("N") + ".vsf");
+            files.Add(path);
+            return path;
+        }
+
+        private string WriteTemp(byte[] bytes)
+        {
+            string path = TempPath();
+            File.WriteAllBytes(path, bytes);
+            return path;
+        }
+
+        private sealed class Loaded
+        {
+            public StreamControllerImplementation Controller;
+            public bool Succeeded;
+            public Exception Failure;
+        }
+
+        private GameObject Make(string name)
+        {
+            var gameObject = new GameObject(name);
+            created.Add(gameObject);
+            return gameObject;
+        }
+
+        /// <summary>As a game does: a main camera, then a GameObject with the controller.</summary>
+        private Loaded Load(string path)
+        {
+            EngineHost.Start();
+            Make("camera").AddComponent<Camera>().gameObject.tag = "MainCamera";
+            var loaded = new Loaded();
+            var owner = Make("model");
+            loaded.Controller = owner.AddComponent<StreamControllerImplementation>();
+            loaded.Controller.modelAddress = path;
+            loaded.Controller.OnLoadSuccess = () => loaded.Succeeded = true;
+            loaded.Controller.OnLoadFail = e => loaded.Failure = e;
+            EngineHost.RunUntil(() => loaded.Succeeded || loaded.Failure != null, 3000);
+            return loaded;
+        }
+
+        private static void Near(Vector3 expected, Vector3 actual, float tolerance)
+        {
+            Assert.True((expected - actual).magnitude <= tolerance, $"expected {expected}, got {actual}");
+        }
+
+        private static void Near(Matrix4x4 expected, Matrix4x4 actual)
+        {
+            for (int i = 0; i < 16; i++)
+            {
+                Assert.True(Math.Abs(expected[i] - actual[i]) < 1e-3f, $"element {i}: expected {expected[i]}, got {actual[i]}");
+            }
+        }
+
+        private static void AssertMesh(MeshInput input, Mesh mesh)
+        {
+            // The format lists vertices in first use; order[i] is the input vertex at position i.
+            MeshEncoder.Encode(input, 7, out int[] order);
+            Assert.Equal(input.Vertices.Length, mesh.vertexCount);
+            Assert.Equal(input.Triangles, mesh.triangles.Select(i => order[i]));
+            for (int i = 0; i < order.Length; i++)
+            {
+                Near(input.Vertices[order[i]], mesh.vertices[i], 1e-3f);
+                Near(input.Normals[order[i]], mesh.normals[i], 0.02f);
+                Near(input.Uvs[0][order[i]], mesh.uv[i], 1e-3f);
+            }
+        }
+
+        [Fact]
+        public void Controller_LoadsContainer_BuildsNodesWithMeshesAndMaterials()
+        {
+            Matrix4x4[] instances = Instances(3);
+            Loaded loaded = Load(WriteTemp(BuildContainer(instances)));
+
+            Assert.Null(loaded.Failure);
+            Assert.True(loaded.Succeeded);
+            Transform root = loaded.Controller.transform;
+
+            MeshFilter filter = Assert.Single(root.GetComponentsInChildren<MeshFilter>());
+            MeshRenderer renderer = Assert.Single(root.GetComponentsInChildren<MeshRenderer>());
+            Assert.Same(filter.gameObject, renderer.gameObject);
+            Assert.Same(root, filter.transform.parent);
+            AssertMesh(Quad, filter.sharedMesh);
+
+            Material material = renderer.sharedMaterial;
+            Color albedo = material.GetColor(StringTable.Text74());
+            Color expected = Albedo.gamma;
+            Assert.True(Math.Abs(albedo.r - expected.r) < 1e-4f && Math.Abs(albedo.g - expected.g) < 1e-4f && Math.Abs(albedo.b - expected.b) < 1e-4f, albedo.ToString());
+            var texture = Assert.IsType<Texture2D>(material.GetTexture(StringTable.Text106()));
+            Assert.Equal(2, texture.width);
+            Color32 pixel = texture.GetPixels32()[0];
+            Assert.Equal((255, 128, 0), (pixel.r, pixel.g, pixel.b));
+
+            InstancedMeshRenderer instanced = Assert.Single(root.GetComponentsInChildren<InstancedMeshRenderer>());
+            Assert.Same(root, instanced.transform.parent);
+            Assert.Null(instanced.GetComponent<MeshRenderer>());
+            AssertMesh(Triangle, instanced.mesh);
+            Assert.Equal(instances.Length, instanced.instances.Length);
+            for (int i = 0; i < instances.Length; i++)
+            {
+                Near(instances[i], instanced.instances[i]);
+            }
+            Color tint = instanced.material.GetColor(StringTable.Text74());
+            Assert.True(Math.Abs(tint.g - new Color(0.1f, 0.9f, 0.3f).gamma.g) < 1e-4f, tint.ToString());
+            Assert.True(instanced.material.enableInstancing);
+        }
+
+        [Theory]
+        [InlineData("missing")]
+        [InlineData("not a container")]
+        [InlineData("broken mesh view")]
+        public void Controller_MissingOrBrokenFile_RaisesOnLoadFail(string fault)
+        {
+            int meshesBefore = GlobalMeshCount.Count;
+            byte[] garbage = new byte[4096];
+            new System.Random(4).NextBytes(garbage);
+            string path = fault == "missing" ? TempPath()
+                : WriteTemp(fault == "not a container" ? garbage : BuildContainer(Instances(3), quadMesh: garbage));
+
+            Loaded loaded = Load(path);
+            EngineHost.RunFrame();
+
+            Assert.False(loaded.Succeeded);
+            Assert.NotNull(loaded.Failure);
+            Assert.Equal(0, loaded.Controller.transform.childCount);
+            Assert.Equal(meshesBefore, GlobalMeshCount.Count);
+        }
+
+        [Fact]
+        public void InstancedMeshRenderer_DrawsEveryInstanceEachFrame()
+        {
+            // More than one group of 511.
+            Matrix4x4[] instances = Instances(600);
+            Loaded loaded = Load(WriteTemp(BuildContainer(instances)));
+            Assert.True(loaded.Succeeded);
+            InstancedMeshRenderer instanced = loaded.Controller.GetComponentInChildren<InstancedMeshRenderer>();
+            loaded.Controller.transform.position = new Vector3(3f, -1f, 2f);
+            loaded.Controller.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
+
+            for (int frame = 0; frame < 2; frame++)
+            {
+                EngineHost.RunFrame();
+                Graphics.DrawRecord[] draws;
+                lock (Graphics.Recorded)
+                {
+                    draws = Graphics.Recorded.Where(d => d.mesh == instanced.mesh).ToArray();
+                }
+                Assert.Equal(new[] { 511, 89 }, draws.Select(d => d.matrices.Length));
+                Assert.All(draws, d => Assert.Same(instanced.material, d.material));
+                Matrix4x4[] drawn = draws.SelectMany(d => d.matrices).ToArray();
+                Matrix4x4 toWorld = instanced.transform.localToWorldMatrix;
+                for (int i = 0; i < instances.Length; i += 37)
+                {
+                    Near(toWorld * instances[i], drawn[i]);
+                }
+            }
+        }
+
+        [Fact]
+        public void ViewerCameraChange_ResetsNodes_AndDiscardReleasesTheModel()
+        {
+            int meshesBefore = GlobalMeshCount.Count;
+            Loaded loaded = Load(WriteTemp(BuildContainer(Instances(3))));
+            Assert.True(loaded.Succeeded);
+            ModelImplementation model = loaded.Controller.Model;
+            Camera near = model.ViewerCamera;
+            Assert.Same(Camera.main, near);
+            Assert.Equal(meshesBefore + 2, GlobalMeshCount.Count);
+
+            // Distances are cached per frame; a new camera within the same frame is measured anew.
+            StreamedNode plain = model.GetRootNode().children[0];
+            near.transform.position = new Vector3(0f, 1f, -3f);
+            Assert.Equal(3d, plain.GetDistanceToViewer(), 3);
+            var far = Make("far").AddComponent<Camera>();
+            far.transform.position = new Vector3(0f, 1f, -10f);
+            var changes = new List<(Camera, Camera)>();
+            model.CameraChanged += (oldCamera, newCamera) => changes.Add((oldCamera, newCamera));
+
+            model.ViewerCamera = far;
+            model.ViewerCamera = far;
+
+            Assert.Equal(new[] { (near, far) }, changes);
+            Assert.Equal(10d, plain.GetDistanceToViewer(), 3);
+
+            GameObject[] nodeObjects = Enumerable.Range(0, loaded.Controller.transform.childCount)
+                .Select(i => loaded.Controller.transform.GetChild(i).gameObject).ToArray();
+            Mesh[] meshes = loaded.Controller.GetComponentsInChildren<MeshFilter>().Select(f => f.sharedMesh)
+                .Concat(loaded.Controller.GetComponentsInChildren<InstancedMeshRenderer>().Select(r => r.mesh)).ToArray();
+            Assert.Equal(2, nodeObjects.Length);
+
+            model.Discard();
+            EngineHost.RunFrame();
+
+            Assert.True(model.IsDiscarded);
+            Assert.All(nodeObjects, o => Assert.True(o == null));
+            Assert.All(meshes, m => Assert.True(m == null));
+            Assert.Equal(0, loaded.Controller.transform.childCount);
+            Assert.Equal(meshesBefore, GlobalMeshCount.Count);
+        }
+
+        /// <summary>
+        /// Writes example/sample.vsf (the container above with three instances and the test VRM
+        /// model as its primary model view) when VALSAFEN_WRITE_SAMPLE names a path; otherwise
+        /// does nothing.
+        /// </summary>
+        [Fact]
+        public void WriteSampleWhenAsked()
+        {
+            string path = Environment.GetEnvironmentVariable("VALSAFEN_WRITE_SAMPLE");
+            if (!string.IsNullOrEmpty(path))
+            {
+                File.WriteAllBytes(path, BuildContainer(Instances(3), VrmGlbBuilder.Build()));
+            }
+        }
+    }
+}
