@@ -292,6 +292,7 @@ namespace Valsafen.Tests
             Assert.Equal(meshesBefore, GlobalMeshCount.Count);
             Assert.Empty(DrawFrame(b));
         }
+
         [Fact]
         public void Previews_LoadingTogether_EachFreeWhatTheyHold()
         {

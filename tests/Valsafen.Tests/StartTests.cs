@@ -322,18 +322,45 @@ namespace Valsafen.Tests
         }
 
         /// <summary>
-        /// Writes example/sample.vsf (the container above with three instances and the test VRM
-        /// model as its primary model view) when VALSAFEN_WRITE_SAMPLE names a path; otherwise
-        /// does nothing.
+        /// The example, run as its own process as the README says, loads the sample that ships
+        /// with it (written here first when VALSAFEN_WRITE_SAMPLE is set) and prints the
+        /// scene and what the VRM components changed; a wrong path prints the failure.
         /// </summary>
         [Fact]
-        public void WriteSampleWhenAsked()
+        public void Example_PrintsTheSampleScene_AndAWrongPathsFailure()
         {
-            string path = Environment.GetEnvironmentVariable("VALSAFEN_WRITE_SAMPLE");
-            if (!string.IsNullOrEmpty(path))
+            string root = Path.GetFullPath(Path.Combine(SourceFolder(), "..", ".."));
+            string sample = Path.Combine(root, "example", "sample.vsf");
+            if (Environment.GetEnvironmentVariable("VALSAFEN_WRITE_SAMPLE") != null)
             {
-                File.WriteAllBytes(path, BuildContainer(Instances(3), VrmGlbBuilder.Build()));
+                File.WriteAllBytes(sample, BuildContainer(Instances(3), VrmGlbBuilder.Build()));
             }
+
+            (int code, string output) = RunExample(sample);
+            Assert.Equal(0, code);
+            Assert.Contains("[InstancedMeshRenderer] 3 instances", output);
+            Assert.Contains("[MeshRenderer]", output);
+            Assert.Contains("[SkinnedMeshRenderer] mesh 8 vertices, 6 triangles, 2 blend shapes, 5 bones", output);
+            Assert.Contains("blend shape 0 weight 100", output);
+
+            (code, output) = RunExample(Path.Combine(root, "example", "missing.vsf"));
+            Assert.Equal(1, code);
+            Assert.Contains("missing.vsf failed: Exception: " + StringTable.Text621(), output);
+        }
+
+        private static string SourceFolder([System.Runtime.CompilerServices.CallerFilePath] string file = null) => Path.GetDirectoryName(file);
+
+        private static (int, string) RunExample(string path)
+        {
+            string exampleDll = Path.Combine(AppContext.BaseDirectory, "Valsafen.Example.dll");
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(exampleDll);
+            start.ArgumentList.Add(path);
+            using var process = System.Diagnostics.Process.Start(start);
+            System.Threading.Tasks.Task<string> error = process.StandardError.ReadToEndAsync();
+            string output = process.StandardOutput.ReadToEnd();
+            Assert.True(process.WaitForExit(120000));
+            return (process.ExitCode, output + error.Result);
         }
     }
 }
