@@ -38,11 +38,6 @@ namespace Valsafen.Tests
             return path;
         }
 
-        private static object Box(float minX, float minY, float minZ, float maxX, float maxY, float maxZ)
-        {
-            return new { minX, minY, minZ, maxX, maxY, maxZ };
-        }
-
         private static string MeshName(int node, int lod) => "n" + node + "l" + lod + StringTable.Text69();
 
         /// <summary>
@@ -67,7 +62,7 @@ namespace Valsafen.Tests
                 }
                 nodes.Add(new
                 {
-                    boundingBox = Box(node, 0f, 0f, node + 1f, 1f, 1f),
+                    boundingBox = ContainerWriter.Box(node, 0f, 0f, node + 1f, 1f, 1f),
                     geometry = new[] { MeshName(node, 0), MeshName(node, 1) },
                     material = new[] { "mat0", "mat0" },
                     triangleCounts = new[] { 40 + node, 10 + node },
@@ -78,7 +73,7 @@ namespace Valsafen.Tests
             writer.AddConfig(new
             {
                 version = "0.0.6",
-                boundingBox = Box(0f, 0f, 0f, 2f, 1f, 1f),
+                boundingBox = ContainerWriter.Box(0f, 0f, 0f, 2f, 1f, 1f),
                 children = nodes,
                 materials = new Dictionary<string, object> { ["mat0"] = new { albedoMap = 0, metalness = 0.25f } },
                 textures = new[] { new { index = 0, lods = new[] { new { file = texture, width = 2, height = 2 } } } },

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using App.Materials;
@@ -16,23 +15,9 @@ namespace Valsafen.Tests
     /// Issue 5: a VRM/GLB model in a container (skeleton, skin, animation, VRM data) and its face
     /// mesh.
     /// </summary>
-    public class GltfImportTests : IDisposable
+    public class GltfImportTests : SceneTest
     {
-        private readonly List<GameObject> created = new List<GameObject>();
-        private readonly List<string> files = new List<string>();
-
-        public void Dispose()
-        {
-            foreach (GameObject gameObject in created)
-                UnityEngine.Object.Destroy(gameObject);
-            EngineHost.RunFrame();
-            foreach (string file in files)
-                File.Delete(file);
-        }
-
         private static readonly string BodyView = "body" + StringTable.Text69();
-
-        private static object Box(float minX, float minY, float minZ, float maxX, float maxY, float maxZ) => new { minX, minY, minZ, maxX, maxY, maxZ };
 
         /// <summary>
         /// A container of format 0.0.6 with one streamed node skinned to skin 0 (a quad whose
@@ -49,43 +34,23 @@ namespace Valsafen.Tests
             var writer = new ContainerWriter().AddConfig(new
             {
                 version = "0.0.6",
-                boundingBox = Box(-1f, 0f, -1f, 1f, 2f, 1f),
-                children = new[] { new { boundingBox = Box(-0.1f, 1f, 0.1f, 0.1f, 1.25f, 0.1f), skin = 0, geometry = new[] { BodyView }, material = new[] { "mat0" }, triangleCounts = new[] { 2 } } },
+                boundingBox = ContainerWriter.Box(-1f, 0f, -1f, 1f, 2f, 1f),
+                children = new[] { new { boundingBox = ContainerWriter.Box(-0.1f, 1f, 0.1f, 0.1f, 1.25f, 0.1f), skin = 0, geometry = new[] { BodyView }, material = new[] { "mat0" }, triangleCounts = new[] { 2 } } },
                 materials = new Dictionary<string, object> { ["mat0"] = new { albedo = new { x = 1f, y = 1f, z = 1f, w = 1f } } },
                 textures = new object[0],
                 vrm,
             }).Add(BodyView, MeshEncoder.Encode(quad, 7, out _));
             foreach (var (name, bytes) in views)
                 writer.Add(name, bytes);
-            string path = Path.Combine(Path.GetTempPath(), "valsafen-gltf-" + Guid.NewGuid().ToString("N") + ".vsf");
-            writer.Write(path);
-            files.Add(path);
-            return path;
+            return WriteTemp(writer.ToBytes());
         }
 
-        private GameObject Make(string name)
+        private StreamControllerImplementation Load(string path)
         {
-            var gameObject = new GameObject(name);
-            created.Add(gameObject);
-            return gameObject;
-        }
-
-        /// <summary>As a game does: a main camera, then a GameObject with the controller.</summary>
-        private StreamControllerImplementation Load(string path, string animationName = null)
-        {
-            EngineHost.Start();
-            Make("camera").AddComponent<Camera>().gameObject.tag = "MainCamera";
-            var controller = Make("model").AddComponent<StreamControllerImplementation>();
-            controller.modelAddress = path;
-            controller.animationControl.animationName = animationName;
-            Exception failure = null;
-            bool succeeded = false;
-            controller.OnLoadSuccess = () => succeeded = true;
-            controller.OnLoadFail = e => failure = e;
-            EngineHost.RunUntil(() => succeeded || failure != null, 3000);
-            Assert.Null(failure);
-            Assert.True(succeeded);
-            return controller;
+            Loaded loaded = LoadController(path);
+            Assert.Null(loaded.Failure);
+            Assert.True(loaded.Succeeded);
+            return loaded.Controller;
         }
 
         private static Transform Find(Transform root, string name) => root.GetComponentsInChildren<Transform>().Single(t => t.name == name);
@@ -95,7 +60,7 @@ namespace Valsafen.Tests
         [Fact]
         public void Controller_LoadsVrmModel_SkinsAnimatesAndFindsHumanBones()
         {
-            StreamControllerImplementation controller = Load(Container(null, (StringTable.Text673(), B.Build())), "Idle");
+            StreamControllerImplementation controller = Load(Container(null, (StringTable.Text673(), B.Build())));
             Transform root = controller.transform;
             Transform[] joints = B.Joints.Select(j => Find(root, B.Nodes[j].name)).ToArray();
             Transform hips = joints[0], head = joints[4], leftEye = Find(root, B.Nodes[B.LeftEye].name);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -16,20 +15,8 @@ namespace Valsafen.Tests
     /// bakes its skinned meshes once, gives Bounds and IsLoaded, draws through Graphics on each
     /// Draw(), and shares one cache entry between previews of the same url, hash and quality.
     /// </summary>
-    public class ScenePreviewTests : IDisposable
+    public class ScenePreviewTests : SceneTest
     {
-        private readonly List<GameObject> created = new List<GameObject>();
-        private readonly List<string> files = new List<string>();
-
-        public void Dispose()
-        {
-            foreach (GameObject gameObject in created)
-                UnityEngine.Object.Destroy(gameObject);
-            EngineHost.RunFrame();
-            foreach (string file in files)
-                File.Delete(file);
-        }
-
         private static readonly string QuadView = "n0" + StringTable.Text69();
         private static readonly string QuadFarView = "n0far" + StringTable.Text69();
         private static readonly string TriangleView = "n1" + StringTable.Text69();
@@ -80,8 +67,6 @@ namespace Valsafen.Tests
             Matrix4x4.TRS(new Vector3(-2f, 0f, 1f), Quaternion.Euler(30f, 0f, 0f), Vector3.one),
         };
 
-        private static object Box(float minX, float minY, float minZ, float maxX, float maxY, float maxZ) => new { minX, minY, minZ, maxX, maxY, maxZ };
-
         /// <summary>
         /// Format 0.0.6: a plain node with two LODs, an instanced node, a node skinned to the
         /// VRM model's skin 0, and the VRM model (Chest moved off its bind pose) as the primary
@@ -92,12 +77,12 @@ namespace Valsafen.Tests
             var config = new
             {
                 version = "0.0.6",
-                boundingBox = Box(-5f, -1f, -6f, 5f, 4f, 3f),
+                boundingBox = ContainerWriter.Box(-5f, -1f, -6f, 5f, 4f, 3f),
                 children = new object[]
                 {
-                    new { boundingBox = Box(-1f, 0f, 0f, 1f, 2f, 0f), geometry = new[] { QuadView, QuadFarView }, material = new[] { "mat0", "mat0" }, triangleCounts = new[] { 2, 2 } },
-                    new { boundingBox = Box(-3f, -1f, -6f, 4f, 2f, 2f), geometry = new[] { TriangleView }, material = new[] { "mat1" }, instances = new[] { MatrixView }, triangleCounts = new[] { 1 }, instanceCounts = new[] { Instances.Length } },
-                    new { boundingBox = Box(-0.1f, 1f, 0.1f, 0.1f, 1.45f, 0.1f), skin = 0, glbParentNode = VrmGlbBuilder.Body, geometry = new[] { BodyView }, material = new[] { "mat2" }, triangleCounts = new[] { 4 } },
+                    new { boundingBox = ContainerWriter.Box(-1f, 0f, 0f, 1f, 2f, 0f), geometry = new[] { QuadView, QuadFarView }, material = new[] { "mat0", "mat0" }, triangleCounts = new[] { 2, 2 } },
+                    new { boundingBox = ContainerWriter.Box(-3f, -1f, -6f, 4f, 2f, 2f), geometry = new[] { TriangleView }, material = new[] { "mat1" }, instances = new[] { MatrixView }, triangleCounts = new[] { 1 }, instanceCounts = new[] { Instances.Length } },
+                    new { boundingBox = ContainerWriter.Box(-0.1f, 1f, 0.1f, 0.1f, 1.45f, 0.1f), skin = 0, glbParentNode = VrmGlbBuilder.Body, geometry = new[] { BodyView }, material = new[] { "mat2" }, triangleCounts = new[] { 4 } },
                 },
                 materials = new Dictionary<string, object>
                 {
@@ -107,8 +92,7 @@ namespace Valsafen.Tests
                 },
                 textures = new object[0],
             };
-            string path = Path.Combine(Path.GetTempPath(), "valsafen-preview-" + Guid.NewGuid().ToString("N") + ".vsf");
-            new ContainerWriter()
+            return WriteTemp(new ContainerWriter()
                 .AddConfig(config)
                 .Add(QuadView, MeshEncoder.Encode(Quad, 7, out _))
                 .Add(QuadFarView, MeshEncoder.Encode(QuadFar, 7, out _))
@@ -116,18 +100,15 @@ namespace Valsafen.Tests
                 .Add(BodyView, MeshEncoder.Encode(Body, 7, out _))
                 .Add(MatrixView, MatrixTrackEncoder.Encode(Instances))
                 .Add(StringTable.Text673(), VrmGlbBuilder.Build(json => json["nodes"][VrmGlbBuilder.Chest]["translation"] = new JsonArray(0f, 0.35f, 0f)))
-                .Write(path);
-            files.Add(path);
-            return path;
+                .ToBytes());
         }
 
         private Transform Make(string name, Vector3 position, Quaternion rotation)
         {
-            var gameObject = new GameObject(name);
-            gameObject.transform.position = position;
-            gameObject.transform.rotation = rotation;
-            created.Add(gameObject);
-            return gameObject.transform;
+            Transform transform = Make(name).transform;
+            transform.position = position;
+            transform.rotation = rotation;
+            return transform;
         }
 
         private static ScenePreview Load(string path, Transform transform)
@@ -243,7 +224,7 @@ namespace Valsafen.Tests
         {
             EngineHost.Start();
             Transform owner = Make("preview", Vector3.zero, Quaternion.identity);
-            string path = Path.Combine(Path.GetTempPath(), "valsafen-preview-missing-" + Guid.NewGuid().ToString("N") + ".vsf");
+            string path = TempPath();
             string error = StringTable.Text620() + path;
             bool Logged()
             {

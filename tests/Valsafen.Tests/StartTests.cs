@@ -15,24 +15,8 @@ namespace Valsafen.Tests
     /// scene (plain and instanced nodes, their meshes and materials), draws the instances, follows
     /// a camera change and is discarded.
     /// </summary>
-    public class StartTests : IDisposable
+    public class StartTests : SceneTest
     {
-        private readonly List<GameObject> created = new List<GameObject>();
-        private readonly List<string> files = new List<string>();
-
-        public void Dispose()
-        {
-            foreach (GameObject gameObject in created)
-            {
-                UnityEngine.Object.Destroy(gameObject);
-            }
-            EngineHost.RunFrame();
-            foreach (string file in files)
-            {
-                File.Delete(file);
-            }
-        }
-
         private static readonly string MeshView0 = "n0" + StringTable.Text69();
         private static readonly string MeshView1 = "n1" + StringTable.Text69();
         private static readonly string MatrixView1 = "i1" + StringTable.Text671();
@@ -64,11 +48,6 @@ namespace Valsafen.Tests
                 .ToArray();
         }
 
-        private static object Box(float minX, float minY, float minZ, float maxX, float maxY, float maxZ)
-        {
-            return new { minX, minY, minZ, maxX, maxY, maxZ };
-        }
-
         /// <summary>
         /// A container of format 0.0.6: a plain node (the quad, with one material whose albedo
         /// map is a 2x2 PNG) and an instanced node (the triangle at each matrix); with a GLB,
@@ -79,19 +58,19 @@ namespace Valsafen.Tests
             var config = new
             {
                 version = "0.0.6",
-                boundingBox = Box(-1f, 0f, -7f, 400f, 4f, 1f),
+                boundingBox = ContainerWriter.Box(-1f, 0f, -7f, 400f, 4f, 1f),
                 children = new object[]
                 {
                     new
                     {
-                        boundingBox = Box(-1f, 0f, 0f, 1f, 2f, 0f),
+                        boundingBox = ContainerWriter.Box(-1f, 0f, 0f, 1f, 2f, 0f),
                         geometry = new[] { MeshView0 },
                         material = new[] { "mat0" },
                         triangleCounts = new[] { 2 },
                     },
                     new
                     {
-                        boundingBox = Box(-400f, 0f, -7f, 0f, 4f, 1f),
+                        boundingBox = ContainerWriter.Box(-400f, 0f, -7f, 0f, 4f, 1f),
                         geometry = new[] { MeshView1 },
                         material = new[] { "mat1" },
                         instances = new[] { MatrixView1 },
@@ -117,49 +96,6 @@ namespace Valsafen.Tests
                 writer.Add(StringTable.Text673(), vrmGlb);
             }
             return writer.ToBytes();
-        }
-
-        private string TempPath()
-        {
-            string path = Path.Combine(Path.GetTempPath(), "valsafen-start-" + Guid.NewGuid().ToString("N") + ".vsf");
-            files.Add(path);
-            return path;
-        }
-
-        private string WriteTemp(byte[] bytes)
-        {
-            string path = TempPath();
-            File.WriteAllBytes(path, bytes);
-            return path;
-        }
-
-        private sealed class Loaded
-        {
-            public StreamControllerImplementation Controller;
-            public bool Succeeded;
-            public Exception Failure;
-        }
-
-        private GameObject Make(string name)
-        {
-            var gameObject = new GameObject(name);
-            created.Add(gameObject);
-            return gameObject;
-        }
-
-        /// <summary>As a game does: a main camera, then a GameObject with the controller.</summary>
-        private Loaded Load(string path)
-        {
-            EngineHost.Start();
-            Make("camera").AddComponent<Camera>().gameObject.tag = "MainCamera";
-            var loaded = new Loaded();
-            var owner = Make("model");
-            loaded.Controller = owner.AddComponent<StreamControllerImplementation>();
-            loaded.Controller.modelAddress = path;
-            loaded.Controller.OnLoadSuccess = () => loaded.Succeeded = true;
-            loaded.Controller.OnLoadFail = e => loaded.Failure = e;
-            EngineHost.RunUntil(() => loaded.Succeeded || loaded.Failure != null, 3000);
-            return loaded;
         }
 
         private static void Near(Vector3 expected, Vector3 actual, float tolerance)
@@ -193,7 +129,7 @@ namespace Valsafen.Tests
         public void Controller_LoadsContainer_BuildsNodesWithMeshesAndMaterials()
         {
             Matrix4x4[] instances = Instances(3);
-            Loaded loaded = Load(WriteTemp(BuildContainer(instances)));
+            Loaded loaded = LoadController(WriteTemp(BuildContainer(instances)));
 
             Assert.Null(loaded.Failure);
             Assert.True(loaded.Succeeded);
@@ -240,7 +176,7 @@ namespace Valsafen.Tests
             string path = fault == "missing" ? TempPath()
                 : WriteTemp(fault == "not a container" ? garbage : BuildContainer(Instances(3), quadMesh: garbage));
 
-            Loaded loaded = Load(path);
+            Loaded loaded = LoadController(path);
             EngineHost.RunFrame();
 
             Assert.False(loaded.Succeeded);
@@ -254,7 +190,7 @@ namespace Valsafen.Tests
         {
             // More than one group of 511.
             Matrix4x4[] instances = Instances(600);
-            Loaded loaded = Load(WriteTemp(BuildContainer(instances)));
+            Loaded loaded = LoadController(WriteTemp(BuildContainer(instances)));
             Assert.True(loaded.Succeeded);
             InstancedMeshRenderer instanced = loaded.Controller.GetComponentInChildren<InstancedMeshRenderer>();
             loaded.Controller.transform.position = new Vector3(3f, -1f, 2f);
@@ -283,7 +219,7 @@ namespace Valsafen.Tests
         public void ViewerCameraChange_ResetsNodes_AndDiscardReleasesTheModel()
         {
             int meshesBefore = GlobalMeshCount.Count;
-            Loaded loaded = Load(WriteTemp(BuildContainer(Instances(3))));
+            Loaded loaded = LoadController(WriteTemp(BuildContainer(Instances(3))));
             Assert.True(loaded.Succeeded);
             ModelImplementation model = loaded.Controller.Model;
             Camera near = model.ViewerCamera;

@@ -117,6 +117,9 @@ namespace Valsafen.Tests.Support
             return output.ToArray();
         }
 
+        /// <summary>A bounding box as the config JSON writes it.</summary>
+        public static object Box(float minX, float minY, float minZ, float maxX, float maxY, float maxZ) => new { minX, minY, minZ, maxX, maxY, maxZ };
+
         public static byte[] Zlib(byte[] bytes)
         {
             var output = new MemoryStream();

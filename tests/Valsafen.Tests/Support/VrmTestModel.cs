@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Text.Json.Nodes;
 using Strings;
 using UnityEngine;
@@ -15,7 +14,7 @@ namespace Valsafen.Tests.Support
     /// range maps differ per direction; the spring-bone colliders and the hair's gravity sit off
     /// the middle (see the constants).
     /// </summary>
-    internal sealed class VrmTestModel : IDisposable
+    internal sealed class VrmTestModel : SceneTest
     {
         public static readonly string MaterialName = StringTable.Text414() + "0";
         public static readonly Color Albedo = new Color(0.5f, 0.5f, 0.5f, 1f);
@@ -46,9 +45,6 @@ namespace Valsafen.Tests.Support
 
         private static readonly string QuadView = "q" + StringTable.Text69();
 
-        private readonly List<GameObject> created = new List<GameObject>();
-        private readonly string path;
-
         public StreamControllerImplementation Controller { get; }
         public ModelImplementation Model => Controller.Model;
         public VrmInstance Vrm => Controller.Model.VrmInstance;
@@ -56,32 +52,14 @@ namespace Valsafen.Tests.Support
 
         public VrmTestModel()
         {
-            path = Path.Combine(Path.GetTempPath(), "valsafen-vrm-" + Guid.NewGuid().ToString("N") + ".vsf");
-            File.WriteAllBytes(path, Container(Glb()));
-
-            EngineHost.Start();
-            Camera = Make("camera").AddComponent<Camera>();
-            Camera.gameObject.tag = "MainCamera";
-            Controller = Make("model").AddComponent<StreamControllerImplementation>();
-            Controller.modelAddress = path;
             // The avatar stays in its rest pose unless a test plays "Idle".
-            Controller.animationControl.autoPlayLoop = false;
-            Exception failure = null;
-            bool succeeded = false;
-            Controller.OnLoadSuccess = () => succeeded = true;
-            Controller.OnLoadFail = e => failure = e;
-            EngineHost.RunUntil(() => succeeded || failure != null, 3000);
-            if (!succeeded || !Controller.Model.IsVrm)
+            Loaded loaded = LoadController(WriteTemp(Container(Glb())), controller => controller.animationControl.autoPlayLoop = false);
+            Controller = loaded.Controller;
+            Camera = loaded.Camera;
+            if (!loaded.Succeeded || !Controller.Model.IsVrm)
             {
-                throw new InvalidOperationException("The test VRM did not load: " + failure);
+                throw new InvalidOperationException("The test VRM did not load: " + loaded.Failure);
             }
-        }
-
-        public GameObject Make(string name)
-        {
-            var gameObject = new GameObject(name);
-            created.Add(gameObject);
-            return gameObject;
         }
 
         /// <summary>The model's Transform named name (a glTF node name from VrmGlbBuilder.Nodes).</summary>
@@ -98,16 +76,6 @@ namespace Valsafen.Tests.Support
         }
 
         public Transform Node(int gltfNode) => Find(VrmGlbBuilder.Nodes[gltfNode].name);
-
-        public void Dispose()
-        {
-            foreach (GameObject gameObject in created)
-            {
-                UnityEngine.Object.Destroy(gameObject);
-            }
-            EngineHost.RunFrame();
-            File.Delete(path);
-        }
 
         public static byte[] Glb()
         {
@@ -164,7 +132,6 @@ namespace Valsafen.Tests.Support
 
         private static byte[] Container(byte[] glb)
         {
-            object Box(float minX, float minY, float minZ, float maxX, float maxY, float maxZ) => new { minX, minY, minZ, maxX, maxY, maxZ };
             var quad = new MeshInput
             {
                 Vertices = new[] { new Vector3(-0.2f, 0f, 0.3f), new Vector3(0.2f, 0f, 0.3f), new Vector3(-0.2f, 0.4f, 0.3f), new Vector3(0.2f, 0.4f, 0.3f) },
@@ -174,8 +141,8 @@ namespace Valsafen.Tests.Support
             return new ContainerWriter().AddConfig(new
             {
                 version = "0.0.6",
-                boundingBox = Box(-1f, 0f, -1f, 1f, 2f, 1f),
-                children = new[] { new { boundingBox = Box(-0.2f, 0f, 0.3f, 0.2f, 0.4f, 0.3f), geometry = new[] { QuadView }, material = new[] { MaterialName }, triangleCounts = new[] { 2 } } },
+                boundingBox = ContainerWriter.Box(-1f, 0f, -1f, 1f, 2f, 1f),
+                children = new[] { new { boundingBox = ContainerWriter.Box(-0.2f, 0f, 0.3f, 0.2f, 0.4f, 0.3f), geometry = new[] { QuadView }, material = new[] { MaterialName }, triangleCounts = new[] { 2 } } },
                 materials = new Dictionary<string, object> { [MaterialName] = new { albedo = new { x = Albedo.r, y = Albedo.g, z = Albedo.b, w = Albedo.a } } },
                 textures = new object[0],
             })
