@@ -9,11 +9,5 @@ namespace Valsafen
     {
         public Vector3 Center;
         public float Radius;
-
-        public AbsoluteBoundingBox(Vector3 center, float radius)
-        {
-            Center = center;
-            Radius = radius;
-        }
     }
 }

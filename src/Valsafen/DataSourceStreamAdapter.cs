@@ -13,11 +13,10 @@ namespace Valsafen
     {
         private readonly IDataSource source;
         private long position;
-        private bool ended;
 
         public DataSourceStreamAdapter(IDataSource source)
         {
-            this.source = source ?? throw new ArgumentNullException(nameof(source));
+            this.source = source;
         }
 
         public override bool CanRead => true;
@@ -33,56 +32,18 @@ namespace Valsafen
         public override long Position
         {
             get => position;
-            set
-            {
-                if (value < 0)
-                {
-                    throw new ArgumentOutOfRangeException(nameof(value));
-                }
-                position = value;
-                ended = false;
-            }
+            set => position = value;
         }
 
         public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
-            if (buffer == null)
-            {
-                throw new ArgumentNullException(nameof(buffer));
-            }
-            if (offset < 0 || count < 0 || offset + count > buffer.Length)
-            {
-                throw new ArgumentOutOfRangeException(nameof(count));
-            }
-            if (count == 0 || ended)
-            {
-                return 0;
-            }
-
             byte[] bytes = await source.DownloadRange(position, count, cancellationToken);
-            int read = bytes == null ? 0 : Math.Min(bytes.Length, count);
-            if (read == 0)
-            {
-                ended = true;
-                return 0;
-            }
-            Array.Copy(bytes, 0, buffer, offset, read);
-            position += read;
-            return read;
+            Array.Copy(bytes, 0, buffer, offset, bytes.Length);
+            position += bytes.Length;
+            return bytes.Length;
         }
 
-        public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
-        {
-            byte[] bytes = new byte[buffer.Length];
-            int read = await ReadAsync(bytes, 0, bytes.Length, cancellationToken);
-            bytes.AsMemory(0, read).CopyTo(buffer);
-            return read;
-        }
-
-        public override int Read(byte[] buffer, int offset, int count)
-        {
-            return ReadAsync(buffer, offset, count, CancellationToken.None).GetAwaiter().GetResult();
-        }
+        public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 
         public override void Flush()
         {

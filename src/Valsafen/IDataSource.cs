@@ -12,7 +12,7 @@ namespace Valsafen
         /// <summary>
         /// Names the source (its path or address); it becomes the model's cache prefix.
         /// </summary>
-        public string ID { get; protected set; } = string.Empty;
+        public string ID { get; protected set; }
 
         /// <summary>
         /// Reads numBytes from position. The result is shorter only where the data ends.
@@ -30,10 +30,6 @@ namespace Valsafen
         protected static byte[] Slice(byte[] data, long position, long numBytes)
         {
             long count = System.Math.Max(0, System.Math.Min(numBytes, data.Length - position));
-            if (position == 0 && count == data.Length)
-            {
-                return data;
-            }
             byte[] result = new byte[count];
             if (count > 0)
             {

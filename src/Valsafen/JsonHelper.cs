@@ -8,15 +8,9 @@ namespace Valsafen
     /// </summary>
     internal static class JsonHelper
     {
-        private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
-        {
-            MissingMemberHandling = MissingMemberHandling.Ignore,
-            ObjectCreationHandling = ObjectCreationHandling.Replace,
-        };
-
         public static T Deserialize<T>(string json)
         {
-            return JsonConvert.DeserializeObject<T>(json, Settings);
+            return JsonConvert.DeserializeObject<T>(json);
         }
     }
 }

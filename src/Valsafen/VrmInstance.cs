@@ -100,8 +100,9 @@ namespace Valsafen
                     return Vector3.zero;
                 }
 
+                // Stored in glTF space; X is mirrored into Unity's, as the importer mirrors nodes.
                 float[] offset = _vrmData.lookAt.offsetFromHeadBone;
-                return new Vector3(offset[0], offset[1], offset[2]);
+                return new Vector3(-offset[0], offset[1], offset[2]);
             }
         }
 

@@ -9,16 +9,10 @@ namespace Valsafen
 {
     /// <summary>
     /// A model file at a web address. The first bytes, fetched when the file was opened, are
-    /// served from memory; later ranges go through the request service as ranged GETs.
+    /// served from memory; other ranges go through the request service as ranged GETs.
     /// </summary>
     internal class WebDataSource : IDataSource
     {
-        /// <summary>
-        /// The length StreamingAssetsLoader asks for when it opens a web file; a shorter (or
-        /// longer) answer is the whole file.
-        /// </summary>
-        private const long OpeningRangeLength = 16777216L;
-
         private readonly string url;
         private readonly IWebRequestService service;
         private byte[] firstBytes;
@@ -30,50 +24,22 @@ namespace Valsafen
             this.service = service;
             ID = url;
             firstBytes = initialBytes;
-            if (initialBytes != null && initialBytes.Length != OpeningRangeLength)
-            {
-                wholeFile = initialBytes;
-            }
         }
 
         public override async Task<byte[]> DownloadRange(long position, long numBytes, CancellationToken ct)
         {
             ct.ThrowIfCancellationRequested();
-            if (position < 0 || numBytes < 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(position));
-            }
-            if (numBytes == 0)
-            {
-                return Array.Empty<byte>();
-            }
-
             byte[] whole = wholeFile;
             if (whole != null)
             {
                 return Slice(whole, position, numBytes);
             }
-
             byte[] head = firstBytes;
-            long inMemory = head != null && position < head.Length ? Math.Min(numBytes, head.Length - position) : 0;
-            if (inMemory == numBytes)
+            if (head != null && position + numBytes <= head.Length)
             {
                 return Slice(head, position, numBytes);
             }
 
-            byte[] rest = await RequestRangeAsync(position + inMemory, numBytes - inMemory, ct);
-            if (inMemory == 0)
-            {
-                return rest;
-            }
-            byte[] result = new byte[inMemory + rest.Length];
-            Array.Copy(head, position, result, 0, inMemory);
-            Array.Copy(rest, 0, result, inMemory, rest.Length);
-            return result;
-        }
-
-        private async Task<byte[]> RequestRangeAsync(long position, long numBytes, CancellationToken ct)
-        {
             long last = position + numBytes - 1;
             WebRequestInfo request = new WebRequestInfo
             {
@@ -104,15 +70,14 @@ namespace Valsafen
                 throw new HttpRequestException(null, response.exception, (System.Net.HttpStatusCode)(int)response.statusCode);
             }
 
-            byte[] data = response.attachment ?? Array.Empty<byte>();
             if (response.statusCode == HttpStatusCode.OK)
             {
                 // The server ignored the range and sent the whole file: keep it and serve every
                 // later read from it.
-                wholeFile = data;
-                return Slice(data, position, numBytes);
+                wholeFile = response.attachment;
+                return Slice(response.attachment, position, numBytes);
             }
-            return data.Length > numBytes ? Slice(data, 0, numBytes) : data;
+            return response.attachment;
         }
 
         public override void CleanUp()

@@ -28,34 +28,17 @@ namespace Valsafen
 
         public override async Task<byte[]> DownloadRange(long position, long numBytes, CancellationToken ct)
         {
-            if (position < 0 || numBytes < 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(position));
-            }
             byte[] whole = wholeFile;
             if (whole != null)
             {
                 return Slice(whole, position, numBytes);
             }
-            if (numBytes == 0)
-            {
-                return Array.Empty<byte>();
-            }
 
             using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime, ct);
+            linked.Token.ThrowIfCancellationRequested();
             using UnityWebRequest request = UnityWebRequest.Get(url);
             request.SetRequestHeader(StringTable.Text623(), string.Format(StringTable.Text624(), position, position + numBytes - 1));
-            using CancellationTokenRegistration registration = linked.Token.Register(() =>
-            {
-                try
-                {
-                    request.Abort();
-                }
-                catch
-                {
-                }
-            });
-            linked.Token.ThrowIfCancellationRequested();
+            using CancellationTokenRegistration registration = linked.Token.Register(() => request.Abort());
 
             await request.SendWebRequest();
             linked.Token.ThrowIfCancellationRequested();
@@ -70,10 +53,10 @@ namespace Valsafen
                 throw new HttpRequestException(request.error);
             }
 
-            byte[] data = request.downloadHandler.data ?? Array.Empty<byte>();
+            byte[] data = request.downloadHandler.data;
             if (request.responseCode == 206)
             {
-                return Slice(data, 0, numBytes);
+                return data;
             }
             // The whole file came back (the range was ignored).
             wholeFile = data;

@@ -13,7 +13,6 @@ namespace Valsafen
         public enum MethodEnum
         {
             GET,
-            POST,
         }
 
         public string Url;

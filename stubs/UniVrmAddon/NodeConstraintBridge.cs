@@ -56,11 +56,6 @@ namespace UniVrmAddon
 
         public bool IsInitialized { get; }
 
-        /// <summary>
-        /// How many constraints resolved to bones and are applied by Process.
-        /// </summary>
-        public int ConstraintCount => entries.Count;
-
         public void Process()
         {
             foreach (Entry e in entries)

@@ -1,7 +1,6 @@
 // Stand-in for glTFast's legacy animation import: glTF animations to AnimationClips. Written from its
 // callers and the glTF 2.0 specification; not glTFast's code.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using SharpGLTF.Schema2;
 using UnityEngine;

@@ -16,7 +16,6 @@ namespace Valsafen.GLTFast
 {
     public enum AnimationMethod
     {
-        None,
         Legacy
     }
 
@@ -373,7 +372,6 @@ namespace Valsafen.GLTFast
             }).ToArray();
             root.Animations = model.LogicalAnimations.Select(a => new Schema.Animation
             {
-                name = a.Name,
                 Channels = a.Channels.Select(c => new Schema.AnimationChannel
                 {
                     Target = new Schema.AnimationChannelTarget

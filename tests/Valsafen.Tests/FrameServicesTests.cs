@@ -41,6 +41,24 @@ namespace Valsafen.Tests
         }
 
         [Fact]
+        public void QueuedCallsAndDestroysRunWhenTheApplicationQuits()
+        {
+            EngineHost.Start();
+            bool ran = false;
+            var doomed = new GameObject("doomed at quit");
+
+            Task.Run(() =>
+            {
+                PlayerLoopUpdater.MainThreadFunctionCallbacks.QueueMainThreadFunctionCall(() => ran = true);
+                PlayerLoopUpdater.MainThreadFunctionCallbacks.QueueMainThreadObjectDestroy(doomed);
+            }).Wait();
+
+            Assert.True(EngineHost.Quit());
+            Assert.True(ran);
+            Assert.True(doomed == null);
+        }
+
+        [Fact]
         public void FrameTimeCheckerRestartsEachFrame()
         {
             EngineHost.Start();

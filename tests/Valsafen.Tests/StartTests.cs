@@ -164,6 +164,44 @@ namespace Valsafen.Tests
             Assert.True(instanced.material.enableInstancing);
         }
 
+        [Fact]
+        public void Controller_FirstLodOfANode_IsFinerNearTheCamera_CoarserFarAway()
+        {
+            // One node, LOD 0 the quad (2 triangles), LOD 1 the triangle; surface radius 2.
+            var config = new
+            {
+                version = "0.0.6",
+                boundingBox = ContainerWriter.Box(-1f, 0f, 0f, 1f, 2f, 0f),
+                children = new[]
+                {
+                    new
+                    {
+                        boundingBox = ContainerWriter.Box(-1f, 0f, 0f, 1f, 2f, 0f),
+                        surfaceArea = 4d,
+                        geometry = new[] { MeshView0, MeshView1 },
+                        material = new[] { "mat0", "mat0" },
+                        triangleCounts = new[] { 2, 1 },
+                    },
+                },
+                materials = new Dictionary<string, object> { ["mat0"] = new { albedo = new { x = 1f, y = 1f, z = 1f, w = 1f } } },
+                textures = new object[0],
+            };
+            string path = WriteTemp(new ContainerWriter().AddConfig(config)
+                .Add(MeshView0, MeshEncoder.Encode(Quad, 7, out _))
+                .Add(MeshView1, MeshEncoder.Encode(Triangle, 7, out _))
+                .ToBytes());
+
+            // At quality 4 the metric 2 / 3 picks LOD 0 and 2 / 100 picks LOD 1.
+            foreach ((float distance, int vertices) in new[] { (3f, Quad.Vertices.Length), (100f, Triangle.Vertices.Length) })
+            {
+                Loaded loaded = LoadController(path, c => Camera.main.transform.position = new Vector3(0f, 1f, -distance));
+                Assert.True(loaded.Succeeded, distance + " " + loaded.Failure);
+                Assert.Equal(4d, loaded.Controller.Model.Quality);
+                MeshFilter filter = Assert.Single(loaded.Controller.GetComponentsInChildren<MeshFilter>());
+                Assert.Equal(vertices, filter.sharedMesh.vertexCount);
+            }
+        }
+
         [Theory]
         [InlineData("missing")]
         [InlineData("not a container")]

@@ -98,12 +98,8 @@ namespace App.Materials
             try
             {
                 // The aggregated exception is dropped because every task is examined one by one
-                // below. Cancellation is still rethrown.
+                // below; a cancellation is rethrown there, after the finished results are disposed.
                 await Task.WhenAll(tasks);
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
             }
             catch
             {
@@ -119,7 +115,10 @@ namespace App.Materials
                 else
                 {
                     if (task.IsCanceled)
-                        throw new OperationCanceledException(cancellationToken);
+                    {
+                        succeeded = false;
+                        continue;
+                    }
                     loaded.Add(task.Result);
                 }
             }

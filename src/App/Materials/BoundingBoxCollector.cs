@@ -18,17 +18,12 @@ namespace App.Materials
         {
             return new BoundingBoxCollector
             {
-                boxes = ArrayPool<BoundingBox>.Shared.Rent(Math.Max(1, capacity)),
-                count = 0
+                boxes = ArrayPool<BoundingBox>.Shared.Rent(capacity)
             };
         }
 
         public void Add(BoundingBox box)
         {
-            if (boxes == null)
-            {
-                boxes = ArrayPool<BoundingBox>.Shared.Rent(16);
-            }
             if (count == boxes.Length)
             {
                 BoundingBox[] larger = ArrayPool<BoundingBox>.Shared.Rent(boxes.Length * 2);
@@ -51,12 +46,8 @@ namespace App.Materials
 
         public void Dispose()
         {
-            if (boxes != null)
-            {
-                ArrayPool<BoundingBox>.Shared.Return(boxes);
-                boxes = null;
-            }
-            count = 0;
+            ArrayPool<BoundingBox>.Shared.Return(boxes);
+            boxes = null;
         }
     }
 }

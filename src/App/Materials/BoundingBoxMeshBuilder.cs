@@ -24,12 +24,12 @@ namespace App.Materials
 
         /// <summary>
         /// merge makes one box around all the boxes; otherwise each box is kept. A positive
-        /// inflate grows every box by that much on each side. Null or no boxes give an empty mesh.
+        /// inflate grows every box by that much on each side. No boxes give an empty mesh.
         /// </summary>
         public static Mesh BuildBoundingBoxesMesh(List<BoundingBox> boxes, bool merge, float inflate)
         {
             var mesh = new Mesh();
-            if (boxes == null || boxes.Count == 0)
+            if (boxes.Count == 0)
             {
                 return mesh;
             }

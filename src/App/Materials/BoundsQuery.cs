@@ -13,7 +13,7 @@ namespace App.Materials
         public static void Collect(StreamedNode node, ref BoundingBoxCollector collector)
         {
             IReadOnlyList<StreamedNode> boxChildren = node.GetBoundingBoxOnlyChildren();
-            if (boxChildren == null || boxChildren.Count == 0)
+            if (boxChildren == null)
             {
                 collector.Add(node.GetLocalBounds());
                 return;
@@ -32,10 +32,6 @@ namespace App.Materials
         {
             List<BoundingBox> boxes = node.GetBoundingBoxes();
             double best = double.MaxValue;
-            if (boxes == null)
-            {
-                return best;
-            }
             foreach (BoundingBox box in boxes)
             {
                 double squared = box.SqrDistance(point);

@@ -6,11 +6,6 @@ namespace App.Materials
     internal class FileHeader
     {
         /// <summary>
-        /// The layout version; HeaderReader.FormatVersion.
-        /// </summary>
-        public int FormatVersion;
-
-        /// <summary>
         /// The header's length in bytes: where the entry table starts.
         /// </summary>
         public int HeaderSize;

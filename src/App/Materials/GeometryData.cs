@@ -27,8 +27,7 @@ namespace App.Materials
             byte[] bytes = await request.ReadAsync(_view, _cachePrefix, ct);
             ct.ThrowIfCancellationRequested();
 
-            Texture2D[] decoded = bytes == null || bytes.Length == 0 ? null : await BackgroundTasks.LoadTexturesAsync(new[] { bytes });
-            Texture2D texture = decoded?[0];
+            Texture2D texture = (await BackgroundTasks.LoadTexturesAsync(new[] { bytes }))[0];
             if (texture == null)
             {
                 throw new InvalidDataException(_view.Name);

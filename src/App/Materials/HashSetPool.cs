@@ -34,10 +34,6 @@ namespace App.Materials
         /// </summary>
         public void Return(HashSet<T> set)
         {
-            if (set == null)
-            {
-                return;
-            }
             set.Clear();
             lock (pool)
             {

@@ -1,11 +1,11 @@
 // The model file ("container") layout. All integers are little-endian; text is UTF-8.
 //
 // Header, at offset 0, HeaderSize bytes (writers use 256; the loader reads the first 256 bytes
-// and hands them to ReadHeader, so the header must fit in them):
+// and hands them to ReadHeader, so the fields and the version must fit in them):
 //   offset  size  field
 //    0      4     magic: the number 0xC3A517E9 (bytes E9 17 A5 C3)    HeaderReader.Magic
 //    4      4     layout version: 1                                   HeaderReader.FormatVersion
-//    8      4     HeaderSize: where the entry table starts (24 + version length .. 256)
+//    8      4     HeaderSize: where the entry table starts (at least 24 + version length)
 //   12      4     MetadataSize: the entry table's length in bytes
 //   16      4     EntryCount: the number of entries in the table
 //   20      4     version length: 0 for none, else the byte length of the version that follows
@@ -19,8 +19,8 @@
 //   n       Name (the view names are the StringTable members BackgroundTasks looks up)
 //   8       Offset of the view's bytes from the start of the file (signed, >= 0)
 //   8       Length of the view's bytes as stored (signed, >= 0)
-//   1       flags: bit 0 set = the stored bytes are compressed (a zlib stream, RFC 1950; raw
-//           deflate is accepted too); the other bits are 0
+//   1       flags: bit 0 set = the stored bytes are compressed (a zlib stream, RFC 1950); the
+//           other bits are 0
 //
 // Data: the views' bytes, anywhere after the entry table, in any order.
 
@@ -41,14 +41,7 @@ namespace App.Materials
         /// <summary>
         /// The bytes before the version.
         /// </summary>
-        public const int FixedSize = 24;
-
-        /// <summary>
-        /// The most header bytes the loader reads before ReadHeader.
-        /// </summary>
-        public const int MaxHeaderSize = 256;
-
-        private const int EntryFixedSize = 2 + 8 + 8 + 1;
+        private const int FixedSize = 24;
 
         /// <summary>
         /// Reads the header from the first bytes of a file. Throws InvalidDataException when the
@@ -56,76 +49,42 @@ namespace App.Materials
         /// </summary>
         public static FileHeader ReadHeader(byte[] first256Bytes)
         {
-            if (first256Bytes == null || first256Bytes.Length < FixedSize)
-            {
-                throw new InvalidDataException();
-            }
             ReadOnlySpan<byte> bytes = first256Bytes;
-            if (ReadUInt32(bytes, 0) != Magic || ReadUInt32(bytes, 4) != FormatVersion)
+            if (bytes.Length < FixedSize || ReadUInt32(bytes, 0) != Magic || ReadUInt32(bytes, 4) != FormatVersion)
             {
                 throw new InvalidDataException();
             }
 
-            uint headerSize = ReadUInt32(bytes, 8);
-            uint metadataSize = ReadUInt32(bytes, 12);
-            uint entryCount = ReadUInt32(bytes, 16);
-            uint versionLength = ReadUInt32(bytes, 20);
-            if (versionLength > MaxHeaderSize - FixedSize || headerSize < FixedSize + versionLength || headerSize > MaxHeaderSize
-                || FixedSize + versionLength > first256Bytes.Length || metadataSize > int.MaxValue - headerSize
-                || entryCount > metadataSize / EntryFixedSize)
-            {
-                throw new InvalidDataException();
-            }
-
+            int versionLength = (int)ReadUInt32(bytes, 20);
             return new FileHeader
             {
-                FormatVersion = FormatVersion,
-                HeaderSize = (int)headerSize,
-                MetadataSize = (int)metadataSize,
-                EntryCount = (int)entryCount,
-                Version = versionLength == 0 ? null : Encoding.UTF8.GetString(first256Bytes, FixedSize, (int)versionLength),
+                HeaderSize = (int)ReadUInt32(bytes, 8),
+                MetadataSize = (int)ReadUInt32(bytes, 12),
+                EntryCount = (int)ReadUInt32(bytes, 16),
+                Version = versionLength == 0 ? null : Encoding.UTF8.GetString(first256Bytes, FixedSize, versionLength),
             };
         }
 
         /// <summary>
         /// Reads the entry table from a buffer holding the file from its start at least up to
-        /// HeaderSize + MetadataSize. Throws InvalidDataException for a short buffer or a
-        /// damaged table.
+        /// HeaderSize + MetadataSize.
         /// </summary>
         public static Task<List<ResourceHandle>> ReadEntriesAsync(FileHeader header, MemoryStream buffer, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            long end = (long)header.HeaderSize + header.MetadataSize;
-            if (buffer.Length < end)
-            {
-                throw new InvalidDataException();
-            }
-
-            ReadOnlySpan<byte> table = new ReadOnlySpan<byte>(buffer.GetBuffer(), header.HeaderSize, header.MetadataSize);
-            var entries = new List<ResourceHandle>(header.EntryCount);
+            ReadOnlySpan<byte> table = new ReadOnlySpan<byte>(buffer.GetBuffer(), 0, (int)buffer.Length).Slice(header.HeaderSize, header.MetadataSize);
+            var entries = new List<ResourceHandle>();
             int at = 0;
             for (int i = 0; i < header.EntryCount; i++)
             {
-                if (table.Length - at < 2)
-                {
-                    throw new InvalidDataException();
-                }
                 int nameLength = table[at] | (table[at + 1] << 8);
                 at += 2;
-                if (table.Length - at < nameLength + 8 + 8 + 1)
-                {
-                    throw new InvalidDataException();
-                }
                 string name = Encoding.UTF8.GetString(table.Slice(at, nameLength));
                 at += nameLength;
                 long offset = ReadInt64(table, at);
                 long length = ReadInt64(table, at + 8);
                 byte flags = table[at + 16];
                 at += 17;
-                if (offset < end || length < 0 || offset > long.MaxValue - length)
-                {
-                    throw new InvalidDataException();
-                }
                 entries.Add(new ResourceHandle(name, offset, length, (flags & 1) != 0));
             }
             return Task.FromResult(entries);

@@ -12,19 +12,12 @@ namespace App.Materials
     /// ReadAsync / ReadBytesAsync (their tasks stay pending); ExecuteAsync then fetches all
     /// registered ranges, adjacent or overlapping ones merged into one DownloadRange, and
     /// completes the pending tasks with the views' contents (decompressed where the view is
-    /// compressed). A read registered after ExecuteAsync has started is fetched on its own at
-    /// once.
+    /// compressed). Every read must be registered before ExecuteAsync runs.
     /// </summary>
     internal class LoadRequest
     {
-        /// <summary>
-        /// Merged ranges stop growing at this length; a longer single view is one range.
-        /// </summary>
-        private const long MaxMergedLength = 16L * 1024 * 1024;
-
         private readonly IDataSource dataSource;
         private readonly List<PendingRead> pending = new List<PendingRead>();
-        private bool executing;
 
         private sealed class PendingRead
         {
@@ -34,7 +27,7 @@ namespace App.Materials
 
         public LoadRequest(IDataSource dataSource)
         {
-            this.dataSource = dataSource ?? throw new ArgumentNullException(nameof(dataSource));
+            this.dataSource = dataSource;
         }
 
         /// <summary>
@@ -43,36 +36,17 @@ namespace App.Materials
         public async Task<byte[]> ReadAsync(ResourceHandle view, string cachePrefix, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            byte[] stored;
-            bool now;
             var read = new PendingRead
             {
                 View = view,
                 Completion = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously),
             };
-            lock (pending)
-            {
-                now = executing;
-                if (!now)
-                {
-                    pending.Add(read);
-                }
-            }
+            pending.Add(read);
 
-            if (now)
+            byte[] stored;
+            using (cancellationToken.Register(() => read.Completion.TrySetCanceled(cancellationToken)))
             {
-                stored = await FetchAsync(view.Offset, view.Length, cancellationToken);
-                if (stored.Length < view.Length)
-                {
-                    throw new EndOfStreamException();
-                }
-            }
-            else
-            {
-                using (cancellationToken.Register(() => read.Completion.TrySetCanceled(cancellationToken)))
-                {
-                    stored = await read.Completion.Task;
-                }
+                stored = await read.Completion.Task;
             }
 
             if (!view.IsCompressed)
@@ -101,18 +75,9 @@ namespace App.Materials
         /// </summary>
         public async Task ExecuteAsync(CancellationToken cancellationToken)
         {
-            List<PendingRead> reads;
-            lock (pending)
-            {
-                executing = true;
-                reads = new List<PendingRead>(pending);
-                pending.Clear();
-            }
+            var reads = new List<PendingRead>(pending);
+            pending.Clear();
             reads.RemoveAll(r => r.Completion.Task.IsCompleted);
-            if (reads.Count == 0)
-            {
-                return;
-            }
 
             reads.Sort((a, b) => a.View.Offset.CompareTo(b.View.Offset));
             var groups = new List<List<PendingRead>>();
@@ -120,8 +85,7 @@ namespace App.Materials
             foreach (PendingRead read in reads)
             {
                 int last = ranges.Count - 1;
-                if (last >= 0 && read.View.Offset <= ranges[last].End
-                    && Math.Max(ranges[last].End, read.View.GetEnd()) - ranges[last].Start <= MaxMergedLength)
+                if (last >= 0 && read.View.Offset <= ranges[last].End)
                 {
                     ranges[last] = (ranges[last].Start, Math.Max(ranges[last].End, read.View.GetEnd()));
                     groups[last].Add(read);
@@ -147,14 +111,6 @@ namespace App.Materials
             try
             {
                 bytes = await FetchAsync(start, end - start, cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-                foreach (PendingRead read in group)
-                {
-                    read.Completion.TrySetCanceled(cancellationToken);
-                }
-                throw;
             }
             catch (Exception ex)
             {
@@ -185,7 +141,7 @@ namespace App.Materials
             {
                 return Array.Empty<byte>();
             }
-            return await dataSource.DownloadRange(position, length, cancellationToken) ?? Array.Empty<byte>();
+            return await dataSource.DownloadRange(position, length, cancellationToken);
         }
     }
 }

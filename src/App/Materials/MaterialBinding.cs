@@ -53,10 +53,6 @@ namespace App.Materials
         internal MaterialBinding(string material, int lodSlot, XrgcMaterial properties, VrmGltfParser.Texture[] textures, Dictionary<string, GeometryData> textureSources, Material opaque, Material transparent, MaterialFlags flags)
             : this(material, properties, textureSources, opaque, transparent, flags)
         {
-            if (properties == null)
-            {
-                return;
-            }
             _textureFiles[BaseColour] = FindTextureFile(textures, properties.albedoMap, lodSlot);
             _textureFiles[MetalRoughness] = FindTextureFile(textures, properties.metalRoughnessMap, lodSlot);
             _textureFiles[Emissive] = FindTextureFile(textures, properties.emissiveMap, lodSlot);
@@ -108,10 +104,6 @@ namespace App.Materials
         /// </summary>
         internal void SetEmbeddedMaterial(XrgcMaterial properties)
         {
-            if (properties == null)
-            {
-                return;
-            }
             _embeddedProperties = properties;
             if (_material != null)
             {
@@ -126,50 +118,26 @@ namespace App.Materials
 
         private void SetNodeTextureFiles(VrmGltfParser.ModelNode node, int slot)
         {
-            if (node == null)
-            {
-                return;
-            }
-            _textureFiles[BaseColour] = GetAt(node.colorMap, slot);
-            _textureFiles[MetalRoughness] = GetAt(node.metRoughMap, slot);
-            _textureFiles[Emissive] = GetAt(node.emissiveMap, slot);
-            _textureFiles[Normal] = GetAt(node.normalMap, slot);
-            _textureFiles[Occlusion] = GetAt(node.occlusionMap, slot);
-            _textureFiles[Diffuse] = GetAt(node.diffuseMap, slot);
-            _textureFiles[SpecularGlossiness] = GetAt(node.specularGlossinessMap, slot);
-        }
-
-        private static string GetAt(string[] values, int index)
-        {
-            if (values == null || index < 0 || index >= values.Length || string.IsNullOrEmpty(values[index]))
-            {
-                return null;
-            }
-            return values[index];
+            _textureFiles[BaseColour] = ModelBatch.GetAt(node.colorMap, slot);
+            _textureFiles[MetalRoughness] = ModelBatch.GetAt(node.metRoughMap, slot);
+            _textureFiles[Emissive] = ModelBatch.GetAt(node.emissiveMap, slot);
+            _textureFiles[Normal] = ModelBatch.GetAt(node.normalMap, slot);
+            _textureFiles[Occlusion] = ModelBatch.GetAt(node.occlusionMap, slot);
+            _textureFiles[Diffuse] = ModelBatch.GetAt(node.diffuseMap, slot);
+            _textureFiles[SpecularGlossiness] = ModelBatch.GetAt(node.specularGlossinessMap, slot);
         }
 
         /// <summary>
-        /// A map index names the texture whose index field equals it; with no such texture, the
-        /// entry at that position. -1 means no texture.
+        /// A map index names the texture whose index field equals it; -1 means no texture.
         /// </summary>
         private static string FindTextureFile(VrmGltfParser.Texture[] textures, int mapIndex, int lodSlot)
         {
-            if (textures == null || mapIndex < 0)
+            VrmGltfParser.Texture texture = mapIndex < 0 ? null : Array.Find(textures, t => t.index == mapIndex);
+            if (texture == null)
             {
                 return null;
             }
-            VrmGltfParser.Texture texture = Array.Find(textures, t => t != null && t.index == mapIndex);
-            if (texture == null && mapIndex < textures.Length)
-            {
-                texture = textures[mapIndex];
-            }
-            if (texture?.lods == null || texture.lods.Length == 0)
-            {
-                return null;
-            }
-            int lod = Math.Max(0, Math.Min(lodSlot, texture.lods.Length - 1));
-            string file = texture.lods[lod]?.file;
-            return string.IsNullOrEmpty(file) ? null : file;
+            return texture.lods[Math.Min(lodSlot, texture.lods.Length - 1)].file;
         }
 
         protected override async Task<Material> LoadAsync(LoadRequest request, CancellationToken ct)
@@ -180,7 +148,7 @@ namespace App.Materials
             for (int slot = 0; slot < SlotCount; slot++)
             {
                 string file = _textureFiles[slot];
-                if (file != null && _textureSources != null && _textureSources.TryGetValue(file, out GeometryData source))
+                if (file != null && _textureSources.TryGetValue(file, out GeometryData source))
                 {
                     loads[slot] = source.GetAsync(request, ct);
                 }
@@ -210,9 +178,7 @@ namespace App.Materials
                 ct.ThrowIfCancellationRequested();
 
                 XrgcMaterial properties = GetProperties();
-                Material template = properties.alphaMode == (byte)AlphaMode.Blend
-                    ? _transparentTemplate ?? _opaqueTemplate
-                    : _opaqueTemplate ?? _transparentTemplate;
+                Material template = properties.alphaMode == (byte)AlphaMode.Blend ? _transparentTemplate : _opaqueTemplate;
                 material = template != null ? new Material(template) : new Material(Shader.Find(StringTable.Text267()));
                 material.name = _name;
                 MaterialApplier.ApplyMaterial(material, textures, properties, _flags);

@@ -126,7 +126,7 @@ namespace App.Materials
         /// Out-of-range or null arrays yield an empty string, which the lookups below treat as not
         /// found.
         /// </summary>
-        private static string GetAt(string[] values, int index)
+        internal static string GetAt(string[] values, int index)
         {
             if (values == null || index < 0 || index >= values.Length)
                 return string.Empty;

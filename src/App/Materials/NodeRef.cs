@@ -1,13 +1,11 @@
-using System;
-
 namespace App.Materials
 {
     /// <summary>
     /// A request to show one node at one LOD: the node, the LOD index (-1 for none) and the
     /// material part (texture level) to load, which BackgroundTasks.LoadNodesAsync hands to
-    /// ModelBatch.UpdateRevision. Two refs are equal when all three values are.
+    /// ModelBatch.UpdateRevision.
     /// </summary>
-    internal readonly struct NodeRef : IEquatable<NodeRef>
+    internal readonly struct NodeRef
     {
         public readonly StreamedNode Node;
         public readonly int Lod;
@@ -18,21 +16,6 @@ namespace App.Materials
             Node = node;
             Lod = lod;
             Revision = revision;
-        }
-
-        public bool Equals(NodeRef other)
-        {
-            return ReferenceEquals(Node, other.Node) && Lod == other.Lod && Revision == other.Revision;
-        }
-
-        public override bool Equals(object obj)
-        {
-            return obj is NodeRef other && Equals(other);
-        }
-
-        public override int GetHashCode()
-        {
-            return HashCode.Combine(Node, Lod, Revision);
         }
     }
 }

@@ -42,8 +42,5 @@ namespace App.Materials
         public override bool Equals(object obj) => obj is ResourceHandle other && Equals(other);
 
         public override int GetHashCode() => HashCode.Combine(Name, Offset, Length, IsCompressed);
-
-        public static bool operator ==(ResourceHandle a, ResourceHandle b) => a.Equals(b);
-        public static bool operator !=(ResourceHandle a, ResourceHandle b) => !a.Equals(b);
     }
 }

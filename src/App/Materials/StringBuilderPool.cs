@@ -35,10 +35,6 @@ namespace App.Materials
         /// </summary>
         public void Return(StringBuilder builder)
         {
-            if (builder == null)
-            {
-                return;
-            }
             builder.Clear();
             lock (pool)
             {

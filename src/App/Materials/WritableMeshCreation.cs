@@ -42,23 +42,12 @@ namespace App.Materials
         }
 
         /// <summary>
-        /// Streams whose length differs from the vertex count are left out, since a mesh needs
-        /// one entry per vertex; bone weights are cut or padded to the vertex count.
+        /// The normals are left out when the file has none (an empty stream).
         /// </summary>
         public static Mesh CreateMesh(MeshData meshData, Matrix4x4[] bindposes, MeshCreationSettings settings)
         {
-            if (meshData == null)
-            {
-                return null;
-            }
-            if (settings == null)
-            {
-                settings = MeshCreationSettings.CreateDefault();
-            }
             bool compress = settings.CompressionLevel != WritableMeshCreationCompressionLevel.None;
-
-            Vector3[] vertices = meshData.Vertices ?? Array.Empty<Vector3>();
-            int vertexCount = vertices.Length;
+            int vertexCount = meshData.Vertices.Length;
 
             var mesh = new Mesh();
             // 16-bit indices address at most 65535 vertices.
@@ -66,49 +55,35 @@ namespace App.Materials
             {
                 mesh.indexFormat = IndexFormat.UInt32;
             }
-            mesh.vertices = vertices;
+            mesh.vertices = meshData.Vertices;
 
-            if (meshData.Normals != null && meshData.Normals.Length == vertexCount)
+            if (meshData.Normals.Length == vertexCount)
             {
                 mesh.normals = compress ? NarrowNormals(meshData.Normals) : meshData.Normals;
             }
-            if (meshData.Colors != null && meshData.Colors.Length == vertexCount)
+            if (meshData.Colors != null)
             {
                 mesh.colors = meshData.Colors;
             }
-            if (meshData.UvChannels != null)
+            for (int channel = 0; channel < meshData.UvChannels.Count; channel++)
             {
-                for (int channel = 0; channel < meshData.UvChannels.Count && channel < 8; channel++)
-                {
-                    Vector2[] uvs = meshData.UvChannels[channel];
-                    if (uvs != null && uvs.Length == vertexCount)
-                    {
-                        mesh.SetUVs(channel, compress ? NarrowUvs(uvs) : uvs);
-                    }
-                }
+                Vector2[] uvs = meshData.UvChannels[channel];
+                mesh.SetUVs(channel, compress ? NarrowUvs(uvs) : uvs);
             }
-            if (meshData.BoneWeights != null && meshData.BoneWeights.Count > 0)
+            if (meshData.BoneWeights != null)
             {
-                var weights = new BoneWeight[vertexCount];
-                for (int i = 0; i < vertexCount && i < meshData.BoneWeights.Count; i++)
-                {
-                    weights[i] = meshData.BoneWeights[i];
-                }
-                mesh.boneWeights = weights;
+                mesh.boneWeights = meshData.BoneWeights.ToArray();
             }
             if (bindposes != null && bindposes.Length > 0)
             {
                 mesh.bindposes = bindposes;
             }
-            if (meshData.Triangles != null)
-            {
-                mesh.triangles = meshData.Triangles;
-            }
+            mesh.triangles = meshData.Triangles;
             if (meshData.BlendShapes != null)
             {
                 for (int i = 0; i < meshData.BlendShapes.Count; i++)
                 {
-                    AddBlendShape(mesh, meshData.BlendShapes[i], i, vertexCount);
+                    AddBlendShape(mesh, meshData.BlendShapes[i], i);
                 }
             }
             mesh.RecalculateBounds();
@@ -122,19 +97,14 @@ namespace App.Materials
         /// the base mesh. Unnamed targets are named by their index; a repeated name gets the index
         /// appended, since blend shape names must be unique.
         /// </summary>
-        private static void AddBlendShape(Mesh mesh, MeshPart part, int index, int vertexCount)
+        private static void AddBlendShape(Mesh mesh, MeshPart part, int index)
         {
-            if (part == null || part.Positions == null || part.Positions.Length != vertexCount)
-            {
-                return;
-            }
             string name = string.IsNullOrEmpty(part.Name) ? index.ToString() : part.Name;
             if (mesh.GetBlendShapeIndex(name) >= 0)
             {
                 name = name + "_" + index.ToString();
             }
-            Vector3[] normals = part.Normals != null && part.Normals.Length == vertexCount ? part.Normals : null;
-            mesh.AddBlendShapeFrame(name, 100f, part.Positions, normals, null);
+            mesh.AddBlendShapeFrame(name, 100f, part.Positions, part.Normals, null);
         }
 
         private static Vector3[] NarrowNormals(Vector3[] normals)

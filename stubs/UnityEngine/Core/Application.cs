@@ -7,14 +7,9 @@ namespace UnityEngine
 {
     public enum RuntimePlatform
     {
-        OSXEditor = 0,
         OSXPlayer = 1,
         WindowsPlayer = 2,
-        WindowsEditor = 7,
-        IPhonePlayer = 8,
-        Android = 11,
         LinuxPlayer = 13,
-        LinuxEditor = 16,
         WebGLPlayer = 17,
     }
 
@@ -46,8 +41,6 @@ namespace UnityEngine
 
         public static event Func<bool> wantsToQuit;
 
-        public static event Action quitting;
-
         // Every handler runs; quitting goes ahead unless one of them returns false.
         internal static bool InvokeWantsToQuit()
         {
@@ -68,24 +61,6 @@ namespace UnityEngine
                 }
             }
             return quit;
-        }
-
-        internal static void InvokeQuitting()
-        {
-            Action handlers = quitting;
-            if (handlers == null)
-                return;
-            foreach (Action handler in handlers.GetInvocationList())
-            {
-                try
-                {
-                    handler();
-                }
-                catch (Exception e)
-                {
-                    Debug.LogException(e);
-                }
-            }
         }
     }
 }

@@ -14,14 +14,6 @@ namespace UnityEngine
             get { return m_IsDone; }
         }
 
-        public float progress
-        {
-            get { return m_IsDone ? 1f : Progress; }
-        }
-
-        /// <summary>Progress before the operation is done; set by the operation's owner.</summary>
-        internal float Progress { get; set; }
-
         /// <summary>Raised once when the operation is done; a handler added later runs at once, as in Unity.</summary>
         public event Action<AsyncOperation> completed
         {

@@ -8,7 +8,6 @@ namespace UnityEngine
 
         public bool enabled
         {
-            get { return m_Enabled; }
             set
             {
                 if (m_Enabled == value)

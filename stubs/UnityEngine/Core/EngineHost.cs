@@ -188,11 +188,10 @@ namespace UnityEngine
             return done();
         }
 
-        /// <summary>Runs the Application.wantsToQuit handlers and, unless one refuses, Application.quitting.</summary>
-        public static void Quit()
+        /// <summary>Runs the Application.wantsToQuit handlers; true when none of them refuses.</summary>
+        public static bool Quit()
         {
-            if (Application.InvokeWantsToQuit())
-                Application.InvokeQuitting();
+            return Application.InvokeWantsToQuit();
         }
 
         /// <summary>Queues work for the main thread; it runs at the next frame (or between frames in RunUntil). Any thread may call it.</summary>

@@ -27,24 +27,9 @@ namespace UnityEngine
             get { return m_Transform; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public int layer { get; set; }
 
         public string tag { get; set; } = "Untagged";
-
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
-
-        public bool activeSelf
-        {
-            get { return m_ActiveSelf; }
-        }
 
         public bool activeInHierarchy
         {
@@ -55,16 +40,6 @@ namespace UnityEngine
                 Transform parent = m_Transform.parent;
                 return (object)parent == null || parent.gameObject.activeInHierarchy;
             }
-        }
-
-        public void SetActive(bool value)
-        {
-            if (m_ActiveSelf == value)
-                return;
-            bool wasActive = activeInHierarchy;
-            m_ActiveSelf = value;
-            if (wasActive != activeInHierarchy)
-                RefreshActiveState();
         }
 
         /// <summary>Sends Awake/OnEnable/OnDisable to the behaviours of this object and its children after a change.</summary>

@@ -150,11 +150,6 @@ namespace UnityEngine
             return !CompareBaseObjects(x, y);
         }
 
-        public static implicit operator bool(Object exists)
-        {
-            return !CompareBaseObjects(exists, null);
-        }
-
         public override bool Equals(object other)
         {
             if (other == null)

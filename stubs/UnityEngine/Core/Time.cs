@@ -7,7 +7,7 @@ namespace UnityEngine
 
         public static int frameCount { get; private set; }
 
-        public static float timeScale { get; set; } = 1f;
+        public static float timeScale { get; } = 1f;
 
         public static float deltaTime { get; private set; }
 
@@ -20,11 +20,6 @@ namespace UnityEngine
         public static float time
         {
             get { return (float)timeAsDouble; }
-        }
-
-        public static float unscaledTime
-        {
-            get { return (float)unscaledTimeAsDouble; }
         }
 
         internal static void Advance()

@@ -8,21 +8,6 @@ namespace UnityEngine
     {
         private int m_Mask;
 
-        public int value
-        {
-            get => m_Mask;
-            set => m_Mask = value;
-        }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
-
-        public static implicit operator LayerMask(int intVal)
-        {
-            LayerMask mask;
-            mask.m_Mask = intVal;
-            return mask;
-        }
-
         public override string ToString() => m_Mask.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -37,10 +22,6 @@ namespace UnityEngine
         public int boneIndex1 { get; set; }
         public int boneIndex2 { get; set; }
         public int boneIndex3 { get; set; }
-
-        public static bool operator ==(BoneWeight lhs, BoneWeight rhs) => lhs.Equals(rhs);
-
-        public static bool operator !=(BoneWeight lhs, BoneWeight rhs) => !lhs.Equals(rhs);
 
         public override bool Equals(object other) => other is BoneWeight w && Equals(w);
 

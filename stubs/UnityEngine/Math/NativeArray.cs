@@ -4,30 +4,24 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using Unity.Jobs;
 
 namespace Unity.Collections
 {
     public enum Allocator
     {
         Invalid = 0,
-        None = 0,
-        Temp = 2,
         TempJob = 3,
         Persistent = 4,
-        AudioKernel = 5,
     }
 
     public enum NativeArrayOptions
     {
-        UninitializedMemory = 0,
         ClearMemory = 1,
     }
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T>, IEquatable<NativeArray<T>> where T : struct
     {
         internal T[] m_Array;
-        internal Allocator m_AllocatorLabel;
 
         public NativeArray(int length, Allocator allocator, NativeArrayOptions options = NativeArrayOptions.ClearMemory)
         {
@@ -40,7 +34,6 @@ namespace Unity.Collections
                 throw new ArgumentException("Allocator must be Temp, TempJob or Persistent", nameof(allocator));
             }
             m_Array = GC.AllocateArray<T>(length, pinned: true);
-            m_AllocatorLabel = allocator;
         }
 
         public NativeArray(T[] array, Allocator allocator)
@@ -49,21 +42,7 @@ namespace Unity.Collections
             Array.Copy(array, m_Array, array.Length);
         }
 
-        public NativeArray(NativeArray<T> array, Allocator allocator)
-            : this(array.Length, allocator)
-        {
-            Array.Copy(array.Checked(), m_Array, array.Length);
-        }
-
-        public bool IsCreated => m_Array != null;
-
         public int Length => m_Array?.Length ?? 0;
-
-        public T this[int index]
-        {
-            get => Checked()[index];
-            set => Checked()[index] = value;
-        }
 
         internal T[] Checked()
         {
@@ -80,13 +59,6 @@ namespace Unity.Collections
             m_Array = null;
         }
 
-        public JobHandle Dispose(JobHandle inputDeps)
-        {
-            inputDeps.Complete();
-            Dispose();
-            return default;
-        }
-
         public void CopyFrom(T[] array)
         {
             T[] own = Checked();
@@ -96,28 +68,6 @@ namespace Unity.Collections
             }
             Array.Copy(array, own, own.Length);
         }
-
-        public void CopyFrom(NativeArray<T> array)
-        {
-            CopyFrom(array.Checked());
-        }
-
-        public void CopyTo(T[] array)
-        {
-            T[] own = Checked();
-            if (array.Length != own.Length)
-            {
-                throw new ArgumentException("source and destination length must be the same");
-            }
-            Array.Copy(own, array, own.Length);
-        }
-
-        public T[] ToArray()
-        {
-            return (T[])Checked().Clone();
-        }
-
-        public NativeSlice<T> Slice(int start, int length) => new NativeSlice<T>(this, start, length);
 
         public static implicit operator NativeSlice<T>(NativeArray<T> array) => new NativeSlice<T>(array, 0, array.Length);
 
@@ -133,10 +83,6 @@ namespace Unity.Collections
         public override bool Equals(object obj) => obj is NativeArray<T> other && Equals(other);
 
         public override int GetHashCode() => m_Array == null ? 0 : RuntimeHelpers.GetHashCode(m_Array);
-
-        public static bool operator ==(NativeArray<T> left, NativeArray<T> right) => left.Equals(right);
-
-        public static bool operator !=(NativeArray<T> left, NativeArray<T> right) => !left.Equals(right);
     }
 
     public struct NativeSlice<T> : IEnumerable<T> where T : struct
@@ -157,11 +103,6 @@ namespace Unity.Collections
             m_Length = length;
         }
 
-        public NativeSlice(NativeArray<T> array, int start)
-            : this(array, start, array.Length - start)
-        {
-        }
-
         public int Length => m_Length;
 
         public T this[int index]
@@ -174,29 +115,6 @@ namespace Unity.Collections
                 }
                 return m_Array[m_Start + index];
             }
-            set
-            {
-                if ((uint)index >= (uint)m_Length)
-                {
-                    throw new IndexOutOfRangeException();
-                }
-                m_Array[m_Start + index] = value;
-            }
-        }
-
-        public T[] ToArray()
-        {
-            T[] result = new T[m_Length];
-            if (m_Length > 0)
-            {
-                Array.Copy(m_Array, m_Start, result, 0, m_Length);
-            }
-            return result;
-        }
-
-        public void CopyTo(T[] array)
-        {
-            Array.Copy(m_Array, m_Start, array, 0, m_Length);
         }
 
         public IEnumerator<T> GetEnumerator()

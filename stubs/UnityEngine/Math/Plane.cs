@@ -10,24 +10,6 @@ namespace UnityEngine
         private Vector3 m_Normal;
         private float m_Distance;
 
-        public Plane(Vector3 inNormal, Vector3 inPoint)
-        {
-            m_Normal = inNormal.normalized;
-            m_Distance = -Vector3.Dot(m_Normal, inPoint);
-        }
-
-        public Plane(Vector3 inNormal, float d)
-        {
-            m_Normal = inNormal.normalized;
-            m_Distance = d;
-        }
-
-        public Plane(Vector3 a, Vector3 b, Vector3 c)
-        {
-            m_Normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
-            m_Distance = -Vector3.Dot(m_Normal, a);
-        }
-
         public Vector3 normal
         {
             get => m_Normal;
@@ -39,12 +21,6 @@ namespace UnityEngine
             get => m_Distance;
             set => m_Distance = value;
         }
-
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(m_Normal, point) + m_Distance;
-
-        public bool GetSide(Vector3 point) => GetDistanceToPoint(point) > 0f;
-
-        public Vector3 ClosestPointOnPlane(Vector3 point) => point - m_Normal * GetDistanceToPoint(point);
 
         public override string ToString() => string.Format("(normal:{0}, distance:{1})", m_Normal, m_Distance.ToString("F2", System.Globalization.CultureInfo.InvariantCulture));
     }
@@ -63,11 +39,6 @@ namespace UnityEngine
             Plane[] planes = new Plane[6];
             CalculateFrustumPlanes(worldToProjectionMatrix, planes);
             return planes;
-        }
-
-        public static void CalculateFrustumPlanes(Camera camera, Plane[] planes)
-        {
-            CalculateFrustumPlanes(camera.projectionMatrix * camera.worldToCameraMatrix, planes);
         }
 
         public static void CalculateFrustumPlanes(Matrix4x4 m, Plane[] planes)

@@ -26,14 +26,7 @@ namespace UnityEngine
 
         public bool legacy { get; set; }
 
-        public float frameRate { get; set; } = 60f;
-
-        public WrapMode wrapMode { get; set; }
-
-        public bool empty
-        {
-            get { return m_Bindings.Count == 0; }
-        }
+        public WrapMode wrapMode { get; }
 
         /// <summary>
         /// The time of the last key over all curves.
@@ -84,69 +77,6 @@ namespace UnityEngine
             }
         }
 
-        public void ClearCurves()
-        {
-            m_Bindings.Clear();
-        }
-
-        /// <summary>
-        /// Flips quaternion keys so each rotation key lies in the same hemisphere as the one
-        /// before it (for rotation curves whose four components share key times).
-        /// </summary>
-        public void EnsureQuaternionContinuity()
-        {
-            var groups = new Dictionary<(string, Type, string), AnimationCurve[]>();
-            foreach (CurveBinding binding in m_Bindings)
-            {
-                if (AnimationSampler.Parse(binding.type, binding.propertyName, out int kind, out string group, out int component) && kind == AnimationSampler.Rotation)
-                {
-                    var key = (binding.path, binding.type, group);
-                    if (!groups.TryGetValue(key, out AnimationCurve[] curves))
-                    {
-                        curves = new AnimationCurve[4];
-                        groups[key] = curves;
-                    }
-                    curves[component] = binding.curve;
-                }
-            }
-            foreach (AnimationCurve[] curves in groups.Values)
-            {
-                if (Array.Exists(curves, c => c == null))
-                {
-                    continue;
-                }
-                Keyframe[][] keys = Array.ConvertAll(curves, c => c.keys);
-                int count = keys[0].Length;
-                if (Array.Exists(keys, k => k.Length != count))
-                {
-                    continue;
-                }
-                for (int i = 1; i < count; i++)
-                {
-                    float dot = 0f;
-                    for (int c = 0; c < 4; c++)
-                    {
-                        dot += keys[c][i - 1].value * keys[c][i].value;
-                    }
-                    if (dot < 0f)
-                    {
-                        for (int c = 0; c < 4; c++)
-                        {
-                            Keyframe k = keys[c][i];
-                            k.value = -k.value;
-                            k.inTangent = -k.inTangent;
-                            k.outTangent = -k.outTangent;
-                            keys[c][i] = k;
-                        }
-                    }
-                }
-                for (int c = 0; c < 4; c++)
-                {
-                    curves[c].keys = keys[c];
-                }
-            }
-        }
-
         /// <summary>
         /// Poses the objects under go as the clip is at `time`.
         /// </summary>
@@ -183,19 +113,13 @@ namespace UnityEngine
 
         public float weight { get; set; } = 1f;
 
-        public int layer { get; set; }
+        public int layer { get; }
 
         public WrapMode wrapMode { get; set; }
 
         public float length
         {
             get { return clip != null ? clip.length : 0f; }
-        }
-
-        public float normalizedTime
-        {
-            get { return length > 0f ? time / length : 0f; }
-            set { time = value * length; }
         }
     }
 
@@ -223,9 +147,7 @@ namespace UnityEngine
 
         public AnimationClip clip { get; set; }
 
-        public bool playAutomatically { get; set; } = true;
-
-        public WrapMode wrapMode { get; set; }
+        public WrapMode wrapMode { get; }
 
         public bool isPlaying
         {
@@ -240,16 +162,6 @@ namespace UnityEngine
         public IEnumerator GetEnumerator()
         {
             return new List<AnimationState>(m_States).GetEnumerator();
-        }
-
-        public int GetClipCount()
-        {
-            return m_States.Count;
-        }
-
-        public AnimationClip GetClip(string name)
-        {
-            return this[name]?.clip;
         }
 
         /// <summary>
@@ -273,33 +185,6 @@ namespace UnityEngine
         public void RemoveClip(AnimationClip clip)
         {
             m_States.RemoveAll(s => ReferenceEquals(s.clip, clip));
-        }
-
-        public void RemoveClip(string clipName)
-        {
-            m_States.RemoveAll(s => s.name == clipName);
-        }
-
-        public bool IsPlaying(string name)
-        {
-            AnimationState state = this[name];
-            return state != null && state.enabled;
-        }
-
-        /// <summary>
-        /// Plays the default clip.
-        /// </summary>
-        public bool Play()
-        {
-            if (clip == null)
-            {
-                return false;
-            }
-            if (this[clip.name] == null)
-            {
-                AddClip(clip, clip.name);
-            }
-            return Play(clip.name);
         }
 
         /// <summary>
@@ -370,15 +255,6 @@ namespace UnityEngine
         public void Stop()
         {
             foreach (AnimationState state in m_States)
-            {
-                StopState(state);
-            }
-        }
-
-        public void Stop(string name)
-        {
-            AnimationState state = this[name];
-            if (state != null)
             {
                 StopState(state);
             }

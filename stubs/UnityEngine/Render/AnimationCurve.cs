@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         Default = 0,
         Once = 1,
-        Clamp = 1,
         Loop = 2,
         PingPong = 4,
         ClampForever = 8
@@ -17,26 +16,12 @@ namespace UnityEngine
 
     public struct Keyframe
     {
-        public Keyframe(float time, float value)
-            : this(time, value, 0f, 0f)
-        {
-        }
-
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
             this.time = time;
             this.value = value;
             this.inTangent = inTangent;
             this.outTangent = outTangent;
-            inWeight = 1f / 3f;
-            outWeight = 1f / 3f;
-        }
-
-        public Keyframe(float time, float value, float inTangent, float outTangent, float inWeight, float outWeight)
-            : this(time, value, inTangent, outTangent)
-        {
-            this.inWeight = inWeight;
-            this.outWeight = outWeight;
         }
 
         public float time { get; set; }
@@ -46,32 +31,23 @@ namespace UnityEngine
         public float inTangent { get; set; }
 
         public float outTangent { get; set; }
-
-        public float inWeight { get; set; }
-
-        public float outWeight { get; set; }
     }
 
     public class AnimationCurve
     {
         private readonly List<Keyframe> m_Keys = new List<Keyframe>();
 
-        public AnimationCurve()
-        {
-        }
-
         public AnimationCurve(params Keyframe[] keys)
         {
             this.keys = keys;
         }
 
-        public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
+        public WrapMode preWrapMode { get; } = WrapMode.ClampForever;
 
-        public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
+        public WrapMode postWrapMode { get; } = WrapMode.ClampForever;
 
         public Keyframe[] keys
         {
-            get { return m_Keys.ToArray(); }
             set
             {
                 m_Keys.Clear();
@@ -91,58 +67,6 @@ namespace UnityEngine
         public Keyframe this[int index]
         {
             get { return m_Keys[index]; }
-        }
-
-        /// <summary>
-        /// Adds a key in time order; -1 when a key already sits at that time.
-        /// </summary>
-        public int AddKey(Keyframe key)
-        {
-            int index = 0;
-            while (index < m_Keys.Count && m_Keys[index].time < key.time)
-            {
-                index++;
-            }
-            if (index < m_Keys.Count && m_Keys[index].time == key.time)
-            {
-                return -1;
-            }
-            m_Keys.Insert(index, key);
-            return index;
-        }
-
-        /// <summary>
-        /// Adds a key with smooth tangents (the slope between its neighbours).
-        /// </summary>
-        public int AddKey(float time, float value)
-        {
-            int index = AddKey(new Keyframe(time, value));
-            if (index >= 0)
-            {
-                for (int i = Math.Max(0, index - 1); i <= Math.Min(m_Keys.Count - 1, index + 1); i++)
-                {
-                    Keyframe prev = m_Keys[Math.Max(0, i - 1)];
-                    Keyframe next = m_Keys[Math.Min(m_Keys.Count - 1, i + 1)];
-                    float dt = next.time - prev.time;
-                    float slope = dt > 0f ? (next.value - prev.value) / dt : 0f;
-                    Keyframe k = m_Keys[i];
-                    k.inTangent = slope;
-                    k.outTangent = slope;
-                    m_Keys[i] = k;
-                }
-            }
-            return index;
-        }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            m_Keys.RemoveAt(index);
-            return AddKey(key);
-        }
-
-        public void RemoveKey(int index)
-        {
-            m_Keys.RemoveAt(index);
         }
 
         public float Evaluate(float time)
@@ -227,22 +151,6 @@ namespace UnityEngine
             float h01 = -2f * t3 + 3f * t2;
             float h11 = t3 - t2;
             return h00 * a.value + h10 * dt * a.outTangent + h01 * b.value + h11 * dt * b.inTangent;
-        }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
     }
 }

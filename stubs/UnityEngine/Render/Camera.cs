@@ -16,15 +16,13 @@ namespace UnityEngine
             }
         }
 
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
 
-        public float nearClipPlane { get; set; } = 0.3f;
+        public float nearClipPlane { get; } = 0.3f;
 
-        public float farClipPlane { get; set; } = 1000f;
+        public float farClipPlane { get; } = 1000f;
 
         public int cullingMask { get; set; } = -1;
-
-        public float depth { get; set; }
 
         /// <summary>
         /// The screen's aspect (width / height), 16:9 when the screen has no size.

@@ -8,19 +8,7 @@ namespace UnityEngine
 {
     public struct RenderParams
     {
-        public RenderParams(Material mat)
-        {
-            material = mat;
-            layer = 0;
-            camera = null;
-            lightProbeUsage = LightProbeUsage.BlendProbes;
-        }
-
         public Material material { get; set; }
-
-        public int layer { get; set; }
-
-        public Camera camera { get; set; }
 
         public LightProbeUsage lightProbeUsage { get; set; }
     }
@@ -63,16 +51,6 @@ namespace UnityEngine
             Record(mesh, submeshIndex, material, new[] { matrix }, layer);
         }
 
-        public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer, Camera camera = null, int submeshIndex = 0)
-        {
-            DrawMesh(mesh, Matrix4x4.TRS(position, rotation, Vector3.one), material, layer, camera, submeshIndex);
-        }
-
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices)
-        {
-            DrawMeshInstanced(mesh, submeshIndex, material, matrices, matrices != null ? matrices.Length : 0);
-        }
-
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count)
         {
             if (matrices == null)
@@ -93,32 +71,6 @@ namespace UnityEngine
             }
             CheckInstanced(mesh, material, matrices.Count, matrices.Count);
             Record(mesh, submeshIndex, material, matrices.ToArray(), 0);
-        }
-
-        public static void RenderMeshInstanced(in RenderParams rparams, Mesh mesh, int submeshIndex, Matrix4x4[] instanceData, int instanceCount = -1, int startInstance = 0)
-        {
-            if (instanceData == null)
-            {
-                throw new ArgumentNullException(nameof(instanceData));
-            }
-            int count = instanceCount < 0 ? instanceData.Length - startInstance : instanceCount;
-            if (startInstance < 0 || count < 0 || startInstance + count > instanceData.Length)
-            {
-                throw new ArgumentOutOfRangeException(nameof(instanceCount));
-            }
-            CheckInstanced(mesh, rparams.material, count, count);
-            var copy = new Matrix4x4[count];
-            Array.Copy(instanceData, startInstance, copy, 0, count);
-            Record(mesh, submeshIndex, rparams.material, copy, rparams.layer);
-        }
-
-        public static void RenderMeshInstanced(in RenderParams rparams, Mesh mesh, int submeshIndex, List<Matrix4x4> instanceData, int instanceCount = -1, int startInstance = 0)
-        {
-            if (instanceData == null)
-            {
-                throw new ArgumentNullException(nameof(instanceData));
-            }
-            RenderMeshInstanced(rparams, mesh, submeshIndex, instanceData.ToArray(), instanceCount, startInstance);
         }
 
         /// <summary>

@@ -70,14 +70,6 @@ namespace UnityEngine
     public struct HumanLimit
     {
         public bool useDefaultValues { get; set; }
-
-        public Vector3 min { get; set; }
-
-        public Vector3 max { get; set; }
-
-        public Vector3 center { get; set; }
-
-        public float axisLength { get; set; }
     }
 
     public struct HumanBone
@@ -122,8 +114,6 @@ namespace UnityEngine
 
         public bool isHuman { get; internal set; }
 
-        internal HumanDescription humanDescription { get; set; }
-
         internal Dictionary<HumanBodyBones, Transform> humanBones { get; } = new Dictionary<HumanBodyBones, Transform>();
     }
 
@@ -135,8 +125,6 @@ namespace UnityEngine
         {
             get { return avatar != null && avatar.isHuman; }
         }
-
-        public bool applyRootMotion { get; set; }
     }
 
     public static class AvatarBuilder
@@ -161,7 +149,7 @@ namespace UnityEngine
             {
                 throw new ArgumentNullException(nameof(go));
             }
-            var avatar = new Avatar { humanDescription = humanDescription };
+            var avatar = new Avatar();
             bool valid = true;
             var used = new HashSet<Transform>();
             if (humanDescription.human != null)

@@ -9,11 +9,8 @@ namespace UnityEngine
     [Flags]
     public enum MaterialGlobalIlluminationFlags
     {
-        None = 0,
         RealtimeEmissive = 1,
-        BakedEmissive = 2,
-        EmissiveIsBlack = 4,
-        AnyEmissive = 3
+        EmissiveIsBlack = 4
     }
 
     /// <summary>
@@ -26,11 +23,6 @@ namespace UnityEngine
         private Shader(string shaderName)
         {
             name = shaderName;
-        }
-
-        public int renderQueue
-        {
-            get { return 2000; }
         }
 
         /// <summary>
@@ -96,7 +88,6 @@ namespace UnityEngine
 
         public int renderQueue
         {
-            get { return m_RenderQueue == -1 ? (shader != null ? shader.renderQueue : 2000) : m_RenderQueue; }
             set { m_RenderQueue = value; }
         }
 
@@ -112,18 +103,6 @@ namespace UnityEngine
             set { SetTexture("_MainTex", value); }
         }
 
-        public Vector2 mainTextureScale
-        {
-            get { return GetTextureScale("_MainTex"); }
-            set { SetTextureScale("_MainTex", value); }
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get { return GetTextureOffset("_MainTex"); }
-            set { SetTextureOffset("_MainTex", value); }
-        }
-
         /// <summary>
         /// The stand-in shader has every property.
         /// </summary>
@@ -137,32 +116,12 @@ namespace UnityEngine
             m_Floats[name] = value;
         }
 
-        public float GetFloat(string name)
-        {
-            return m_Floats.TryGetValue(name, out float value) ? value : 0f;
-        }
-
         /// <summary>
         /// Stored as a float, as Unity's SetInt does.
         /// </summary>
         public void SetInt(string name, int value)
         {
             m_Floats[name] = value;
-        }
-
-        public int GetInt(string name)
-        {
-            return (int)GetFloat(name);
-        }
-
-        public void SetInteger(string name, int value)
-        {
-            m_Ints[name] = value;
-        }
-
-        public int GetInteger(string name)
-        {
-            return m_Ints.TryGetValue(name, out int value) ? value : 0;
         }
 
         public void SetColor(string name, Color value)
@@ -241,27 +200,6 @@ namespace UnityEngine
         public void DisableKeyword(string keyword)
         {
             m_Keywords.Remove(keyword);
-        }
-
-        public bool IsKeywordEnabled(string keyword)
-        {
-            return m_Keywords.Contains(keyword);
-        }
-
-        public string[] shaderKeywords
-        {
-            get { return m_Keywords.ToArray(); }
-            set
-            {
-                m_Keywords.Clear();
-                if (value != null)
-                {
-                    foreach (string keyword in value)
-                    {
-                        EnableKeyword(keyword);
-                    }
-                }
-            }
         }
 
         public LocalKeyword[] enabledKeywords

@@ -10,7 +10,6 @@ namespace UnityEngine
         Triangles = 0,
         Quads = 2,
         Lines = 3,
-        LineStrip = 4,
         Points = 5
     }
 
@@ -70,7 +69,6 @@ namespace UnityEngine
         public Bounds bounds
         {
             get { return m_Bounds; }
-            set { m_Bounds = value; }
         }
 
         public Vector3[] vertices
@@ -116,13 +114,6 @@ namespace UnityEngine
         public Vector2[] uv
         {
             get { return GetUVs(0); }
-            set { SetUVs(0, value); }
-        }
-
-        public Vector2[] uv2
-        {
-            get { return GetUVs(1); }
-            set { SetUVs(1, value); }
         }
 
         public BoneWeight[] boneWeights
@@ -187,46 +178,6 @@ namespace UnityEngine
             get { return m_BlendShapes.Count; }
         }
 
-        public void SetVertices(Vector3[] inVertices)
-        {
-            vertices = inVertices;
-        }
-
-        public void SetVertices(List<Vector3> inVertices)
-        {
-            vertices = inVertices?.ToArray();
-        }
-
-        public void SetNormals(Vector3[] inNormals)
-        {
-            normals = inNormals;
-        }
-
-        public void SetNormals(List<Vector3> inNormals)
-        {
-            normals = inNormals?.ToArray();
-        }
-
-        public void SetTangents(Vector4[] inTangents)
-        {
-            tangents = inTangents;
-        }
-
-        public void SetTangents(List<Vector4> inTangents)
-        {
-            tangents = inTangents?.ToArray();
-        }
-
-        public void SetColors(Color[] inColors)
-        {
-            colors = inColors;
-        }
-
-        public void SetColors(List<Color> inColors)
-        {
-            colors = inColors?.ToArray();
-        }
-
         public void SetUVs(int channel, Vector2[] uvs)
         {
             CheckUVChannel(channel);
@@ -237,35 +188,15 @@ namespace UnityEngine
             }
         }
 
-        public void SetUVs(int channel, List<Vector2> uvs)
-        {
-            SetUVs(channel, uvs?.ToArray());
-        }
-
         public Vector2[] GetUVs(int channel)
         {
             CheckUVChannel(channel);
             return m_UVs[channel] == null ? Array.Empty<Vector2>() : Copy(m_UVs[channel]);
         }
 
-        public void GetUVs(int channel, List<Vector2> uvs)
-        {
-            if (uvs == null)
-            {
-                throw new ArgumentNullException(nameof(uvs));
-            }
-            uvs.Clear();
-            uvs.AddRange(GetUVs(channel));
-        }
-
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
             SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
-        }
-
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        {
-            SetIndices(triangles?.ToArray(), MeshTopology.Triangles, submesh, calculateBounds, baseVertex);
         }
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
@@ -294,11 +225,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
-        {
-            SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
-        }
-
         /// <summary>
         /// The indices of a sub-mesh with its base vertex added.
         /// </summary>
@@ -314,22 +240,10 @@ namespace UnityEngine
             return result;
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            CheckSubMesh(submesh);
-            return m_SubMeshes[submesh].topology == MeshTopology.Triangles ? GetIndices(submesh) : Array.Empty<int>();
-        }
-
         public MeshTopology GetTopology(int submesh)
         {
             CheckSubMesh(submesh);
             return m_SubMeshes[submesh].topology;
-        }
-
-        public uint GetIndexCount(int submesh)
-        {
-            CheckSubMesh(submesh);
-            return (uint)m_SubMeshes[submesh].indices.Length;
         }
 
         public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
@@ -365,39 +279,9 @@ namespace UnityEngine
             });
         }
 
-        public string GetBlendShapeName(int shapeIndex)
-        {
-            CheckBlendShape(shapeIndex);
-            return m_BlendShapes[shapeIndex].name;
-        }
-
         public int GetBlendShapeIndex(string blendShapeName)
         {
             return m_BlendShapes.FindIndex(s => s.name == blendShapeName);
-        }
-
-        public int GetBlendShapeFrameCount(int shapeIndex)
-        {
-            CheckBlendShape(shapeIndex);
-            return m_BlendShapes[shapeIndex].frames.Count;
-        }
-
-        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex)
-        {
-            return GetFrame(shapeIndex, frameIndex).weight;
-        }
-
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            BlendShapeFrame frame = GetFrame(shapeIndex, frameIndex);
-            CopyInto(frame.deltaVertices, deltaVertices);
-            CopyInto(frame.deltaNormals, deltaNormals);
-            CopyInto(frame.deltaTangents, deltaTangents);
-        }
-
-        public void ClearBlendShapes()
-        {
-            m_BlendShapes.Clear();
         }
 
         public void Clear(bool keepVertexLayout = true)
@@ -467,18 +351,9 @@ namespace UnityEngine
             }
         }
 
-        public void MarkDynamic()
-        {
-        }
-
         internal BlendShape GetBlendShapeData(int shapeIndex)
         {
             return m_BlendShapes[shapeIndex];
-        }
-
-        internal int GetSubMeshBaseVertex(int submesh)
-        {
-            return m_SubMeshes[submesh].baseVertex;
         }
 
         /// <summary>
@@ -538,25 +413,6 @@ namespace UnityEngine
             return clone;
         }
 
-        private BlendShapeFrame GetFrame(int shapeIndex, int frameIndex)
-        {
-            CheckBlendShape(shapeIndex);
-            List<BlendShapeFrame> frames = m_BlendShapes[shapeIndex].frames;
-            if (frameIndex < 0 || frameIndex >= frames.Count)
-            {
-                throw new ArgumentOutOfRangeException(nameof(frameIndex));
-            }
-            return frames[frameIndex];
-        }
-
-        private void CheckBlendShape(int shapeIndex)
-        {
-            if (shapeIndex < 0 || shapeIndex >= m_BlendShapes.Count)
-            {
-                throw new ArgumentOutOfRangeException(nameof(shapeIndex));
-            }
-        }
-
         private void CheckSubMesh(int submesh)
         {
             if (submesh < 0 || submesh >= m_SubMeshes.Count)
@@ -602,20 +458,6 @@ namespace UnityEngine
             var result = new T[length];
             Array.Copy(values, result, Math.Min(values.Length, length));
             return result;
-        }
-
-        private static void CopyInto(Vector3[] from, Vector3[] to)
-        {
-            if (to == null)
-            {
-                return;
-            }
-            if (from == null)
-            {
-                Array.Clear(to, 0, to.Length);
-                return;
-            }
-            Array.Copy(from, to, Math.Min(from.Length, to.Length));
         }
 
         private static T[] Copy<T>(T[] values)

@@ -14,11 +14,6 @@ namespace UnityEngine
 
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
 
-        public bool isVisible
-        {
-            get { return enabled && gameObject != null && gameObject.activeInHierarchy; }
-        }
-
         public Material[] sharedMaterials
         {
             get { return (Material[])m_Materials.Clone(); }
@@ -28,7 +23,6 @@ namespace UnityEngine
         public Material sharedMaterial
         {
             get { return m_Materials.Length > 0 ? m_Materials[0] : null; }
-            set { SetFirstMaterial(value); }
         }
 
         /// <summary>
@@ -36,14 +30,7 @@ namespace UnityEngine
         /// </summary>
         public Material material
         {
-            get { return sharedMaterial; }
             set { SetFirstMaterial(value); }
-        }
-
-        public Material[] materials
-        {
-            get { return sharedMaterials; }
-            set { sharedMaterials = value; }
         }
 
         /// <summary>
@@ -110,7 +97,6 @@ namespace UnityEngine
         /// </summary>
         public Mesh mesh
         {
-            get { return sharedMesh; }
             set { sharedMesh = value; }
         }
     }

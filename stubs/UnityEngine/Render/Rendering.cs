@@ -11,16 +11,13 @@ namespace UnityEngine.Rendering
     public enum CullMode
     {
         Off = 0,
-        Front = 1,
         Back = 2
     }
 
     public enum LightProbeUsage
     {
         Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
+        BlendProbes = 1
     }
 
     /// <summary>
@@ -32,13 +29,7 @@ namespace UnityEngine.Rendering
 
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset defaultRenderPipeline { get; set; }
-
-        public static RenderPipelineAsset renderPipelineAsset
-        {
-            get { return defaultRenderPipeline; }
-            set { defaultRenderPipeline = value; }
-        }
+        public static RenderPipelineAsset defaultRenderPipeline { get; }
     }
 
     /// <summary>

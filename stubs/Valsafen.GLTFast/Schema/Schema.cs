@@ -40,7 +40,6 @@ namespace Valsafen.GLTFast.Schema
 
     public class Animation
     {
-        public string name;
         public IReadOnlyList<AnimationChannel> Channels { get; internal set; }
     }
 
@@ -49,7 +48,6 @@ namespace Valsafen.GLTFast.Schema
         public enum Path
         {
             Unknown,
-            Invalid,
             Translation,
             Rotation,
             Scale,

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -23,25 +22,8 @@ namespace UnityEngine.Networking
 
     public abstract class UploadHandler : IDisposable
     {
-        internal byte[] m_Data;
-
-        public byte[] data
-        {
-            get { return m_Data; }
-        }
-
-        public string contentType { get; set; }
-
         public virtual void Dispose()
         {
-        }
-    }
-
-    public sealed class UploadHandlerRaw : UploadHandler
-    {
-        public UploadHandlerRaw(byte[] data)
-        {
-            m_Data = data;
         }
     }
 
@@ -49,22 +31,14 @@ namespace UnityEngine.Networking
     {
         internal byte[] m_Data;
 
-        public bool isDone { get; internal set; }
-
         public virtual byte[] data
         {
             get { return m_Data; }
         }
 
-        public virtual string text
-        {
-            get { return m_Data == null ? null : Encoding.UTF8.GetString(m_Data); }
-        }
-
         internal virtual void Receive(byte[] body)
         {
             m_Data = body;
-            isDone = true;
         }
 
         public virtual void Dispose()
@@ -87,16 +61,10 @@ namespace UnityEngine.Networking
             InProgress = 0,
             Success = 1,
             ConnectionError = 2,
-            ProtocolError = 3,
-            DataProcessingError = 4
+            ProtocolError = 3
         }
 
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
-        public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         private static readonly HttpClient s_Client = new HttpClient(new SocketsHttpHandler
         {
@@ -111,21 +79,10 @@ namespace UnityEngine.Networking
         private readonly object m_Lock = new object();
         private CancellationTokenSource m_Cancel;
         private UnityWebRequestAsyncOperation m_Operation;
-        private Dictionary<string, string> m_ResponseHeaders;
         private long m_ResponseCode = -1;
         private bool m_Aborted;
         private bool m_TimedOut;
         private bool m_Disposed;
-
-        public UnityWebRequest()
-            : this(null, kHttpVerbGET)
-        {
-        }
-
-        public UnityWebRequest(string url)
-            : this(url, kHttpVerbGET)
-        {
-        }
 
         public UnityWebRequest(string url, string method)
         {
@@ -153,9 +110,9 @@ namespace UnityEngine.Networking
 
         public UploadHandler uploadHandler { get; set; }
 
-        public bool disposeDownloadHandlerOnDispose { get; set; } = true;
+        public bool disposeDownloadHandlerOnDispose { get; } = true;
 
-        public bool disposeUploadHandlerOnDispose { get; set; } = true;
+        public bool disposeUploadHandlerOnDispose { get; } = true;
 
         /// <summary>
         /// Seconds before the request is aborted; 0 means no limit.
@@ -176,8 +133,6 @@ namespace UnityEngine.Networking
             get { return Interlocked.Read(ref m_ResponseCode); }
         }
 
-        public ulong downloadedBytes { get; private set; }
-
         public void SetRequestHeader(string name, string value)
         {
             if (string.IsNullOrEmpty(name))
@@ -190,34 +145,6 @@ namespace UnityEngine.Networking
             }
             m_Headers.RemoveAll(h => string.Equals(h.Key, name, StringComparison.OrdinalIgnoreCase));
             m_Headers.Add(new KeyValuePair<string, string>(name, value));
-        }
-
-        public string GetRequestHeader(string name)
-        {
-            foreach (var header in m_Headers)
-            {
-                if (string.Equals(header.Key, name, StringComparison.OrdinalIgnoreCase))
-                {
-                    return header.Value;
-                }
-            }
-            return null;
-        }
-
-        public string GetResponseHeader(string name)
-        {
-            lock (m_Lock)
-            {
-                return m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out string value) ? value : null;
-            }
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            lock (m_Lock)
-            {
-                return m_ResponseHeaders == null ? null : new Dictionary<string, string>(m_ResponseHeaders, StringComparer.OrdinalIgnoreCase);
-            }
         }
 
         /// <summary>
@@ -250,9 +177,7 @@ namespace UnityEngine.Networking
             string requestUrl = url;
             string requestMethod = method;
             var headers = new List<KeyValuePair<string, string>>(m_Headers);
-            byte[] body = uploadHandler?.data;
-            string contentType = uploadHandler?.contentType;
-            Task.Run(() => Run(requestUrl, requestMethod, headers, body, contentType, token));
+            Task.Run(() => Run(requestUrl, requestMethod, headers, token));
             return m_Operation;
         }
 
@@ -304,7 +229,7 @@ namespace UnityEngine.Networking
             public byte[] body;
         }
 
-        private async Task Run(string requestUrl, string requestMethod, List<KeyValuePair<string, string>> headers, byte[] body, string contentType, CancellationToken token)
+        private async Task Run(string requestUrl, string requestMethod, List<KeyValuePair<string, string>> headers, CancellationToken token)
         {
             Outcome outcome;
             try
@@ -316,7 +241,7 @@ namespace UnityEngine.Networking
                 }
                 else
                 {
-                    outcome = await SendHttp(requestUrl, requestMethod, headers, body, contentType, token).ConfigureAwait(false);
+                    outcome = await SendHttp(requestUrl, requestMethod, headers, token).ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException)
@@ -348,7 +273,6 @@ namespace UnityEngine.Networking
         {
             if (outcome.body != null)
             {
-                downloadedBytes = (ulong)outcome.body.Length;
                 downloadHandler?.Receive(outcome.body);
             }
             error = outcome.error;
@@ -361,18 +285,10 @@ namespace UnityEngine.Networking
             m_Operation.InvokeCompletionEvent();
         }
 
-        private async Task<Outcome> SendHttp(string requestUrl, string requestMethod, List<KeyValuePair<string, string>> headers, byte[] body, string contentType, CancellationToken token)
+        private async Task<Outcome> SendHttp(string requestUrl, string requestMethod, List<KeyValuePair<string, string>> headers, CancellationToken token)
         {
             using (var request = new HttpRequestMessage(new HttpMethod(string.IsNullOrEmpty(requestMethod) ? kHttpVerbGET : requestMethod), new Uri(requestUrl, UriKind.Absolute)))
             {
-                if (body != null)
-                {
-                    request.Content = new ByteArrayContent(body);
-                    if (!string.IsNullOrEmpty(contentType))
-                    {
-                        request.Content.Headers.TryAddWithoutValidation("Content-Type", contentType);
-                    }
-                }
                 foreach (var header in headers)
                 {
                     if (!request.Headers.TryAddWithoutValidation(header.Key, header.Value))
@@ -384,19 +300,6 @@ namespace UnityEngine.Networking
                 }
                 using (HttpResponseMessage response = await s_Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false))
                 {
-                    var responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var header in response.Headers)
-                    {
-                        responseHeaders[header.Key] = string.Join(", ", header.Value);
-                    }
-                    foreach (var header in response.Content.Headers)
-                    {
-                        responseHeaders[header.Key] = string.Join(", ", header.Value);
-                    }
-                    lock (m_Lock)
-                    {
-                        m_ResponseHeaders = responseHeaders;
-                    }
                     int status = (int)response.StatusCode;
                     Interlocked.Exchange(ref m_ResponseCode, status);
                     byte[] data = await response.Content.ReadAsByteArrayAsync(token).ConfigureAwait(false);
