@@ -23,7 +23,7 @@ namespace Valsafen
 
         /// <summary>The model's address: a URL, a file path or a streaming-assets path.</summary>
         public string modelAddress;
-        /// <summary>The hash the model file was written for; empty skips the check.</summary>
+        /// <summary>The hash the model file was written for; a file written without a stored key is not checked.</summary>
         public string hashCode;
         public Material material;
         public Material transparentMaterial;
