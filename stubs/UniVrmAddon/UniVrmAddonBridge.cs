@@ -42,7 +42,7 @@ namespace UniVrmAddon
 
         public IUniVrmAnimationBridge CreateAnimationBridge(VrmInstance vrmInstance, MonoBehaviour owner)
         {
-            return new VrmaAnimationBridge(vrmInstance);
+            return new VrmaAnimationBridge(vrmInstance, owner);
         }
 
         public IUniVrmConstraintBridge CreateConstraintBridge(VrmInstance vrmInstance, MonoBehaviour owner)

@@ -39,13 +39,13 @@ namespace Valsafen.GLTFast
                     switch (channel.TargetNodePath)
                     {
                         case PropertyPath.translation:
-                            AddVectorCurves(clip, path, "localPosition", channel.GetTranslationSampler(), v => new Vector3(-v.X, v.Y, v.Z));
+                            AddVectorCurves(clip, path, "localPosition", channel.GetTranslationSampler(), Mirror);
                             break;
                         case PropertyPath.scale:
                             AddVectorCurves(clip, path, "localScale", channel.GetScaleSampler(), v => v);
                             break;
                         case PropertyPath.rotation:
-                            AddRotationCurves(clip, path, channel.GetRotationSampler());
+                            AddRotationCurves(clip, path, channel.GetRotationSampler(), Mirror);
                             break;
                         case PropertyPath.weights:
                             AddWeightCurves(clip, path, node, channel.GetMorphSampler());
@@ -57,7 +57,11 @@ namespace Valsafen.GLTFast
             return clips;
         }
 
-        static void AddVectorCurves(AnimationClip clip, string path, string property, IAnimationSampler<Vector3> sampler, Func<Vector3, Vector3> convert)
+        internal static Vector3 Mirror(Vector3 v) => new Vector3(-v.X, v.Y, v.Z);
+
+        internal static Quaternion Mirror(Quaternion q) => new Quaternion(q.X, -q.Y, -q.Z, q.W);
+
+        internal static void AddVectorCurves(AnimationClip clip, string path, string property, IAnimationSampler<Vector3> sampler, Func<Vector3, Vector3> convert)
         {
             var components = new Func<Vector3, float>[] { v => v.X, v => v.Y, v => v.Z };
             string[] suffixes = { ".x", ".y", ".z" };
@@ -71,9 +75,8 @@ namespace Valsafen.GLTFast
             }
         }
 
-        static void AddRotationCurves(AnimationClip clip, string path, IAnimationSampler<Quaternion> sampler)
+        internal static void AddRotationCurves(AnimationClip clip, string path, IAnimationSampler<Quaternion> sampler, Func<Quaternion, Quaternion> convert)
         {
-            Func<Quaternion, Quaternion> convert = q => new Quaternion(q.X, -q.Y, -q.Z, q.W);
             var components = new Func<Quaternion, float>[] { q => q.X, q => q.Y, q => q.Z, q => q.W };
             string[] properties = { "localRotation.x", "localRotation.y", "localRotation.z", "localRotation.w" };
             (float, Quaternion)[] linear = null;

@@ -325,36 +325,49 @@ namespace Valsafen.Tests
         [Fact]
         public void VrmaController_LoadsAndPlaysAVrmaThroughTheBridge()
         {
-            byte[] vrma = B.Pack(B.BuildPlain(), json =>
-            {
-                json["extensionsUsed"] = new JsonArray("VRMC_vrm_animation");
-                json["extensions"] = new JsonObject
-                {
-                    ["VRMC_vrm_animation"] = new JsonObject
-                    {
-                        ["specVersion"] = "1.0",
-                        ["humanoid"] = new JsonObject { ["humanBones"] = new JsonObject { ["hips"] = new JsonObject { ["node"] = B.Hips } } },
-                    }
-                };
-            });
             var player = Add<VrmaController>();
             player.Initialize(model.Vrm);
+            Transform hips = model.Node(B.Hips), arm = model.Node(B.LeftUpperArm);
+            Vector3 hipsRest = hips.localPosition;
+            Quaternion armRest = arm.localRotation;
 
-            Assert.True(EngineRun.Await(player.LoadFromBytesAsync(vrma)));
+            Assert.True(EngineRun.Await(player.LoadFromBytesAsync(B.BuildVrma())));
             Assert.True(player.IsUsingUniVrm);
-            Assert.True(player.IsLoaded);
-            Near(1f, player.Duration);
+            Near(0.8f, player.Duration);
+            player.Loop = false;
             player.Play();
-            Assert.True(player.IsPlaying);
-            player.Pause();
-            Assert.False(player.IsPlaying);
-            player.Resume();
-            Assert.True(player.IsPlaying);
+            EngineHost.RunFrames(24);
 
-            // Bytes that are not a glTF binary are refused and unload the clip before.
+            // Halfway the hips have risen and the arm has turned part of the way; Pause holds it.
+            float rise = hips.localPosition.y - hipsRest.y, turn = Quaternion.Angle(armRest, arm.localRotation);
+            Assert.True(rise > 0.05f && rise < 0.15f, rise.ToString());
+            Assert.True(turn > 20f && turn < 70f, turn.ToString());
+            player.Pause();
+            Vector3 held = hips.localPosition;
+            EngineHost.RunFrames(10);
+            Near(held, hips.localPosition);
+
+            // Resumed past the end: the last keys relative to the VRMA's rest, on the avatar's rest,
+            // mirrored on X; without Loop the pose stays there.
+            player.Resume();
+            EngineHost.RunFrames(40);
+            Near(hipsRest + new Vector3(-0.1f, 0.2f, 0f), hips.localPosition);
+            Near(armRest * Quaternion.Euler(0f, 0f, -90f), arm.localRotation);
+
+            // Stop ends playback.
+            player.Loop = true;
+            player.Play();
+            EngineHost.RunFrames(6);
+            player.Stop();
+            held = hips.localPosition;
+            EngineHost.RunFrames(10);
+            Near(held, hips.localPosition);
+
+            // Bytes that are not a glTF binary, or a glTF without VRMC_vrm_animation, are refused
+            // and unload the clip before.
             Assert.False(EngineRun.Await(player.LoadFromBytesAsync(new byte[] { 1, 2, 3, 4 })));
             Assert.False(player.IsLoaded);
-            Assert.False(player.IsPlaying);
+            Assert.False(EngineRun.Await(player.LoadFromBytesAsync(B.BuildPlain())));
         }
     }
 }

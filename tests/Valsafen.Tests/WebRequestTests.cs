@@ -34,9 +34,9 @@ namespace Valsafen.Tests
             return new LocalHttpServer(StringTable.Text623(), StringTable.Text624());
         }
 
-        private static T Await<T>(Task<T> task)
+        private static T Await<T>(Task<T> task, int maxFrames = 30000)
         {
-            return EngineRun.Await(task, 30000);
+            return EngineRun.Await(task, maxFrames);
         }
 
         // The request StreamingAssetsLoader.DownloadRangeFromRequest sends.
@@ -276,7 +276,9 @@ namespace Valsafen.Tests
                 var controller = gameObject.AddComponent<VrmaController>();
                 controller.Initialize(new VrmInstance(new VrmGltfParser.VrmData(), new Transform[0]));
 
-                bool loaded = Await(controller.LoadFromUrlAsync(url));
+                // VrmaController polls its request once a frame, so frames run without waiting:
+                // the budget covers a first request that waits for a thread-pool thread.
+                bool loaded = Await(controller.LoadFromUrlAsync(url), 3000000);
                 byte[] afterLoad = bridge.Animation.Loaded;
                 bool missing = Await(controller.LoadFromUrlAsync(server.BaseUrl + "missing.vrma"));
 

@@ -236,6 +236,37 @@ namespace Valsafen.Tests.Support
             };
         }
 
+        /// <summary>
+        /// A 0.8 s VRMA whose rest differs from the test VRM's: its hips (rest 0, 0.9, 0) move by
+        /// (0.1, 0.2, 0) and its left upper arm (rest turned 30 degrees about Y) turns 90 degrees
+        /// about Z from its rest. Its humanoid keys are the test VRM's.
+        /// </summary>
+        public static byte[] BuildVrma()
+        {
+            var model = ModelRoot.CreateModel();
+            Vector3 hipsRest = new Vector3(0f, 0.9f, 0f);
+            Quaternion armRest = Quaternion.CreateFromAxisAngle(Vector3.UnitY, MathF.PI / 6f);
+            var hips = model.UseScene("Scene").CreateNode("VrmaHips");
+            hips.LocalTransform = new SharpGLTF.Transforms.AffineTransform(null, null, hipsRest);
+            var arm = hips.CreateNode("VrmaArm");
+            arm.LocalTransform = new SharpGLTF.Transforms.AffineTransform(null, armRest, new Vector3(0.2f, 0.3f, 0f));
+            var animation = model.CreateAnimation("Vrma");
+            animation.CreateTranslationChannel(hips, new Dictionary<float, Vector3> { [0f] = hipsRest, [0.8f] = hipsRest + new Vector3(0.1f, 0.2f, 0f) });
+            animation.CreateRotationChannel(arm, new Dictionary<float, Quaternion>
+            {
+                [0f] = armRest, [0.8f] = armRest * Quaternion.CreateFromAxisAngle(Vector3.UnitZ, MathF.PI / 2f)
+            });
+            return Pack(model.WriteGLB().ToArray(), json =>
+            {
+                json["extensionsUsed"] = new JsonArray("VRMC_vrm_animation");
+                var humanBones = new JsonObject { [Nodes[Hips].bone] = new JsonObject { ["node"] = 0 }, [Nodes[LeftUpperArm].bone] = new JsonObject { ["node"] = 1 } };
+                json["extensions"] = new JsonObject
+                {
+                    ["VRMC_vrm_animation"] = new JsonObject { ["specVersion"] = "1.0", ["humanoid"] = new JsonObject { ["humanBones"] = humanBones } }
+                };
+            });
+        }
+
         /// <summary>Rewrites a GLB's JSON chunk through edit and packs it again with its BIN chunk.</summary>
         public static byte[] Pack(byte[] glb, Action<JsonObject> edit)
         {
