@@ -60,6 +60,9 @@ namespace UniVrmAddon
 
         public bool IsLoaded => clip != null;
 
+        // The loaded clip's state on the owner's Animation, or null.
+        private AnimationState State => clip != null ? animation[StateName] : null;
+
         public float GetDuration()
         {
             return clip != null ? clip.length : 0f;
@@ -119,7 +122,7 @@ namespace UniVrmAddon
         public void Stop()
         {
             paused = false;
-            AnimationState state = clip != null ? animation[StateName] : null;
+            AnimationState state = State;
             if (state != null)
             {
                 state.enabled = false;
@@ -170,7 +173,7 @@ namespace UniVrmAddon
 
         private void ApplySettings()
         {
-            AnimationState state = clip != null ? animation[StateName] : null;
+            AnimationState state = State;
             if (state != null)
             {
                 state.wrapMode = loop ? WrapMode.Loop : WrapMode.Once;
