@@ -31,6 +31,8 @@ public class InstancedMeshRenderer : MonoBehaviour
         }
 
         this.instances = instances;
+        // The new groups hold local matrices, so the next Update recomputes them.
+        this.previousTransformation = Matrix4x4.identity;
         this.matrices = new List<List<Matrix4x4>>(instances.Length / 511 + 1);
         this.mesh = mesh;
         this.material = material;
@@ -54,7 +56,7 @@ public class InstancedMeshRenderer : MonoBehaviour
             this.instanceGroups.Add(copy);
         }
 
-        this.renderParams = new RenderParams();
+        this.renderParams = new RenderParams(this.material);
         this.renderParams.material = this.material;
         if (!materialFlags.lightProbeUsage)
         {
@@ -93,7 +95,7 @@ public class InstancedMeshRenderer : MonoBehaviour
         foreach (var instanceGroup in this.instanceGroups)
         {
             // Submesh 0 only.
-            Graphics.DrawMeshInstanced(this.mesh, 0, this.material, instanceGroup);
+            Graphics.RenderMeshInstanced(this.renderParams, this.mesh, 0, instanceGroup);
         }
     }
 }

@@ -549,16 +549,16 @@ namespace ModelFormat
 					{
 						for (int a = 0; a < num_uvs; ++a)
 						{
-							uvs[a].Add(uvOffsetsX[a] + (uvpos[a] + 0.5f) / ((1 << plane_xsize) - 1));
-							uvs[a].Add(uvOffsetsY[a] + (uvpos2[a] + 0.5f) / ((1 << plane_ysize) - 1));
+							uvs[a].Add(uvOffsetsX[a] + (uvpos[a] + 0.5f) / (1 << plane_xsize));
+							uvs[a].Add(uvOffsetsY[a] + (uvpos2[a] + 0.5f) / (1 << plane_ysize));
 						}
 					}
 					else
 					{
 						for (int a = 0; a < num_uvs; ++a)
 						{
-							uvs[a].Add(uvOffsetX + (uvpos[a] + 0.5f) / ((1 << plane_xsize) - 1));
-							uvs[a].Add(uvOffsetY + (uvpos2[a] + 0.5f) / ((1 << plane_ysize) - 1));
+							uvs[a].Add(uvOffsetX + (uvpos[a] + 0.5f) / (1 << plane_xsize));
+							uvs[a].Add(uvOffsetY + (uvpos2[a] + 0.5f) / (1 << plane_ysize));
 						}
 					}
 				}

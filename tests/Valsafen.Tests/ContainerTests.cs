@@ -198,6 +198,22 @@ namespace Valsafen.Tests
             {
                 source.CleanUp();
             }
+
+            // A stream that gives at most 7 bytes a read is read on until the range is full.
+            var trickle = new Streaming.StreamDataSource(new TrickleStream(bytes));
+            Assert.Equal(bytes.Skip(100).Take(50), EngineRun.Await(() => trickle.DownloadRange(100, 50, CancellationToken.None)));
+        }
+
+        private sealed class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] bytes) : base(bytes)
+            {
+            }
+
+            public override System.Threading.Tasks.Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                return base.ReadAsync(buffer, offset, Math.Min(count, 7), cancellationToken);
+            }
         }
     }
 }

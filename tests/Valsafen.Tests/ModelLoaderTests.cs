@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using ModelFormat;
 using UnityEngine;
 using Valsafen.Tests.Support;
@@ -84,25 +85,40 @@ namespace Valsafen.Tests
             };
             byte[] bytes = MeshEncoder.Encode(input, 7, out int[] order);
 
-            MeshData mesh = ModelLoader.Load(bytes, default);
-
-            Assert.Equal(4, mesh.Vertices.Length);
-            Assert.Equal(4, mesh.BoneWeights.Count);
-            MeshPart shape = Assert.Single(mesh.BlendShapes);
-            Assert.Equal("smile", shape.Name);
-            for (int i = 0; i < 4; i++)
+            // Chunks may stand in any order: the mesh chunk behind the skin chunks decodes the same.
+            foreach (byte[] file in new[] { bytes, SkinChunksFirst(bytes) })
             {
-                int source = order[i];
-                AssertClose(input.Vertices[source], mesh.Vertices[i], 1e-3f);
-                BoneWeight expected = input.BoneWeights[source];
-                BoneWeight actual = mesh.BoneWeights[i];
-                Assert.Equal(new[] { expected.boneIndex0, expected.boneIndex1, expected.boneIndex2, expected.boneIndex3 },
-                    new[] { actual.boneIndex0, actual.boneIndex1, actual.boneIndex2, actual.boneIndex3 });
-                Assert.Equal(new[] { expected.weight0, expected.weight1, expected.weight2, expected.weight3 },
-                    new[] { actual.weight0, actual.weight1, actual.weight2, actual.weight3 }, new FloatNear(1e-4f));
-                AssertClose(input.BlendShapes[0].DeltaPositions[source], shape.Positions[i], 1e-4f);
-                AssertClose(input.BlendShapes[0].DeltaNormals[source], shape.Normals[i], 1e-6f);
+                MeshData mesh = ModelLoader.Load(file, default);
+
+                Assert.Equal(4, mesh.Vertices.Length);
+                Assert.Equal(4, mesh.BoneWeights.Count);
+                MeshPart shape = Assert.Single(mesh.BlendShapes);
+                Assert.Equal("smile", shape.Name);
+                for (int i = 0; i < 4; i++)
+                {
+                    int source = order[i];
+                    AssertClose(input.Vertices[source], mesh.Vertices[i], 1e-3f);
+                    BoneWeight expected = input.BoneWeights[source];
+                    BoneWeight actual = mesh.BoneWeights[i];
+                    Assert.Equal(new[] { expected.boneIndex0, expected.boneIndex1, expected.boneIndex2, expected.boneIndex3 },
+                        new[] { actual.boneIndex0, actual.boneIndex1, actual.boneIndex2, actual.boneIndex3 });
+                    Assert.Equal(new[] { expected.weight0, expected.weight1, expected.weight2, expected.weight3 },
+                        new[] { actual.weight0, actual.weight1, actual.weight2, actual.weight3 }, new FloatNear(1e-4f));
+                    AssertClose(input.BlendShapes[0].DeltaPositions[source], shape.Positions[i], 1e-4f);
+                    AssertClose(input.BlendShapes[0].DeltaNormals[source], shape.Normals[i], 1e-6f);
+                }
             }
+        }
+
+        /// <summary>
+        /// The file with its mesh chunk moved behind the two skin chunks; the morph chunk stays last.
+        /// </summary>
+        private static byte[] SkinChunksFirst(byte[] file)
+        {
+            int Size(int at) => (file[at] << 24) | (file[at + 1] << 16) | (file[at + 2] << 8) | file[at + 3];
+            int mesh = 8, skin = mesh + Size(mesh), morph = skin + Size(skin) + Size(skin + Size(skin));
+            return file.Take(mesh).Concat(file.Skip(skin).Take(morph - skin)).Concat(file.Skip(mesh).Take(skin - mesh))
+                .Concat(file.Skip(morph)).ToArray();
         }
 
         private static void AssertClose(Vector3 expected, Vector3 actual, float tolerance)

@@ -234,16 +234,23 @@ namespace Valsafen.Tests
             loaded.Controller.transform.position = new Vector3(3f, -1f, 2f);
             loaded.Controller.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
 
-            for (int frame = 0; frame < 2; frame++)
+            for (int frame = 0; frame < 3; frame++)
             {
+                if (frame == 2)
+                {
+                    // Instances set anew at an unchanged transform, with light probes turned off.
+                    instances = Instances(5).Select(m => Matrix4x4.Translate(new Vector3(0f, 4f, 0f)) * m).ToArray();
+                    instanced.SetInstances(instanced.mesh, instanced.material, instances, new MaterialFlags { lightProbeUsage = false });
+                }
                 EngineHost.RunFrame();
                 Graphics.DrawRecord[] draws;
                 lock (Graphics.Recorded)
                 {
                     draws = Graphics.Recorded.Where(d => d.mesh == instanced.mesh).ToArray();
                 }
-                Assert.Equal(new[] { 511, 89 }, draws.Select(d => d.matrices.Length));
+                Assert.Equal(frame < 2 ? new[] { 511, 89 } : new[] { 5 }, draws.Select(d => d.matrices.Length));
                 Assert.All(draws, d => Assert.Same(instanced.material, d.material));
+                Assert.All(draws, d => Assert.Equal(frame < 2 ? UnityEngine.Rendering.LightProbeUsage.BlendProbes : UnityEngine.Rendering.LightProbeUsage.Off, d.lightProbeUsage));
                 Matrix4x4[] drawn = draws.SelectMany(d => d.matrices).ToArray();
                 Matrix4x4 toWorld = instanced.transform.localToWorldMatrix;
                 for (int i = 0; i < instances.Length; i += 37)

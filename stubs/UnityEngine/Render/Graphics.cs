@@ -8,6 +8,15 @@ namespace UnityEngine
 {
     public struct RenderParams
     {
+        /// <summary>
+        /// Unity's defaults for a material: light probes blended.
+        /// </summary>
+        public RenderParams(Material material)
+        {
+            this.material = material;
+            this.lightProbeUsage = LightProbeUsage.BlendProbes;
+        }
+
         public Material material { get; set; }
 
         public LightProbeUsage lightProbeUsage { get; set; }
@@ -16,7 +25,8 @@ namespace UnityEngine
     public static class Graphics
     {
         /// <summary>
-        /// One draw call: the mesh, sub-mesh and material asked for, and one matrix per instance.
+        /// One draw call: the mesh, sub-mesh and material asked for, one matrix per instance, and
+        /// whether light probes light it.
         /// </summary>
         public sealed class DrawRecord
         {
@@ -25,6 +35,7 @@ namespace UnityEngine
             public int subMeshIndex;
             public Matrix4x4[] matrices;
             public int layer;
+            public LightProbeUsage lightProbeUsage;
         }
 
         private const int MaxInstances = 1023;
@@ -63,14 +74,14 @@ namespace UnityEngine
             Record(mesh, submeshIndex, material, copy, 0);
         }
 
-        public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, List<Matrix4x4> matrices)
+        public static void RenderMeshInstanced(in RenderParams rparams, Mesh mesh, int submeshIndex, List<Matrix4x4> instanceData)
         {
-            if (matrices == null)
+            if (instanceData == null)
             {
-                throw new ArgumentNullException(nameof(matrices));
+                throw new ArgumentNullException(nameof(instanceData));
             }
-            CheckInstanced(mesh, material, matrices.Count, matrices.Count);
-            Record(mesh, submeshIndex, material, matrices.ToArray(), 0);
+            CheckInstanced(mesh, rparams.material, instanceData.Count, instanceData.Count);
+            Record(mesh, submeshIndex, rparams.material, instanceData.ToArray(), 0, rparams.lightProbeUsage);
         }
 
         /// <summary>
@@ -96,7 +107,7 @@ namespace UnityEngine
             }
         }
 
-        private static void Record(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int layer)
+        private static void Record(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int layer, LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes)
         {
             if (submeshIndex < 0 || submeshIndex >= mesh.subMeshCount)
             {
@@ -104,7 +115,7 @@ namespace UnityEngine
             }
             lock (Recorded)
             {
-                Recorded.Add(new DrawRecord { mesh = mesh, material = material, subMeshIndex = submeshIndex, matrices = matrices, layer = layer });
+                Recorded.Add(new DrawRecord { mesh = mesh, material = material, subMeshIndex = submeshIndex, matrices = matrices, layer = layer, lightProbeUsage = lightProbeUsage });
             }
         }
     }

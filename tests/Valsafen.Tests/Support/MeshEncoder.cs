@@ -252,7 +252,7 @@ namespace Valsafen.Tests.Support
                     for (int c = 0; c < uvCount; c++)
                     {
                         Vector2 uv = mesh.Uvs[c][order[v]];
-                        float d = (1 << planeBits) - 1;
+                        float d = 1 << planeBits;
                         int nx = Math.Max(0, (int)Math.Round((uv.x - uvOffX[c]) * d - 0.5f));
                         int ny = Math.Max(0, (int)Math.Round((uv.y - uvOffY[c]) * d - 0.5f));
                         WriteUvDelta(w, ref uvPos[c], nx, kind);
