@@ -26,6 +26,7 @@ namespace Valsafen
         private IUniVrmExpressionBridge _bridge;
 
         private Transform cachedGeometryRoot;
+        private SkinnedMeshRenderer[] givenSkinnedMeshRenderers;
         private Dictionary<int, Material> cachedMaterials;
         private Dictionary<int, Color> cachedBaseColors;
         private Dictionary<int, Color> cachedEmissionColors;
@@ -59,6 +60,7 @@ namespace Valsafen
             expressionPresets = new Dictionary<string, VrmGltfParser.VrmExpressionPreset>();
             fallbackSkinnedMeshRenderers = new List<SkinnedMeshRenderer>();
             expressionSmrCache = new Dictionary<int, SkinnedMeshRenderer>();
+            _useUniVrmBridge = false;
 
             // The collections are created before this early return, so later calls on a non-VRM
             // instance find empty tables instead of null.
@@ -121,8 +123,8 @@ namespace Valsafen
 
         public void Initialize(VrmInstance vrmInstance, SkinnedMeshRenderer[] skinnedMeshRenderers)
         {
-            // The renderer array is ignored. Passing a null root leaves the fallback renderer and
-            // material caches empty.
+            // With a null root, the fallback renderer and material caches are built from this array.
+            givenSkinnedMeshRenderers = skinnedMeshRenderers;
             Initialize(vrmInstance, (Transform)null);
         }
 
@@ -274,10 +276,10 @@ namespace Valsafen
                     expressionPresets[key] = custom;
                 }
             }
-            // When no geometry root was given, only the SMR cache is rebuilt, and morphs rely on
-            // it alone.
+            // When neither a geometry root nor renderers were given, only the SMR cache is rebuilt,
+            // and morphs rely on it alone.
             EnsureExpressionSmrCache(expressions);
-            if (cachedGeometryRoot != null)
+            if (cachedGeometryRoot != null || givenSkinnedMeshRenderers != null)
             {
                 CacheRenderers(cachedGeometryRoot);
             }
@@ -415,12 +417,12 @@ namespace Valsafen
         {
             // BlendShape を持つ SkinnedMeshRenderer のみ。
             fallbackSkinnedMeshRenderers = new List<SkinnedMeshRenderer>();
-            if (root == null)
+            if (root == null && givenSkinnedMeshRenderers == null)
             {
                 return;
             }
 
-            var renderers = root.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            var renderers = root != null ? root.GetComponentsInChildren<SkinnedMeshRenderer>(true) : givenSkinnedMeshRenderers;
             foreach (var r in renderers)
             {
                 if (r != null && r.sharedMesh != null && r.sharedMesh.blendShapeCount > 0)
@@ -609,12 +611,12 @@ namespace Valsafen
             cachedUvScales = new Dictionary<int, Vector2>();
             cachedUvOffsets = new Dictionary<int, Vector2>();
 
-            if (root == null)
+            if (root == null && givenSkinnedMeshRenderers == null)
             {
                 return;
             }
 
-            Renderer[] renderers = root.GetComponentsInChildren<Renderer>(true);
+            Renderer[] renderers = root != null ? root.GetComponentsInChildren<Renderer>(true) : givenSkinnedMeshRenderers;
             HashSet<Material> processedMats = new HashSet<Material>();
 
             foreach (Renderer r in renderers)

@@ -43,6 +43,9 @@ namespace Valsafen
             // Cleared before the null check so GetBoneMapping returns an empty map, not a stale
             // one, when initialization is rejected.
             boneMapping = new Dictionary<HumanBodyBones, Transform>();
+            // An earlier bridge's avatar belongs to that bridge, so it is dropped, not destroyed.
+            if (isUsingUniVrm) avatar = null;
+            isUsingUniVrm = false;
 
             if (this.vrmInstance == null || !this.vrmInstance.IsVrm)
             {
@@ -60,6 +63,7 @@ namespace Valsafen
                 isUsingUniVrm = true;
                 animator = univrmBridge.Animator;
                 avatar = univrmBridge.Avatar;
+                BuildBoneMappingManual();
                 IsInitialized = true;
                 return;
             }
@@ -77,8 +81,10 @@ namespace Valsafen
         public void InitializeFromSkeleton(Transform root)
         {
             // This path never consults the UniVRM bridge, so it works on a bare skeleton with no
-            // VRM metadata.
+            // VRM metadata. An earlier bridge's avatar belongs to that bridge and is dropped.
             boneMapping = new Dictionary<HumanBodyBones, Transform>();
+            if (isUsingUniVrm) avatar = null;
+            isUsingUniVrm = false;
             
             var allTransforms = root.GetComponentsInChildren<Transform>(true);
             var nameMap = new Dictionary<string, Transform>();
@@ -130,9 +136,9 @@ namespace Valsafen
 
             // Find root transform (ancestor of Hips)
             var rootTransform = hipsBone;
-            // The skeleton must start at the topmost ancestor, so the avatar is built on the scene
-            // root above the hips, not on this component's GameObject.
-            while (rootTransform.parent != null)
+            // The skeleton starts at this component's GameObject, where the animator goes, when it
+            // is an ancestor of the hips; otherwise at the topmost ancestor.
+            while (rootTransform.parent != null && rootTransform != transform)
             {
                 rootTransform = rootTransform.parent;
             }
@@ -194,8 +200,8 @@ namespace Valsafen
             {
                 animator = gameObject.AddComponent<Animator>();
             }
-            // The animator goes on this component's GameObject, which may differ from the root the
-            // avatar was built on.
+            // The animator goes on this component's GameObject, the root the avatar was built on
+            // when the hips lie under it.
             animator.avatar = avatar;
 
             return true;
@@ -262,7 +268,7 @@ namespace Valsafen
                 // LastBone is a count marker, not a bone, and GetHumanBone would reject it.
                 if (bone == HumanBodyBones.LastBone) continue;
 
-                var transform = vrmInstance.GetHumanBone(bone);
+                var transform = isUsingUniVrm ? univrmBridge.GetBone(bone) : vrmInstance.GetHumanBone(bone);
                 if (transform != null)
                 {
                     boneMapping[bone] = transform;
@@ -403,36 +409,36 @@ namespace Valsafen
                 HumanBodyBones.RightEye => StringTable.Text496(),
                 HumanBodyBones.Jaw => StringTable.Text497(),
                 // Fingers
-                HumanBodyBones.LeftThumbProximal => "LeftThumbProximal",
-                HumanBodyBones.LeftThumbIntermediate => "LeftThumbIntermediate",
-                HumanBodyBones.LeftThumbDistal => "LeftThumbDistal",
-                HumanBodyBones.LeftIndexProximal => "LeftIndexProximal",
-                HumanBodyBones.LeftIndexIntermediate => "LeftIndexIntermediate",
-                HumanBodyBones.LeftIndexDistal => "LeftIndexDistal",
-                HumanBodyBones.LeftMiddleProximal => "LeftMiddleProximal",
-                HumanBodyBones.LeftMiddleIntermediate => "LeftMiddleIntermediate",
-                HumanBodyBones.LeftMiddleDistal => "LeftMiddleDistal",
-                HumanBodyBones.LeftRingProximal => "LeftRingProximal",
-                HumanBodyBones.LeftRingIntermediate => "LeftRingIntermediate",
-                HumanBodyBones.LeftRingDistal => "LeftRingDistal",
-                HumanBodyBones.LeftLittleProximal => "LeftLittleProximal",
-                HumanBodyBones.LeftLittleIntermediate => "LeftLittleIntermediate",
-                HumanBodyBones.LeftLittleDistal => "LeftLittleDistal",
-                HumanBodyBones.RightThumbProximal => "RightThumbProximal",
-                HumanBodyBones.RightThumbIntermediate => "RightThumbIntermediate",
-                HumanBodyBones.RightThumbDistal => "RightThumbDistal",
-                HumanBodyBones.RightIndexProximal => "RightIndexProximal",
-                HumanBodyBones.RightIndexIntermediate => "RightIndexIntermediate",
-                HumanBodyBones.RightIndexDistal => "RightIndexDistal",
-                HumanBodyBones.RightMiddleProximal => "RightMiddleProximal",
-                HumanBodyBones.RightMiddleIntermediate => "RightMiddleIntermediate",
-                HumanBodyBones.RightMiddleDistal => "RightMiddleDistal",
-                HumanBodyBones.RightRingProximal => "RightRingProximal",
-                HumanBodyBones.RightRingIntermediate => "RightRingIntermediate",
-                HumanBodyBones.RightRingDistal => "RightRingDistal",
-                HumanBodyBones.RightLittleProximal => "RightLittleProximal",
-                HumanBodyBones.RightLittleIntermediate => "RightLittleIntermediate",
-                HumanBodyBones.RightLittleDistal => "RightLittleDistal",
+                HumanBodyBones.LeftThumbProximal => "Left Thumb Proximal",
+                HumanBodyBones.LeftThumbIntermediate => "Left Thumb Intermediate",
+                HumanBodyBones.LeftThumbDistal => "Left Thumb Distal",
+                HumanBodyBones.LeftIndexProximal => "Left Index Proximal",
+                HumanBodyBones.LeftIndexIntermediate => "Left Index Intermediate",
+                HumanBodyBones.LeftIndexDistal => "Left Index Distal",
+                HumanBodyBones.LeftMiddleProximal => "Left Middle Proximal",
+                HumanBodyBones.LeftMiddleIntermediate => "Left Middle Intermediate",
+                HumanBodyBones.LeftMiddleDistal => "Left Middle Distal",
+                HumanBodyBones.LeftRingProximal => "Left Ring Proximal",
+                HumanBodyBones.LeftRingIntermediate => "Left Ring Intermediate",
+                HumanBodyBones.LeftRingDistal => "Left Ring Distal",
+                HumanBodyBones.LeftLittleProximal => "Left Little Proximal",
+                HumanBodyBones.LeftLittleIntermediate => "Left Little Intermediate",
+                HumanBodyBones.LeftLittleDistal => "Left Little Distal",
+                HumanBodyBones.RightThumbProximal => "Right Thumb Proximal",
+                HumanBodyBones.RightThumbIntermediate => "Right Thumb Intermediate",
+                HumanBodyBones.RightThumbDistal => "Right Thumb Distal",
+                HumanBodyBones.RightIndexProximal => "Right Index Proximal",
+                HumanBodyBones.RightIndexIntermediate => "Right Index Intermediate",
+                HumanBodyBones.RightIndexDistal => "Right Index Distal",
+                HumanBodyBones.RightMiddleProximal => "Right Middle Proximal",
+                HumanBodyBones.RightMiddleIntermediate => "Right Middle Intermediate",
+                HumanBodyBones.RightMiddleDistal => "Right Middle Distal",
+                HumanBodyBones.RightRingProximal => "Right Ring Proximal",
+                HumanBodyBones.RightRingIntermediate => "Right Ring Intermediate",
+                HumanBodyBones.RightRingDistal => "Right Ring Distal",
+                HumanBodyBones.RightLittleProximal => "Right Little Proximal",
+                HumanBodyBones.RightLittleIntermediate => "Right Little Intermediate",
+                HumanBodyBones.RightLittleDistal => "Right Little Distal",
                 _ => null
             };
         }

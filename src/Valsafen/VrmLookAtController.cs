@@ -60,6 +60,7 @@ namespace Valsafen
                 return;
             }
 
+            isUsingUniVrm = false;
             // Try to use UniVRM if available
             univrmBridge = UniVrmBridgeRegistry.CreateLookAtBridge(this.vrmInstance, this);
             
@@ -147,8 +148,7 @@ namespace Valsafen
         /// </summary>
         public void LookAtDirection(Vector3 worldDirection)
         {
-            // Unlike LookAt, this never goes through the bridge, so with UniVRM it only affects
-            // eyes that were never set up.
+            // With UniVRM the angles go to the bridge through SetYawPitch.
             if (!IsInitialized || headBone == null)
             {
                 return;
@@ -161,7 +161,7 @@ namespace Valsafen
             float yaw = Mathf.Atan2(localDirection.x, localDirection.z) * Mathf.Rad2Deg;
             float pitch = Mathf.Atan2(localDirection.y, new Vector2(localDirection.x, localDirection.z).magnitude) * Mathf.Rad2Deg;
 
-            ApplyLookAt(yaw, pitch);
+            SetYawPitch(yaw, pitch);
         }
 
         /// <summary>

@@ -94,12 +94,13 @@ namespace Valsafen
         /// <param name="vrmInstance">VRM instance containing SpringBone data</param>
         public void Initialize(VrmInstance vrmInstance)
         {
-            // Each call starts with fresh empty lists, so a failed or repeated Initialize never
-            // leaves chains from an earlier model behind.
+            // Each call starts with fresh empty lists and without the bridge, so a failed or
+            // repeated Initialize never leaves chains or bridge use from an earlier model behind.
             this.vrmInstance = vrmInstance;
             springBoneChains = new List<SpringChain>();
             colliders = new List<SpringCollider>();
             colliderGroups = new List<ColliderGroup>();
+            usingUniVrm = false;
             
             // A null or non-VRM instance leaves IsInitialized false, and LateUpdate then does
             // nothing.

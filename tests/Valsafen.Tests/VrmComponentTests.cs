@@ -30,6 +30,37 @@ namespace Valsafen.Tests
         public void Dispose()
         {
             model.Dispose();
+            UniVrmBridgeRegistry.Register(new UniVrmAddonBridge());
+        }
+
+        /// <summary>
+        /// An add-on whose expression, spring-bone and look-at bridges initialise while Ready is
+        /// set; they do nothing.
+        /// </summary>
+        private sealed class ReadyBridge : IUniVrmBridge, IUniVrmExpressionBridge, IUniVrmSpringBoneBridge, IUniVrmLookAtBridge
+        {
+            public bool Ready = true;
+            public bool IsAvailable => true;
+            public bool IsInitialized => Ready;
+            public IUniVrmLookAtBridge CreateLookAtBridge(VrmInstance vrmInstance, MonoBehaviour owner) => this;
+            public IUniVrmExpressionBridge CreateExpressionBridge(VrmInstance vrmInstance, MonoBehaviour owner) => this;
+            public IUniVrmSpringBoneBridge CreateSpringBoneBridge(VrmInstance vrmInstance, MonoBehaviour owner) => this;
+            public IUniVrmHumanoidBridge CreateHumanoidBridge(VrmInstance vrmInstance, MonoBehaviour owner) => null;
+            public IUniVrmAnimationBridge CreateAnimationBridge(VrmInstance vrmInstance, MonoBehaviour owner) => null;
+            public IUniVrmConstraintBridge CreateConstraintBridge(VrmInstance vrmInstance, MonoBehaviour owner) => null;
+            public void SetControlRigEnabled(bool enabled, MonoBehaviour owner) { }
+            public Transform LookAtTarget { set { } }
+            public void SetYawPitch(float yawDeg, float pitchDeg) { }
+            public void ResetLookAt() { }
+            public void SetExpression(string expressionName, float weight) { }
+            public float GetExpression(string expressionName) => 0f;
+            public void ResetAll() { }
+            public bool SetEnabled(bool enabled) => true;
+            public void Reset() { }
+            public void SetGravityPower(float gravityPower) { }
+            public void ApplyPhysicsMultipliers(float stiffnessMultiplier, float gravityMultiplier, float dragMultiplier, Vector3 externalForce) { }
+            public void RevertToOriginalPhysics() { }
+            public void LateUpdateOverride() { }
         }
 
         private T Add<T>() where T : Component => model.Controller.gameObject.AddComponent<T>();
@@ -102,6 +133,33 @@ namespace Valsafen.Tests
             Near(restColor, material.GetColor(StringTable.Text415()));
             Assert.Equal(Vector2.one, material.GetTextureScale(StringTable.Text162()));
             Assert.Equal(Vector2.zero, material.GetTextureOffset(StringTable.Text162()));
+        }
+
+        [Fact]
+        public void ExpressionController_GivenRenderers_DrivesTheirBlendShapesAndMaterials()
+        {
+            SkinnedMeshRenderer body = model.Node(B.Body).GetComponent<SkinnedMeshRenderer>();
+            Material skin = body.sharedMaterial;
+            skin.name = VrmTestModel.MaterialName;
+            Color restColor = skin.GetColor(StringTable.Text415());
+            string happy = StringTable.Text396();
+
+            var expressions = Add<VrmExpressionController>();
+            expressions.Initialize(model.Vrm, new[] { body });
+            expressions.SetExpression(happy, 1f);
+            Near(100f, body.GetBlendShapeWeight(0));
+            Near(VrmTestModel.HappyColor, skin.GetColor(StringTable.Text415()));
+            expressions.SetExpression(happy, 0f);
+            Near(restColor, skin.GetColor(StringTable.Text415()));
+
+            // Started on the bridge, the fallback path also caches the given renderers' materials.
+            UniVrmBridgeRegistry.Register(new ReadyBridge());
+            var bridged = Add<VrmExpressionController>();
+            bridged.Initialize(model.Vrm, new[] { body });
+            Assert.True(bridged.IsUsingUniVrm);
+            bridged.UseFallbackPath();
+            bridged.SetExpression(happy, 0.5f);
+            Near(Color.Lerp(restColor, VrmTestModel.HappyColor, 0.5f), skin.GetColor(StringTable.Text415()));
         }
 
         [Fact]
@@ -191,6 +249,20 @@ namespace Valsafen.Tests
             Assert.Equal(bones.OrderBy(p => p.Key), mapper.GetBoneMapping().OrderBy(p => p.Key));
             Assert.True(mapper.CreateHumanoidAvatar());
             Assert.True(root.GetComponent<Animator>().isHuman);
+        }
+
+        [Fact]
+        public void HumanoidMapper_UnderAParent_BuildsTheAvatarOnItsOwnObject()
+        {
+            // The stage also holds another avatar's hips, ahead of this model.
+            GameObject stage = model.Make("Stage");
+            new GameObject(B.Nodes[B.Hips].name).transform.SetParent(stage.transform, false);
+            model.Controller.transform.SetParent(stage.transform, false);
+            var mapper = Add<VrmHumanoidMapper>();
+            mapper.Initialize(model.Vrm);
+
+            Assert.True(mapper.CreateHumanoidAvatar());
+            Assert.True(model.Controller.GetComponent<Animator>().isHuman);
         }
 
         /// <summary>The world direction an eye looks along as (yaw to the right, pitch up), in degrees.</summary>
@@ -286,6 +358,32 @@ namespace Valsafen.Tests
             Assert.Equal(rest, hair.localRotation);
             EngineHost.RunFrames(10);
             Assert.Equal(rest, hair.localRotation);
+        }
+
+        [Fact]
+        public void Components_InitialisedAgainWithoutTheBridge_TakeTheirOwnPaths()
+        {
+            var bridge = new ReadyBridge();
+            UniVrmBridgeRegistry.Register(bridge);
+            var springs = Add<VrmSpringBoneController>();
+            var expressions = Add<VrmExpressionController>();
+            var lookAt = Add<VrmLookAtController>();
+            springs.Initialize(model.Vrm);
+            expressions.Initialize(model.Vrm, model.Model.GeometryTransform);
+            lookAt.Initialize(model.Vrm);
+            Assert.True(springs.IsUsingUniVrm && expressions.IsUsingUniVrm && lookAt.IsUsingUniVrm);
+
+            bridge.Ready = false;
+            springs.Initialize(model.Vrm);
+            expressions.Initialize(model.Vrm, model.Model.GeometryTransform);
+            lookAt.Initialize(model.Vrm);
+            Assert.False(springs.IsUsingUniVrm || expressions.IsUsingUniVrm || lookAt.IsUsingUniVrm);
+
+            // The newly parsed chains simulate: the hair swings under gravity.
+            Transform hair = model.Node(B.Hair);
+            Quaternion rest = hair.localRotation;
+            EngineHost.RunFrames(30);
+            Assert.True(Quaternion.Angle(rest, hair.localRotation) > 1f);
         }
 
         [Fact]
