@@ -181,7 +181,11 @@ namespace Valsafen
                 hasTranslationDoF = false
             };
 
-            // Build Avatar
+            // Build Avatar; one built by an earlier call is released before it is replaced.
+            if (avatar != null)
+            {
+                UnityEngine.Object.Destroy(avatar);
+            }
             avatar = AvatarBuilder.BuildHumanAvatar(rootTransform.gameObject, description);
             // BuildHumanAvatar returns an avatar object even on failure, so the name is set before
             // the validity check.
