@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using App.Materials;
 using Strings;
 using UnityEngine;
@@ -12,8 +13,8 @@ using Xunit;
 namespace Valsafen.Tests
 {
     /// <summary>
-    /// Opening a model file and reading its container: the header, the entry table and the
-    /// configuration that becomes the StreamedNode tree.
+    /// Opening a model file and reading its container: the header, the entry table, the
+    /// configuration that becomes the StreamedNode tree, and the shared loader behind its views.
     /// </summary>
     public class ContainerTests : IDisposable
     {
@@ -42,8 +43,9 @@ namespace Valsafen.Tests
 
         /// <summary>
         /// Root with two nodes, each with two LODs of one material; one texture with one level.
+        /// Without the second triangle count, each node's second LOD fails to build.
         /// </summary>
-        private static byte[] TwoNodeContainer(string version)
+        private static byte[] TwoNodeContainer(string version, bool secondLodCounted = true)
         {
             var writer = new ContainerWriter();
             var meshes = new Dictionary<string, object>();
@@ -65,7 +67,7 @@ namespace Valsafen.Tests
                     boundingBox = ContainerWriter.Box(node, 0f, 0f, node + 1f, 1f, 1f),
                     geometry = new[] { MeshName(node, 0), MeshName(node, 1) },
                     material = new[] { "mat0", "mat0" },
-                    triangleCounts = new[] { 40 + node, 10 + node },
+                    triangleCounts = secondLodCounted ? new[] { 40 + node, 10 + node } : new[] { 40 + node },
                 });
             }
             string texture = "tex0" + StringTable.Text261();
@@ -167,6 +169,42 @@ namespace Valsafen.Tests
                     Assert.Equal(0.25f, batch.Material.metalness);
                 }
             }
+        }
+
+        [Fact]
+        public void NodeWithAFailedLod_ChoosesABuiltLod_AndReportsTheFailedOneNotRenderable()
+        {
+            string path = TempFile(TwoNodeContainer(ContainerWriter.VersionFor(Hash), secondLodCounted: false));
+
+            StreamedNode child = Load(path).RootNode.children[0];
+
+            Assert.Null(child.LodLevels[1]);
+            Assert.Equal(0, child.SelectLodLevel());
+            Assert.True(child.IsLodRenderable(0));
+            Assert.False(child.IsLodRenderable(1));
+        }
+
+        private sealed class FailsOnceLoader : AsyncResourceLoader<string>
+        {
+            private int loads;
+
+            protected override async Task<string> LoadAsync(LoadRequest request, CancellationToken ct)
+            {
+                await Task.Yield();
+                return ++loads == 1 ? throw new IOException("missing") : "loaded";
+            }
+        }
+
+        [Fact]
+        public void ResourceLoader_LoadsAgainAfterAFailedLoad()
+        {
+            var loader = new FailsOnceLoader();
+
+            Assert.Null(EngineRun.Await(() => loader.GetAsync(null, CancellationToken.None)));
+            ReferenceHandle<string> handle = EngineRun.Await(() => loader.GetAsync(null, CancellationToken.None));
+
+            Assert.Equal("loaded", handle?.Value);
+            handle.Dispose();
         }
 
         [Theory]

@@ -125,6 +125,15 @@ namespace App.Materials
                 return new ReferenceHandle<T0>(this, _loadingTask.Result);
             }
 
+            // A failed load is observed and dropped once no caller waits on it, so a later request
+            // loads again.
+            if (_loadingTask != null && _loadingTask.IsCompleted && _waitingCount == 0)
+            {
+                _ = _loadingTask.Exception;
+                _loadingTask = null;
+                _loadCancellationTokenSource = null;
+            }
+
             UnityEngine.Debug.LogWarning("You are seeing this message because load was not successful ex) The file is not found");
             return null;
         }

@@ -269,7 +269,10 @@ namespace App.Materials
                 // runs without a frame-budget agent.
                 try
                 {
-                    budgetAgent = geometryTransform.gameObject.AddComponent<TimeBudgetPerFrameDeferAgent>();
+                    // An agent left on the transform by an earlier load is reused.
+                    budgetAgent = geometryTransform.GetComponent<TimeBudgetPerFrameDeferAgent>();
+                    if (budgetAgent == null)
+                        budgetAgent = geometryTransform.gameObject.AddComponent<TimeBudgetPerFrameDeferAgent>();
                 }
                 catch (Exception ex)
                 {
@@ -306,7 +309,11 @@ namespace App.Materials
                 return null;
             }
 
-            cancellationToken.ThrowIfCancellationRequested();
+            if (cancellationToken.IsCancellationRequested)
+            {
+                gltf.Dispose();
+                cancellationToken.ThrowIfCancellationRequested();
+            }
 
             // The Unity object can be destroyed while the import is awaited, so it is checked
             // again before nodes are instantiated under it.
@@ -613,11 +620,11 @@ namespace App.Materials
                         }
                         finally
                         {
-                            // The native copy is freed even when loading throws. Any exception
-                            // only leaves this texture null.
+                            // The native copy and the KTX texture are freed even when loading
+                            // throws. Any exception only leaves this texture null.
                             dataArray.Dispose();
+                            ktx.Dispose();
                         }
-                        ktx.Dispose();
                     }
                     catch (Exception)
                     {
@@ -841,7 +848,10 @@ namespace App.Materials
             // agent.
             try
             {
-                deferAgent = geometryTransform.gameObject.AddComponent<TimeBudgetPerFrameDeferAgent>();
+                // An agent left on the transform by an earlier load is reused.
+                deferAgent = geometryTransform.GetComponent<TimeBudgetPerFrameDeferAgent>();
+                if (deferAgent == null)
+                    deferAgent = geometryTransform.gameObject.AddComponent<TimeBudgetPerFrameDeferAgent>();
             }
             catch (Exception)
             {
@@ -881,7 +891,11 @@ namespace App.Materials
                 return null;
             }
 
-            cancellationToken.ThrowIfCancellationRequested();
+            if (cancellationToken.IsCancellationRequested)
+            {
+                gltf.Dispose();
+                cancellationToken.ThrowIfCancellationRequested();
+            }
 
             if (geometryTransform == null)
             {

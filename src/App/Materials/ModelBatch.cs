@@ -192,9 +192,10 @@ namespace App.Materials
 
             // Matrices are handed to the geometry before its load starts, so the mesh request can
             // use them.
-            this.Geometry.SetInstanceMatrices(this.InstanceMatrices);
+            this.Geometry?.SetInstanceMatrices(this.InstanceMatrices);
 
-            var meshTask = this.Geometry.GetAsync(request, cancellationToken);
+            // A batch without geometry gets no mesh and is rejected by the combined check below.
+            var meshTask = this.Geometry?.GetAsync(request, cancellationToken) ?? Task.FromResult<ReferenceHandle<LoadedMesh>>(null);
 
             // Clamps the selected part into range, so an unset or negative selection falls back to
             // part zero and an index past the end uses the last part; with three parts, a
@@ -230,7 +231,7 @@ namespace App.Materials
 
             // Matrices are required only when the batch has instance data; a batch without
             // instances may return null matrices.
-            if (mesh == null || !mesh.HasValue || material == null || !material.HasValue || (matrices == null && this.Instances != null))
+            if (mesh == null || !mesh.HasValue || material == null || !material.HasValue || (this.Instances != null && (matrices == null || !matrices.HasValue)))
             {
                 mesh?.Dispose();
                 matrices?.Dispose();

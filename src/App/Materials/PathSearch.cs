@@ -268,8 +268,14 @@ namespace App.Materials
                     foreach (StreamedNode child in node.node.children)
                     {
                         int childLod = FindCoarsestLod(child);
-                        // A child whose coarsest level is -1 still gets a cost here. Its triangle
-                        // count is read only when that cost is finite.
+                        // A child with no usable level is passed through like a grouping node, so
+                        // its descendants enter the queue.
+                        if (childLod < 0)
+                        {
+                            var groupEntry = node.AddChild(child, null, null);
+                            EnqueueChildren(nodePriorityQueue, groupEntry, child, settings, ref minDistance, ref work, ref tracker);
+                            continue;
+                        }
                         float childCost = (float)ComputeCost(child, childLod, settings);
                         if (childCost < float.MaxValue)
                         {

@@ -228,7 +228,7 @@ namespace App.Materials
 
 	    /// <summary>
 	    /// Takes the lowest LOD present in the set and stops. If none matches, a child is added for
-	    /// every content child and each is searched in turn.
+	    /// every content child, with no LOD of its own, and each is searched in turn.
 	    /// </summary>
 	    private static void AssignIndices(TreeNode node, HashSet<NodeRef> leaves)
 	    {
@@ -242,7 +242,7 @@ namespace App.Materials
 	        }
 
 	        foreach (var child in node.Content.children)
-	            AssignIndices(node.AddChild(child), leaves);
+	            AssignIndices(node.AddChild(child, -1), leaves);
 	    }
 
 	    /// <summary>

@@ -239,8 +239,12 @@ namespace App.Materials
             double threshold = (0.5 + (7f - quality) * 0.3) / 3d;
             for (int lod = 0; lod < LodCount - 1; lod++)
             {
-                // This assumes every LOD entry up to LodCount-1 is non-null and has a nonzero
-                // triangle count; a null entry throws here.
+                // A LOD that failed to build has a null entry, so the choice stops before it.
+                // Every other entry is assumed to have a nonzero triangle count.
+                if (!IsValidLod(lod) || !IsValidLod(lod + 1))
+                {
+                    return lod;
+                }
                 double ratio = (double)LodLevels[lod + 1].TriangleCount / LodLevels[lod].TriangleCount;
                 if (metric >= threshold)
                 {
@@ -834,13 +838,13 @@ namespace App.Materials
 
         public bool IsLodRenderable(int lod)
         {
-            if (lod < 0 || lod >= LodLevels.Count)
+            if (lod < 0 || lod >= LodLevels.Count || LodLevels[lod] == null)
             {
                 return false;
             }
             MeshLoader geometry = LodLevels[lod].Geometry;
             // Geometry whose view holds fewer than MinGeometrySize bytes is skipped as not worth
-            // drawing. A null LOD entry throws here.
+            // drawing.
             if (geometry != null && geometry.Release().Length < MinGeometrySize)
             {
                 return false;

@@ -319,9 +319,9 @@ namespace App.Materials
 			{
 				request.SetRequestHeader(StringTable.Text623(), string.Format(StringTable.Text624(), rangeStart, rangeStart + rangeLength - 1));
 				request.timeout = 30;
-				// The registration is not disposed; aborting a request after the using block has
-				// disposed it is swallowed by the empty catch.
-				cancelToken.Register(() =>
+				// The registration is disposed before the request, so a long-lived token keeps no
+				// callback for it.
+				using CancellationTokenRegistration registration = cancelToken.Register(() =>
 				{
 					try
 					{
