@@ -271,9 +271,11 @@ namespace Valsafen.Tests
             Assert.Same(Camera.main, near);
             Assert.Equal(meshesBefore + 2, GlobalMeshCount.Count);
 
-            // Distances are cached per frame; a new camera within the same frame is measured anew.
+            // Distances are cached per frame, so the moved camera is measured in a new frame; a new
+            // camera within the same frame is measured anew.
             StreamedNode plain = model.GetRootNode().children[0];
             near.transform.position = new Vector3(0f, 1f, -3f);
+            EngineHost.RunFrame();
             Assert.Equal(3d, plain.GetDistanceToViewer(), 3);
             var far = Make("far").AddComponent<Camera>();
             far.transform.position = new Vector3(0f, 1f, -10f);
