@@ -23,13 +23,21 @@ namespace Valsafen
         }
 
         /// <summary>
-        /// A duplicate value throws on the second Add after the primary entry is already stored,
-        /// leaving the two sides out of step.
+        /// A duplicate value throws on the second Add, and the primary entry just stored is
+        /// removed again, so the two sides stay in step.
         /// </summary>
         public void Add(PrimaryKeyType primaryKey, ValueType value)
         {
             PrimaryLookupDictionary.Add(primaryKey, value);
-            SecondaryLookupDictionary.Add(value, primaryKey);
+            try
+            {
+                SecondaryLookupDictionary.Add(value, primaryKey);
+            }
+            catch
+            {
+                PrimaryLookupDictionary.Remove(primaryKey);
+                throw;
+            }
         }
 
         public bool TryGetValueByPrimaryKey(PrimaryKeyType primaryKey, out ValueType value)

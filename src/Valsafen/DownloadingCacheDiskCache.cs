@@ -72,7 +72,7 @@ namespace Valsafen
                 // to bytes, for example 64 becomes 67108864.
                 if (Application.platform != RuntimePlatform.WebGLPlayer) config.MaxMemoryCacheSize = memoryCacheSizeInMB * 1024 * 1024;
                 if (!(diskCacheEnabled = enableDiskCache)) return;
-                config.MaxDiskCacheSize = diskCacheSizeInMB * 1024 * 1024;
+                config.MaxDiskCacheSize = diskCacheSizeInMB * 1024L * 1024;
                 // An existing folder is loaded from its index. If loading fails, everything is
                 // wiped, because files without index entries cannot be split back into chunks.
                 if (!Directory.Exists(cacheFolder)) Directory.CreateDirectory(cacheFolder); else
@@ -134,12 +134,13 @@ namespace Valsafen
             // DiskContains stops reporting its URLs.
             if (!File.Exists(path))
             {
-                lock (syncRoot) { if (diskFileChunks.TryRemove(diskFileName, out var removed)) { foreach (var chunk in removed) { var name = GetEncodedFileName(chunk.Key); urlToDiskFile.TryRemove(name, out _); } diskFileRefCounts.TryRemove(diskFileName, out _); } }
+                lock (syncRoot) { if (diskFileChunks.TryRemove(diskFileName, out var removed)) { foreach (var chunk in removed) { var name = GetEncodedFileName(chunk.Key); ((ICollection<KeyValuePair<string, string>>)urlToDiskFile).Remove(new KeyValuePair<string, string>(name, diskFileName)); } diskFileRefCounts.TryRemove(diskFileName, out _); } }
                 return result;
             }
             // Raises the count that eviction decrements before deleting, and re-queues the name so
-            // a file that was just read is passed over once more.
-            diskFileRefCounts[diskFileName]++;
+            // a file that was just read is passed over once more. The compare-and-swap loses no
+            // count to a concurrent decrement, and skips a file eviction has just removed.
+            while (diskFileRefCounts.TryGetValue(diskFileName, out var readCount) && !diskFileRefCounts.TryUpdate(diskFileName, readCount + 1, readCount)) { }
             evictionQueue.Enqueue(diskFileName);
             MemoryStream ms = null;
             try
@@ -201,7 +202,7 @@ namespace Valsafen
                 // The first file to store a URL keeps it. A later duplicate write does not
                 // redirect the mapping.
                 foreach (var chunk in chunks) { var name = GetEncodedFileName(chunk.Key); if (!urlToDiskFile.ContainsKey(name)) urlToDiskFile.TryAdd(name, fileName); }
-                diskFileChunks.TryAdd(fileName, chunks.ToList()); diskFileRefCounts.TryAdd(fileName, 1); evictionQueue.Enqueue(fileName); diskCacheSize += data.Length;
+                diskFileChunks.TryAdd(fileName, chunks.ToList()); diskFileRefCounts.TryAdd(fileName, 1); evictionQueue.Enqueue(fileName); Interlocked.Add(ref diskCacheSize, data.Length);
                 if (diskCacheSize > config.MaxDiskCacheSize) RunInBackground(EvictAsync);
                 else if (diskIndex.NeedsSave()) RunInBackground(SaveIndexAsync);
             }
@@ -244,10 +245,11 @@ namespace Valsafen
 
                     // A file is deleted only when its count drops to zero. Reads raise the count
                     // and enqueue the name again, so a recently read file survives that many extra
-                    // passes over the queue.
-                    if (diskFileRefCounts.TryGetValue(fileName, out var refCount) && (diskFileRefCounts[fileName] = refCount - 1) <= 0 && diskFileChunks.TryGetValue(fileName, out var chunks))
+                    // passes over the queue. Only mappings to this file are removed, so a URL that
+                    // an earlier file kept stays reachable.
+                    if (diskFileRefCounts.TryGetValue(fileName, out var refCount) && diskFileRefCounts.TryUpdate(fileName, refCount - 1, refCount) && refCount - 1 <= 0 && diskFileChunks.TryGetValue(fileName, out var chunks))
                     {
-                        foreach (var chunk in chunks) { Interlocked.Add(ref diskCacheSize, -chunk.Length); urlToDiskFile.TryRemove(GetEncodedFileName(chunk.Key), out _); }
+                        foreach (var chunk in chunks) { Interlocked.Add(ref diskCacheSize, -chunk.Length); ((ICollection<KeyValuePair<string, string>>)urlToDiskFile).Remove(new KeyValuePair<string, string>(GetEncodedFileName(chunk.Key), fileName)); }
                         diskFileChunks.TryRemove(fileName, out _); diskFileRefCounts.TryRemove(fileName, out _);
                         var path = GetDiskFilePath(fileName);
                         try
@@ -276,7 +278,7 @@ namespace Valsafen
             {
                 if (!diskCacheEnabled) return false;
                 var name = GetEncodedFileName(fileName);
-                return urlToDiskFile.ContainsKey(name) && diskFileChunks.ContainsKey(urlToDiskFile[name]);
+                return urlToDiskFile.TryGetValue(name, out var diskFile) && diskFileChunks.ContainsKey(diskFile);
             }
         }
 
@@ -291,8 +293,9 @@ namespace Valsafen
         /// <summary>
         /// URLs are hashed to fixed-length names. Base64 '/' is replaced because it would act as a
         /// path separator. The same hashing keys urlToDiskFile, so every lookup must go through it.
+        /// The hasher is shared by every thread, so it is used under its own lock.
         /// </summary>
-        public virtual string GetEncodedFileName(string url) { var bytes = Encoding.Default.GetBytes(url); return Convert.ToBase64String(sha1.ComputeHash(bytes)).Replace('/', '_'); }
+        public virtual string GetEncodedFileName(string url) { var bytes = Encoding.Default.GetBytes(url); lock (sha1) return Convert.ToBase64String(sha1.ComputeHash(bytes)).Replace('/', '_'); }
         /// <summary>
         /// Plain concatenation, so cacheFolder must end with a path separator.
         /// </summary>

@@ -55,8 +55,9 @@ namespace Valsafen
                     {
                         action.Invoke();
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
+                        UnityEngine.Debug.LogException(e);
                     }
                 }
             }

@@ -309,8 +309,13 @@ namespace Valsafen
             }
             catch (Exception e)
             {
-                // Clearing the task lets StartInitialize retry after an exception; OnLoadFail
-                // receives the exception, including OperationCanceledException.
+                // The opened data source and any built tree are released as on the other failure
+                // paths. Clearing the task lets StartInitialize retry after an exception;
+                // OnLoadFail receives the exception, including OperationCanceledException.
+                dataSource?.CleanUp();
+                rootNode?.Teardown();
+                rootNode = null;
+
                 lock (initializationTaskLock)
                 {
                     initializationTask = null;

@@ -243,7 +243,7 @@ namespace Valsafen
 	/// </summary>
 	internal static unsafe NativeArray<T> WrapExistingData<T>( T* data, int len) where T : unmanaged
 	{
-	    if ((nint)data == 0 || len == 0)  return new NativeArray<T>(0, Allocator.None, NativeArrayOptions.ClearMemory);
+	    if ((nint)data == 0 || len == 0)  return default;
 
 	    var array = NativeArrayUnsafeUtility.ConvertExistingDataToNativeArray<T>(data, len, Allocator.None);
 	

@@ -294,8 +294,9 @@ namespace Valsafen
             {
                 CleanUp();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Debug.LogException(e);
                 CleanUp();
             }
         }
@@ -578,6 +579,10 @@ namespace Valsafen
         /// </summary>
         public void Dispose()
         {
+            // A second Dispose finds the source cleared and does nothing, so it cannot free what
+            // other previews still share.
+            if (m_linkedCancellationTokenSource == null) return;
+
             // Fire Cancellation token
             m_linkedCancellationTokenSource?.Cancel();
             m_linkedCancellationTokenSource?.Dispose();

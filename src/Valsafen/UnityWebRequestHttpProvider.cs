@@ -47,9 +47,10 @@ namespace Valsafen{
 
         public static UnityWebRequestAwaiter GetAwaiter(this UnityWebRequestAsyncOperation asyncOp, CancellationToken ct)
         {
-            // The registration is not disposed, so cancelling after the request has finished still
-            // calls Abort on that request.
-            ct.Register(() => asyncOp.webRequest.Abort());
+            // The registration is disposed when the request completes, so a later cancel does not
+            // abort a finished or disposed request.
+            CancellationTokenRegistration registration = ct.Register(() => asyncOp.webRequest.Abort());
+            asyncOp.completed += _ => registration.Dispose();
             return new UnityWebRequestAwaiter(asyncOp);
         }
     }

@@ -83,6 +83,11 @@ namespace Valsafen
                 return;
             }
 
+            // Set before anything is cancelled, so code that runs inline during the cancels below
+            // already sees the service disposed. When called from the finalizer, only the flag is
+            // set and no managed objects are touched.
+            m_isDisposed = true;
+
             // Unnecessary to call any Dispose() or Close() in case this is false.
             if (disposing)
             {
@@ -156,10 +161,6 @@ namespace Valsafen
                 {
                 }
             }
-
-            // When called from the finalizer, only the flag is set and no managed objects are
-            // touched.
-            m_isDisposed = true;
         }
 
         public virtual void Dispose()
@@ -237,6 +238,10 @@ namespace Valsafen
                         await Task.Delay(1, queueCt);
                     }
                 }
+
+                // The loop also ends through its condition, which throws nothing, so the
+                // cancellation is raised here for the cleanup below.
+                queueCt.ThrowIfCancellationRequested();
             }
             catch (OperationCanceledException oce)
             {

@@ -275,6 +275,23 @@ namespace Valsafen.Tests
         }
 
         [Fact]
+        public void Preview_DisposedTwice_LeavesTheSharedEntryToTheOthers()
+        {
+            string path = Container();
+            ScenePreview a = Load(path, Make("a", Vector3.zero, Quaternion.identity));
+            ScenePreview b = Load(path, Make("b", Vector3.zero, Quaternion.identity));
+            Mesh[] meshes = DrawFrame(b).Select(d => d.mesh).ToArray();
+
+            a.Dispose();
+            a.Dispose();
+            EngineHost.RunFrame();
+
+            Assert.Equal(meshes, DrawFrame(b).Select(d => d.mesh));
+            Assert.All(meshes, m => Assert.True(m != null));
+            b.Dispose();
+        }
+
+        [Fact]
         public void Previews_LoadingTogether_EachFreeWhatTheyHold()
         {
             // Two previews of one model start in the same frame, so both load; a third, made

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -169,6 +170,42 @@ namespace Valsafen.Tests
             Assert.True(slow.IsCanceled);
             Assert.True(fast.success);
             Assert.True(clock.Elapsed < TimeSpan.FromSeconds(3), "the only provider waited for the cancelled request: " + clock.Elapsed);
+        }
+
+        /// <summary>Holds what is posted to it until the test runs it.</summary>
+        private sealed class HeldContext : SynchronizationContext
+        {
+            public readonly BlockingCollection<Action> Posted = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback d, object state) => Posted.Add(() => d(state));
+        }
+
+        [Fact]
+        public void ProcessWebRequestQueue_StoppedBetweenPasses_CancelsTheRequestsNeverSent()
+        {
+            // No provider, so the request stays queued. The loop's idle pause has ended when the
+            // queue is stopped, so the loop ends through its condition.
+            var service = new WebRequestService(new IHttpProvider[0]);
+            using var stop = new CancellationTokenSource();
+            var context = new HeldContext();
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(context);
+            try
+            {
+                service.ProcessWebRequestQueue(stop.Token);
+                Task<WebRequestResponse> waiting = service.SendRequestAsync(RangeRequest("http://127.0.0.1:9/none.bin", 0, 9), CancellationToken.None);
+                Assert.True(context.Posted.TryTake(out Action pauseEnded, 5000));
+                stop.Cancel();
+                pauseEnded();
+                while (!waiting.IsCompleted && context.Posted.TryTake(out Action next, 2000))
+                    next();
+
+                Assert.True(waiting.IsCanceled);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+                service.Dispose();
+            }
         }
 
         [Fact]
