@@ -192,7 +192,7 @@ namespace Valsafen.Tests
             try
             {
                 service.ProcessWebRequestQueue(stop.Token);
-                Task<WebRequestResponse> waiting = service.SendRequestAsync(RangeRequest("http://127.0.0.1:9/none.bin", 0, 9), CancellationToken.None);
+                Task<WebRequestResponse> waiting = service.SendRequestAsync(RangeRequest("http://localhost/none.bin", 0, 9), CancellationToken.None);
                 Assert.True(context.Posted.TryTake(out Action pauseEnded, 5000));
                 stop.Cancel();
                 pauseEnded();
