@@ -5,7 +5,7 @@ namespace Streaming
         /// <summary>
         /// The stream read by this source; set once by the constructor.
         /// </summary>
-        private readonly System.IO.Stream HP;
+        private readonly System.IO.Stream stream;
 
         /// <summary>
         /// DownloadRange seeks and reads the shared stream, so concurrent ranges take turns.

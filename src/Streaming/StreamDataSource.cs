@@ -11,29 +11,29 @@ namespace Streaming
         /// </summary>
         public StreamDataSource(System.IO.Stream stream)
         {
-            this.HP = stream ?? throw new System.ArgumentNullException(TextCatalog.dA());
+            this.stream = stream ?? throw new System.ArgumentNullException(TextCatalog.dA());
         }
 
         public int ReadBytes
             (byte[] buffer, int offset, int count)
         {
-            return HP.Read(buffer, offset, count);
+            return stream.Read(buffer, offset, count);
         }
 
         internal System.IO.Stream Stream
         {
-            get { return this.HP; }
+            get { return this.stream; }
         }
 
         public long Length
         {
-            get { return this.HP.Length; }
+            get { return this.stream.Length; }
         }
 
         public long Position
         {
-            get { return this.HP.Position; }
-            set { this.HP.Position = value; }
+            get { return this.stream.Position; }
+            set { this.stream.Position = value; }
         }
 
         public override async System.Threading.Tasks.Task<byte[]>
@@ -45,10 +45,10 @@ namespace Streaming
             try
             {
                 // A non-seekable stream is read on from where it stands.
-                if (this.HP.CanSeek)
+                if (this.stream.CanSeek)
                 {
-                    this.HP.Seek(position, SeekOrigin.Begin);
-                    numBytes = System.Math.Max(0, System.Math.Min(numBytes, this.HP.Length - position));
+                    this.stream.Seek(position, SeekOrigin.Begin);
+                    numBytes = System.Math.Max(0, System.Math.Min(numBytes, this.stream.Length - position));
                 }
 
                 var bytes = new byte[numBytes];
@@ -57,7 +57,7 @@ namespace Streaming
                 int ret = 0;
                 while (ret < numBytes)
                 {
-                    int n = await this.HP.ReadAsync(bytes, ret, (int)(numBytes - ret), ct);
+                    int n = await this.stream.ReadAsync(bytes, ret, (int)(numBytes - ret), ct);
                     if (n == 0)
                     {
                         break;
@@ -78,7 +78,7 @@ namespace Streaming
 
         public void Dispose()
         {
-            HP?.Dispose();
+            stream?.Dispose();
         }
 
         public override void CleanUp()
@@ -88,9 +88,9 @@ namespace Streaming
 
         public async System.Threading.Tasks.ValueTask DisposeAsync()
         {
-            if (HP != null)
+            if (stream != null)
             {
-                await this.HP.DisposeAsync();
+                await this.stream.DisposeAsync();
             }
         }
     }
