@@ -14,9 +14,9 @@ namespace A
         /// </summary>
         internal unsafe NativeMemoryManager(byte* pointer, int length)
         {
-            F	= pointer;
-            f	= length;
-            G	= false;
+            this.pointer = pointer;
+            this.length = length;
+            inUse = false;
         }
 
         protected void OnDisposed(bool disposing)
@@ -33,22 +33,22 @@ namespace A
         {
             // Taking a span marks the manager in use. Reassign refuses to move it until
             // MarkUnpinned runs.
-            G	= true;
+            inUse = true;
 
-            return new Span<T>(pointer: F, length: f);
+            return new Span<T>(pointer: pointer, length: length);
         }
 
         public override unsafe MemoryHandle Pin(int elementIndex = 0)
         {
             // The uint cast rejects negative and too-large indexes in one comparison.
-            if ((uint)elementIndex >= (uint)f)
+            if ((uint)elementIndex >= (uint)length)
             {
                 d.A();
             }
 
-            // F is a byte pointer, so the index is scaled by the element size. For example, index
-            // 3 of int is 12 bytes in.
-            return new System.Buffers.MemoryHandle(pointer: F + (elementIndex * System.Runtime.CompilerServices.Unsafe.SizeOf<T>()), handle: default, pinnable: this);
+            // The pointer field is a byte pointer, so the index is scaled by the element size. For
+            // example, index 3 of int is 12 bytes in.
+            return new System.Buffers.MemoryHandle(pointer: pointer + (elementIndex * System.Runtime.CompilerServices.Unsafe.SizeOf<T>()), handle: default, pinnable: this);
         }
 
         public void Release()
@@ -62,18 +62,18 @@ namespace A
 
         public void MarkUnpinned()
         {
-            G	= false;
+            inUse = false;
         }
 
         public unsafe void Reassign(byte* pointer, int length)
         {
-            if (G)
+            if (inUse)
             {
                 throw new System.InvalidOperationException(message: TextCatalog.E());
             }
 
-            F	= pointer;
-            f	= length;
+            this.pointer = pointer;
+            this.length = length;
         }
     }
 }
