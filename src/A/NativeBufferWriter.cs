@@ -9,8 +9,8 @@ namespace A
     {
         internal NativeBufferWriter(Cysharp.Collections.NativeMemoryArray<T> nativeArray)
         {
-            this.D = nativeArray;
-            d	= null;
+            this.nativeArray = nativeArray;
+            memoryManager = null;
         }
 
         /// <summary>
@@ -19,8 +19,8 @@ namespace A
         /// </summary>
         public void Advance(int count)
         {
-            E += count;
-            d?.MarkUnpinned();
+            writeOffset += count;
+            memoryManager?.MarkUnpinned();
         }
 
         public Span<T> GetSpan(int sizeHint = 0)
@@ -32,23 +32,23 @@ namespace A
 
             // The buffer never grows. A hint larger than the remaining room throws instead of
             // reallocating.
-            if ((D.Length - E) < sizeHint)
+            if ((nativeArray.Length - writeOffset) < sizeHint)
             {
-                throw new System.InvalidOperationException(string.Format(format: TextCatalog.D(), arg0: sizeHint, arg1: D.Length, arg2: E));
+                throw new System.InvalidOperationException(string.Format(format: TextCatalog.D(), arg0: sizeHint, arg1: nativeArray.Length, arg2: writeOffset));
             }
 
             // On a long-length array the remaining room can exceed the int range, so the span is
             // capped at int.MaxValue elements.
-            var length	= (int)System.Math.Min(2147483647L, D.Length - E);
+            var length = (int)System.Math.Min(int.MaxValue, nativeArray.Length - writeOffset);
 
             if (length == 0)
             {
                 return System.Array.Empty<T>();
             }
 
-            // The byte offset is E times the element size. For example, E = 10 ints gives 40 bytes
-            // past the start.
-            return new Span<T>(pointer: (void*)((nint)D.C + (E * System.Runtime.CompilerServices.Unsafe.SizeOf<T>())), length: length);
+            // The byte offset is writeOffset times the element size. For example, writeOffset = 10
+            // ints gives 40 bytes past the start.
+            return new Span<T>(pointer: (void*)((nint)nativeArray.C + (writeOffset * System.Runtime.CompilerServices.Unsafe.SizeOf<T>())), length: length);
         }
 
         public Memory<T> GetMemory(int sizeHint = 0)
@@ -58,12 +58,12 @@ namespace A
                 throw new System.InvalidOperationException(string.Format(format: TextCatalog.c(), arg0: sizeHint));
             }
 
-            if ((D.Length - E) < sizeHint)
+            if ((nativeArray.Length - writeOffset) < sizeHint)
             {
-                throw new System.InvalidOperationException(string.Format(format: TextCatalog.D(), arg0: sizeHint, arg1: D.Length, arg2: E));
+                throw new System.InvalidOperationException(string.Format(format: TextCatalog.D(), arg0: sizeHint, arg1: nativeArray.Length, arg2: writeOffset));
             }
 
-            var length	= (int)System.Math.Min(2147483647L, D.Length - E);
+            var length = (int)System.Math.Min(int.MaxValue, nativeArray.Length - writeOffset);
 
             if (length == 0)
             {
@@ -72,16 +72,16 @@ namespace A
 
             // One manager is reused across calls. Reassign throws if its span was taken and
             // Advance has not run since.
-            if (d == null)
+            if (memoryManager == null)
             {
-                d	= new NativeMemoryManager<T>(pointer: (byte*)((nint)D.C + (E * System.Runtime.CompilerServices.Unsafe.SizeOf<T>())), length: length);
+                memoryManager = new NativeMemoryManager<T>(pointer: (byte*)((nint)nativeArray.C + (writeOffset * System.Runtime.CompilerServices.Unsafe.SizeOf<T>())), length: length);
             }
             else
             {
-                d.Reassign(pointer: (byte*)((nint)D.C + (E * System.Runtime.CompilerServices.Unsafe.SizeOf<T>())), length: length);
+                memoryManager.Reassign(pointer: (byte*)((nint)nativeArray.C + (writeOffset * System.Runtime.CompilerServices.Unsafe.SizeOf<T>())), length: length);
             }
 
-            return d.Memory;
+            return memoryManager.Memory;
         }
     }
 }
