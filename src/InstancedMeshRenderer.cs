@@ -81,11 +81,11 @@ public class InstancedMeshRenderer : MonoBehaviour
         {
             for (var groupIndex = 0; groupIndex < this.matrices.Count; groupIndex++)
             {
-                for (var tileIndex = 0; tileIndex < this.matrices[groupIndex].Count; tileIndex++)
+                for (var instanceIndex = 0; instanceIndex < this.matrices[groupIndex].Count; instanceIndex++)
                 {
                     // World = owner localToWorld * instance local, so instances follow the
                     // object's position and rotation.
-                    this.instanceGroups[groupIndex][tileIndex] = localToWorldMatrix * this.matrices[groupIndex][tileIndex];
+                    this.instanceGroups[groupIndex][instanceIndex] = localToWorldMatrix * this.matrices[groupIndex][instanceIndex];
                 }
             }
 
