@@ -314,8 +314,7 @@ namespace Valsafen
             if (m_Gltf != null && meshResult.materialIndices != null && meshResult.materialIndices.Length > 0) {
                 var materials = new Material[meshResult.materialIndices.Length];
                 for (int materialIndex = 0; materialIndex < materials.Length; materialIndex++) {
-                    int i = meshResult.materialIndices[materialIndex];
-                    var mat = m_Gltf.GetMaterial(i);
+                    var mat = m_Gltf.GetMaterial(meshResult.materialIndices[materialIndex]);
                     // Missing materials fall back to the default so slot count still matches the
                     // material index count.
                     if (mat == null) {
