@@ -45,9 +45,9 @@ namespace Valsafen
         /// <summary>
         /// These are used as attempt limits in SendRequestInternalAsync.
         /// </summary>
-        private const int c_maximumWaitFrameCountForDefaultJson = 1;
-        private const int c_maximumWaitFrameCountForUnsupported = 3;
-        private const int c_maximumWaitFrameCountForEmptyResponse = 2;
+        private const int c_maximumAttemptsWithSkipRetries = 1;
+        private const int c_maximumAttempts = 3;
+        private const int c_maximumEmptyResponseAttempts = 2;
 
         public WebRequestService(IEnumerable<IHttpProvider> httpProviders)
         {
@@ -376,11 +376,11 @@ namespace Valsafen
             // empty responses have their own budget of two and stop the loop on the second one.
             // The worst case without SkipRetries is 2 ordinary + 1 empty + 1 more = 4 sends; with
             // SkipRetries it is 1 empty + 1 more = 2.
-            int maximumRetry = requestInfo.SkipRetries ? c_maximumWaitFrameCountForDefaultJson : c_maximumWaitFrameCountForUnsupported;
+            int maximumRetry = requestInfo.SkipRetries ? c_maximumAttemptsWithSkipRetries : c_maximumAttempts;
 
             WebRequestResponse webRequestResponse = default;
 
-            while (!ct.IsCancellationRequested && retryCounter < maximumRetry && emptyResponseRetryCounter < c_maximumWaitFrameCountForEmptyResponse)
+            while (!ct.IsCancellationRequested && retryCounter < maximumRetry && emptyResponseRetryCounter < c_maximumEmptyResponseAttempts)
             {
                 webRequestResponse = await httpProvider.SendRequestAsync(requestInfo, ct);
 
