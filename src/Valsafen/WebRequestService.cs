@@ -327,12 +327,12 @@ namespace Valsafen
                     return;
                 }
 
-                using CancellationTokenSource linkedTimeoutCts =
+                using CancellationTokenSource linkedRequestCts =
                     CancellationTokenSource.CreateLinkedTokenSource(queueCt, requestState.LinkedCancellation.Token);
 
                 try
                 {
-                    WebRequestResponse webRequestResponse = await SendRequestInternalAsync(requestInfo, httpProvider, linkedTimeoutCts.Token);
+                    WebRequestResponse webRequestResponse = await SendRequestInternalAsync(requestInfo, httpProvider, linkedRequestCts.Token);
 
                     if (!m_isDisposed && !requestState.IsDisposed)
                     {
