@@ -45,7 +45,7 @@ namespace Valsafen
 
         private Transform m_transform;
         private System.Diagnostics.Stopwatch m_stopwatch;
-        private StreamedNode m_Writer;
+        private StreamedNode m_rootNode;
         private IDataSource m_dataSource;
         private List<RenderResources> m_meshNodes;
         private Transform[] m_bones;
@@ -179,13 +179,13 @@ namespace Valsafen
                 cancellationToken.ThrowIfCancellationRequested();
 
                 SetupDirectory();
-                m_Writer = result.RootNode;
+                m_rootNode = result.RootNode;
 
-                List<StreamedNode> tmp = new List<StreamedNode>();
-                BackgroundTasks.CollectMatchingNodes(m_Writer, tmp);
+                List<StreamedNode> matchingNodes = new List<StreamedNode>();
+                BackgroundTasks.CollectMatchingNodes(m_rootNode, matchingNodes);
 
                 List<NodeRef> primitives = new List<NodeRef>();
-                foreach (var node in tmp)
+                foreach (var node in matchingNodes)
                 {
                     // Nodes with renderable meshes always use their highest LOD index. Other nodes
                     // are capped at qualityLevel, so a qualityLevel of 1 with a maximum of 3 gives
@@ -287,7 +287,7 @@ namespace Valsafen
                 {
                     Debug.Log(StringTable.Text663());
                     // Fire and forget. Bounds grow later, after IsLoaded is already true.
-                    ApplyKsplBinding(result.FaceMeshInput, result.Bones, cancellationToken);
+                    ApplyFaceMeshBinding(result.FaceMeshInput, result.Bones, cancellationToken);
                 }
             }
             catch (OperationCanceledException)
@@ -305,7 +305,7 @@ namespace Valsafen
         /// Binds the skinned renderers and grows Bounds by their world-space bounds. Errors are
         /// swallowed, so a failure leaves Bounds as it was.
         /// </summary>
-        private async Task ApplyKsplBinding(BackgroundTasks.FaceMeshContext binding, Transform[] bones, CancellationToken cancellationToken)
+        private async Task ApplyFaceMeshBinding(BackgroundTasks.FaceMeshContext binding, Transform[] bones, CancellationToken cancellationToken)
         {
             try
             {
@@ -398,7 +398,7 @@ namespace Valsafen
             return null;
         }
 
-        private static Matrix4x4[] GetMaterialTransformsForNode(RenderResources node)
+        private static Matrix4x4[] GetInstanceMatricesForNode(RenderResources node)
         {
             if (node.boneMatrices != null && node.boneMatrices.HasValue)
             {
@@ -498,7 +498,7 @@ namespace Valsafen
                 {
                     Mesh mesh = GetMeshForNode(meshNode);
                     Material mat = GetMaterialForNode(meshNode);
-                    Matrix4x4[] materialTransforms = GetMaterialTransformsForNode(meshNode);
+                    Matrix4x4[] instanceMatrices = GetInstanceMatricesForNode(meshNode);
 
                     if (mesh != null && mat != null)
                     {
@@ -510,7 +510,7 @@ namespace Valsafen
 
                         // Baked meshes and nodes with an empty instance list are drawn without the
                         // preview scale, because only position and rotation are used.
-                        Matrix4x4 baseMatrix = hasBakedMesh || (materialTransforms != null && materialTransforms.Length == 0)
+                        Matrix4x4 baseMatrix = hasBakedMesh || (instanceMatrices != null && instanceMatrices.Length == 0)
                             ? Matrix4x4.TRS(m_transform.position, m_transform.rotation, Vector3.one)
                             : objectTransform;
 
@@ -525,13 +525,13 @@ namespace Valsafen
                             }
                         }
 
-                        if (materialTransforms != null && materialTransforms.Length > 0)
+                        if (instanceMatrices != null && instanceMatrices.Length > 0)
                         {
                             // Instanced batch rendering
                             int count = 0;
-                            for (int i = 0; i < materialTransforms.Length; i++)
+                            for (int i = 0; i < instanceMatrices.Length; i++)
                             {
-                                Matrix4x4 finalMatrix = baseMatrix * materialTransforms[i];
+                                Matrix4x4 finalMatrix = baseMatrix * instanceMatrices[i];
 
                                 if (!hasCamera || GeometryUtility.TestPlanesAABB(frustumPlanes, TransformBounds(selectedMesh.bounds, finalMatrix)))
                                 {
