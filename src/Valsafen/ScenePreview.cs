@@ -73,7 +73,7 @@ namespace Valsafen
                 
             // Not awaited, so the constructor returns before loading finishes. Callers must check
             // IsLoaded before relying on Bounds or drawing.
-            ProcessBinding(m_linkedCancellationTokenSource.Token);
+            LoadAsync(m_linkedCancellationTokenSource.Token);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Valsafen
         {
         }
 
-        private async Task ProcessBinding(CancellationToken cancellationToken)
+        private async Task LoadAsync(CancellationToken cancellationToken)
         {
             // Every lookup and removal of this entry must build the key the same way, with the
             // same three values.
@@ -164,13 +164,13 @@ namespace Valsafen
                 m_geometryTransform.transform.SetParent(m_transform, false);
                 m_geometryTransform.hideFlags = HideFlags.HideAndDontSave;
 
-                // The parser is given GeometryTransform so that the objects it creates sit under
+                // The model is given GeometryTransform so that the objects it creates sit under
                 // the hidden child of the preview transform.
-                ModelImplementation parser = new ModelImplementation(m_dataSource, hashCode, url, cancellationToken);
+                ModelImplementation model = new ModelImplementation(m_dataSource, hashCode, url, cancellationToken);
                 
-                parser.GeometryTransform = m_geometryTransform.transform;
+                model.GeometryTransform = m_geometryTransform.transform;
 
-                var result = await BackgroundTasks.LoadFromDataSourceAsync(m_dataSource, parser, defaultFlags,
+                var result = await BackgroundTasks.LoadFromDataSourceAsync(m_dataSource, model, defaultFlags,
                     cancellationToken, true, true);
 
 
