@@ -149,11 +149,7 @@ namespace Valsafen
 
                 defaultFlags.normals = NormalsMode.OriginalVertexNormals;
 
-                var elapsed = m_stopwatch.ElapsedMilliseconds;
-
                 m_dataSource = await StreamingAssetsLoader.OpenDataSourceAsync(url, cancellationToken);
-
-                elapsed = m_stopwatch.ElapsedMilliseconds;
 
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -174,8 +170,6 @@ namespace Valsafen
                     cancellationToken, true, true);
 
 
-                elapsed = m_stopwatch.ElapsedMilliseconds;
-
                 cancellationToken.ThrowIfCancellationRequested();
 
                 SetupDirectory();
@@ -194,8 +188,7 @@ namespace Valsafen
                     primitives.Add(new NodeRef(node, lodLevel, 0));
                 }
 
-                List<RenderResources> primNodes = await BackgroundTasks.LoadNodesAsync(primitives, cancellationToken);
-                m_meshNodes = primNodes;
+                m_meshNodes = await BackgroundTasks.LoadNodesAsync(primitives, cancellationToken);
 
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -502,11 +495,10 @@ namespace Valsafen
 
                     if (mesh != null && mat != null)
                     {
-                        Mesh originalMesh = mesh;
                         Mesh drawMesh = null;
 
-                        bool hasBakedMesh = meshBindPoseMeshes != null && meshBindPoseMeshes.TryGetValue(originalMesh, out drawMesh);
-                        Mesh selectedMesh = hasBakedMesh ? drawMesh : originalMesh;
+                        bool hasBakedMesh = meshBindPoseMeshes != null && meshBindPoseMeshes.TryGetValue(mesh, out drawMesh);
+                        Mesh selectedMesh = hasBakedMesh ? drawMesh : mesh;
 
                         // Baked meshes and nodes with an empty instance list are drawn without the
                         // preview scale, because only position and rotation are used.
