@@ -405,7 +405,7 @@ namespace Valsafen
             {
                 throw new System.Net.Http.HttpRequestException(www.error);
             }
-            return ((DownloadHandlerBuffer)www.downloadHandler).data;
+            return www.downloadHandler.data;
         }
 
         internal bool HasUrl()
