@@ -44,7 +44,7 @@ namespace Valsafen
         public event Action<Camera?, Camera?>? CameraChanged;
 
         private Camera? viewerCamera;
-        private int qualityChangedAtFrame = -1;
+        private int cameraChangedAtFrame = -1;
 
         public double Quality { get => quality; set => quality = value; }
         public double QualityPriority => runtimeOptions.qualityPriority;
@@ -471,7 +471,7 @@ namespace Valsafen
         private void HandleCameraChanged(Camera? oldCamera, Camera? newCamera)
         {
             // Records the frame of the camera switch.
-            qualityChangedAtFrame = Time.frameCount;
+            cameraChangedAtFrame = Time.frameCount;
             // Distances measured from the old camera no longer apply, so every node state is reset
             // before subscribers are notified.
             ResetNodeStates();
