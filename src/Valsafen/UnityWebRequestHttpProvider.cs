@@ -121,12 +121,11 @@ namespace Valsafen{
             // path returns the plain result instead.
             if(!preempted && caughtException != null)
             {
-                WebRequestResponse error_webRequestResponse = new(){
+                return new WebRequestResponse{
                     success = false,
                     statusCode = HttpStatusCode.HTTP_REQUEST_EXCEPTION,
                     exception = caughtException
                 };
-                return error_webRequestResponse;
             }
 
             WebRequestResponse result = new();
