@@ -44,17 +44,17 @@ namespace Valsafen
             linked.Token.ThrowIfCancellationRequested();
 
             // A range that starts past the end of the file is the end of the data.
-            if (request.responseCode == 416)
+            if (request.responseCode == (long)HttpStatusCode.RequestedRangeNotSatisfiable)
             {
                 return Array.Empty<byte>();
             }
-            if (request.result != UnityWebRequest.Result.Success && request.responseCode != 206)
+            if (request.result != UnityWebRequest.Result.Success && request.responseCode != (long)HttpStatusCode.PartialContent)
             {
                 throw new HttpRequestException(request.error);
             }
 
             byte[] data = request.downloadHandler.data;
-            if (request.responseCode == 206)
+            if (request.responseCode == (long)HttpStatusCode.PartialContent)
             {
                 return data;
             }
