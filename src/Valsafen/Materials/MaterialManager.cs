@@ -12,12 +12,12 @@ namespace Valsafen.Materials
     {
         public static void Init()
         {
-            if (initited)
+            if (initialized)
                 return;
 
             // The flag is set before detection, so detection runs at most once, whatever its
             // outcome.
-            initited = true;
+            initialized = true;
 
             var pipe = GraphicsSettings.renderPipelineAsset;
 
@@ -69,7 +69,7 @@ namespace Valsafen.Materials
 
         internal static MaterialCache Cache = new MaterialCache();
 
-        private static bool initited = false;
+        private static bool initialized = false;
 
         internal enum PipelineKind
         {
