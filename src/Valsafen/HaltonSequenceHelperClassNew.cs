@@ -11,7 +11,7 @@ namespace Valsafen
     {
         private NativeArray<float2> HaltonVectors;
         private int RayPerFrame = 256;
-        private NativeArray<float4x4> InverseViewProjectioListn;
+        private NativeArray<float4x4> InverseViewProjectionList;
         private NativeArray<RaycastHit> raycastHits;
         private NativeArray<RaycastCommand> commands;
         private JobHandle HaltonSetupSchedule;
@@ -40,7 +40,7 @@ namespace Valsafen
             // whole pass.
             raycastHits = new NativeArray<RaycastHit>(RayPerFrame, Allocator.Persistent);
             commands = new NativeArray<RaycastCommand>(RayPerFrame, Allocator.Persistent);
-            InverseViewProjectioListn = new NativeArray<float4x4>(1, Allocator.Persistent);
+            InverseViewProjectionList = new NativeArray<float4x4>(1, Allocator.Persistent);
             JobBatchSize = GetJobBatchSize(RayPerFrame);
 
             var setupJob = new HaltonVectorSetup { HaltonVectors = HaltonVectors };
@@ -77,7 +77,7 @@ namespace Valsafen
             {
                 ProjectionMatrix = p,
                 ViewMatrix = v,
-                InverseViewProjectionMatrix = InverseViewProjectioListn
+                InverseViewProjectionMatrix = InverseViewProjectionList
             };
 
             MatrixInverseSchedule = InverseJob.Schedule(HaltonSetupSchedule);
@@ -86,7 +86,7 @@ namespace Valsafen
             {
                 HaltonVectors = HaltonVectors,
                 Commands = commands,
-                InverseViewProjectionMatrix = InverseViewProjectioListn,
+                InverseViewProjectionMatrix = InverseViewProjectionList,
                 CameraPosition = camera.transform.position,
                 FarClipPlane = camera.farClipPlane,
                 LayerMask = RayCastMask,
@@ -136,9 +136,9 @@ namespace Valsafen
                 MatrixInverseSchedule.Complete();
             }
             
-            if (InverseViewProjectioListn.IsCreated)
+            if (InverseViewProjectionList.IsCreated)
             {
-                InverseViewProjectioListn.Dispose();
+                InverseViewProjectionList.Dispose();
             }
         }
         
