@@ -207,8 +207,7 @@ namespace Valsafen
         if (!CAN_USE_NATIVEARRAY_REFLECTION || destroyMethod == null)
             return;
 
-        PinnedHandle local = cookie;
-        if (!local.HasHandle)
+        if (!cookie.HasHandle)
             return;
 
         try
