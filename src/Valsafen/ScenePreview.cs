@@ -45,7 +45,7 @@ namespace Valsafen
 
         private Transform m_transform;
         private System.Diagnostics.Stopwatch m_stopwatch;
-        private StreamedNode m_Writer;
+        private StreamedNode m_rootNode;
         private IDataSource m_dataSource;
         private List<RenderResources> m_meshNodes;
         private Transform[] m_bones;
@@ -73,7 +73,7 @@ namespace Valsafen
                 
             // Not awaited, so the constructor returns before loading finishes. Callers must check
             // IsLoaded before relying on Bounds or drawing.
-            ProcessBinding(m_linkedCancellationTokenSource.Token);
+            LoadAsync(m_linkedCancellationTokenSource.Token);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Valsafen
         {
         }
 
-        private async Task ProcessBinding(CancellationToken cancellationToken)
+        private async Task LoadAsync(CancellationToken cancellationToken)
         {
             // Every lookup and removal of this entry must build the key the same way, with the
             // same three values.
@@ -149,11 +149,7 @@ namespace Valsafen
 
                 defaultFlags.normals = NormalsMode.OriginalVertexNormals;
 
-                var elapsed = m_stopwatch.ElapsedMilliseconds;
-
                 m_dataSource = await StreamingAssetsLoader.OpenDataSourceAsync(url, cancellationToken);
-
-                elapsed = m_stopwatch.ElapsedMilliseconds;
 
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -164,28 +160,26 @@ namespace Valsafen
                 m_geometryTransform.transform.SetParent(m_transform, false);
                 m_geometryTransform.hideFlags = HideFlags.HideAndDontSave;
 
-                // The parser is given GeometryTransform so that the objects it creates sit under
+                // The model is given GeometryTransform so that the objects it creates sit under
                 // the hidden child of the preview transform.
-                ModelImplementation parser = new ModelImplementation(m_dataSource, hashCode, url, cancellationToken);
+                ModelImplementation model = new ModelImplementation(m_dataSource, hashCode, url, cancellationToken);
                 
-                parser.GeometryTransform = m_geometryTransform.transform;
+                model.GeometryTransform = m_geometryTransform.transform;
 
-                var result = await BackgroundTasks.LoadFromDataSourceAsync(m_dataSource, parser, defaultFlags,
+                var result = await BackgroundTasks.LoadFromDataSourceAsync(m_dataSource, model, defaultFlags,
                     cancellationToken, true, true);
 
-
-                elapsed = m_stopwatch.ElapsedMilliseconds;
 
                 cancellationToken.ThrowIfCancellationRequested();
 
                 SetupDirectory();
-                m_Writer = result.RootNode;
+                m_rootNode = result.RootNode;
 
-                List<StreamedNode> tmp = new List<StreamedNode>();
-                BackgroundTasks.CollectMatchingNodes(m_Writer, tmp);
+                List<StreamedNode> matchingNodes = new List<StreamedNode>();
+                BackgroundTasks.CollectMatchingNodes(m_rootNode, matchingNodes);
 
                 List<NodeRef> primitives = new List<NodeRef>();
-                foreach (var node in tmp)
+                foreach (var node in matchingNodes)
                 {
                     // Nodes with renderable meshes always use their highest LOD index. Other nodes
                     // are capped at qualityLevel, so a qualityLevel of 1 with a maximum of 3 gives
@@ -194,8 +188,7 @@ namespace Valsafen
                     primitives.Add(new NodeRef(node, lodLevel, 0));
                 }
 
-                List<RenderResources> primNodes = await BackgroundTasks.LoadNodesAsync(primitives, cancellationToken);
-                m_meshNodes = primNodes;
+                m_meshNodes = await BackgroundTasks.LoadNodesAsync(primitives, cancellationToken);
 
                 cancellationToken.ThrowIfCancellationRequested();
 
@@ -287,7 +280,7 @@ namespace Valsafen
                 {
                     Debug.Log(StringTable.Text663());
                     // Fire and forget. Bounds grow later, after IsLoaded is already true.
-                    ApplyKsplBinding(result.FaceMeshInput, result.Bones, cancellationToken);
+                    ApplyFaceMeshBinding(result.FaceMeshInput, result.Bones, cancellationToken);
                 }
             }
             catch (OperationCanceledException)
@@ -305,7 +298,7 @@ namespace Valsafen
         /// Binds the skinned renderers and grows Bounds by their world-space bounds. Errors are
         /// swallowed, so a failure leaves Bounds as it was.
         /// </summary>
-        private async Task ApplyKsplBinding(BackgroundTasks.FaceMeshContext binding, Transform[] bones, CancellationToken cancellationToken)
+        private async Task ApplyFaceMeshBinding(BackgroundTasks.FaceMeshContext binding, Transform[] bones, CancellationToken cancellationToken)
         {
             try
             {
@@ -398,7 +391,7 @@ namespace Valsafen
             return null;
         }
 
-        private static Matrix4x4[] GetMaterialTransformsForNode(RenderResources node)
+        private static Matrix4x4[] GetInstanceMatricesForNode(RenderResources node)
         {
             if (node.boneMatrices != null && node.boneMatrices.HasValue)
             {
@@ -498,19 +491,18 @@ namespace Valsafen
                 {
                     Mesh mesh = GetMeshForNode(meshNode);
                     Material mat = GetMaterialForNode(meshNode);
-                    Matrix4x4[] materialTransforms = GetMaterialTransformsForNode(meshNode);
+                    Matrix4x4[] instanceMatrices = GetInstanceMatricesForNode(meshNode);
 
                     if (mesh != null && mat != null)
                     {
-                        Mesh originalMesh = mesh;
                         Mesh drawMesh = null;
 
-                        bool hasBakedMesh = meshBindPoseMeshes != null && meshBindPoseMeshes.TryGetValue(originalMesh, out drawMesh);
-                        Mesh selectedMesh = hasBakedMesh ? drawMesh : originalMesh;
+                        bool hasBakedMesh = meshBindPoseMeshes != null && meshBindPoseMeshes.TryGetValue(mesh, out drawMesh);
+                        Mesh selectedMesh = hasBakedMesh ? drawMesh : mesh;
 
                         // Baked meshes and nodes with an empty instance list are drawn without the
                         // preview scale, because only position and rotation are used.
-                        Matrix4x4 baseMatrix = hasBakedMesh || (materialTransforms != null && materialTransforms.Length == 0)
+                        Matrix4x4 baseMatrix = hasBakedMesh || (instanceMatrices != null && instanceMatrices.Length == 0)
                             ? Matrix4x4.TRS(m_transform.position, m_transform.rotation, Vector3.one)
                             : objectTransform;
 
@@ -525,13 +517,13 @@ namespace Valsafen
                             }
                         }
 
-                        if (materialTransforms != null && materialTransforms.Length > 0)
+                        if (instanceMatrices != null && instanceMatrices.Length > 0)
                         {
                             // Instanced batch rendering
                             int count = 0;
-                            for (int i = 0; i < materialTransforms.Length; i++)
+                            for (int i = 0; i < instanceMatrices.Length; i++)
                             {
-                                Matrix4x4 finalMatrix = baseMatrix * materialTransforms[i];
+                                Matrix4x4 finalMatrix = baseMatrix * instanceMatrices[i];
 
                                 if (!hasCamera || GeometryUtility.TestPlanesAABB(frustumPlanes, TransformBounds(selectedMesh.bounds, finalMatrix)))
                                 {
