@@ -211,7 +211,7 @@ namespace Valsafen
                     {
                         // This overwrites each joint's own gravity power from the model with one
                         // shared value. The gravity multiplier is still applied on top of it.
-                        chain.SetGravityPower3(gravityPower);
+                        chain.SetGravityPower(gravityPower);
                     }
                 }
             }
@@ -536,11 +536,11 @@ namespace Valsafen
                 }
             }
             
-            public void SetGravityPower3(float gravityPower)
+            public void SetGravityPower(float gravityPower)
             {
                 foreach (var segment in joints)
                 {
-                    segment.SetGravityPower2(gravityPower);
+                    segment.SetGravityPower(gravityPower);
                 }
             }
         }
@@ -795,7 +795,7 @@ namespace Valsafen
                 prevTailPos = currentTailPos;
             }
             
-            public void SetGravityPower2(float newGravityPower)
+            public void SetGravityPower(float newGravityPower)
             {
                 gravityPower = newGravityPower;
             }
