@@ -564,11 +564,10 @@ namespace Valsafen
             private Vector3 worldTail;
             
             /// <summary>
-            /// Despite these names, the first returns the collider's head point and the second its
-            /// tail point, not positions from two frames.
+            /// The collider's head and tail points in world space, as of the last UpdateWorldPoints.
             /// </summary>
-            public Vector3 GetCurrentPosition() => worldHead;
-            public Vector3 GetPreviousPosition() => worldTail;
+            public Vector3 GetWorldHead() => worldHead;
+            public Vector3 GetWorldTail() => worldTail;
             
             public SpringCollider(Transform boneTransform, VrmGltfParser.VrmColliderShape shape)
             {
@@ -651,7 +650,7 @@ namespace Valsafen
             
             private (Vector3 normal, float penetration) CalculateSphereNormalAndPenetration(Vector3 spherePos, float sphereRadius)
             {
-                Vector3 diff = spherePos - GetCurrentPosition(); // Use the head point as the sphere center
+                Vector3 diff = spherePos - GetWorldHead(); // Use the head point as the sphere center
                 float distance = diff.magnitude;
                 // A negative value means the spheres overlap. For example, a distance of 0.1 with
                 // radii 0.05 and 0.08 gives -0.03.
@@ -663,8 +662,8 @@ namespace Valsafen
             
             private (Vector3 normal, float penetration) CalculateCapsuleNormalAndPenetration(Vector3 spherePos, float sphereRadius)
             {
-                Vector3 segment = GetPreviousPosition() - GetCurrentPosition();
-                Vector3 dir = spherePos - GetCurrentPosition();
+                Vector3 segment = GetWorldTail() - GetWorldHead();
+                Vector3 dir = spherePos - GetWorldHead();
                 float dot = Vector3.Dot(segment, dir);
                 float segmentLenSqr = segment.sqrMagnitude;
                 
