@@ -18,7 +18,7 @@ namespace Valsafen
         /// </summary>
         private VrmInstance vrmInstance;
         
-        // 新API: 状態フラグ
+        // 状態フラグ
         public bool IsInitialized { get; private set; } = false;
         
         // UniVRM使用フラグ（実行時に設定）
@@ -171,7 +171,7 @@ namespace Valsafen
                 
                 // Set even when the bridge factory returned null; loading then takes the fallback
                 // path.
-                IsInitialized = true; // 新API: 初期化完了
+                IsInitialized = true; // 初期化完了
             }
         }
         
