@@ -105,24 +105,24 @@ namespace ModelFormat
 		// IO
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
-		private static int bits(ref int e, int t, byte[] r) 
+		private static int bits(ref int pos, int count, byte[] data) 
 		{ 
-			var o = e/8;
-			var a = e-o*8;
-			var i = a + t;
-			var l = (i + 7)/8;
-			var s = 8*l - i;
-			var u = (int)r[o] & (255 >> a);
+			var firstByte = pos/8;
+			var skip = pos-firstByte*8;
+			var end = skip + count;
+			var byteCount = (end + 7)/8;
+			var shift = 8*byteCount - end;
+			var value = data[firstByte] & (255 >> skip);
 
-			for (var c = 1; c < l; c++) 
+			for (var c = 1; c < byteCount; c++) 
 			{    
-				u <<= 8;
-				u |= (int)r[o + c];
+				value <<= 8;
+				value |= data[firstByte + c];
 			}    
 
-			u >>= s;
-			e = e + t;
-			return (int)u;
+			value >>= shift;
+			pos = pos + count;
+			return value;
 		}
 
 		private static ulong readBits(byte[] data, ulong offset, ulong count)
