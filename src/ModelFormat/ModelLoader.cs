@@ -125,7 +125,7 @@ namespace ModelFormat
 			return value;
 		}
 
-		private static ulong readBits(byte[] data, ulong offset, ulong count)
+		private static ulong readBigEndian(byte[] data, ulong offset, ulong count)
 		{
 			var ret = 0UL;
 			for(var i = 0UL; i < count; ++i)
@@ -140,9 +140,9 @@ namespace ModelFormat
 		{
 			return new ChunkHeader
 			{
-				Size = (uint)readBits(array, offset, 4),
-				Type = (ushort)readBits(array, offset + 4, 2),
-				Version = (ushort)readBits(array, offset + 6, 2),
+				Size = (uint)readBigEndian(array, offset, 4),
+				Type = (ushort)readBigEndian(array, offset + 4, 2),
+				Version = (ushort)readBigEndian(array, offset + 6, 2),
 			};
 		}
 
@@ -173,7 +173,7 @@ namespace ModelFormat
 			return ReadFixed(ref pos, 8, data);
 		}
 
-		private static float flipSign(float value)
+		private static float signNotZero(float value)
 		{
 			return value >= 0 ? 1.0f : -1.0f;
 		}
@@ -258,8 +258,8 @@ namespace ModelFormat
 			bool ld = (Mathf.Abs(normalX) + Mathf.Abs(normalY)) > 1;
 			if(ld)
 			{
-				vx = (1-Mathf.Abs(normalY)) * ModelLoader.flipSign(normalX);
-				vy = (1-Mathf.Abs(normalX)) * ModelLoader.flipSign(normalY);
+				vx = (1-Mathf.Abs(normalY)) * ModelLoader.signNotZero(normalX);
+				vy = (1-Mathf.Abs(normalX)) * ModelLoader.signNotZero(normalY);
 			}
 
 			float vz = (1-Mathf.Abs(vx)-Mathf.Abs(vy))*(ld ? -1 : 1); 
@@ -302,9 +302,9 @@ namespace ModelFormat
 			return v;
 		}
 
-		private static bool gettag(int tag, int val)
+		private static bool hasFlag(int flags, int flag)
 		{
-			return (tag & val) == val;
+			return (flags & flag) == flag;
 		}
 
 		private static int valsafen3_read(byte[] data,
@@ -666,11 +666,11 @@ namespace ModelFormat
 
 				while (entrySize > 0 && offset < chunkHeader.Size)
 				{
-					var j0 = readBits(array, chunkStartOffset + offset, indexBytes);
-					var j1 = readBits(array, chunkStartOffset + offset + indexBytes, indexBytes);
-					var j2 = readBits(array, chunkStartOffset + offset + 2UL * indexBytes, indexBytes);
-					var j3 = readBits(array, chunkStartOffset + offset + 3UL * indexBytes, indexBytes);
-					var vertexCount = (int)readBits(array, chunkStartOffset + offset + 4UL * indexBytes, countBytes);
+					var j0 = readBigEndian(array, chunkStartOffset + offset, indexBytes);
+					var j1 = readBigEndian(array, chunkStartOffset + offset + indexBytes, indexBytes);
+					var j2 = readBigEndian(array, chunkStartOffset + offset + 2UL * indexBytes, indexBytes);
+					var j3 = readBigEndian(array, chunkStartOffset + offset + 3UL * indexBytes, indexBytes);
+					var vertexCount = (int)readBigEndian(array, chunkStartOffset + offset + 4UL * indexBytes, countBytes);
 					offset += 4UL * indexBytes + countBytes;
 
 					for (int vertSub = 0; vertSub < vertexCount; ++vertSub)
@@ -711,11 +711,11 @@ namespace ModelFormat
 
 				while (entrySize > 0 && offset < chunkHeader.Size)
 				{
-					var w0 = (float)readBits(array, chunkStartOffset + offset, weightBytes) / scale;
-					var w1 = (float)readBits(array, chunkStartOffset + offset + weightBytes, weightBytes) / scale;
-					var w2 = (float)readBits(array, chunkStartOffset + offset + 2UL * weightBytes, weightBytes) / scale;
-					var w3 = (float)readBits(array, chunkStartOffset + offset + 3UL * weightBytes, weightBytes) / scale;
-					var vertexCount = (int)readBits(array, chunkStartOffset + offset + 4UL * weightBytes, countBytes);
+					var w0 = (float)readBigEndian(array, chunkStartOffset + offset, weightBytes) / scale;
+					var w1 = (float)readBigEndian(array, chunkStartOffset + offset + weightBytes, weightBytes) / scale;
+					var w2 = (float)readBigEndian(array, chunkStartOffset + offset + 2UL * weightBytes, weightBytes) / scale;
+					var w3 = (float)readBigEndian(array, chunkStartOffset + offset + 3UL * weightBytes, weightBytes) / scale;
+					var vertexCount = (int)readBigEndian(array, chunkStartOffset + offset + 4UL * weightBytes, countBytes);
 					offset += 4UL * weightBytes + countBytes;
 
 					for (int vertSub = 0; vertSub < vertexCount; ++vertSub)
@@ -758,9 +758,9 @@ namespace ModelFormat
 
 					var flags = bits(ref offsetScale, 8, array);
 
-					var hasFlagVisible = ModelLoader.gettag(flags, 0x1);
-					var hasFlagCompressed = ModelLoader.gettag(flags, 0x2);
-					var hasFlagNormals = ModelLoader.gettag(flags, 0x4);
+					var hasFlagVisible = ModelLoader.hasFlag(flags, 0x1);
+					var hasFlagCompressed = ModelLoader.hasFlag(flags, 0x2);
+					var hasFlagNormals = ModelLoader.hasFlag(flags, 0x4);
 
 					if (hasFlagVisible)
 					{
