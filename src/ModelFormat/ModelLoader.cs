@@ -182,11 +182,11 @@ namespace ModelFormat
 		{
 			var start = pos / 8;
 
-			var slen = start;
-			while(data[slen] != 0) { ++slen; }
+			var end = start;
+			while(data[end] != 0) { ++end; }
 
-			pos = pos + (slen + 1 - start) * 8;
-			return Encoding.UTF8.GetString(data, start, slen - start);
+			pos = pos + (end + 1 - start) * 8;
+			return Encoding.UTF8.GetString(data, start, end - start);
 		}
 
 		private static PackedVector3 valsafen3_stream_reader(ref int pos, byte[] data)
@@ -255,14 +255,14 @@ namespace ModelFormat
 			float vx = normalX;
 			float vy = normalY;
 
-			bool ld = (Mathf.Abs(normalX) + Mathf.Abs(normalY)) > 1;
-			if(ld)
+			bool lowerHemisphere = (Mathf.Abs(normalX) + Mathf.Abs(normalY)) > 1;
+			if(lowerHemisphere)
 			{
 				vx = (1-Mathf.Abs(normalY)) * ModelLoader.signNotZero(normalX);
 				vy = (1-Mathf.Abs(normalX)) * ModelLoader.signNotZero(normalY);
 			}
 
-			float vz = (1-Mathf.Abs(vx)-Mathf.Abs(vy))*(ld ? -1 : 1); 
+			float vz = (1-Mathf.Abs(vx)-Mathf.Abs(vy))*(lowerHemisphere ? -1 : 1); 
 			float vl = Mathf.Sqrt(vx*vx + vy*vy + vz*vz);
 			vx /= vl; vy /= vl; vz /= vl;
 			return new Vector3(-vx, vy, vz);
@@ -311,7 +311,7 @@ namespace ModelFormat
 		          ulong start,
 		          ulong size, 
 		          MeshData mesh, 
-		          int kind, 
+		          int version, 
 		          BoundingBox overrideBounds )
 		{
 			if ( data == null || data.Length == 0)
@@ -326,11 +326,11 @@ namespace ModelFormat
 			List<Color> colors = new List<Color>();
 
 			int pos = (int)start * 8;
-			int lastFaceIndex = -1;
+			int lastVertexIndex = -1;
 			int dataend = (int)(start + size) * 8;
 
 			BoundingBox bounds = overrideBounds;
-			if (kind >= 0)
+			if (version >= 0)
 			{
 				bounds = ModelLoader.valsafen3_bounds_reader(ref pos, data);
 			}
@@ -343,14 +343,14 @@ namespace ModelFormat
 			List<float> uvOffsetsY = new List<float>();
 			List<float> uvScalesY = new List<float>();
 
-			if (kind >= 1 && kind < 6)
+			if (version >= 1 && version < 6)
 			{
 				uvOffsetX = ModelLoader.ReadSingle(ref pos, data);
 				ModelLoader.ReadSingle(ref pos, data);
 				uvOffsetY = ModelLoader.ReadSingle(ref pos, data);
 				ModelLoader.ReadSingle(ref pos, data);
 			}
-			else if (kind >= 6)
+			else if (version >= 6)
 			{
 				num_uvs = ModelLoader.bits(ref pos, 16, data);
 				for (int i = 0; i < num_uvs; i++)
@@ -363,7 +363,7 @@ namespace ModelFormat
 			}
 
 			PackedVector3 pos_quant = new PackedVector3(11, 11, 11);
-			if (kind >= 3)
+			if (version >= 3)
 			{
 				pos_quant = ModelLoader.valsafen3_stream_reader(ref pos, data);
 			}
@@ -372,14 +372,14 @@ namespace ModelFormat
 
 			int plane_xsize = 11;
 			int plane_ysize = 11;
-			if (kind >= 6)
+			if (version >= 6)
 			{
 				plane_xsize = ModelLoader.bits(ref pos, 8, data);
 				plane_ysize = ModelLoader.bits(ref pos, 8, data);
 			}
 
 			XrgcMaterial material = null;
-			if (kind < 4)
+			if (version < 4)
 			{
 				material = new XrgcMaterial();
 				material.albedo = new Vector4
@@ -410,7 +410,7 @@ namespace ModelFormat
 				material.occlusionMap = ModelLoader.bits(ref pos, 8, data) - 1;
 				material.occlusionUvs = ModelLoader.bits(ref pos, 8, data) - 1;
 
-				if (kind >= 2)
+				if (version >= 2)
 				{
 					material.lightMap = ModelLoader.bits(ref pos, 8, data);
 					material.lightUvs = ModelLoader.bits(ref pos, 8, data);
@@ -419,7 +419,7 @@ namespace ModelFormat
 
 				material.alphaMode = (byte)ModelLoader.bits(ref pos, 8, data);
 
-				if (kind >= 3)
+				if (version >= 3)
 				{
 					material.doubleSided = ModelLoader.bits(ref pos, 8, data) != 0;
 				}
@@ -438,7 +438,7 @@ namespace ModelFormat
 				ModelLoader.valsafen3_genpos(verts, spos, posQuant, bounds);
 				normals.Add(ModelLoader.readUVNormal(ref pos, data));
 
-				if (kind <= 5)
+				if (version <= 5)
 				{
 					num_uvs = ModelLoader.bits(ref pos, 16, data);
 				}
@@ -453,7 +453,7 @@ namespace ModelFormat
 
 				for (int uvi = 0; uvi < num_uvs; ++uvi)
 				{
-					if (kind < 1)
+					if (version < 1)
 					{
 						uvpos.Add(ModelLoader.readUShort(ref pos, data));
 						uvpos2.Add(ModelLoader.readUShort(ref pos, data));
@@ -465,12 +465,12 @@ namespace ModelFormat
 					}
 				}
 
-				int num_faces = ModelLoader.bits(ref pos, 16, data);
-				vertsize += num_faces;
+				int num_vertices = ModelLoader.bits(ref pos, 16, data);
+				vertsize += num_vertices;
 
-				int num_phases = ModelLoader.bits(ref pos, 16, data);
+				int num_triangles = ModelLoader.bits(ref pos, 16, data);
 				bool hasAlpha = false;
-				if (kind >= 5)
+				if (version >= 5)
 				{
 					has_color = ModelLoader.bits(ref pos, 8, data) > 0;
 					if (has_color)
@@ -487,7 +487,7 @@ namespace ModelFormat
 
 				// First one retrieved explicitly.
 
-				if (kind >= 6)
+				if (version >= 6)
 				{
 					for (int a = 0; a < num_uvs; ++a)
 					{
@@ -506,7 +506,7 @@ namespace ModelFormat
 
 				// Now we loop.
 
-				for (int j = 1; j < num_faces; ++j)
+				for (int j = 1; j < num_vertices; ++j)
 				{
 					spos = ModelLoader.readQuantizedPositionDelta(ref pos, data, spos);
 					normals.Add(ModelLoader.readUVNormal(ref pos, data));
@@ -516,7 +516,7 @@ namespace ModelFormat
 						var deltaCode = ModelLoader.bits(ref pos, 8, data) - 127;
 						if (deltaCode == 128)
 						{
-							uvpos[a] = ModelLoader.bits(ref pos, kind < 1 ? 16 : 24, data);
+							uvpos[a] = ModelLoader.bits(ref pos, version < 1 ? 16 : 24, data);
 						}
 						else
 						{
@@ -526,7 +526,7 @@ namespace ModelFormat
 						var deltaCode2 = ModelLoader.bits(ref pos, 8, data) - 127;
 						if (deltaCode2 == 128)
 						{
-							uvpos2[a] = ModelLoader.bits(ref pos, kind < 1 ? 16 : 24, data);
+							uvpos2[a] = ModelLoader.bits(ref pos, version < 1 ? 16 : 24, data);
 						}
 						else
 						{
@@ -536,7 +536,7 @@ namespace ModelFormat
 
 					ModelLoader.valsafen3_genpos(verts, spos, posQuant, bounds);
 
-					if (kind >= 5 & has_color)
+					if (version >= 5 & has_color)
 					{
 						float r = ModelLoader.ReadFixed(ref pos, 8, data);
 						float g = ModelLoader.ReadFixed(ref pos, 8, data);
@@ -545,7 +545,7 @@ namespace ModelFormat
 						colors.Add(new Color(r, g, b, alpha));
 					}
 
-					if (kind >= 6)
+					if (version >= 6)
 					{
 						for (int a = 0; a < num_uvs; ++a)
 						{
@@ -563,27 +563,27 @@ namespace ModelFormat
 					}
 				}
 
-				for (int j = 0; j < num_phases * 3; j++)
+				for (int j = 0; j < num_triangles * 3; j++)
 				{
 					if (ModelLoader.bits(ref pos, 1, data) == 0)
 					{
-						lastFaceIndex += 1;
-						indices.Add(lastFaceIndex);
+						lastVertexIndex += 1;
+						indices.Add(lastVertexIndex);
 					}
 					else
 					{
-						var eec = ModelLoader.bits(ref pos, 2, data);
-						if (eec == 0)
+						var code = ModelLoader.bits(ref pos, 2, data);
+						if (code == 0)
 						{
 							indices.Add(indices[indices.Count - 1]);
 						}
 						else
-						if (eec == 1)
+						if (code == 1)
 						{
 							indices.Add(indices[indices.Count - 2]);
 						}
 						else
-						if (eec == 2)
+						if (code == 2)
 						{
 							indices.Add(indices[indices.Count - 3]);
 						}
@@ -592,12 +592,12 @@ namespace ModelFormat
 							var delta = ModelLoader.bits(ref pos, 5, data);
 							if (delta < 31)
 							{
-								indices.Add(lastFaceIndex - delta);
+								indices.Add(lastVertexIndex - delta);
 							}
 							else
 							{
 								var deltaFull = ModelLoader.bits(ref pos, 16, data);
-								indices.Add(lastFaceIndex - deltaFull);
+								indices.Add(lastVertexIndex - deltaFull);
 							}
 						}
 					}
@@ -742,13 +742,13 @@ namespace ModelFormat
 			MeshData mesh)
 		{
 			var chunkHeader = readHeader(array, chunkStartOffset);
-			var offsetScale = (int)(chunkStartOffset + 8UL) * 8;
+			var pos = (int)(chunkStartOffset + 8UL) * 8;
 
 			if (chunkHeader.Type == (ushort)ChunkType.MorphTargets && chunkHeader.Size > 8 && chunkHeader.Version == 1)
 			{
-				var posQuant = valsafen3_stream_dequant(valsafen3_stream_reader(ref offsetScale, array));
+				var posQuant = valsafen3_stream_dequant(valsafen3_stream_reader(ref pos, array));
 
-				var shapeCount = bits(ref offsetScale, 16, array);
+				var shapeCount = bits(ref pos, 16, array);
 
 				List<MeshPart> shapeChunks = new List<MeshPart>();
 
@@ -756,35 +756,35 @@ namespace ModelFormat
 				{
 					var shapeChunk = new MeshPart();
 
-					var flags = bits(ref offsetScale, 8, array);
+					var flags = bits(ref pos, 8, array);
 
-					var hasFlagVisible = ModelLoader.hasFlag(flags, 0x1);
+					var hasName = ModelLoader.hasFlag(flags, 0x1);
 					var hasFlagCompressed = ModelLoader.hasFlag(flags, 0x2);
 					var hasFlagNormals = ModelLoader.hasFlag(flags, 0x4);
 
-					if (hasFlagVisible)
+					if (hasName)
 					{
-						shapeChunk.Name = readString(ref offsetScale, array);
+						shapeChunk.Name = readString(ref pos, array);
 					}
 
 					if (hasFlagCompressed)
 					{
-						offsetScale += 32;
+						pos += 32;
 					}
 
-					var shapeTransform = valsafen3_bounds_reader(ref offsetScale, array);
+					var shapeBounds = valsafen3_bounds_reader(ref pos, array);
 
 					// Position, Normal
 					shapeChunk.Positions = new Vector3[vertSize];
 
-					var lastStream = readQuantizedPosition(ref offsetScale, array);
+					var lastStream = readQuantizedPosition(ref pos, array);
 
-					shapeChunk.Positions[0] = valsafen3_dequant(lastStream, posQuant, shapeTransform);
+					shapeChunk.Positions[0] = valsafen3_dequant(lastStream, posQuant, shapeBounds);
 
 					for(var j = 1; j < vertSize; ++j)
 					{
-						lastStream = readQuantizedPositionDelta(ref offsetScale, array, lastStream);
-						shapeChunk.Positions[j] = valsafen3_dequant(lastStream, posQuant, shapeTransform);
+						lastStream = readQuantizedPositionDelta(ref pos, array, lastStream);
+						shapeChunk.Positions[j] = valsafen3_dequant(lastStream, posQuant, shapeBounds);
 					}
 
 					if (hasFlagNormals)
@@ -792,7 +792,7 @@ namespace ModelFormat
 						shapeChunk.Normals = new Vector3[vertSize];
 						for (int j = 0; j < vertSize; ++j)
 						{
-							shapeChunk.Normals[j] = readNormal(ref offsetScale, array);
+							shapeChunk.Normals[j] = readNormal(ref pos, array);
 						}
 					}
 
@@ -806,7 +806,7 @@ namespace ModelFormat
 		private static ChunkHeader readChunk( byte[] array,
 			ulong chunkStartOffset,
 			MeshData mesh,
-		    int kind,
+		    int version,
 		    ref int vertSize)
 		{
 			var chunkHeader = readHeader(array, chunkStartOffset);
@@ -818,7 +818,7 @@ namespace ModelFormat
 
 			if (chunkHeader.Type == (ushort)ChunkType.Generic)
 			{
-				vertSize = valsafen3_read(array, chunkStartOffset + 8UL, chunkHeader.Size - 8UL, mesh, kind, new BoundingBox()); 
+				vertSize = valsafen3_read(array, chunkStartOffset + 8UL, chunkHeader.Size - 8UL, mesh, version, new BoundingBox()); 
 			}
 			else if (chunkHeader.Type == (ushort)ChunkType.BoneIndices)
 			{
@@ -839,8 +839,8 @@ namespace ModelFormat
 		public static MeshData Load(byte[] data, BoundingBox overrideBounds)
 		{
 			int hdrMoveForward = 0;
-			MeshData m = new MeshData();
-			int kind = -1;
+			MeshData mesh = new MeshData();
+			int version = -1;
 
 			var fourCC = Encoding.ASCII.GetString(data, 0, 4);
 			var fiveCC = Encoding.ASCII.GetString(data, 0, 5);
@@ -848,20 +848,20 @@ namespace ModelFormat
 			if (fourCC == StringTable.Text536())
 			{
 				hdrMoveForward = 4 * 8;
-				kind = 0;
+				version = 0;
 			}
 			else if (fiveCC == StringTable.Text537())
 			{
 				hdrMoveForward = 5 * 8;
-				kind = bits(ref hdrMoveForward, 8, data) * 65536 + bits(ref hdrMoveForward, 8, data) * 256 + bits(ref hdrMoveForward, 8, data);
+				version = bits(ref hdrMoveForward, 8, data) * 65536 + bits(ref hdrMoveForward, 8, data) * 256 + bits(ref hdrMoveForward, 8, data);
 			}
 
-			if (kind < 0x7)
+			if (version < 0x7)
 			{
 				valsafen3_read(data,
 					(ulong)(long)hdrMoveForward / 8,
 					(ulong)data.Length - (ulong)(long)hdrMoveForward / 8,
-					m, kind, overrideBounds);
+					mesh, version, overrideBounds);
 			}
 			else
 			{
@@ -870,7 +870,7 @@ namespace ModelFormat
 				int vertSize = 0;
 				while (head < (ulong)(long)data.Length)
 				{
-					var chunkHeader = readChunk(data, head, m, kind, ref vertSize);
+					var chunkHeader = readChunk(data, head, mesh, version, ref vertSize);
 					if (chunkHeader.Size < HeaderSize)
 					{
 						break;
@@ -879,7 +879,7 @@ namespace ModelFormat
 				}
 			}
 
-			return m;
+			return mesh;
 		}
 
 		public static Task<MeshData> LoadAsync(byte[] data, BoundingBox overrideBounds, CancellationToken token = default(CancellationToken))
