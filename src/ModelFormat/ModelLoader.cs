@@ -148,7 +148,7 @@ namespace ModelFormat
 
 		private static float ReadFixed(ref int pos, int count, byte[] data)	
 		{	
-			return (float)ModelLoader.bits(ref pos, count, data) / (float)((1 << count) - 1);	
+			return (float)ModelLoader.bits(ref pos, count, data) / ((1 << count) - 1);	
 		}	
 
 		private static int readUShort( ref int pos, byte[] data)
@@ -651,14 +651,14 @@ namespace ModelFormat
 		{
 			var chunkHeader = readHeader(array, chunkStartOffset);
 
-			if (chunkHeader.Type == (ushort)ChunkType.BoneIndices && chunkHeader.Size > 8 && chunkHeader.Version == 1)
+			if (chunkHeader.Type == (ushort)ChunkType.BoneIndices && chunkHeader.Size > HeaderSize && chunkHeader.Version == 1)
 			{
 				if (mesh.BoneWeights == null)
 				{
 					mesh.BoneWeights = new List<BoneWeight>(mesh.Vertices == null ? 0 : mesh.Vertices.Length);
 				}
 
-				ulong offset = 8UL;
+				ulong offset = HeaderSize;
 				var weightCount = 0;
 				ulong indexBytes = array[chunkStartOffset + offset++];
 				ulong countBytes = array[chunkStartOffset + offset++];
@@ -695,13 +695,13 @@ namespace ModelFormat
 		{
 			var chunkHeader = readHeader(array, chunkStartOffset);
 
-			if (chunkHeader.Type == (ushort)ChunkType.BoneWeights && chunkHeader.Size > 8 && chunkHeader.Version == 1)
+			if (chunkHeader.Type == (ushort)ChunkType.BoneWeights && chunkHeader.Size > HeaderSize && chunkHeader.Version == 1)
 			{
-				ulong offset = 8UL;
+				ulong offset = HeaderSize;
 				var weightCount = 0;
 				ulong weightBytes = array[chunkStartOffset + offset++];
 				ulong countBytes = array[chunkStartOffset + offset++];
-				float scale = (float)((1UL << (int)weightBytes * 8) - 1);
+				float scale = (1UL << (int)weightBytes * 8) - 1;
 				ulong entrySize = 4UL * weightBytes + countBytes;
 
 				if (mesh.BoneWeights == null)
@@ -711,10 +711,10 @@ namespace ModelFormat
 
 				while (entrySize > 0 && offset < chunkHeader.Size)
 				{
-					var w0 = (float)readBigEndian(array, chunkStartOffset + offset, weightBytes) / scale;
-					var w1 = (float)readBigEndian(array, chunkStartOffset + offset + weightBytes, weightBytes) / scale;
-					var w2 = (float)readBigEndian(array, chunkStartOffset + offset + 2UL * weightBytes, weightBytes) / scale;
-					var w3 = (float)readBigEndian(array, chunkStartOffset + offset + 3UL * weightBytes, weightBytes) / scale;
+					var w0 = readBigEndian(array, chunkStartOffset + offset, weightBytes) / scale;
+					var w1 = readBigEndian(array, chunkStartOffset + offset + weightBytes, weightBytes) / scale;
+					var w2 = readBigEndian(array, chunkStartOffset + offset + 2UL * weightBytes, weightBytes) / scale;
+					var w3 = readBigEndian(array, chunkStartOffset + offset + 3UL * weightBytes, weightBytes) / scale;
 					var vertexCount = (int)readBigEndian(array, chunkStartOffset + offset + 4UL * weightBytes, countBytes);
 					offset += 4UL * weightBytes + countBytes;
 
@@ -742,9 +742,9 @@ namespace ModelFormat
 			MeshData mesh)
 		{
 			var chunkHeader = readHeader(array, chunkStartOffset);
-			var pos = (int)(chunkStartOffset + 8UL) * 8;
+			var pos = (int)(chunkStartOffset + HeaderSize) * 8;
 
-			if (chunkHeader.Type == (ushort)ChunkType.MorphTargets && chunkHeader.Size > 8 && chunkHeader.Version == 1)
+			if (chunkHeader.Type == (ushort)ChunkType.MorphTargets && chunkHeader.Size > HeaderSize && chunkHeader.Version == 1)
 			{
 				var posQuant = valsafen3_stream_dequant(valsafen3_stream_reader(ref pos, array));
 
@@ -818,7 +818,7 @@ namespace ModelFormat
 
 			if (chunkHeader.Type == (ushort)ChunkType.Generic)
 			{
-				vertSize = valsafen3_read(array, chunkStartOffset + 8UL, chunkHeader.Size - 8UL, mesh, version, new BoundingBox()); 
+				vertSize = valsafen3_read(array, chunkStartOffset + HeaderSize, chunkHeader.Size - HeaderSize, mesh, version, new BoundingBox()); 
 			}
 			else if (chunkHeader.Type == (ushort)ChunkType.BoneIndices)
 			{
@@ -859,16 +859,16 @@ namespace ModelFormat
 			if (version < 0x7)
 			{
 				valsafen3_read(data,
-					(ulong)(long)hdrMoveForward / 8,
-					(ulong)data.Length - (ulong)(long)hdrMoveForward / 8,
+					(ulong)hdrMoveForward / 8,
+					(ulong)data.Length - (ulong)hdrMoveForward / 8,
 					mesh, version, overrideBounds);
 			}
 			else
 			{
 				// Chunks are (or can be) all over the place now!
-				ulong head = (ulong)(long)hdrMoveForward / 8;
+				ulong head = (ulong)hdrMoveForward / 8;
 				int vertSize = 0;
-				while (head < (ulong)(long)data.Length)
+				while (head < (ulong)data.Length)
 				{
 					var chunkHeader = readChunk(data, head, mesh, version, ref vertSize);
 					if (chunkHeader.Size < HeaderSize)
