@@ -94,9 +94,9 @@ namespace ModelFormat {
                     byte lengthWidth = MatrixTrackReader.ReadByte(bytes, ref offset);
                     channels[channel] = new float[count];
                     int position = 0;
-                    for (ulong run = 0UL; run < (ulong) runCount; run += 1UL) {
-                        ulong index  = MatrixTrackReader.ReadPacked(bytes, (int) indexWidth,  ref offset);
-                        ulong length = MatrixTrackReader.ReadPacked(bytes, (int) lengthWidth, ref offset);
+                    for (ulong run = 0UL; run < runCount; run += 1UL) {
+                        ulong index  = MatrixTrackReader.ReadPacked(bytes, indexWidth,  ref offset);
+                        ulong length = MatrixTrackReader.ReadPacked(bytes, lengthWidth, ref offset);
                         if (index >= (ulong) palette.Length || length > (ulong) count - (ulong) position) {
                             throw new ArgumentOutOfRangeException();
                         }
