@@ -5,7 +5,7 @@ using UnityEngine;
 namespace ModelFormat
 {
 	// Contains all geometry data for a specific area and surface, as well as material information.
-	[ByteValue((byte) 1), Bytes(0)]
+	[ByteValue(1), Bytes(0)]
 	internal class MeshData
 	{
 		public Valsafen.XrgcMaterial Material;
