@@ -16,64 +16,64 @@ namespace ModelFormat
         /// <summary>
         /// Texture id to reference count, per model.
         /// </summary>
-        readonly ConditionalWeakTable<object, Dictionary<string, int>> memoryDict = new ConditionalWeakTable<object, Dictionary<string, int>>();
+        readonly ConditionalWeakTable<object, Dictionary<string, int>> textureCountsByModel = new ConditionalWeakTable<object, Dictionary<string, int>>();
         /// <summary>
         /// Texture id to the byte size recorded on its first reference, per model.
         /// </summary>
-        readonly ConditionalWeakTable<object, Dictionary<string, long>> memorySizeInt = new ConditionalWeakTable<object, Dictionary<string, long>>();
+        readonly ConditionalWeakTable<object, Dictionary<string, long>> textureSizesByModel = new ConditionalWeakTable<object, Dictionary<string, long>>();
         /// <summary>
         /// The texture id each node last counted, so a later release knows what to decrement.
         /// </summary>
-        readonly ConditionalWeakTable<StreamedNode, PrimaryEntry> reqTexIndex = new ConditionalWeakTable<StreamedNode, PrimaryEntry>();
+        readonly ConditionalWeakTable<StreamedNode, TextureEntry> nodeTextures = new ConditionalWeakTable<StreamedNode, TextureEntry>();
         /// <summary>
         /// The atlas counterparts of the three texture tables above.
         /// </summary>
-        readonly ConditionalWeakTable<object, Dictionary<string, int>> reqMemoryDict = new ConditionalWeakTable<object, Dictionary<string, int>>();
-        readonly ConditionalWeakTable<object, Dictionary<string, long>> reqMemorySizeInt = new ConditionalWeakTable<object, Dictionary<string, long>>();
-        readonly ConditionalWeakTable<StreamedNode, SecondaryEntry> reqAtlasIndex = new ConditionalWeakTable<StreamedNode, SecondaryEntry>();
-        long textureSizeInt;
-        long atlasSizeInt;
+        readonly ConditionalWeakTable<object, Dictionary<string, int>> atlasCountsByModel = new ConditionalWeakTable<object, Dictionary<string, int>>();
+        readonly ConditionalWeakTable<object, Dictionary<string, long>> atlasSizesByModel = new ConditionalWeakTable<object, Dictionary<string, long>>();
+        readonly ConditionalWeakTable<StreamedNode, AtlasEntry> nodeAtlases = new ConditionalWeakTable<StreamedNode, AtlasEntry>();
+        long textureBytes;
+        long atlasBytes;
 
         /// <summary>
         /// Creates the per-model map on first use. ConditionalWeakTable.Add throws on an existing
         /// key, so the lookup must come first. A null model throws.
         /// </summary>
-        private Dictionary<string, int> Counts(object model)
+        private Dictionary<string, int> TextureCounts(object model)
         {
-            if (!memoryDict.TryGetValue(model, out var d))
+            if (!textureCountsByModel.TryGetValue(model, out var d))
             {
                 d = new Dictionary<string, int>();
-                memoryDict.Add(model, d);
+                textureCountsByModel.Add(model, d);
             }
             return d;
         }
 
-        private Dictionary<string, long> Sizes(object model)
+        private Dictionary<string, long> TextureSizes(object model)
         {
-            if (!memorySizeInt.TryGetValue(model, out var d))
+            if (!textureSizesByModel.TryGetValue(model, out var d))
             {
                 d = new Dictionary<string, long>();
-                memorySizeInt.Add(model, d);
+                textureSizesByModel.Add(model, d);
             }
             return d;
         }
 
-        private Dictionary<string, int> ReqCounts(object model)
+        private Dictionary<string, int> AtlasCounts(object model)
         {
-            if (!reqMemoryDict.TryGetValue(model, out var d))
+            if (!atlasCountsByModel.TryGetValue(model, out var d))
             {
                 d = new Dictionary<string, int>();
-                reqMemoryDict.Add(model, d);
+                atlasCountsByModel.Add(model, d);
             }
             return d;
         }
 
-        private Dictionary<string, long> ReqSizes(object model)
+        private Dictionary<string, long> AtlasSizes(object model)
         {
-            if (!reqMemorySizeInt.TryGetValue(model, out var d))
+            if (!atlasSizesByModel.TryGetValue(model, out var d))
             {
                 d = new Dictionary<string, long>();
-                reqMemorySizeInt.Add(model, d);
+                atlasSizesByModel.Add(model, d);
             }
             return d;
         }
@@ -99,100 +99,100 @@ namespace ModelFormat
             var texUid = request.LodLevels[index].texture?.GetID();
             if (!string.IsNullOrEmpty(texUid))
             {
-                var tc = Counts(model);
-                int rc = (tc.TryGetValue(texUid, out var rr) ? rr : 0) + 1;
-                tc[texUid] = rc;
+                var counts = TextureCounts(model);
+                int count = (counts.TryGetValue(texUid, out var current) ? current : 0) + 1;
+                counts[texUid] = count;
                 // Size is read only on the first reference. For example, two nodes sharing a 4 MB
                 // texture give count 2 but add 4 MB once.
-                if (rc == 1)
+                if (count == 1)
                 {
-                    long b = request.LodLevels[index].texture.GetSize();
-                    Sizes(model)[texUid] = b;
-                    textureSizeInt += b;
+                    long size = request.LodLevels[index].texture.GetSize();
+                    TextureSizes(model)[texUid] = size;
+                    textureBytes += size;
                 }
                 // Remove before Add, because ConditionalWeakTable.Add throws when the node already
                 // has an entry.
-                reqTexIndex.Remove(request);
-                reqTexIndex.Add(request, new PrimaryEntry { Owner = model, Name = texUid, Index = index });
+                nodeTextures.Remove(request);
+                nodeTextures.Add(request, new TextureEntry { Owner = model, Name = texUid, Index = index });
             }
 
             var atlasUid = request.LodLevels[index].atlas?.binMap.uid;
             if (!string.IsNullOrEmpty(atlasUid))
             {
-                var ac = ReqCounts(model);
-                int rc = (ac.TryGetValue(atlasUid, out var rr2) ? rr2 : 0) + 1;
-                ac[atlasUid] = rc;
-                if (rc == 1)
+                var counts = AtlasCounts(model);
+                int count = (counts.TryGetValue(atlasUid, out var current) ? current : 0) + 1;
+                counts[atlasUid] = count;
+                if (count == 1)
                 {
-                    long b = request.LodLevels[index].atlas.GetSize();
-                    ReqSizes(model)[atlasUid] = b;
-                    atlasSizeInt += b;
+                    long size = request.LodLevels[index].atlas.GetSize();
+                    AtlasSizes(model)[atlasUid] = size;
+                    atlasBytes += size;
                 }
-                reqAtlasIndex.Remove(request);
-                reqAtlasIndex.Add(request, new SecondaryEntry { Owner = model, Name = atlasUid, Index = index });
+                nodeAtlases.Remove(request);
+                nodeAtlases.Add(request, new AtlasEntry { Owner = model, Name = atlasUid, Index = index });
             }
         }
 
         /// <summary>
-        /// With unloadI, releases the ids of that level. Without it, releases the ids this node
+        /// With unloadIndex, releases the ids of that level. Without it, releases the ids this node
         /// last cached.
         /// </summary>
-        public void RemoveEntry(StreamedNode request, int? unloadI = null)
+        public void RemoveEntry(StreamedNode request, int? unloadIndex = null)
         {
             if (request.LodLevels == null || request.LodLevels.Count <= 0)
                 return;
 
             var model = request.model;
-            reqTexIndex.TryGetValue(request, out var cachedTex);
-            string texId = unloadI != null ? request.LodLevels[unloadI.Value].texture?.GetID() : cachedTex?.Name;
+            nodeTextures.TryGetValue(request, out var cachedTex);
+            string texId = unloadIndex != null ? request.LodLevels[unloadIndex.Value].texture?.GetID() : cachedTex?.Name;
             if (!string.IsNullOrEmpty(texId))
             {
-                var tc = Counts(model);
-                if (tc.TryGetValue(texId, out var count))
+                var counts = TextureCounts(model);
+                if (counts.TryGetValue(texId, out var count))
                 {
                     // Only the last reference subtracts the stored size.
                     if (count > 1)
-                        tc[texId] = count - 1;
+                        counts[texId] = count - 1;
                     else
                     {
-                        tc.Remove(texId);
-                        var ts = Sizes(model);
-                        if (ts.TryGetValue(texId, out var b))
+                        counts.Remove(texId);
+                        var sizes = TextureSizes(model);
+                        if (sizes.TryGetValue(texId, out var size))
                         {
                             // Clamped so the running total never goes below zero.
-                            textureSizeInt = Math.Max(0, textureSizeInt - b);
-                            ts.Remove(texId);
+                            textureBytes = Math.Max(0, textureBytes - size);
+                            sizes.Remove(texId);
                         }
                     }
                 }
                 // The cache is cleared only when it names the released id, so releasing some other
                 // level keeps the node's cached id.
                 if (cachedTex != null && cachedTex.Name == texId)
-                    reqTexIndex.Remove(request);
+                    nodeTextures.Remove(request);
             }
 
-            reqAtlasIndex.TryGetValue(request, out var cachedAtlas);
-            string atlasId = unloadI != null ? request.LodLevels[unloadI.Value].atlas?.binMap.uid : cachedAtlas?.Name;
+            nodeAtlases.TryGetValue(request, out var cachedAtlas);
+            string atlasId = unloadIndex != null ? request.LodLevels[unloadIndex.Value].atlas?.binMap.uid : cachedAtlas?.Name;
             if (!string.IsNullOrEmpty(atlasId))
             {
-                var ac = ReqCounts(model);
-                if (ac.TryGetValue(atlasId, out var count))
+                var counts = AtlasCounts(model);
+                if (counts.TryGetValue(atlasId, out var count))
                 {
                     if (count > 1)
-                        ac[atlasId] = count - 1;
+                        counts[atlasId] = count - 1;
                     else
                     {
-                        ac.Remove(atlasId);
-                        var rs = ReqSizes(model);
-                        if (rs.TryGetValue(atlasId, out var b))
+                        counts.Remove(atlasId);
+                        var sizes = AtlasSizes(model);
+                        if (sizes.TryGetValue(atlasId, out var size))
                         {
-                            atlasSizeInt = Math.Max(0, atlasSizeInt - b);
-                            rs.Remove(atlasId);
+                            atlasBytes = Math.Max(0, atlasBytes - size);
+                            sizes.Remove(atlasId);
                         }
                     }
                 }
                 if (cachedAtlas != null && cachedAtlas.Name == atlasId)
-                    reqAtlasIndex.Remove(request);
+                    nodeAtlases.Remove(request);
             }
         }
 
@@ -203,8 +203,8 @@ namespace ModelFormat
         public void UpdateEntry(StreamedNode request, int index)
         {
             var model = request.model;
-            reqTexIndex.TryGetValue(request, out var cachedTex);
-            reqAtlasIndex.TryGetValue(request, out var cachedAtlas);
+            nodeTextures.TryGetValue(request, out var cachedTex);
+            nodeAtlases.TryGetValue(request, out var cachedAtlas);
 
             var oldTexId = cachedTex?.Name;
             var oldAtlasId = cachedAtlas?.Name;
@@ -215,87 +215,87 @@ namespace ModelFormat
             {
                 if (!string.IsNullOrEmpty(oldTexId))
                 {
-                    var tc = Counts(model);
+                    var counts = TextureCounts(model);
                     // An old id with no count here has nothing to release.
-                    int rc = tc.TryGetValue(oldTexId, out var rr) ? rr : 0;
-                    if (rc > 1) tc[oldTexId] = rc - 1;
-                    else if (rc == 1)
+                    int count = counts.TryGetValue(oldTexId, out var current) ? current : 0;
+                    if (count > 1) counts[oldTexId] = count - 1;
+                    else if (count == 1)
                     {
-                        tc.Remove(oldTexId);
-                        var ts = Sizes(model);
-                        if (ts.TryGetValue(oldTexId, out var b))
+                        counts.Remove(oldTexId);
+                        var sizes = TextureSizes(model);
+                        if (sizes.TryGetValue(oldTexId, out var size))
                         {
-                            textureSizeInt = Math.Max(0, textureSizeInt - b);
-                            ts.Remove(oldTexId);
+                            textureBytes = Math.Max(0, textureBytes - size);
+                            sizes.Remove(oldTexId);
                         }
                     }
                 }
                 if (!string.IsNullOrEmpty(newTexId))
                 {
-                    var tc = Counts(model);
-                    int rc = (tc.TryGetValue(newTexId, out var rr) ? rr : 0) + 1;
-                    tc[newTexId] = rc;
-                    if (rc == 1)
+                    var counts = TextureCounts(model);
+                    int count = (counts.TryGetValue(newTexId, out var current) ? current : 0) + 1;
+                    counts[newTexId] = count;
+                    if (count == 1)
                     {
-                        long b = request.LodLevels[index].texture.GetSize();
-                        Sizes(model)[newTexId] = b;
-                        textureSizeInt += b;
+                        long size = request.LodLevels[index].texture.GetSize();
+                        TextureSizes(model)[newTexId] = size;
+                        textureBytes += size;
                     }
-                    reqTexIndex.Remove(request);
-                    reqTexIndex.Add(request, new PrimaryEntry { Owner = model, Name = newTexId, Index = index });
+                    nodeTextures.Remove(request);
+                    nodeTextures.Add(request, new TextureEntry { Owner = model, Name = newTexId, Index = index });
                 }
                 else
                 {
-                    reqTexIndex.Remove(request);
+                    nodeTextures.Remove(request);
                 }
             }
             else if (!string.IsNullOrEmpty(newTexId))
             {
-                reqTexIndex.Remove(request);
-                reqTexIndex.Add(request, new PrimaryEntry { Owner = model, Name = newTexId, Index = index });
+                nodeTextures.Remove(request);
+                nodeTextures.Add(request, new TextureEntry { Owner = model, Name = newTexId, Index = index });
             }
 
             if (!StringEq(oldAtlasId, newAtlasId))
             {
                 if (!string.IsNullOrEmpty(oldAtlasId))
                 {
-                    var ac = ReqCounts(model);
-                    int rc = ac.TryGetValue(oldAtlasId, out var rr) ? rr : 0;
-                    if (rc > 1) ac[oldAtlasId] = rc - 1;
-                    else if (rc == 1)
+                    var counts = AtlasCounts(model);
+                    int count = counts.TryGetValue(oldAtlasId, out var current) ? current : 0;
+                    if (count > 1) counts[oldAtlasId] = count - 1;
+                    else if (count == 1)
                     {
-                        ac.Remove(oldAtlasId);
-                        var rs = ReqSizes(model);
-                        if (rs.TryGetValue(oldAtlasId, out var b))
+                        counts.Remove(oldAtlasId);
+                        var sizes = AtlasSizes(model);
+                        if (sizes.TryGetValue(oldAtlasId, out var size))
                         {
-                            atlasSizeInt = Math.Max(0, atlasSizeInt - b);
-                            rs.Remove(oldAtlasId);
+                            atlasBytes = Math.Max(0, atlasBytes - size);
+                            sizes.Remove(oldAtlasId);
                         }
                     }
                 }
                 if (!string.IsNullOrEmpty(newAtlasId))
                 {
-                    var ac = ReqCounts(model);
-                    int rc = (ac.TryGetValue(newAtlasId, out var rr) ? rr : 0) + 1;
-                    ac[newAtlasId] = rc;
-                    if (rc == 1)
+                    var counts = AtlasCounts(model);
+                    int count = (counts.TryGetValue(newAtlasId, out var current) ? current : 0) + 1;
+                    counts[newAtlasId] = count;
+                    if (count == 1)
                     {
-                        long b = request.LodLevels[index].atlas.GetSize();
-                        ReqSizes(model)[newAtlasId] = b;
-                        atlasSizeInt += b;
+                        long size = request.LodLevels[index].atlas.GetSize();
+                        AtlasSizes(model)[newAtlasId] = size;
+                        atlasBytes += size;
                     }
-                    reqAtlasIndex.Remove(request);
-                    reqAtlasIndex.Add(request, new SecondaryEntry { Owner = model, Name = newAtlasId, Index = index });
+                    nodeAtlases.Remove(request);
+                    nodeAtlases.Add(request, new AtlasEntry { Owner = model, Name = newAtlasId, Index = index });
                 }
                 else
                 {
-                    reqAtlasIndex.Remove(request);
+                    nodeAtlases.Remove(request);
                 }
             }
             else if (!string.IsNullOrEmpty(newAtlasId))
             {
-                reqAtlasIndex.Remove(request);
-                reqAtlasIndex.Add(request, new SecondaryEntry { Owner = model, Name = newAtlasId, Index = index });
+                nodeAtlases.Remove(request);
+                nodeAtlases.Add(request, new AtlasEntry { Owner = model, Name = newAtlasId, Index = index });
             }
         }
 
@@ -304,12 +304,12 @@ namespace ModelFormat
         /// </summary>
         public bool ContainsName(object model, string uid)
         {
-            return Counts(model).ContainsKey(uid);
+            return TextureCounts(model).ContainsKey(uid);
         }
 
         public int GetCount(object model, string uid)
         {
-            return Counts(model).TryGetValue(uid, out var n) ? n : 0;
+            return TextureCounts(model).TryGetValue(uid, out var n) ? n : 0;
         }
 
         /// <summary>
@@ -317,22 +317,22 @@ namespace ModelFormat
         /// </summary>
         public string[] GetNames(object model)
         {
-            return Counts(model).Keys.ToArray();
+            return TextureCounts(model).Keys.ToArray();
         }
 
         public double GetPrimaryMegabytes()
         {
-            return GetMegaByte(textureSizeInt);
+            return GetMegaByte(textureBytes);
         }
 
         public double GetSecondaryMegabytes()
         {
-            return GetMegaByte(atlasSizeInt);
+            return GetMegaByte(atlasBytes);
         }
 
         public double GetTotalMegabytes()
         {
-            return GetMegaByte(textureSizeInt + atlasSizeInt);
+            return GetMegaByte(textureBytes + atlasBytes);
         }
 
         /// <summary>
@@ -340,7 +340,7 @@ namespace ModelFormat
         /// </summary>
         public double GetTotalBytes()
         {
-            return textureSizeInt + atlasSizeInt;
+            return textureBytes + atlasBytes;
         }
 
         /// <summary>
@@ -351,14 +351,14 @@ namespace ModelFormat
             return size / 1024d / 1024d;
         }
 
-        private sealed class PrimaryEntry
+        private sealed class TextureEntry
         {
             public object Owner { get; set; }
             public string Name { get; set; }
             public int Index { get; set; }
         }
 
-        private sealed class SecondaryEntry
+        private sealed class AtlasEntry
         {
             public object Owner { get; set; }
             public string Name { get; set; }
