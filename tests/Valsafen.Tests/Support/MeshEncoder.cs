@@ -11,8 +11,7 @@
 // vertex. Vertices are renumbered in first-use order of the index stream (the format requires it),
 // unreferenced ones last; Encode returns the new order in `order` (order[newIndex] = oldIndex).
 //
-// Note on UVs: ModelLoader divides the first UV of each strip by 2^bits and the others by
-// 2^bits - 1 (ModelLoader.cs, "First one retrieved explicitly" / loop); the encoder matches each.
+// Note on UVs: ModelLoader divides every UV of a strip by 2^bits; the encoder matches it.
 using System;
 using System.Collections.Generic;
 using System.IO;
