@@ -67,9 +67,9 @@ namespace App.Materials
 
                 material.SetVector(StringTable.Text73(), albedo);
 
-                if (textures.dh != null)
+                if (textures.BaseColor != null)
                 {
-                    material.SetTexture(StringTable.Text75(), textures.dh);
+                    material.SetTexture(StringTable.Text75(), textures.BaseColor);
                     material.SetFloat(StringTable.Text76(), properties.albedoUvs);
                     material.SetVector(StringTable.Text77(),
                         new Vector4
@@ -91,9 +91,9 @@ namespace App.Materials
 
                 material.SetVector(StringTable.Text78(), metalRoughness);
 
-                if (textures.di != null)
+                if (textures.MetalRoughness != null)
                 {
-                    material.SetTexture(StringTable.Text79(), textures.di);
+                    material.SetTexture(StringTable.Text79(), textures.MetalRoughness);
                     material.SetFloat(StringTable.Text80(), properties.metalRoughnessUvs);
                     material.SetVector(StringTable.Text81(),
                         new Vector4
@@ -116,9 +116,9 @@ namespace App.Materials
 
                 material.SetVector(StringTable.Text82(), emissiveFactor);
 
-                if (textures.dI != null)
+                if (textures.Emissive != null)
                 {
-                    material.SetTexture(StringTable.Text83(), textures.dI);
+                    material.SetTexture(StringTable.Text83(), textures.Emissive);
                     material.SetFloat(StringTable.Text84(), properties.emissiveUvs);
                     material.SetVector(StringTable.Text85(),
                         new Vector4
@@ -130,9 +130,9 @@ namespace App.Materials
                         });
                 }
 
-                if (textures.dj != null)
+                if (textures.Normal != null)
                 {
-                    material.SetTexture(StringTable.Text86(), textures.dj);
+                    material.SetTexture(StringTable.Text86(), textures.Normal);
                     material.SetFloat(StringTable.Text87(), properties.normalUvs);
                     material.SetVector(StringTable.Text88(),
                         new Vector4
@@ -144,9 +144,9 @@ namespace App.Materials
                         });
                 }
 
-                if (textures.dJ != null)
+                if (textures.Occlusion != null)
                 {
-                    material.SetTexture(StringTable.Text89(), textures.dJ);
+                    material.SetTexture(StringTable.Text89(), textures.Occlusion);
                     material.SetFloat(StringTable.Text90(), properties.occlusionScale);
                     material.SetFloat(StringTable.Text91(), properties.occlusionUvs);
                     material.SetVector(StringTable.Text92(),
@@ -169,9 +169,9 @@ namespace App.Materials
                 
                 material.SetVector(StringTable.Text93(), diffuseFactor);
 
-                if (textures.dK != null)
+                if (textures.Diffuse != null)
                 {
-                    material.SetTexture(StringTable.Text94(), textures.dK);
+                    material.SetTexture(StringTable.Text94(), textures.Diffuse);
                     material.SetFloat(StringTable.Text95(), properties.diffuseUvs);
                     material.SetVector(StringTable.Text96(),
                         new Vector4
@@ -189,9 +189,9 @@ namespace App.Materials
                 
                 material.SetVector(StringTable.Text97(), specularFactor);
 
-                if (textures.dk != null)
+                if (textures.SpecularGlossiness != null)
                 {
-                    material.SetTexture(StringTable.Text98(), textures.dk);
+                    material.SetTexture(StringTable.Text98(), textures.SpecularGlossiness);
                     material.SetFloat(StringTable.Text99(), properties.specularGlossinessUvs);
                     material.SetVector(StringTable.Text100(), 
                         new Vector4
@@ -246,11 +246,11 @@ namespace App.Materials
 
             // Albedo Tex
             // Albedo Tex Scale + Offset
-            if (textures.dh != null)
+            if (textures.BaseColor != null)
             {
                 if (material.HasProperty(StringTable.Text106()))
                 {
-                    material.SetTexture(StringTable.Text106(), textures.dh);
+                    material.SetTexture(StringTable.Text106(), textures.BaseColor);
                     material.SetFloat(StringTable.Text107(), properties.albedoUvs);
                 } 
                 else
@@ -280,11 +280,11 @@ namespace App.Materials
             }
 
             // Metal Gloss Map
-            if (textures.di != null)
+            if (textures.MetalRoughness != null)
             {
                 if (material.HasProperty(StringTable.Text112()))
                 {
-                    material.SetTexture(StringTable.Text112(), textures.di);
+                    material.SetTexture(StringTable.Text112(), textures.MetalRoughness);
                     material.SetFloat(StringTable.Text113(), properties.metalRoughnessUvs);
                 }
                 else
@@ -334,11 +334,11 @@ namespace App.Materials
             }
 
             // Emission Tex + UVs
-            if (textures.dI != null)
+            if (textures.Emissive != null)
             {
                 if (material.HasProperty(StringTable.Text122()))
                 {
-                    material.SetTexture(StringTable.Text122(), textures.dI);
+                    material.SetTexture(StringTable.Text122(), textures.Emissive);
                     material.SetFloat(StringTable.Text123(), properties.emissiveUvs);
                 }
                 else
@@ -383,7 +383,7 @@ namespace App.Materials
             material.SetFloat(StringTable.Text130(), properties.emissiveStrength);
 
             // Occlusion Map + UVs
-            if (textures.dJ != null)
+            if (textures.Occlusion != null)
             {
                 if (material.HasProperty(StringTable.Text131()))
                 {
@@ -391,7 +391,7 @@ namespace App.Materials
                     // other blocks. Both writes happen together, so the order does not change the
                     // result.
                     material.SetFloat(StringTable.Text132(), properties.occlusionUvs);
-                    material.SetTexture(StringTable.Text131(), textures.dJ);
+                    material.SetTexture(StringTable.Text131(), textures.Occlusion);
                 }
                 else
                 {
@@ -429,11 +429,11 @@ namespace App.Materials
             }
 
             // Normal Map + UVs
-            if (textures.dj != null)
+            if (textures.Normal != null)
             {
                 if (material.HasProperty(StringTable.Text139()))
                 {
-                    material.SetTexture(StringTable.Text139(), textures.dj);
+                    material.SetTexture(StringTable.Text139(), textures.Normal);
                     material.SetFloat(StringTable.Text140(), properties.normalUvs);
                     // A normal map type of 1 sets an extra flag to 1.0. Any other type leaves that
                     // flag at whatever value the material already holds.
@@ -498,11 +498,11 @@ namespace App.Materials
             }
 
             // Diffuse Tex + Scale/Offset
-            if (textures.dK != null)
+            if (textures.Diffuse != null)
             {
                 if (material.HasProperty(StringTable.Text106()))
                 {
-                    material.SetTexture(StringTable.Text106(), textures.dK);
+                    material.SetTexture(StringTable.Text106(), textures.Diffuse);
                     material.SetFloat(StringTable.Text107(), properties.diffuseUvs);
                 }
                 else
@@ -532,11 +532,11 @@ namespace App.Materials
             }
 
             // Specular Glossiness Tex + Scale/Offset
-            if (textures.dk != null)
+            if (textures.SpecularGlossiness != null)
             {
                 if (material.HasProperty(StringTable.Text148()))
                 {
-                    material.SetTexture(StringTable.Text148(), textures.dk);
+                    material.SetTexture(StringTable.Text148(), textures.SpecularGlossiness);
                     material.SetFloat(StringTable.Text149(), properties.specularGlossinessUvs);
                 }
                 else
@@ -590,11 +590,11 @@ namespace App.Materials
             }
 
             // Emission Tex + UVs
-            if (textures.dI != null)
+            if (textures.Emissive != null)
             {
                 if (material.HasProperty(StringTable.Text122()))
                 {
-                    material.SetTexture(StringTable.Text122(), textures.dI);
+                    material.SetTexture(StringTable.Text122(), textures.Emissive);
                     material.SetFloat(StringTable.Text123(), properties.emissiveUvs);
                 }
                 else
@@ -639,12 +639,12 @@ namespace App.Materials
             }
 
             // Occlusion Map + UVs
-            if (textures.dJ != null)
+            if (textures.Occlusion != null)
             {
                 if (material.HasProperty(StringTable.Text131()))
                 {
                     material.SetFloat(StringTable.Text132(), properties.occlusionUvs);
-                    material.SetTexture(StringTable.Text131(), textures.dJ);
+                    material.SetTexture(StringTable.Text131(), textures.Occlusion);
                 }
                 else
                 {
@@ -682,11 +682,11 @@ namespace App.Materials
             }
 
             // Normal Map + UVs
-            if (textures.dj != null)
+            if (textures.Normal != null)
             {
                 if (material.HasProperty(StringTable.Text139()))
                 {
-                    material.SetTexture(StringTable.Text139(), textures.dj);
+                    material.SetTexture(StringTable.Text139(), textures.Normal);
                     material.SetFloat(StringTable.Text140(), properties.normalUvs);
                     if (properties.normalMapType == 1)
                     {
@@ -748,9 +748,9 @@ namespace App.Materials
             material.SetFloat(StringTable.Text102(), properties.alphaCutoff);
             material.SetColor(StringTable.Text74(), color.gamma);
 
-            if (textures.dh != null)
+            if (textures.BaseColor != null)
             {
-                material.SetTexture(StringTable.Text106(), textures.dh);
+                material.SetTexture(StringTable.Text106(), textures.BaseColor);
 
                 if (material.HasProperty(StringTable.Text109()))
                 {
@@ -772,9 +772,9 @@ namespace App.Materials
                     Debug.LogWarning(StringTable.Text103() + material.name + StringTable.Text111());
                 }
             }
-            else if (textures.dK != null)
+            else if (textures.Diffuse != null)
             {
-                material.SetTexture(StringTable.Text106(), textures.dK);
+                material.SetTexture(StringTable.Text106(), textures.Diffuse);
 
                 if (material.HasProperty(StringTable.Text109()))
                 {
@@ -806,10 +806,10 @@ namespace App.Materials
 
             // A texture replaces the flat albedo colour here rather than being multiplied by it,
             // so the colour is left unset when a texture exists.
-            if (textures.dh != null)
+            if (textures.BaseColor != null)
             {
                 // Albedo Tex
-                material.SetTexture(StringTable.Text106(), textures.dh);
+                material.SetTexture(StringTable.Text106(), textures.BaseColor);
             }
             else
             {
@@ -818,10 +818,10 @@ namespace App.Materials
                 material.SetColor(StringTable.Text74(), albedoColor.gamma);
             }
 
-            if (textures.di != null)
+            if (textures.MetalRoughness != null)
             {
                 // Metal Gloss Map
-                material.SetTexture(StringTable.Text112(), textures.di);
+                material.SetTexture(StringTable.Text112(), textures.MetalRoughness);
 
                 // Roughness
                 material.SetFloat(StringTable.Text120(), properties.roughness);
@@ -841,26 +841,26 @@ namespace App.Materials
             var emissiveColor = new Color(properties.emissiveScale.x, properties.emissiveScale.y, properties.emissiveScale.z);
             material.SetColor(StringTable.Text128(), emissiveColor.gamma);
 
-            if (textures.dI != null)
+            if (textures.Emissive != null)
             {
                 // Emission Map
-                material.SetTexture(StringTable.Text122(), textures.dI);
+                material.SetTexture(StringTable.Text122(), textures.Emissive);
             }
 
-            if (textures.dJ != null)
+            if (textures.Occlusion != null)
             {
                 // Occlusion Map
-                material.SetTexture(StringTable.Text131(), textures.dJ);
+                material.SetTexture(StringTable.Text131(), textures.Occlusion);
                 material.SetFloat(StringTable.Text137(), properties.occlusionScale);
             }
 
-            if (textures.dj != null)
+            if (textures.Normal != null)
             {
                 // Normal Map Scale
                 material.SetFloat(StringTable.Text146(), properties.normalScale);
 
                 // Normal Map
-                material.SetTexture(StringTable.Text139(), textures.dj);
+                material.SetTexture(StringTable.Text139(), textures.Normal);
             }
 
             if (Debug.isDebugBuild)
@@ -902,11 +902,11 @@ namespace App.Materials
 
             // Albedo Tex: Main color texture
             // Albedo Tex Scale + Offset
-            if (textures.dh != null)
+            if (textures.BaseColor != null)
             {
                 if (material.HasProperty(StringTable.Text162()))
                 {
-                    material.SetTexture(StringTable.Text162(), textures.dh);
+                    material.SetTexture(StringTable.Text162(), textures.BaseColor);
                     material.SetTextureScale(StringTable.Text162(), 
                         new Vector2(properties.albedoUvScale.x, properties.albedoUvScale.y));
                     material.SetTextureOffset(StringTable.Text162(), 
@@ -919,11 +919,11 @@ namespace App.Materials
             }
 
             // Metal Gloss Map
-            if (textures.di != null)
+            if (textures.MetalRoughness != null)
             {
                 if (material.HasProperty(StringTable.Text164()))
                 {
-                    material.SetTexture(StringTable.Text164(), textures.di);
+                    material.SetTexture(StringTable.Text164(), textures.MetalRoughness);
                     material.SetTextureScale(StringTable.Text164(), 
                         new Vector2(properties.metalRoughnessUvScale.x, properties.metalRoughnessUvScale.y));
                     material.SetTextureOffset(StringTable.Text164(), 
@@ -965,12 +965,12 @@ namespace App.Materials
 
             // Normal Map
             // Normal Scale
-            if (textures.dj != null)
+            if (textures.Normal != null)
             {
                 if (material.HasProperty(StringTable.Text171()))
                 {
 
-                    material.SetTexture(StringTable.Text171(), textures.dj);
+                    material.SetTexture(StringTable.Text171(), textures.Normal);
                     material.SetTextureScale(StringTable.Text171(), 
                         new Vector2(properties.normalUvScale.x, properties.normalUvScale.y));
                     material.SetTextureOffset(StringTable.Text171(), 
@@ -992,11 +992,11 @@ namespace App.Materials
             }
 
             // Emission Tex + UVs
-            if (textures.dI != null)
+            if (textures.Emissive != null)
             {
                 if (material.HasProperty(StringTable.Text175()))
                 {
-                    material.SetTexture(StringTable.Text175(), textures.dI);
+                    material.SetTexture(StringTable.Text175(), textures.Emissive);
                     material.SetTextureScale(StringTable.Text175(), 
                         new Vector2(properties.emissiveUvScale.x, properties.emissiveUvScale.y));
                     material.SetTextureOffset(StringTable.Text175(), 
@@ -1028,11 +1028,11 @@ namespace App.Materials
 
             // Occlusion Map
             // Occlusion Map Scale
-            if (textures.dJ != null)
+            if (textures.Occlusion != null)
             {
                 if (material.HasProperty(StringTable.Text180()))
                 {
-                    material.SetTexture(StringTable.Text180(), textures.dJ);
+                    material.SetTexture(StringTable.Text180(), textures.Occlusion);
                     material.SetTextureScale(StringTable.Text180(), 
                         new Vector2(properties.occlusionUvScale.x, properties.occlusionUvScale.y));
                     material.SetTextureOffset(StringTable.Text180(), 
@@ -1089,9 +1089,9 @@ namespace App.Materials
                 xrgcProperties.albedo.x, xrgcProperties.albedo.y, xrgcProperties.albedo.z, xrgcProperties.albedo.w).gamma);
 
             // Diffuse texture.
-            if (pstrTextures.dh != null)
+            if (pstrTextures.BaseColor != null)
             {
-                material.SetTexture(StringTable.Text162(), pstrTextures.dh);
+                material.SetTexture(StringTable.Text162(), pstrTextures.BaseColor);
             }
 
             // Shade color.
@@ -1099,15 +1099,15 @@ namespace App.Materials
                 xrgcProperties.mtoonShadeColorFactor.x, xrgcProperties.mtoonShadeColorFactor.y, xrgcProperties.mtoonShadeColorFactor.z, 1.0f).gamma);
 
             // Additive layer texture.
-            if (pstrTextures.dm != null)
+            if (pstrTextures.ShadeMultiply != null)
             {
-                material.SetTexture(StringTable.Text184(), pstrTextures.dm);
+                material.SetTexture(StringTable.Text184(), pstrTextures.ShadeMultiply);
             }
 
             // Normal map.
-            if (pstrTextures.dj != null)
+            if (pstrTextures.Normal != null)
             {
-                material.SetTexture(StringTable.Text171(), pstrTextures.dj);
+                material.SetTexture(StringTable.Text171(), pstrTextures.Normal);
                 material.SetFloat(StringTable.Text172(), xrgcProperties.normalScale);
 
                 // The normal map keyword is enabled only when a normal texture exists. Without
@@ -1119,9 +1119,9 @@ namespace App.Materials
             material.SetFloat(StringTable.Text185(), xrgcProperties.mtoonShadingShiftFactor);
 
             // Shading shift texture.
-            if (pstrTextures.dN != null)
+            if (pstrTextures.ShadingShift != null)
             {
-                material.SetTexture(StringTable.Text186(), pstrTextures.dN);
+                material.SetTexture(StringTable.Text186(), pstrTextures.ShadingShift);
                 material.EnableKeyword(StringTable.Text187());
             }
 
@@ -1147,9 +1147,9 @@ namespace App.Materials
             material.SetColor(StringTable.Text178(), emissiveFactor4.gamma);
             
             // Emissive texture.
-            if (pstrTextures.dI != null)
+            if (pstrTextures.Emissive != null)
             {
-                material.SetTexture(StringTable.Text175(), pstrTextures.dI);
+                material.SetTexture(StringTable.Text175(), pstrTextures.Emissive);
                 material.EnableKeyword(StringTable.Text191());
             }
 
@@ -1159,9 +1159,9 @@ namespace App.Materials
             material.SetColor(StringTable.Text192(), matcapColor.gamma);
 
             // Matcap texture.
-            if (pstrTextures.dn != null)
+            if (pstrTextures.Matcap != null)
             {
-                material.SetTexture(StringTable.Text193(), pstrTextures.dn);
+                material.SetTexture(StringTable.Text193(), pstrTextures.Matcap);
             }
 
             // Rim color.
@@ -1176,9 +1176,9 @@ namespace App.Materials
             material.SetFloat(StringTable.Text196(), xrgcProperties.mtoonParametricRimLiftFactor);
 
             // Rim multiply texture.
-            if (pstrTextures.dO != null)
+            if (pstrTextures.RimMultiply != null)
             {
-                material.SetTexture(StringTable.Text197(), pstrTextures.dO);
+                material.SetTexture(StringTable.Text197(), pstrTextures.RimMultiply);
                 material.EnableKeyword(StringTable.Text198());
             }
 
@@ -1203,9 +1203,9 @@ namespace App.Materials
             material.SetFloat(StringTable.Text203(), xrgcProperties.mtoonOutlineWidthFactor);
 
             // Outline width texture.
-            if (pstrTextures.@do != null)
+            if (pstrTextures.OutlineWidthMultiply != null)
             {
-                material.SetTexture(StringTable.Text204(), pstrTextures.@do);
+                material.SetTexture(StringTable.Text204(), pstrTextures.OutlineWidthMultiply);
             }
 
             // Outline color.
@@ -1227,9 +1227,9 @@ namespace App.Materials
             }
 
             // UV animation mask texture.
-            if (pstrTextures.dP != null)
+            if (pstrTextures.UvAnimationMask != null)
             {
-                material.SetTexture(StringTable.Text209(), pstrTextures.dP);
+                material.SetTexture(StringTable.Text209(), pstrTextures.UvAnimationMask);
             }
 
             // UV scroll X speed.

@@ -225,19 +225,19 @@ namespace App.Materials
         {
             switch (slot)
             {
-                case BaseColour: textures.dh = texture; break;
-                case MetalRoughness: textures.di = texture; break;
-                case Emissive: textures.dI = texture; break;
-                case Normal: textures.dj = texture; break;
-                case Occlusion: textures.dJ = texture; break;
-                case Diffuse: textures.dK = texture; break;
-                case SpecularGlossiness: textures.dk = texture; break;
-                case ShadeMultiply: textures.dm = texture; break;
-                case ShadingShift: textures.dN = texture; break;
-                case Matcap: textures.dn = texture; break;
-                case RimMultiply: textures.dO = texture; break;
-                case OutlineWidthMultiply: textures.@do = texture; break;
-                case UvAnimationMask: textures.dP = texture; break;
+                case BaseColour: textures.BaseColor = texture; break;
+                case MetalRoughness: textures.MetalRoughness = texture; break;
+                case Emissive: textures.Emissive = texture; break;
+                case Normal: textures.Normal = texture; break;
+                case Occlusion: textures.Occlusion = texture; break;
+                case Diffuse: textures.Diffuse = texture; break;
+                case SpecularGlossiness: textures.SpecularGlossiness = texture; break;
+                case ShadeMultiply: textures.ShadeMultiply = texture; break;
+                case ShadingShift: textures.ShadingShift = texture; break;
+                case Matcap: textures.Matcap = texture; break;
+                case RimMultiply: textures.RimMultiply = texture; break;
+                case OutlineWidthMultiply: textures.OutlineWidthMultiply = texture; break;
+                case UvAnimationMask: textures.UvAnimationMask = texture; break;
             }
         }
 

@@ -9,30 +9,30 @@ namespace App.Materials
     internal class MaterialTextures
     {
         /// <summary>Base colour (albedoMap, or the node's colour map).</summary>
-        public Texture dh;
+        public Texture BaseColor;
         /// <summary>Metallic-roughness (metalRoughnessMap).</summary>
-        public Texture di;
+        public Texture MetalRoughness;
         /// <summary>Emissive (emissiveMap).</summary>
-        public Texture dI;
+        public Texture Emissive;
         /// <summary>Normal (normalMap).</summary>
-        public Texture dj;
+        public Texture Normal;
         /// <summary>Occlusion (occlusionMap).</summary>
-        public Texture dJ;
+        public Texture Occlusion;
         /// <summary>Diffuse of the specular-glossiness workflow (diffuseMap).</summary>
-        public Texture dK;
+        public Texture Diffuse;
         /// <summary>Specular-glossiness (specularGlossinessMap).</summary>
-        public Texture dk;
+        public Texture SpecularGlossiness;
         /// <summary>MToon shade multiply (mtoonShadeMultiplyMap).</summary>
-        public Texture dm;
+        public Texture ShadeMultiply;
         /// <summary>MToon shading shift (mtoonShadingShiftMap).</summary>
-        public Texture dN;
+        public Texture ShadingShift;
         /// <summary>MToon matcap (mtoonMatcapMap).</summary>
-        public Texture dn;
+        public Texture Matcap;
         /// <summary>MToon rim multiply (mtoonRimMultiplyMap).</summary>
-        public Texture dO;
+        public Texture RimMultiply;
         /// <summary>MToon outline width multiply (mtoonOutlineWidthMultiplyMap).</summary>
-        public Texture @do;
+        public Texture OutlineWidthMultiply;
         /// <summary>MToon UV animation mask (mtoonUvAnimationMaskMap).</summary>
-        public Texture dP;
+        public Texture UvAnimationMask;
     }
 }
