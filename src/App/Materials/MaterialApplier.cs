@@ -1075,9 +1075,9 @@ namespace App.Materials
         /// never disabled, so a reused material keeps any keyword turned on by an earlier call.
         /// </summary>
         private static void MtoonMaterialProperties(Material material, 
-            MaterialTextures pstrTextures, 
+            MaterialTextures textures, 
             XrgcMaterial xrgcProperties, 
-            MaterialFlags caching)
+            MaterialFlags flags)
         {
             if (xrgcProperties == null)
             {
@@ -1089,9 +1089,9 @@ namespace App.Materials
                 xrgcProperties.albedo.x, xrgcProperties.albedo.y, xrgcProperties.albedo.z, xrgcProperties.albedo.w).gamma);
 
             // Diffuse texture.
-            if (pstrTextures.BaseColor != null)
+            if (textures.BaseColor != null)
             {
-                material.SetTexture(StringTable.Text162(), pstrTextures.BaseColor);
+                material.SetTexture(StringTable.Text162(), textures.BaseColor);
             }
 
             // Shade color.
@@ -1099,15 +1099,15 @@ namespace App.Materials
                 xrgcProperties.mtoonShadeColorFactor.x, xrgcProperties.mtoonShadeColorFactor.y, xrgcProperties.mtoonShadeColorFactor.z, 1.0f).gamma);
 
             // Additive layer texture.
-            if (pstrTextures.ShadeMultiply != null)
+            if (textures.ShadeMultiply != null)
             {
-                material.SetTexture(StringTable.Text184(), pstrTextures.ShadeMultiply);
+                material.SetTexture(StringTable.Text184(), textures.ShadeMultiply);
             }
 
             // Normal map.
-            if (pstrTextures.Normal != null)
+            if (textures.Normal != null)
             {
-                material.SetTexture(StringTable.Text171(), pstrTextures.Normal);
+                material.SetTexture(StringTable.Text171(), textures.Normal);
                 material.SetFloat(StringTable.Text172(), xrgcProperties.normalScale);
 
                 // The normal map keyword is enabled only when a normal texture exists. Without
@@ -1119,9 +1119,9 @@ namespace App.Materials
             material.SetFloat(StringTable.Text185(), xrgcProperties.mtoonShadingShiftFactor);
 
             // Shading shift texture.
-            if (pstrTextures.ShadingShift != null)
+            if (textures.ShadingShift != null)
             {
-                material.SetTexture(StringTable.Text186(), pstrTextures.ShadingShift);
+                material.SetTexture(StringTable.Text186(), textures.ShadingShift);
                 material.EnableKeyword(StringTable.Text187());
             }
 
@@ -1147,9 +1147,9 @@ namespace App.Materials
             material.SetColor(StringTable.Text178(), emissiveFactor4.gamma);
             
             // Emissive texture.
-            if (pstrTextures.Emissive != null)
+            if (textures.Emissive != null)
             {
-                material.SetTexture(StringTable.Text175(), pstrTextures.Emissive);
+                material.SetTexture(StringTable.Text175(), textures.Emissive);
                 material.EnableKeyword(StringTable.Text191());
             }
 
@@ -1159,9 +1159,9 @@ namespace App.Materials
             material.SetColor(StringTable.Text192(), matcapColor.gamma);
 
             // Matcap texture.
-            if (pstrTextures.Matcap != null)
+            if (textures.Matcap != null)
             {
-                material.SetTexture(StringTable.Text193(), pstrTextures.Matcap);
+                material.SetTexture(StringTable.Text193(), textures.Matcap);
             }
 
             // Rim color.
@@ -1176,9 +1176,9 @@ namespace App.Materials
             material.SetFloat(StringTable.Text196(), xrgcProperties.mtoonParametricRimLiftFactor);
 
             // Rim multiply texture.
-            if (pstrTextures.RimMultiply != null)
+            if (textures.RimMultiply != null)
             {
-                material.SetTexture(StringTable.Text197(), pstrTextures.RimMultiply);
+                material.SetTexture(StringTable.Text197(), textures.RimMultiply);
                 material.EnableKeyword(StringTable.Text198());
             }
 
@@ -1203,9 +1203,9 @@ namespace App.Materials
             material.SetFloat(StringTable.Text203(), xrgcProperties.mtoonOutlineWidthFactor);
 
             // Outline width texture.
-            if (pstrTextures.OutlineWidthMultiply != null)
+            if (textures.OutlineWidthMultiply != null)
             {
-                material.SetTexture(StringTable.Text204(), pstrTextures.OutlineWidthMultiply);
+                material.SetTexture(StringTable.Text204(), textures.OutlineWidthMultiply);
             }
 
             // Outline color.
@@ -1227,9 +1227,9 @@ namespace App.Materials
             }
 
             // UV animation mask texture.
-            if (pstrTextures.UvAnimationMask != null)
+            if (textures.UvAnimationMask != null)
             {
-                material.SetTexture(StringTable.Text209(), pstrTextures.UvAnimationMask);
+                material.SetTexture(StringTable.Text209(), textures.UvAnimationMask);
             }
 
             // UV scroll X speed.
