@@ -17,7 +17,7 @@ namespace App.Materials
 
             // The pipeline check wins over the unlit and metal-roughness flags, so on the
             // scriptable pipeline every material goes through the vector-based setter.
-            if (RenderPipelineInfo.A())
+            if (RenderPipelineInfo.IsRenderPipelineActive())
             {
                 SetPipelineMaterialProperties(material, textures, properties, flags);
             }
@@ -45,7 +45,7 @@ namespace App.Materials
         {
             var vectorColor = new Vector4(color.r, color.g, color.b, color.a);
 
-            if (RenderPipelineInfo.A())
+            if (RenderPipelineInfo.IsRenderPipelineActive())
                 material.SetVector(StringTable.Text73(), vectorColor);
             else
                 material.SetColor(StringTable.Text74(), color);

@@ -5,7 +5,7 @@ namespace App.Materials
         /// <summary>
         /// True when a scriptable render pipeline is active, false on the built-in pipeline.
         /// </summary>
-        internal static bool A()
+        internal static bool IsRenderPipelineActive()
         {
             return BackgroundTasks.IsRenderPipelineActive();
         }
