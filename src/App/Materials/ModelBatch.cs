@@ -180,7 +180,7 @@ namespace App.Materials
             if (!seen.Add(payloadId))
                 return 0;
 
-            return payloadId.Gt;
+            return payloadId.ByteCost;
         }
 
         public async Task<RenderResources> LoadAsync(LoadRequest request, CancellationToken cancellationToken)

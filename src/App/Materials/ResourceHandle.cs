@@ -30,7 +30,7 @@ namespace App.Materials
         /// <summary>
         /// The byte cost of the view: the bytes read from the file.
         /// </summary>
-        public long Gt => Length;
+        public long ByteCost => Length;
 
         public long GetEnd() => Offset + Length;
 
