@@ -162,8 +162,8 @@ namespace Valsafen.Tests
                 for (int lod = 0; lod < 2; lod++)
                 {
                     ModelBatch batch = child.LodLevels[lod];
-                    Assert.Equal(MeshName(node, lod), batch.Geometry.Release().Name);
-                    Assert.Equal(lod == 1, batch.Geometry.Release().IsCompressed);
+                    Assert.Equal(MeshName(node, lod), batch.Geometry.GetView().Name);
+                    Assert.Equal(lod == 1, batch.Geometry.GetView().IsCompressed);
                     Assert.Equal(lod == 0 ? 40 + node : 10 + node, batch.TriangleCount);
                     Assert.Same(data.MeshesByName["mat0"][0], Assert.Single(batch.Parts));
                     Assert.Equal(0.25f, batch.Material.metalness);

@@ -1391,7 +1391,7 @@ namespace App.Materials
                                 // Each mesh name in the configuration must have a marker-suffixed
                                 // view. Otherwise the indexer throws, the outer handler logs it,
                                 // and the node tree is never built.
-                                result.TextureSources[name].UpdateRevision(mesh.vramUsage);
+                                result.TextureSources[name].UpdateVramUsage(mesh.vramUsage);
                             }
                         }
                     }

@@ -8,31 +8,31 @@ namespace App.Materials
 {
     class MatrixLoader : AsyncResourceLoader<Matrix4x4 []>
     {
-        private readonly ResourceHandle _handleManager;
-        private readonly string _pathOrQuery;
+        private readonly ResourceHandle _view;
+        private readonly string _cachePrefix;
 
         /// <summary>
         /// Only returns the stored handle; nothing is released or cleared here.
         /// </summary>
-        internal ResourceHandle Release()
+        internal ResourceHandle GetView()
         {
-            return _handleManager;
+            return _view;
         }
 
-        internal string GetPath()
+        internal string GetCachePrefix()
         {
-            return _pathOrQuery;
+            return _cachePrefix;
         }
 
-        public MatrixLoader(string pathOrQuery, ResourceHandle handleManager)
+        public MatrixLoader(string cachePrefix, ResourceHandle view)
         {
-            _handleManager = handleManager;
-            _pathOrQuery = pathOrQuery;
+            _view = view;
+            _cachePrefix = cachePrefix;
         }
 
-        protected override async Task<Matrix4x4 []> LoadAsync(LoadRequest handleManager, CancellationToken ct)
+        protected override async Task<Matrix4x4 []> LoadAsync(LoadRequest request, CancellationToken ct)
         {
-            byte[] bytes = await handleManager.ReadBytesAsync(Release(), GetPath(), ct);
+            byte[] bytes = await request.ReadBytesAsync(GetView(), GetCachePrefix(), ct);
             // Stops before decoding if cancellation arrived during the read, even when the read
             // itself returned bytes.
             ct.ThrowIfCancellationRequested();

@@ -21,23 +21,23 @@ namespace App.Materials
     // Read through Cache or download and decode to complete mesh
     internal class MeshLoader : AsyncResourceLoader<LoadedMesh>
     {
-        private readonly ResourceHandle _Store;
-        private readonly string _FileName;
-        private uint _Revision;
+        private readonly ResourceHandle _View;
+        private readonly string _CachePrefix;
+        private uint _VramUsage;
 
         private BoundingBox _Bounds;
-        private Matrix4x4[] _InstanceMatrices;
+        private Matrix4x4[] _Bindposes;
         private Mesh _Mesh;
 
-        internal ResourceHandle Release() => _Store;
-        internal string GetAssetPath() => _FileName;
-        internal uint GetRevision() => _Revision;
-        private void SetRevision(uint revision) => _Revision = revision;
+        internal ResourceHandle GetView() => _View;
+        internal string GetCachePrefix() => _CachePrefix;
+        internal uint GetVramUsage() => _VramUsage;
+        private void SetVramUsage(uint vramUsage) => _VramUsage = vramUsage;
 
-        internal MeshLoader(string fileName, ResourceHandle store)
+        internal MeshLoader(string cachePrefix, ResourceHandle view)
         {
-            _FileName = fileName;
-            _Store = store;
+            _CachePrefix = cachePrefix;
+            _View = view;
         }
 
         ~MeshLoader()
@@ -49,20 +49,20 @@ namespace App.Materials
             _Bounds = value;
         }
         /// <summary>
-        /// Bounds and instance matrices are read by LoadAsync, so they must be set before loading
+        /// Bounds and bind poses are read by LoadAsync, so they must be set before loading
         /// starts.
         /// </summary>
-        internal void SetInstanceMatrices(Matrix4x4[] m)
+        internal void SetBindposes(Matrix4x4[] bindposes)
         {
-            _InstanceMatrices = m;
+            _Bindposes = bindposes;
         }
 
-        internal void UpdateRevision(uint revision)
+        internal void UpdateVramUsage(uint vramUsage)
         {
-            SetRevision(revision);
+            SetVramUsage(vramUsage);
         }
 
-        protected override async Task<LoadedMesh> LoadAsync(LoadRequest task, CancellationToken cancellationToken)
+        protected override async Task<LoadedMesh> LoadAsync(LoadRequest request, CancellationToken cancellationToken)
         {
             var completeMesh = new LoadedMesh();
             cancellationToken.ThrowIfCancellationRequested();
@@ -70,7 +70,7 @@ namespace App.Materials
             try
             {
                 // Read file
-                var bytes = await task.ReadAsync(Release(), GetAssetPath(), cancellationToken);
+                var bytes = await request.ReadAsync(GetView(), GetCachePrefix(), cancellationToken);
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Decode mesh data
@@ -78,7 +78,7 @@ namespace App.Materials
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Generate mesh
-                _Mesh = MeshFactory.BuildMesh(decoded, _InstanceMatrices);
+                _Mesh = MeshFactory.BuildMesh(decoded, _Bindposes);
                 // Counted as soon as it exists, so OnLastRelease's decrement always matches.
                 if (_Mesh != null)
                 {
@@ -110,7 +110,7 @@ namespace App.Materials
                 // Other failures are logged and rethrown, so the load fails instead of giving a
                 // LoadedMesh without a mesh.
                 Debug.LogError(
-                    string.Format(StringTable.Text637(), GetAssetPath(), ex));
+                    string.Format(StringTable.Text637(), GetCachePrefix(), ex));
                 OnLastRelease();
                 throw;
             }

@@ -63,11 +63,11 @@ namespace App.Materials
         public int FormatAttribute() => this.Parts.Count - 1;
 
         public MatrixLoader Instances;
-        public Matrix4x4[] InstanceMatrices;
+        public Matrix4x4[] Bindposes;
         public long ResourceCost;
         private int selectedIndex;
 
-        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, MatrixLoader> rigs, Matrix4x4[] instanceMatrices)
+        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, MatrixLoader> rigs, Matrix4x4[] bindposes)
         {
             this.Source = node;
             this.SourceIndex = index;
@@ -103,7 +103,7 @@ namespace App.Materials
             this.Geometry = FindGeometry(modelNode, index, geometries);
             this.Material = FindMaterial(modelNode, index, materials);
             this.Instances = FindInstances(modelNode, index, rigs);
-            this.InstanceMatrices = instanceMatrices;
+            this.Bindposes = bindposes;
             // Cost counts each distinct resource handle once; if geometry and instances share a
             // handle, its cost is added a single time.
             ResourceCost = 0;
@@ -113,8 +113,8 @@ namespace App.Materials
 
             try
             {
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Geometry?.Release());
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Instances?.Release());
+                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Geometry?.GetView());
+                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Instances?.GetView());
             }
             finally
             {
@@ -190,9 +190,9 @@ namespace App.Materials
             if (this.Parts == null || this.Parts.Count == 0)
                 throw new InvalidOperationException(StringTable.Text647() + (this.Parts == null ? StringTable.Text568() : StringTable.Text648()) + StringTable.Text649() + (this.Source?.NodeName ?? StringTable.Text650()) + StringTable.Text651());
 
-            // Matrices are handed to the geometry before its load starts, so the mesh request can
+            // Bind poses are handed to the geometry before its load starts, so the mesh request can
             // use them.
-            this.Geometry?.SetInstanceMatrices(this.InstanceMatrices);
+            this.Geometry?.SetBindposes(this.Bindposes);
 
             // A batch without geometry gets no mesh and is rejected by the combined check below.
             var meshTask = this.Geometry?.GetAsync(request, cancellationToken) ?? Task.FromResult<ReferenceHandle<LoadedMesh>>(null);

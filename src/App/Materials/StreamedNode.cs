@@ -845,7 +845,7 @@ namespace App.Materials
             MeshLoader geometry = LodLevels[lod].Geometry;
             // Geometry whose view holds fewer than MinGeometrySize bytes is skipped as not worth
             // drawing.
-            if (geometry != null && geometry.Release().Length < MinGeometrySize)
+            if (geometry != null && geometry.GetView().Length < MinGeometrySize)
             {
                 return false;
             }
