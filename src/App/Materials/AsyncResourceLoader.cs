@@ -28,10 +28,10 @@ namespace App.Materials
         /// <summary>
         /// Loads the resource for the request.
         /// </summary>
-        /// <param name="path">Load request.</param>
+        /// <param name="request">Load request.</param>
         /// <param name="ct">Cancellation Token used to cancel loading in progress.</param>
         /// <returns>Loaded result.</returns>
-        protected abstract Task<T0> LoadAsync(LoadRequest path, CancellationToken ct);
+        protected abstract Task<T0> LoadAsync(LoadRequest request, CancellationToken ct);
 
         /// <summary>
         /// Invoked when the _loadCount reaches zero after a successful load.
@@ -43,10 +43,10 @@ namespace App.Materials
         /// <summary>
         /// Load the specified resource. 
         /// </summary>
-        /// <param name="fp">Request of the resource to load.</param>
+        /// <param name="request">Request of the resource to load.</param>
         /// <param name="ct">Cancellation Token used to cancel loading in progress.</param>
         /// <returns>Cached resource that has been loaded.</returns>
-        public async Task<ReferenceHandle<T0>> GetAsync(LoadRequest fp, CancellationToken ct)
+        public async Task<ReferenceHandle<T0>> GetAsync(LoadRequest request, CancellationToken ct)
         {
             // The counters are not synchronised, so every call has to come from the main thread.
             BackgroundTasks.EnsureSingleThread();
@@ -57,7 +57,7 @@ namespace App.Materials
             if (_loadingTask == null)
             {
                 _loadCancellationTokenSource = new CancellationTokenSource();
-                _loadingTask = LoadAsync(fp, _loadCancellationTokenSource.Token);
+                _loadingTask = LoadAsync(request, _loadCancellationTokenSource.Token);
             }
 
             // Waiting for load task.
