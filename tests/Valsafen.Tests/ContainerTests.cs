@@ -165,7 +165,7 @@ namespace Valsafen.Tests
                     Assert.Equal(MeshName(node, lod), batch.Geometry.GetView().Name);
                     Assert.Equal(lod == 1, batch.Geometry.GetView().IsCompressed);
                     Assert.Equal(lod == 0 ? 40 + node : 10 + node, batch.TriangleCount);
-                    Assert.Same(data.MeshesByName["mat0"][0], Assert.Single(batch.Parts));
+                    Assert.Same(data.MaterialBindings["mat0"][0], Assert.Single(batch.Parts));
                     Assert.Equal(0.25f, batch.Material.metalness);
                 }
             }

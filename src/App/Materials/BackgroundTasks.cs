@@ -200,12 +200,12 @@ namespace App.Materials
             return await LoadModelAsync(dataSourceAdapter, modelImpl, materialFlags, cancellationToken, deferFaceMesh, skeletonAndAnimationOnly, dataSource);
         }
 
-        internal static bool IsFaceMeshName(string name)
+        internal static bool IsTextureName(string name)
         {
             return EndsWithSuffix(name, StringTable.Text261(), StringTable.Text262(), StringTable.Text263());
         }
 
-        internal static bool HasMarkerSuffix(string name)
+        internal static bool IsMeshName(string name)
         {
             // name must not be null.
             return name.Length >= 5 && name.AsSpan(name.Length - 5).SequenceEqual(StringTable.Text69().AsSpan());
@@ -1187,9 +1187,9 @@ namespace App.Materials
                         return result;
 
                     result.BufferViewsByName = new Dictionary<string, ResourceHandle>();
-                    result.FaceMeshSources = new Dictionary<string, GeometryData>();
-                    result.TextureSources = new Dictionary<string, MeshLoader>();
-                    result.AnimationSources = new Dictionary<string, MatrixLoader>();
+                    result.TextureSources = new Dictionary<string, GeometryData>();
+                    result.MeshSources = new Dictionary<string, MeshLoader>();
+                    result.MatrixSources = new Dictionary<string, MatrixLoader>();
                     foreach (ResourceHandle view in result.BufferViews)
                     {
                         // If names repeat, the last view wins here, but the Add calls below throw
@@ -1197,19 +1197,19 @@ namespace App.Materials
                         result.BufferViewsByName[view.Name] = view;
                         string name = view.Name;
 
-                        // The suffix tests are exclusive. A name matching the face mesh suffixes
-                        // is never also treated as a marker or animation view.
-                        if (IsFaceMeshName(name))
+                        // The suffix tests are exclusive. A name matching the texture suffixes
+                        // is never also treated as a mesh or matrix view.
+                        if (IsTextureName(name))
                         {
-                            result.FaceMeshSources.Add(name, new GeometryData(modelImpl.CachePrefix, view));
+                            result.TextureSources.Add(name, new GeometryData(modelImpl.CachePrefix, view));
                         }
-                        else if (HasMarkerSuffix(name))
+                        else if (IsMeshName(name))
                         {
-                            result.TextureSources.Add(name, new MeshLoader(modelImpl.CachePrefix, view));
+                            result.MeshSources.Add(name, new MeshLoader(modelImpl.CachePrefix, view));
                         }
                         else if (name.EndsWith(StringTable.Text671()))
                         {
-                            result.AnimationSources.Add(name, new MatrixLoader(modelImpl.CachePrefix, view));
+                            result.MatrixSources.Add(name, new MatrixLoader(modelImpl.CachePrefix, view));
                         }
                     }
 
@@ -1359,7 +1359,7 @@ namespace App.Materials
                         result.Animation = animationData;
                     }
 
-                    result.MeshesByName = new Dictionary<string, List<MaterialBinding>>();
+                    result.MaterialBindings = new Dictionary<string, List<MaterialBinding>>();
 
                     // Version check
                     if (IsVersionAtLeast(version, FirstUnsupportedVersion))
@@ -1378,20 +1378,20 @@ namespace App.Materials
                             List<MaterialBinding> bindings = new List<MaterialBinding>();
                             for (int i = 0; i < lodSlots; i++)
                             {
-                                MaterialBinding binding = new MaterialBinding(materialName, i, material, rootNode.textures, result.FaceMeshSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags);
+                                MaterialBinding binding = new MaterialBinding(materialName, i, material, rootNode.textures, result.TextureSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags);
                                 bindings.Add(binding);
                             }
 
-                            result.MeshesByName[materialName] = bindings;
+                            result.MaterialBindings[materialName] = bindings;
                         }
                         if (rootNode.meshes != null)
                         {
                             foreach ((string name, VrmGltfParser.Mesh mesh) in rootNode.meshes)
                             {
-                                // Each mesh name in the configuration must have a marker-suffixed
+                                // Each mesh name in the configuration must have a mesh
                                 // view. Otherwise the indexer throws, the outer handler logs it,
                                 // and the node tree is never built.
-                                result.TextureSources[name].UpdateVramUsage(mesh.vramUsage);
+                                result.MeshSources[name].UpdateVramUsage(mesh.vramUsage);
                             }
                         }
                     }
@@ -1407,10 +1407,10 @@ namespace App.Materials
                                 var (node, index) = FindNodeByMaterial(rootNode, materialName);
                                 if (node != null)
                                 {
-                                    result.MeshesByName[materialName] = new List<MaterialBinding>
+                                    result.MaterialBindings[materialName] = new List<MaterialBinding>
                                     {
                                         new MaterialBinding(materialName, material, node, index,
-                                            result.FaceMeshSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags)
+                                            result.TextureSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags)
                                     };
                                 }
                             }
@@ -1420,7 +1420,7 @@ namespace App.Materials
                     {
                         // Formats older than 0.0.4 take their bindings from the geometry ids in
                         // the node tree instead of from the material table.
-                        CollectGeometryNodes(rootNode, result.MeshesByName, result.FaceMeshSources, modelImpl);
+                        CollectGeometryNodes(rootNode, result.MaterialBindings, result.TextureSources, modelImpl);
                     }
 
                     if (cancellationToken.IsCancellationRequested)
@@ -1432,7 +1432,7 @@ namespace App.Materials
                         // A failure while building the node tree is logged and loading continues,
                         // with RootNode left null.
                         result.Materials = rootNode.materials;
-                        result.RootNode = new StreamedNode(null, modelImpl, StringTable.Text26(), rootNode, result.FaceMeshSources, result.TextureSources, result.Materials, result.MeshesByName, result.AnimationSources, animationData, materialFlags);
+                        result.RootNode = new StreamedNode(null, modelImpl, StringTable.Text26(), rootNode, result.TextureSources, result.MeshSources, result.Materials, result.MaterialBindings, result.MatrixSources, animationData, materialFlags);
                     }
                     catch (Exception ex)
                     {
@@ -1669,7 +1669,7 @@ namespace App.Materials
             return (value - fromMin) / (fromMax - fromMin) * (toMax - toMin) + toMin;
         }
 
-        public static void CollectGeometryNodes(VrmGltfParser.ModelNode node, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, GeometryData> geometrySources, ModelImplementation modelImpl)
+        public static void CollectGeometryNodes(VrmGltfParser.ModelNode node, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, GeometryData> textureSources, ModelImplementation modelImpl)
         {
             // node.geometry must not be null. Each id is normalised before use, and the first
             // binding for an id is kept.
@@ -1683,7 +1683,7 @@ namespace App.Materials
                 {
                     materialBindings[id] = new List<MaterialBinding>
                     {
-                        new MaterialBinding(id, node, i, geometrySources, modelImpl.material, modelImpl.transparentMaterial, modelImpl.materialFlags)
+                        new MaterialBinding(id, node, i, textureSources, modelImpl.material, modelImpl.transparentMaterial, modelImpl.materialFlags)
                     };
                 }
             }
@@ -1691,7 +1691,7 @@ namespace App.Materials
             {
                 foreach (VrmGltfParser.ModelNode child in node.children)
                 {
-                    CollectGeometryNodes(child, materialBindings, geometrySources, modelImpl);
+                    CollectGeometryNodes(child, materialBindings, textureSources, modelImpl);
                 }
             }
         }
@@ -1966,11 +1966,11 @@ namespace App.Materials
             public FileHeader Header;
             public List<ResourceHandle> BufferViews;
             public Dictionary<string, ResourceHandle> BufferViewsByName;
-            public Dictionary<string, GeometryData> FaceMeshSources;
-            public Dictionary<string, MeshLoader> TextureSources;
+            public Dictionary<string, GeometryData> TextureSources;
+            public Dictionary<string, MeshLoader> MeshSources;
             public Dictionary<string, XrgcMaterial> Materials;
-            public Dictionary<string, List<MaterialBinding>> MeshesByName;
-            public Dictionary<string, MatrixLoader> AnimationSources;
+            public Dictionary<string, List<MaterialBinding>> MaterialBindings;
+            public Dictionary<string, MatrixLoader> MatrixSources;
             public VrmGltfParser.VrmData Vrm;
             public Transform[] Bones;
             public AnimationData Animation;

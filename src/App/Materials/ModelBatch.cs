@@ -67,7 +67,7 @@ namespace App.Materials
         public long ResourceCost;
         private int selectedIndex;
 
-        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, MatrixLoader> rigs, Matrix4x4[] bindposes)
+        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> textureSources, Dictionary<string, MeshLoader> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, MatrixLoader> matrixSources, Matrix4x4[] bindposes)
         {
             this.Source = node;
             this.SourceIndex = index;
@@ -102,7 +102,7 @@ namespace App.Materials
 
             this.Geometry = FindGeometry(modelNode, index, geometries);
             this.Material = FindMaterial(modelNode, index, materials);
-            this.Instances = FindInstances(modelNode, index, rigs);
+            this.Instances = FindInstances(modelNode, index, matrixSources);
             this.Bindposes = bindposes;
             // Cost counts each distinct resource handle once; if geometry and instances share a
             // handle, its cost is added a single time.
@@ -158,11 +158,11 @@ namespace App.Materials
             return null;
         }
 
-        private static MatrixLoader FindInstances(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, MatrixLoader> rigs)
+        private static MatrixLoader FindInstances(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, MatrixLoader> matrixSources)
         {
             var name = GetAt(modelNode.instances, index);
 
-            if (!string.IsNullOrWhiteSpace(name) && rigs != null && rigs.TryGetValue(name, out var instance))
+            if (!string.IsNullOrWhiteSpace(name) && matrixSources != null && matrixSources.TryGetValue(name, out var instance))
                 return instance;
 
             return null;

@@ -621,7 +621,7 @@ namespace App.Materials
             return StringTable.Text26();
         }
 
-        public StreamedNode(StreamedNode parentNode, ModelImplementation owner, string nodeName, VrmGltfParser.ModelNode source, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometryAssets, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, MatrixLoader> animationRigs, AnimationData animation, MaterialFlags flags)
+        public StreamedNode(StreamedNode parentNode, ModelImplementation owner, string nodeName, VrmGltfParser.ModelNode source, Dictionary<string, GeometryData> textureSources, Dictionary<string, MeshLoader> geometryAssets, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, MatrixLoader> matrixSources, AnimationData animation, MaterialFlags flags)
         {
             model = owner;
             parent = parentNode;
@@ -658,7 +658,7 @@ namespace App.Materials
                 {
                     if (source.triangleCounts != null && lod < source.triangleCounts.Length)
                     {
-                        LodLevels.Add(new ModelBatch(this, source, lod, geometryData, geometryAssets, materials, materialBindings, animationRigs, bindposes));
+                        LodLevels.Add(new ModelBatch(this, source, lod, textureSources, geometryAssets, materials, materialBindings, matrixSources, bindposes));
                         // A node counts as having renderable meshes once any LOD is instanced.
                         HasRenderableMeshes |= LodLevels[lod].IsInstanced();
                     }
@@ -686,7 +686,7 @@ namespace App.Materials
                     // Root children are named by index alone, for example "2"; deeper nodes get
                     // parent name, underscore and index, for example "2_0".
                     string childName = BuildChildName(i, NodeName, parent != null);
-                    StreamedNode child = new StreamedNode(this, model, childName, childSource, geometryData, geometryAssets, materials, materialBindings, animationRigs, animation, materialFlags);
+                    StreamedNode child = new StreamedNode(this, model, childName, childSource, textureSources, geometryAssets, materials, materialBindings, matrixSources, animation, materialFlags);
                     if (childSource.hasBoundingBoxOnly)
                     {
                         bboxOnlyChildren.Add(child);
