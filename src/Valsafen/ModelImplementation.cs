@@ -371,7 +371,7 @@ namespace Valsafen
             {
                 return;
             }
-            node.root.Initialize(node, materialFlags, UseOcclusionCulling, ModelLayer, OcclusionConfig, animationControl, debugSettings);
+            node.sourceNode.Initialize(node, materialFlags, UseOcclusionCulling, ModelLayer, OcclusionConfig, animationControl, debugSettings);
         }
 
         // Downloads a collider and converts the 3DTC format into an actual Unity Mesh.

@@ -229,9 +229,9 @@ namespace Valsafen
                         bool hasBakedMesh = meshBindPoseMeshes != null && meshBindPoseMeshes.TryGetValue(mesh, out bakedMesh);
                         Bounds meshBounds = hasBakedMesh ? bakedMesh.bounds : mesh.bounds;
 
-                        if (!hasBakedMesh && node.root != null && node.root.GlbParentIndex >= 0 && m_bones != null && node.root.GlbParentIndex < m_bones.Length)
+                        if (!hasBakedMesh && node.sourceNode != null && node.sourceNode.GlbParentIndex >= 0 && m_bones != null && node.sourceNode.GlbParentIndex < m_bones.Length)
                         {
-                            Transform meshTransform = m_bones[node.root.GlbParentIndex];
+                            Transform meshTransform = m_bones[node.sourceNode.GlbParentIndex];
                             if (meshTransform != null)
                             {
                                 // Brings the mesh bounds from the parent node's world space into
@@ -243,9 +243,9 @@ namespace Valsafen
 
                         // For instanced nodes, each instance matrix adds its own transformed copy
                         // of the mesh bounds.
-                        if (node.boneMatrices != null && node.boneMatrices.Value.Length != 0)
+                        if (node.instanceMatrices != null && node.instanceMatrices.Value.Length != 0)
                         {
-                            foreach (var matrix in node.boneMatrices.Value)
+                            foreach (var matrix in node.instanceMatrices.Value)
                             {
                                 Bounds expandedMeshBounds = TransformBounds(meshBounds, matrix);
                                 if (!hasBounds)
@@ -400,9 +400,9 @@ namespace Valsafen
 
         private static Matrix4x4[] GetMaterialTransformsForNode(RenderResources node)
         {
-            if (node.boneMatrices != null && node.boneMatrices.HasValue)
+            if (node.instanceMatrices != null && node.instanceMatrices.HasValue)
             {
-                return node.boneMatrices.Value;
+                return node.instanceMatrices.Value;
             }
             return null;
         }
@@ -441,14 +441,14 @@ namespace Valsafen
             {
                 // Skips nodes that have no skin or no ready mesh. The ContainsKey check below
                 // bakes a shared mesh only once.
-                if (node.root == null || node.root.SkinIndex < 0 || !node.meshes.HasValue || node.meshes.Value.Mesh == null)
+                if (node.sourceNode == null || node.sourceNode.SkinIndex < 0 || !node.meshes.HasValue || node.meshes.Value.Mesh == null)
                     continue;
 
                 Mesh originalMesh = node.meshes.Value.Mesh;
                 if (meshBindPoseMeshes.ContainsKey(originalMesh))
                     continue;
 
-                int skinIndex = node.root.SkinIndex;
+                int skinIndex = node.sourceNode.SkinIndex;
                 if (skinIndex >= m_animationData.bones.Count)
                     continue;
 
@@ -516,9 +516,9 @@ namespace Valsafen
 
                         // Unbaked meshes with a valid parent node index follow that node's world
                         // transform instead.
-                        if (!hasBakedMesh && meshNode.root != null && meshNode.root.GlbParentIndex >= 0 && m_bones != null && meshNode.root.GlbParentIndex < m_bones.Length)
+                        if (!hasBakedMesh && meshNode.sourceNode != null && meshNode.sourceNode.GlbParentIndex >= 0 && m_bones != null && meshNode.sourceNode.GlbParentIndex < m_bones.Length)
                         {
-                            Transform skinTransform = m_bones[meshNode.root.GlbParentIndex];
+                            Transform skinTransform = m_bones[meshNode.sourceNode.GlbParentIndex];
                             if (skinTransform != null)
                             {
                                 baseMatrix = skinTransform.localToWorldMatrix;

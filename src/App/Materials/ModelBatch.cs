@@ -241,11 +241,11 @@ namespace App.Materials
 
             return new RenderResources
             {
-                root = this.Source,
-                count = this.SourceIndex,
+                sourceNode = this.Source,
+                lod = this.SourceIndex,
                 meshes = mesh,
                 materials = material,
-                boneMatrices = matrices,
+                instanceMatrices = matrices,
                 shaderMaterial = mesh.Value.Material != null ? mesh.Value.Material : this.Material,
             };
         }

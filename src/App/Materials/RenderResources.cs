@@ -6,11 +6,11 @@ namespace App.Materials
 {
     internal class RenderResources : IDisposable
     {
-        public StreamedNode root;
-        public int count;
+        public StreamedNode sourceNode;
+        public int lod;
         public ReferenceHandle<LoadedMesh>? meshes;
         public ReferenceHandle<Material>? materials;
-        public ReferenceHandle<Matrix4x4[]>? boneMatrices;
+        public ReferenceHandle<Matrix4x4[]>? instanceMatrices;
         public Valsafen.XrgcMaterial? shaderMaterial;
         
         /// <summary>
@@ -25,20 +25,20 @@ namespace App.Materials
         }
         
         /// <summary>
-        /// Safe to call more than once for meshes and materials, which are nulled. boneMatrices is
-        /// disposed but not nulled, so a second call disposes it again.
+        /// Safe to call more than once for meshes and materials, which are nulled.
+        /// instanceMatrices is disposed but not nulled, so a second call disposes it again.
         /// </summary>
         public void Dispose() {
             materials?.Dispose();
             meshes?.Dispose();
-            boneMatrices?.Dispose();
+            instanceMatrices?.Dispose();
             
             materials = null;
             meshes = null;
             GC.SuppressFinalize(this);
         }
 
-        public MaterialTextures CreateView() {
+        public MaterialTextures CreateMaterialTextures() {
             return new MaterialTextures();
         }
     }

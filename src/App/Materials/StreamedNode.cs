@@ -885,7 +885,7 @@ namespace App.Materials
             // Teardown resets the selected LOD to -1, so the LOD being loaded is worked out first
             // and put back after Teardown, with the old value restored just for the teardown.
             int previousLod = GetSelectedLod();
-            SetSelectedLod(resources != null ? resources.count : -1);
+            SetSelectedLod(resources != null ? resources.lod : -1);
             int newLod = GetSelectedLod();
             SetSelectedLod(previousLod);
             // Teardown runs on every call, so calling Initialize again drops the previous scene
@@ -903,7 +903,7 @@ namespace App.Materials
             // once. A null resources object is counted under -1.
             if (resources == null || resources.meshes == null)
             {
-                int failedLod = resources != null ? resources.count : -1;
+                int failedLod = resources != null ? resources.lod : -1;
                 if (IsBlacklisted(failedLod))
                 {
                     SetSelectedLod(-1);
@@ -922,9 +922,9 @@ namespace App.Materials
                 return false;
             }
             // A good load resets the failure count, so only failures in a row lead to a blacklist.
-            if (loadFailures.ContainsKey(resources.count))
+            if (loadFailures.ContainsKey(resources.lod))
             {
-                loadFailures[resources.count] = 0;
+                loadFailures[resources.lod] = 0;
             }
             if (ReferenceEquals(model.GeometryTransform, null))
             {
@@ -1040,8 +1040,8 @@ namespace App.Materials
                 }
             }
             bool hideProxy = isMorphProxy && hasBlendShapes && !expressionAlreadyRegistered;
-            NodeObject.name = hideProxy ? StringTable.Text64() : string.Format(StringTable.Text63(), NodeName, resources.count);
-            bool hasInstances = resources.boneMatrices != null && resources.boneMatrices.Value != null && resources.boneMatrices.Value.Length != 0;
+            NodeObject.name = hideProxy ? StringTable.Text64() : string.Format(StringTable.Text63(), NodeName, resources.lod);
+            bool hasInstances = resources.instanceMatrices != null && resources.instanceMatrices.Value != null && resources.instanceMatrices.Value.Length != 0;
             if (HasRenderableMeshes)
             {
                 NodeObject.name += StringTable.Text65();
@@ -1084,7 +1084,7 @@ namespace App.Materials
                 // the material held by resources.
                 resources.materials.Value.enableInstancing = true;
                 instancedRenderer = NodeObject.AddComponent<InstancedMeshRenderer>();
-                instancedRenderer.SetInstances(mesh, resources.materials.Value, resources.boneMatrices.Value, flags);
+                instancedRenderer.SetInstances(mesh, resources.materials.Value, resources.instanceMatrices.Value, flags);
             }
             else
             {
@@ -1134,7 +1134,7 @@ namespace App.Materials
                     PlayAnimation(animation, animationControl);
                 }
             }
-            // GetSelectedLod() here is resources.count set at the top of this method, so it must
+            // GetSelectedLod() here is resources.lod set at the top of this method, so it must
             // index a valid entry in LodLevels.
             if (occlusionCulling && LodLevels[GetSelectedLod()].TriangleCount > OcclusionTriangleThreshold && !hasGlbParent && !hasInstances && !IsTransparentMaterial(resources.shaderMaterial) && layer != -1)
             {
