@@ -256,7 +256,7 @@ namespace Valsafen
                     // a later camera change resets node states instead.
                     nodeInfo.Add(new NodeRef(modelNode,
                         modelNode.SelectLodLevel(),
-                        modelNode.LodLevels[modelNode.SelectLodLevel()].GetSize()));
+                        modelNode.LodLevels[modelNode.SelectLodLevel()].GetSelectedPartIndex()));
                 }
 
                 List<RenderResources>? newModelNodes = null;

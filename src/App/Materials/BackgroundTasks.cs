@@ -72,7 +72,7 @@ namespace App.Materials
                     continue;
                 }
 
-                nodeRef.Node.LodLevels[nodeRef.Lod].UpdateRevision(nodeRef.Revision);
+                nodeRef.Node.LodLevels[nodeRef.Lod].UpdatePart(nodeRef.Part);
                 // The load tasks must be created before ExecuteAsync, because they register their
                 // ranges on the shared request first.
                 tasks.Add(nodeRef.Node.LodLevels[nodeRef.Lod].LoadAsync(request, cancellationToken));

@@ -39,14 +39,14 @@ namespace App.Materials
         }
 
         /// <summary>
-        /// Chooses the material part the next load uses; NodeRef carries it as its third value.
+        /// Chooses the material part the next load uses; NodeRef carries it as its Part.
         /// </summary>
-        public void UpdateRevision(int part) => this.SelectPart(part);
+        public void UpdatePart(int part) => this.SelectPart(part);
 
         /// <summary>
-        /// The material part the next load uses: 0 until UpdateRevision chooses another.
+        /// The material part the next load uses: 0 until UpdatePart chooses another.
         /// </summary>
-        public int GetSize() => this.selectedIndex;
+        public int GetSelectedPartIndex() => this.selectedIndex;
 
         /// <summary>
         /// The batch's geometry, or null when the model has no view for it.
@@ -60,7 +60,7 @@ namespace App.Materials
         public MeshLoader Geometry;
         public XrgcMaterial Material;
         public List<MaterialBinding> Parts;
-        public int FormatAttribute() => this.Parts.Count - 1;
+        public int GetLastPartIndex() => this.Parts.Count - 1;
 
         public MatrixLoader Instances;
         public Matrix4x4[] Bindposes;
@@ -109,16 +109,16 @@ namespace App.Materials
             ResourceCost = 0;
             // The set comes from a shared pool and goes back in the finally block, so it is never
             // kept past construction.
-            var seenMaterialPayloads = handlePool.Rent();
+            var seenViews = handlePool.Rent();
 
             try
             {
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Geometry?.GetView());
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Instances?.GetView());
+                ResourceCost += AddResourceCost(seenViews, this.Geometry?.GetView());
+                ResourceCost += AddResourceCost(seenViews, this.Instances?.GetView());
             }
             finally
             {
-                handlePool.Return(seenMaterialPayloads);
+                handlePool.Return(seenViews);
             }
         }
 
@@ -176,11 +176,11 @@ namespace App.Materials
             if (!handle.HasValue)
                 return 0;
 
-            var payloadId = handle.Value;
-            if (!seen.Add(payloadId))
+            var view = handle.Value;
+            if (!seen.Add(view))
                 return 0;
 
-            return payloadId.ByteCost;
+            return view.ByteCost;
         }
 
         public async Task<RenderResources> LoadAsync(LoadRequest request, CancellationToken cancellationToken)
