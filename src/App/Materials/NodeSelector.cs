@@ -376,9 +376,9 @@ namespace App.Materials
             public void ComputeAddedCost()
             {
                 AddedCost = 0L;
-                // Summed as long, so large index counts do not overflow int.
+                // Summed as long, so large resource costs do not overflow int.
                 foreach (var toProduce in Added)
-                    AddedCost += toProduce.DE.GetLodIndexCount(toProduce.De);
+                    AddedCost += toProduce.DE.GetLodResourceCost(toProduce.De);
             }
 
             public enum CandidateReason

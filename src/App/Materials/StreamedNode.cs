@@ -808,7 +808,7 @@ namespace App.Materials
             stateChanged?.Invoke();
         }
 
-        public long GetLodIndexCount(int lod)
+        public long GetLodResourceCost(int lod)
         {
             if (!IsValidLod(lod))
             {
