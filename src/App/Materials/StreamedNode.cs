@@ -786,7 +786,7 @@ namespace App.Materials
             {
                 return true;
             }
-            return (double)GetLocalBounds().Distance(point) < (double)boundingBoxOnlyConfig.leafDistanceThreshold;
+            return GetLocalBounds().Distance(point) < boundingBoxOnlyConfig.leafDistanceThreshold;
         }
 
         public Mesh BuildBoundingBoxMesh(bool merge = true, float inflate = -1f)
