@@ -702,8 +702,8 @@ namespace App.Materials
                         }
                     }
 
-                    // Only alpha mode 2 is rendered as transparent.
-                    bool treatAsTransparent = alphaMode == 2;
+                    // Only the blend alpha mode is rendered as transparent.
+                    bool treatAsTransparent = alphaMode == (int)AlphaMode.Blend;
                     Shader shader;
                     if (useUnlitShader)
                     {

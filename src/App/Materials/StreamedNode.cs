@@ -1264,8 +1264,8 @@ namespace App.Materials
 
         internal static bool IsTransparentMaterial(XrgcMaterial material)
         {
-            // Any alpha mode other than 0 counts as transparent and is left out of occlusion.
-            return material != null && material.alphaMode != 0;
+            // Any alpha mode other than opaque counts as transparent and is left out of occlusion.
+            return material != null && material.alphaMode != (byte)AlphaMode.Opaque;
         }
 
         public void Teardown()
