@@ -43,20 +43,20 @@ namespace App.Materials
 				// flag is only cleared when the text is long enough to hold that candidate.
 				if (text.Length >= (StringTable.Text615().Length + Math.Max(StringTable.Text616().Length, StringTable.Text617().Length)))
 				{
-					bool flag = true;
-					bool flag2 = true;
+					bool matchesText616 = true;
+					bool matchesText617 = true;
 					for (int k = 0; k < Math.Max(StringTable.Text616().Length, StringTable.Text617().Length); k++)
 					{
 						if ((k < StringTable.Text616().Length) && ((text.Length) >= (StringTable.Text615().Length + StringTable.Text616().Length)) && (text[k + StringTable.Text615().Length] != StringTable.Text616()[k]))
 						{
-							flag = false;
+							matchesText616 = false;
 						}
 						if ((k < StringTable.Text617().Length) && ((text.Length) >= (StringTable.Text615().Length + StringTable.Text617().Length)) && (text[k + StringTable.Text615().Length] != StringTable.Text617()[k]))
 						{
-							flag2 = false;
+							matchesText617 = false;
 						}
 					}
-					return (flag | flag2);
+					return (matchesText616 | matchesText617);
 				}
 				return false;
 			}
@@ -167,8 +167,7 @@ namespace App.Materials
 				}
 			};
 			WebRequestResponse response = await webRequestService.SendRequestAsync(webRequestInfo, cancelToken);
-			object attachment = response.attachment;
-			return attachment as byte[];
+			return response.attachment as byte[];
 		}
 
 		/// <summary>
@@ -190,11 +189,11 @@ namespace App.Materials
 			// down to 925.
 			if (textCache.Count > MaxCachedTexts)
 			{
-				List<string> list = new List<string>();
+				List<string> keysToRemove = new List<string>();
 				int count = 0;
 				foreach (string key in textCache.Keys)
 				{
-					list.Add(key);
+					keysToRemove.Add(key);
 					count++;
 					// Keys are copied to a list first because removing from a Dictionary while
 					// enumerating its Keys throws.
@@ -203,7 +202,7 @@ namespace App.Materials
 						break;
 					}
 				}
-				foreach (string key in list)
+				foreach (string key in keysToRemove)
 				{
 					textCache.Remove(key);
 				}
@@ -296,20 +295,20 @@ namespace App.Materials
 					IsValid = false
 				};
 			}
-			int num = path.IndexOf('?');
-			ReadOnlySpan<char> readOnlySpan = path.AsSpan(0, (num != -1) ? num : path.Length);
+			int queryStart = path.IndexOf('?');
+			ReadOnlySpan<char> pathPart = path.AsSpan(0, (queryStart != -1) ? queryStart : path.Length);
 			// IsPlainPath is true when the part before '?' ends with neither Text24 nor Text25,
 			// and such paths are rebuilt through AppendUrl.
-			bool flag = PathChecks.EndsWithSuffix(readOnlySpan, StringTable.Text24()) || PathChecks.EndsWithSuffix(readOnlySpan, StringTable.Text25());
+			bool hasSuffix = PathChecks.EndsWithSuffix(pathPart, StringTable.Text24()) || PathChecks.EndsWithSuffix(pathPart, StringTable.Text25());
 			// A query is taken only when '?' exists and is not the last character; "x?" yields
 			// Text26() as the query.
-			string text = ((num >= 0 && num != path.Length - 1) ? path.Substring(num + 1) : StringTable.Text26());
+			string query = ((queryStart >= 0 && queryStart != path.Length - 1) ? path.Substring(queryStart + 1) : StringTable.Text26());
 			return new ParsedPath
 			{
 				IsValid = true,
-				Path = readOnlySpan.ToString(),
-				Query = text,
-				IsPlainPath = !flag
+				Path = pathPart.ToString(),
+				Query = query,
+				IsPlainPath = !hasSuffix
 			};
 		}
 
@@ -426,13 +425,13 @@ namespace App.Materials
 
 		private static WebRequestService CreateWebRequestService(CancellationToken cancelToken)
 		{
-			List<IHttpProvider> list = new List<IHttpProvider>();
+			List<IHttpProvider> providers = new List<IHttpProvider>();
 			// 20 parallel HTTP providers on most platforms, 6 on WebGL.
 			for (int i = ((Application.platform != RuntimePlatform.WebGLPlayer) ? 20 : 6); i != 0; i--)
 			{
-				list.Add(new UnityWebRequestHttpProvider());
+				providers.Add(new UnityWebRequestHttpProvider());
 			}
-			WebRequestService result = new WebRequestService(list);
+			WebRequestService result = new WebRequestService(providers);
 			queueCancellation = new CancellationTokenSource();
 			// Each new service adds another handler; CancelAll returns true so quitting is never
 			// blocked.
