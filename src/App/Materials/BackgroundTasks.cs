@@ -394,22 +394,22 @@ namespace App.Materials
 
             // When there are no skins, the lifted comparison with null is false and the loop does
             // not run.
-            for (int jointsIndex = 0; jointsIndex < sourceSkins?.Count; jointsIndex++)
+            for (int skinIndex = 0; skinIndex < sourceSkins?.Count; skinIndex++)
             {
                 // The instantiated skeleton is mirrored into left-handed space, and so are the
                 // meshes bound to it, so the document's bind poses are mirrored to match.
-                var bindPoses = gltf.GetBindPoses(jointsIndex)?.Select(GltfInstantiator.MirrorMatrix).ToArray();
+                var bindPoses = gltf.GetBindPoses(skinIndex)?.Select(GltfInstantiator.MirrorMatrix).ToArray();
                 animationData.bindposes.Add(bindPoses);
 
                 // Bone index transform
-                animationData.bones.Add(new Transform[sourceSkins[jointsIndex].joints.Length]);
+                animationData.bones.Add(new Transform[sourceSkins[skinIndex].joints.Length]);
                 int invalidBoneRefCount = 0;
-                for (int boneIndex = 0; boneIndex < sourceSkins[jointsIndex].joints.Length; boneIndex++)
+                for (int boneIndex = 0; boneIndex < sourceSkins[skinIndex].joints.Length; boneIndex++)
                 {
-                    uint bonejointIndex = sourceSkins[jointsIndex].joints[boneIndex];
-                    if (bonejointIndex < nodeTransforms.Length)
+                    uint jointNodeIndex = sourceSkins[skinIndex].joints[boneIndex];
+                    if (jointNodeIndex < nodeTransforms.Length)
                     {
-                        animationData.bones[jointsIndex][boneIndex] = nodeTransforms[bonejointIndex];
+                        animationData.bones[skinIndex][boneIndex] = nodeTransforms[jointNodeIndex];
                     }
                     else
                     {
@@ -419,11 +419,11 @@ namespace App.Materials
 
                 if (invalidBoneRefCount > 0)
                 {
-                    Debug.LogWarning(string.Format(StringTable.Text693(), jointsIndex, invalidBoneRefCount));
+                    Debug.LogWarning(string.Format(StringTable.Text693(), skinIndex, invalidBoneRefCount));
                 }
 
                 // Set RootBone
-                int skeletonGltfIndex = sourceSkins[jointsIndex].skeleton;
+                int skeletonGltfIndex = sourceSkins[skinIndex].skeleton;
                 // A skin without a valid skeleton index still adds a null root, so the lists stay
                 // aligned.
                 if (skeletonGltfIndex >= 0 && skeletonGltfIndex < nodeTransforms.Length)
@@ -431,7 +431,7 @@ namespace App.Materials
                 else
                 {
                     animationData.rootBones.Add(null);
-                    Debug.LogWarning(string.Format(StringTable.Text694(), jointsIndex, skeletonGltfIndex, nodeTransforms.Length));
+                    Debug.LogWarning(string.Format(StringTable.Text694(), skinIndex, skeletonGltfIndex, nodeTransforms.Length));
                 }
             }
 
@@ -1638,19 +1638,19 @@ namespace App.Materials
         public static double ComputeProjectedRadius(AbsoluteBoundingBox boundingBox, Camera camera)
         {
             // Vertical field of view divided by 2 and converted to radians
-            var a = camera.fieldOfView / 2 * Math.PI / 180;
+            var halfFov = camera.fieldOfView / 2 * Math.PI / 180;
 
             // Distance from camera position to bounding sphere center
-            var d = Vector3.Distance(boundingBox.Center, camera.transform.position);
+            var distance = Vector3.Distance(boundingBox.Center, camera.transform.position);
 
             // Camera inside the bounding sphere
-            if (boundingBox.Radius > d)
+            if (boundingBox.Radius > distance)
             {
                 return 0;
             }
-            // For example, a 60° field of view gives 1/tan(30°) = 1.732. With Radius 1 and d = 2,
-            // sqrt(4 - 1) = 1.732, so the result is 1.732 · 1 / 1.732 · 0.5 = 0.5.
-            return 1 / Math.Tan(a) * boundingBox.Radius / Math.Sqrt(Math.Pow(d, 2) - Math.Pow(boundingBox.Radius, 2)) * 0.5;
+            // For example, a 60° field of view gives 1/tan(30°) = 1.732. With Radius 1 and
+            // distance 2, sqrt(4 - 1) = 1.732, so the result is 1.732 · 1 / 1.732 · 0.5 = 0.5.
+            return 1 / Math.Tan(halfFov) * boundingBox.Radius / Math.Sqrt(Math.Pow(distance, 2) - Math.Pow(boundingBox.Radius, 2)) * 0.5;
         }
 
         public static float ClampBetween(float x, float min, float max)
