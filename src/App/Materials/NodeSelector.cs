@@ -15,7 +15,7 @@ namespace App.Materials
         {
             foreach (var entry in candidate.Removed)
             {
-                if (entry.DE.HasLocks())
+                if (entry.Node.HasLocks())
                     return true;
             }
             return false;
@@ -98,7 +98,7 @@ namespace App.Materials
         {
             int addedTriangles = 0;
             foreach (var entry in option.Added)
-                addedTriangles += entry.DE.GetLodTriangleCount(entry.De);
+                addedTriangles += entry.Node.GetLodTriangleCount(entry.Lod);
 
             double gain = Math.Sqrt(Math.Max(addedTriangles, 1));
             double score = Math.Max(option.Score, 0.1f);
@@ -358,16 +358,16 @@ namespace App.Materials
 
                 foreach (var toRemove in Removed)
                 {
-                    int size = toRemove.DE.HasNodeObject() ? toRemove.DE.GetLodTriangleCount(toRemove.DE.GetSelectedLod()) : 0;
+                    int size = toRemove.Node.HasNodeObject() ? toRemove.Node.GetLodTriangleCount(toRemove.Node.GetSelectedLod()) : 0;
                     NetCount -= size;
-                    Score += toRemove.DE.GetDistanceToViewer();
+                    Score += toRemove.Node.GetDistanceToViewer();
                 }
 
                 foreach (var toProduce in Added)
                 {
-                    int size = toProduce.DE.GetLodTriangleCount(toProduce.De);
+                    int size = toProduce.Node.GetLodTriangleCount(toProduce.Lod);
                     NetCount += size;
-                    Score += toProduce.DE.GetDistanceToViewer();
+                    Score += toProduce.Node.GetDistanceToViewer();
                 }
 
                 Score /= Removed.Count + Added.Count;
@@ -378,7 +378,7 @@ namespace App.Materials
                 AddedCost = 0L;
                 // Summed as long, so large resource costs do not overflow int.
                 foreach (var toProduce in Added)
-                    AddedCost += toProduce.DE.GetLodResourceCost(toProduce.De);
+                    AddedCost += toProduce.Node.GetLodResourceCost(toProduce.Lod);
             }
 
             public enum CandidateReason

@@ -13,7 +13,7 @@ namespace App.Materials
 	/// </summary>
 	internal struct PooledBuffer : IDisposable
     {
-	    NodeRef[] counts;
+	    NodeRef[] _items;
 
 	    int _count;
 	    System.Buffers.ArrayPool<NodeRef> _pool;
@@ -22,9 +22,9 @@ namespace App.Materials
 		/// <summary>
 		/// Covers only the first _count slots, because rented arrays can be longer than requested.
 		/// </summary>
-		public System.ReadOnlySpan<NodeRef> AsSpan => new System.ReadOnlySpan<NodeRef>(counts, 0, _count);
+		public System.ReadOnlySpan<NodeRef> AsSpan => new System.ReadOnlySpan<NodeRef>(_items, 0, _count);
 	
-	    public bool IsAllocated => counts != null;
+	    public bool IsAllocated => _items != null;
 
 	    public static PooledBuffer Create(int initialCap = 16)
 	    {
@@ -32,7 +32,7 @@ namespace App.Materials
 	        return new PooledBuffer
 	        {
 	            _pool = pool,
-	            counts = pool.Rent(System.Math.Max(1, initialCap)),
+	            _items = pool.Rent(System.Math.Max(1, initialCap)),
 	            _count = 0
 	        };
 	    }
@@ -41,20 +41,20 @@ namespace App.Materials
 	    public void Add(NodeRef value)
 	    {
 	        EnsureCapacity(_count + 1);
-	        counts[_count++] = value;
+	        _items[_count++] = value;
 	    }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        public void AddEntry(StreamedNode low, int count)
+        public void AddEntry(StreamedNode node, int lod)
         {
             EnsureCapacity(_count + 1);
-            counts[_count++] = new NodeRef(low, count, 0);
+            _items[_count++] = new NodeRef(node, lod, 0);
         }
 
 	    public void Clear()
 	    {
 	        // Used slots are cleared so the pooled array keeps no node references alive.
-	        if (_count > 0 && counts != null) Array.Clear(counts, 0, _count);
+	        if (_count > 0 && _items != null) Array.Clear(_items, 0, _count);
 	        _count = 0;
 	    }
 	
@@ -66,7 +66,7 @@ namespace App.Materials
 	        if (target.Capacity < need) target.Capacity = need;
 	
 	        for (int i = 0; i < _count; i++)
-	            target.Add(counts[i]);
+	            target.Add(_items[i]);
 	    }
 
 	    public List<NodeRef> ToList()
@@ -74,7 +74,7 @@ namespace App.Materials
 	        if (_count == 0) return new List<NodeRef>(0);
 	        var list = new List<NodeRef>(_count);
 	        for (int i = 0; i < _count; i++)
-	            list.Add(counts[i]);
+	            list.Add(_items[i]);
 	        return list;
 	    }
 
@@ -83,32 +83,32 @@ namespace App.Materials
         /// </summary>
         public ArraySegment<NodeRef> AsSegment()
         {
-            return new ArraySegment<NodeRef>(counts, 0, _count);
+            return new ArraySegment<NodeRef>(_items, 0, _count);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
 	    private void EnsureCapacity(int need)
 	    {
-	        if (counts.Length >= need) return;
+	        if (_items.Length >= need) return;
 	
 	        // Example: length 16 and need 17 rents at least 32. Rent may return a longer array.
-	        int grow = counts.Length * 2;
+	        int grow = _items.Length * 2;
 	        if (grow < need) grow = need;
 	        var bigger = _pool.Rent(grow);
-	        Array.Copy(counts, 0, bigger, 0, _count);
+	        Array.Copy(_items, 0, bigger, 0, _count);
 	        // The old array is cleared before it goes back to the pool.
-	        if (_count > 0) Array.Clear(counts, 0, _count);
-	        _pool.Return(counts, false);
-	        counts = bigger;
+	        if (_count > 0) Array.Clear(_items, 0, _count);
+	        _pool.Return(_items, false);
+	        _items = bigger;
 	    }
 	
 	    public void Dispose()
 	    {
-	        if (counts != null)
+	        if (_items != null)
 	        {
-	            if (_count > 0) Array.Clear(counts, 0, _count);
-	            _pool.Return(counts, false);
-	            counts = null;
+	            if (_count > 0) Array.Clear(_items, 0, _count);
+	            _pool.Return(_items, false);
+	            _items = null;
 	            _count = 0;
 	        }
 	    }
@@ -209,13 +209,13 @@ namespace App.Materials
 	        
 	        foreach (var leaf in leaves)
 	        {
-	            if (IsDecendant(leaf.DE))
+	            if (IsDecendant(leaf.Node))
 	            {
-	                result.Add(new NodeRef(leaf.DE.parent, 0, 0));
+	                result.Add(new NodeRef(leaf.Node.parent, 0, 0));
 	            }
-	            else if (leaf.De < leaf.DE.GetMaxLodIndex())
+	            else if (leaf.Lod < leaf.Node.GetMaxLodIndex())
 	            {
-	                result.Add(new NodeRef(leaf.DE, leaf.De + 1, 0));
+	                result.Add(new NodeRef(leaf.Node, leaf.Lod + 1, 0));
 	            }
 	            else
 	            {
