@@ -207,7 +207,7 @@ namespace App.Materials
                         if (settings.AllowUnbuilt)
                             cost = 0.0001f;
                         else
-                            cost = (float)Math.Min(0.10000000149011612, ComputeCost(node, lod, settings));
+                            cost = (float)Math.Min(0.1f, ComputeCost(node, lod, settings));
                     }
                     else
                     {
