@@ -158,7 +158,7 @@ namespace App.Materials
                 double threshold = boundingBoxOnlyConfig.useBboxOnlyPartitions ? boundingBoxOnlyConfig.leafDistanceThreshold : 10d;
                 if (inside || distance < threshold)
                 {
-                    double squared = GetDistanceTo(viewer);
+                    double squared = GetSquaredDistanceTo(viewer);
                     // double.MaxValue from the squared query means nothing was found; inside the
                     // box the node is still treated as touching the viewer.
                     if (squared < double.MaxValue)
@@ -775,7 +775,7 @@ namespace App.Materials
             return children != null && children.Count > 0 || boundingBoxOnlyChildren != null && boundingBoxOnlyChildren.Count > 0;
         }
 
-        public double GetDistanceTo(Vector3 point)
+        public double GetSquaredDistanceTo(Vector3 point)
         {
             return BoundsQuery.SquaredDistance(this, point);
         }
