@@ -190,7 +190,7 @@ namespace Valsafen
                     // Nodes with renderable meshes always use their highest LOD index. Other nodes
                     // are capped at qualityLevel, so a qualityLevel of 1 with a maximum of 3 gives
                     // 1.
-                    int lodLevel = node.HasRenderableMeshes ? node.GetMaxLodIndex() : Math.Min(node.GetMaxLodIndex(), qualityLevel);
+                    int lodLevel = node.HasInstancedLod ? node.GetMaxLodIndex() : Math.Min(node.GetMaxLodIndex(), qualityLevel);
                     primitives.Add(new NodeRef(node, lodLevel, 0));
                 }
 

@@ -43,7 +43,7 @@ namespace App.Materials
         public readonly int SkinIndex;
         public readonly double SurfaceArea;
         public readonly double SurfaceRadius;
-        public readonly bool HasRenderableMeshes;
+        public readonly bool HasInstancedLod;
         private Action stateChanged;
         private bool forceHidden;
         public readonly ModelImplementation model;
@@ -640,7 +640,7 @@ namespace App.Materials
             VrmExpressionIndex = animationData != null ? source.vrmExpressionNode : -1;
             SurfaceArea = source.surfaceArea;
             SurfaceRadius = Math.Sqrt(SurfaceArea);
-            HasRenderableMeshes = false;
+            HasInstancedLod = false;
             LodCount = source.geometry != null ? source.geometry.Length : 0;
             LodLevels = new List<ModelBatch>();
             for (int lod = 0; lod < LodCount; lod++)
@@ -659,8 +659,8 @@ namespace App.Materials
                     if (source.triangleCounts != null && lod < source.triangleCounts.Length)
                     {
                         LodLevels.Add(new ModelBatch(this, source, lod, textureSources, geometryAssets, materials, materialBindings, matrixSources, bindposes));
-                        // A node counts as having renderable meshes once any LOD is instanced.
-                        HasRenderableMeshes |= LodLevels[lod].IsInstanced();
+                        // A node counts as instanced once any LOD is instanced.
+                        HasInstancedLod |= LodLevels[lod].IsInstanced();
                     }
                     else
                     {
@@ -854,7 +854,7 @@ namespace App.Materials
 
         private void ApplyMaterial(Material material)
         {
-            if (HasRenderableMeshes)
+            if (HasInstancedLod)
             {
                 if (instancedRenderer != null)
                 {
@@ -1042,7 +1042,7 @@ namespace App.Materials
             bool hideProxy = isMorphProxy && hasBlendShapes && !expressionAlreadyRegistered;
             NodeObject.name = hideProxy ? StringTable.Text64() : string.Format(StringTable.Text63(), NodeName, resources.lod);
             bool hasInstances = resources.instanceMatrices != null && resources.instanceMatrices.Value != null && resources.instanceMatrices.Value.Length != 0;
-            if (HasRenderableMeshes)
+            if (HasInstancedLod)
             {
                 NodeObject.name += StringTable.Text65();
             }
@@ -1100,7 +1100,7 @@ namespace App.Materials
                     renderer.lightProbeUsage = LightProbeUsage.Off;
                 }
             }
-            // For instanced nodes nodeRenderer is null, so this relies on HasRenderableMeshes to
+            // For instanced nodes nodeRenderer is null, so this relies on HasInstancedLod to
             // pick the InstancedMeshRenderer path.
             ApplyMaterial(renderResources.materials.Value);
 
