@@ -1064,10 +1064,7 @@ namespace App.Materials
         /// </summary>
         private static (float, float) GetUvRotation(float uvRotation)
         {
-            float uvRotSin, uvRotCos;
-            uvRotSin = UnityEngine.Mathf.Sin(uvRotation);
-            uvRotCos = UnityEngine.Mathf.Cos(uvRotation);
-            return (uvRotSin, uvRotCos);
+            return (UnityEngine.Mathf.Sin(uvRotation), UnityEngine.Mathf.Cos(uvRotation));
         }
 
         /// <summary>
