@@ -256,7 +256,7 @@ namespace Valsafen
                     // a later camera change resets node states instead.
                     nodeInfo.Add(new NodeRef(modelNode,
                         modelNode.SelectLodLevel(),
-                        modelNode.LodLevels[modelNode.SelectLodLevel()].GetSize()));
+                        modelNode.LodLevels[modelNode.SelectLodLevel()].GetSelectedPartIndex()));
                 }
 
                 List<RenderResources>? newModelNodes = null;
@@ -371,7 +371,7 @@ namespace Valsafen
             {
                 return;
             }
-            node.root.Initialize(node, materialFlags, UseOcclusionCulling, ModelLayer, OcclusionConfig, animationControl, debugSettings);
+            node.sourceNode.Initialize(node, materialFlags, UseOcclusionCulling, ModelLayer, OcclusionConfig, animationControl, debugSettings);
         }
 
         // Downloads a collider and converts the 3DTC format into an actual Unity Mesh.

@@ -72,7 +72,7 @@ namespace App.Materials
                     continue;
                 }
 
-                nodeRef.Node.LodLevels[nodeRef.Lod].UpdateRevision(nodeRef.Revision);
+                nodeRef.Node.LodLevels[nodeRef.Lod].UpdatePart(nodeRef.Part);
                 // The load tasks must be created before ExecuteAsync, because they register their
                 // ranges on the shared request first.
                 tasks.Add(nodeRef.Node.LodLevels[nodeRef.Lod].LoadAsync(request, cancellationToken));
@@ -200,12 +200,12 @@ namespace App.Materials
             return await LoadModelAsync(dataSourceAdapter, modelImpl, materialFlags, cancellationToken, deferFaceMesh, skeletonAndAnimationOnly, dataSource);
         }
 
-        internal static bool IsFaceMeshName(string name)
+        internal static bool IsTextureName(string name)
         {
             return EndsWithSuffix(name, StringTable.Text261(), StringTable.Text262(), StringTable.Text263());
         }
 
-        internal static bool HasMarkerSuffix(string name)
+        internal static bool IsMeshName(string name)
         {
             // name must not be null.
             return name.Length >= 5 && name.AsSpan(name.Length - 5).SequenceEqual(StringTable.Text69().AsSpan());
@@ -394,22 +394,22 @@ namespace App.Materials
 
             // When there are no skins, the lifted comparison with null is false and the loop does
             // not run.
-            for (int jointsIndex = 0; jointsIndex < sourceSkins?.Count; jointsIndex++)
+            for (int skinIndex = 0; skinIndex < sourceSkins?.Count; skinIndex++)
             {
                 // The instantiated skeleton is mirrored into left-handed space, and so are the
                 // meshes bound to it, so the document's bind poses are mirrored to match.
-                var bindPoses = gltf.GetBindPoses(jointsIndex)?.Select(GltfInstantiator.MirrorMatrix).ToArray();
+                var bindPoses = gltf.GetBindPoses(skinIndex)?.Select(GltfInstantiator.MirrorMatrix).ToArray();
                 animationData.bindposes.Add(bindPoses);
 
                 // Bone index transform
-                animationData.bones.Add(new Transform[sourceSkins[jointsIndex].joints.Length]);
+                animationData.bones.Add(new Transform[sourceSkins[skinIndex].joints.Length]);
                 int invalidBoneRefCount = 0;
-                for (int boneIndex = 0; boneIndex < sourceSkins[jointsIndex].joints.Length; boneIndex++)
+                for (int boneIndex = 0; boneIndex < sourceSkins[skinIndex].joints.Length; boneIndex++)
                 {
-                    uint bonejointIndex = sourceSkins[jointsIndex].joints[boneIndex];
-                    if (bonejointIndex < nodeTransforms.Length)
+                    uint jointNodeIndex = sourceSkins[skinIndex].joints[boneIndex];
+                    if (jointNodeIndex < nodeTransforms.Length)
                     {
-                        animationData.bones[jointsIndex][boneIndex] = nodeTransforms[bonejointIndex];
+                        animationData.bones[skinIndex][boneIndex] = nodeTransforms[jointNodeIndex];
                     }
                     else
                     {
@@ -419,11 +419,11 @@ namespace App.Materials
 
                 if (invalidBoneRefCount > 0)
                 {
-                    Debug.LogWarning(string.Format(StringTable.Text693(), jointsIndex, invalidBoneRefCount));
+                    Debug.LogWarning(string.Format(StringTable.Text693(), skinIndex, invalidBoneRefCount));
                 }
 
                 // Set RootBone
-                int skeletonGltfIndex = sourceSkins[jointsIndex].skeleton;
+                int skeletonGltfIndex = sourceSkins[skinIndex].skeleton;
                 // A skin without a valid skeleton index still adds a null root, so the lists stay
                 // aligned.
                 if (skeletonGltfIndex >= 0 && skeletonGltfIndex < nodeTransforms.Length)
@@ -431,7 +431,7 @@ namespace App.Materials
                 else
                 {
                     animationData.rootBones.Add(null);
-                    Debug.LogWarning(string.Format(StringTable.Text694(), jointsIndex, skeletonGltfIndex, nodeTransforms.Length));
+                    Debug.LogWarning(string.Format(StringTable.Text694(), skinIndex, skeletonGltfIndex, nodeTransforms.Length));
                 }
             }
 
@@ -702,8 +702,8 @@ namespace App.Materials
                         }
                     }
 
-                    // Only alpha mode 2 is rendered as transparent.
-                    bool treatAsTransparent = alphaMode == 2;
+                    // Only the blend alpha mode is rendered as transparent.
+                    bool treatAsTransparent = alphaMode == (int)AlphaMode.Blend;
                     Shader shader;
                     if (useUnlitShader)
                     {
@@ -1187,9 +1187,9 @@ namespace App.Materials
                         return result;
 
                     result.BufferViewsByName = new Dictionary<string, ResourceHandle>();
-                    result.FaceMeshSources = new Dictionary<string, GeometryData>();
-                    result.TextureSources = new Dictionary<string, MeshLoader>();
-                    result.AnimationSources = new Dictionary<string, MatrixLoader>();
+                    result.TextureSources = new Dictionary<string, GeometryData>();
+                    result.MeshSources = new Dictionary<string, MeshLoader>();
+                    result.MatrixSources = new Dictionary<string, MatrixLoader>();
                     foreach (ResourceHandle view in result.BufferViews)
                     {
                         // If names repeat, the last view wins here, but the Add calls below throw
@@ -1197,19 +1197,19 @@ namespace App.Materials
                         result.BufferViewsByName[view.Name] = view;
                         string name = view.Name;
 
-                        // The suffix tests are exclusive. A name matching the face mesh suffixes
-                        // is never also treated as a marker or animation view.
-                        if (IsFaceMeshName(name))
+                        // The suffix tests are exclusive. A name matching the texture suffixes
+                        // is never also treated as a mesh or matrix view.
+                        if (IsTextureName(name))
                         {
-                            result.FaceMeshSources.Add(name, new GeometryData(modelImpl.CachePrefix, view));
+                            result.TextureSources.Add(name, new GeometryData(modelImpl.CachePrefix, view));
                         }
-                        else if (HasMarkerSuffix(name))
+                        else if (IsMeshName(name))
                         {
-                            result.TextureSources.Add(name, new MeshLoader(modelImpl.CachePrefix, view));
+                            result.MeshSources.Add(name, new MeshLoader(modelImpl.CachePrefix, view));
                         }
                         else if (name.EndsWith(StringTable.Text671()))
                         {
-                            result.AnimationSources.Add(name, new MatrixLoader(modelImpl.CachePrefix, view));
+                            result.MatrixSources.Add(name, new MatrixLoader(modelImpl.CachePrefix, view));
                         }
                     }
 
@@ -1359,7 +1359,7 @@ namespace App.Materials
                         result.Animation = animationData;
                     }
 
-                    result.MeshesByName = new Dictionary<string, List<MaterialBinding>>();
+                    result.MaterialBindings = new Dictionary<string, List<MaterialBinding>>();
 
                     // Version check
                     if (IsVersionAtLeast(version, FirstUnsupportedVersion))
@@ -1378,20 +1378,20 @@ namespace App.Materials
                             List<MaterialBinding> bindings = new List<MaterialBinding>();
                             for (int i = 0; i < lodSlots; i++)
                             {
-                                MaterialBinding binding = new MaterialBinding(materialName, i, material, rootNode.textures, result.FaceMeshSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags);
+                                MaterialBinding binding = new MaterialBinding(materialName, i, material, rootNode.textures, result.TextureSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags);
                                 bindings.Add(binding);
                             }
 
-                            result.MeshesByName[materialName] = bindings;
+                            result.MaterialBindings[materialName] = bindings;
                         }
                         if (rootNode.meshes != null)
                         {
                             foreach ((string name, VrmGltfParser.Mesh mesh) in rootNode.meshes)
                             {
-                                // Each mesh name in the configuration must have a marker-suffixed
+                                // Each mesh name in the configuration must have a mesh
                                 // view. Otherwise the indexer throws, the outer handler logs it,
                                 // and the node tree is never built.
-                                result.TextureSources[name].UpdateRevision(mesh.vramUsage);
+                                result.MeshSources[name].UpdateVramUsage(mesh.vramUsage);
                             }
                         }
                     }
@@ -1407,10 +1407,10 @@ namespace App.Materials
                                 var (node, index) = FindNodeByMaterial(rootNode, materialName);
                                 if (node != null)
                                 {
-                                    result.MeshesByName[materialName] = new List<MaterialBinding>
+                                    result.MaterialBindings[materialName] = new List<MaterialBinding>
                                     {
                                         new MaterialBinding(materialName, material, node, index,
-                                            result.FaceMeshSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags)
+                                            result.TextureSources, modelImpl.material, modelImpl.transparentMaterial, materialFlags)
                                     };
                                 }
                             }
@@ -1420,7 +1420,7 @@ namespace App.Materials
                     {
                         // Formats older than 0.0.4 take their bindings from the geometry ids in
                         // the node tree instead of from the material table.
-                        CollectGeometryNodes(rootNode, result.MeshesByName, result.FaceMeshSources, modelImpl);
+                        CollectGeometryNodes(rootNode, result.MaterialBindings, result.TextureSources, modelImpl);
                     }
 
                     if (cancellationToken.IsCancellationRequested)
@@ -1432,7 +1432,7 @@ namespace App.Materials
                         // A failure while building the node tree is logged and loading continues,
                         // with RootNode left null.
                         result.Materials = rootNode.materials;
-                        result.RootNode = new StreamedNode(null, modelImpl, StringTable.Text26(), rootNode, result.FaceMeshSources, result.TextureSources, result.Materials, result.MeshesByName, result.AnimationSources, animationData, materialFlags);
+                        result.RootNode = new StreamedNode(null, modelImpl, StringTable.Text26(), rootNode, result.TextureSources, result.MeshSources, result.Materials, result.MaterialBindings, result.MatrixSources, animationData, materialFlags);
                     }
                     catch (Exception ex)
                     {
@@ -1638,19 +1638,19 @@ namespace App.Materials
         public static double ComputeProjectedRadius(AbsoluteBoundingBox boundingBox, Camera camera)
         {
             // Vertical field of view divided by 2 and converted to radians
-            var a = camera.fieldOfView / 2 * Math.PI / 180;
+            var halfFov = camera.fieldOfView / 2 * Math.PI / 180;
 
             // Distance from camera position to bounding sphere center
-            var d = Vector3.Distance(boundingBox.Center, camera.transform.position);
+            var distance = Vector3.Distance(boundingBox.Center, camera.transform.position);
 
             // Camera inside the bounding sphere
-            if (boundingBox.Radius > d)
+            if (boundingBox.Radius > distance)
             {
                 return 0;
             }
-            // For example, a 60° field of view gives 1/tan(30°) = 1.732. With Radius 1 and d = 2,
-            // sqrt(4 - 1) = 1.732, so the result is 1.732 · 1 / 1.732 · 0.5 = 0.5.
-            return 1 / Math.Tan(a) * boundingBox.Radius / Math.Sqrt(Math.Pow(d, 2) - Math.Pow(boundingBox.Radius, 2)) * 0.5;
+            // For example, a 60° field of view gives 1/tan(30°) = 1.732. With Radius 1 and
+            // distance 2, sqrt(4 - 1) = 1.732, so the result is 1.732 · 1 / 1.732 · 0.5 = 0.5.
+            return 1 / Math.Tan(halfFov) * boundingBox.Radius / Math.Sqrt(Math.Pow(distance, 2) - Math.Pow(boundingBox.Radius, 2)) * 0.5;
         }
 
         public static float ClampBetween(float x, float min, float max)
@@ -1669,7 +1669,7 @@ namespace App.Materials
             return (value - fromMin) / (fromMax - fromMin) * (toMax - toMin) + toMin;
         }
 
-        public static void CollectGeometryNodes(VrmGltfParser.ModelNode node, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, GeometryData> geometrySources, ModelImplementation modelImpl)
+        public static void CollectGeometryNodes(VrmGltfParser.ModelNode node, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, GeometryData> textureSources, ModelImplementation modelImpl)
         {
             // node.geometry must not be null. Each id is normalised before use, and the first
             // binding for an id is kept.
@@ -1683,7 +1683,7 @@ namespace App.Materials
                 {
                     materialBindings[id] = new List<MaterialBinding>
                     {
-                        new MaterialBinding(id, node, i, geometrySources, modelImpl.material, modelImpl.transparentMaterial, modelImpl.materialFlags)
+                        new MaterialBinding(id, node, i, textureSources, modelImpl.material, modelImpl.transparentMaterial, modelImpl.materialFlags)
                     };
                 }
             }
@@ -1691,7 +1691,7 @@ namespace App.Materials
             {
                 foreach (VrmGltfParser.ModelNode child in node.children)
                 {
-                    CollectGeometryNodes(child, materialBindings, geometrySources, modelImpl);
+                    CollectGeometryNodes(child, materialBindings, textureSources, modelImpl);
                 }
             }
         }
@@ -1966,11 +1966,11 @@ namespace App.Materials
             public FileHeader Header;
             public List<ResourceHandle> BufferViews;
             public Dictionary<string, ResourceHandle> BufferViewsByName;
-            public Dictionary<string, GeometryData> FaceMeshSources;
-            public Dictionary<string, MeshLoader> TextureSources;
+            public Dictionary<string, GeometryData> TextureSources;
+            public Dictionary<string, MeshLoader> MeshSources;
             public Dictionary<string, XrgcMaterial> Materials;
-            public Dictionary<string, List<MaterialBinding>> MeshesByName;
-            public Dictionary<string, MatrixLoader> AnimationSources;
+            public Dictionary<string, List<MaterialBinding>> MaterialBindings;
+            public Dictionary<string, MatrixLoader> MatrixSources;
             public VrmGltfParser.VrmData Vrm;
             public Transform[] Bones;
             public AnimationData Animation;

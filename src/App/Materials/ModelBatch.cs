@@ -39,14 +39,14 @@ namespace App.Materials
         }
 
         /// <summary>
-        /// Chooses the material part the next load uses; NodeRef carries it as its third value.
+        /// Chooses the material part the next load uses; NodeRef carries it as its Part.
         /// </summary>
-        public void UpdateRevision(int part) => this.SelectPart(part);
+        public void UpdatePart(int part) => this.SelectPart(part);
 
         /// <summary>
-        /// The material part the next load uses: 0 until UpdateRevision chooses another.
+        /// The material part the next load uses: 0 until UpdatePart chooses another.
         /// </summary>
-        public int GetSize() => this.selectedIndex;
+        public int GetSelectedPartIndex() => this.selectedIndex;
 
         /// <summary>
         /// The batch's geometry, or null when the model has no view for it.
@@ -60,14 +60,14 @@ namespace App.Materials
         public MeshLoader Geometry;
         public XrgcMaterial Material;
         public List<MaterialBinding> Parts;
-        public int FormatAttribute() => this.Parts.Count - 1;
+        public int GetLastPartIndex() => this.Parts.Count - 1;
 
         public MatrixLoader Instances;
-        public Matrix4x4[] InstanceMatrices;
+        public Matrix4x4[] Bindposes;
         public long ResourceCost;
         private int selectedIndex;
 
-        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, MatrixLoader> rigs, Matrix4x4[] instanceMatrices)
+        public ModelBatch(StreamedNode node, VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, GeometryData> textureSources, Dictionary<string, MeshLoader> geometries, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> parts, Dictionary<string, MatrixLoader> matrixSources, Matrix4x4[] bindposes)
         {
             this.Source = node;
             this.SourceIndex = index;
@@ -102,23 +102,23 @@ namespace App.Materials
 
             this.Geometry = FindGeometry(modelNode, index, geometries);
             this.Material = FindMaterial(modelNode, index, materials);
-            this.Instances = FindInstances(modelNode, index, rigs);
-            this.InstanceMatrices = instanceMatrices;
+            this.Instances = FindInstances(modelNode, index, matrixSources);
+            this.Bindposes = bindposes;
             // Cost counts each distinct resource handle once; if geometry and instances share a
             // handle, its cost is added a single time.
             ResourceCost = 0;
             // The set comes from a shared pool and goes back in the finally block, so it is never
             // kept past construction.
-            var seenMaterialPayloads = handlePool.Rent();
+            var seenViews = handlePool.Rent();
 
             try
             {
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Geometry?.Release());
-                ResourceCost += AddResourceCost(seenMaterialPayloads, this.Instances?.Release());
+                ResourceCost += AddResourceCost(seenViews, this.Geometry?.GetView());
+                ResourceCost += AddResourceCost(seenViews, this.Instances?.GetView());
             }
             finally
             {
-                handlePool.Return(seenMaterialPayloads);
+                handlePool.Return(seenViews);
             }
         }
 
@@ -158,11 +158,11 @@ namespace App.Materials
             return null;
         }
 
-        private static MatrixLoader FindInstances(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, MatrixLoader> rigs)
+        private static MatrixLoader FindInstances(VrmGltfParser.ModelNode modelNode, int index, Dictionary<string, MatrixLoader> matrixSources)
         {
             var name = GetAt(modelNode.instances, index);
 
-            if (!string.IsNullOrWhiteSpace(name) && rigs != null && rigs.TryGetValue(name, out var instance))
+            if (!string.IsNullOrWhiteSpace(name) && matrixSources != null && matrixSources.TryGetValue(name, out var instance))
                 return instance;
 
             return null;
@@ -176,11 +176,11 @@ namespace App.Materials
             if (!handle.HasValue)
                 return 0;
 
-            var payloadId = handle.Value;
-            if (!seen.Add(payloadId))
+            var view = handle.Value;
+            if (!seen.Add(view))
                 return 0;
 
-            return payloadId.Gt;
+            return view.ByteCost;
         }
 
         public async Task<RenderResources> LoadAsync(LoadRequest request, CancellationToken cancellationToken)
@@ -190,9 +190,9 @@ namespace App.Materials
             if (this.Parts == null || this.Parts.Count == 0)
                 throw new InvalidOperationException(StringTable.Text647() + (this.Parts == null ? StringTable.Text568() : StringTable.Text648()) + StringTable.Text649() + (this.Source?.NodeName ?? StringTable.Text650()) + StringTable.Text651());
 
-            // Matrices are handed to the geometry before its load starts, so the mesh request can
+            // Bind poses are handed to the geometry before its load starts, so the mesh request can
             // use them.
-            this.Geometry?.SetInstanceMatrices(this.InstanceMatrices);
+            this.Geometry?.SetBindposes(this.Bindposes);
 
             // A batch without geometry gets no mesh and is rejected by the combined check below.
             var meshTask = this.Geometry?.GetAsync(request, cancellationToken) ?? Task.FromResult<ReferenceHandle<LoadedMesh>>(null);
@@ -241,11 +241,11 @@ namespace App.Materials
 
             return new RenderResources
             {
-                root = this.Source,
-                count = this.SourceIndex,
+                sourceNode = this.Source,
+                lod = this.SourceIndex,
                 meshes = mesh,
                 materials = material,
-                boneMatrices = matrices,
+                instanceMatrices = matrices,
                 shaderMaterial = mesh.Value.Material != null ? mesh.Value.Material : this.Material,
             };
         }

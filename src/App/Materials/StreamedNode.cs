@@ -43,7 +43,7 @@ namespace App.Materials
         public readonly int SkinIndex;
         public readonly double SurfaceArea;
         public readonly double SurfaceRadius;
-        public readonly bool HasRenderableMeshes;
+        public readonly bool HasInstancedLod;
         private Action stateChanged;
         private bool forceHidden;
         public readonly ModelImplementation model;
@@ -158,7 +158,7 @@ namespace App.Materials
                 double threshold = boundingBoxOnlyConfig.useBboxOnlyPartitions ? boundingBoxOnlyConfig.leafDistanceThreshold : 10d;
                 if (inside || distance < threshold)
                 {
-                    double squared = GetDistanceTo(viewer);
+                    double squared = GetSquaredDistanceTo(viewer);
                     // double.MaxValue from the squared query means nothing was found; inside the
                     // box the node is still treated as touching the viewer.
                     if (squared < double.MaxValue)
@@ -621,7 +621,7 @@ namespace App.Materials
             return StringTable.Text26();
         }
 
-        public StreamedNode(StreamedNode parentNode, ModelImplementation owner, string nodeName, VrmGltfParser.ModelNode source, Dictionary<string, GeometryData> geometryData, Dictionary<string, MeshLoader> geometryAssets, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, MatrixLoader> animationRigs, AnimationData animation, MaterialFlags flags)
+        public StreamedNode(StreamedNode parentNode, ModelImplementation owner, string nodeName, VrmGltfParser.ModelNode source, Dictionary<string, GeometryData> textureSources, Dictionary<string, MeshLoader> geometryAssets, Dictionary<string, XrgcMaterial> materials, Dictionary<string, List<MaterialBinding>> materialBindings, Dictionary<string, MatrixLoader> matrixSources, AnimationData animation, MaterialFlags flags)
         {
             model = owner;
             parent = parentNode;
@@ -640,7 +640,7 @@ namespace App.Materials
             VrmExpressionIndex = animationData != null ? source.vrmExpressionNode : -1;
             SurfaceArea = source.surfaceArea;
             SurfaceRadius = Math.Sqrt(SurfaceArea);
-            HasRenderableMeshes = false;
+            HasInstancedLod = false;
             LodCount = source.geometry != null ? source.geometry.Length : 0;
             LodLevels = new List<ModelBatch>();
             for (int lod = 0; lod < LodCount; lod++)
@@ -658,9 +658,9 @@ namespace App.Materials
                 {
                     if (source.triangleCounts != null && lod < source.triangleCounts.Length)
                     {
-                        LodLevels.Add(new ModelBatch(this, source, lod, geometryData, geometryAssets, materials, materialBindings, animationRigs, bindposes));
-                        // A node counts as having renderable meshes once any LOD is instanced.
-                        HasRenderableMeshes |= LodLevels[lod].IsInstanced();
+                        LodLevels.Add(new ModelBatch(this, source, lod, textureSources, geometryAssets, materials, materialBindings, matrixSources, bindposes));
+                        // A node counts as instanced once any LOD is instanced.
+                        HasInstancedLod |= LodLevels[lod].IsInstanced();
                     }
                     else
                     {
@@ -686,7 +686,7 @@ namespace App.Materials
                     // Root children are named by index alone, for example "2"; deeper nodes get
                     // parent name, underscore and index, for example "2_0".
                     string childName = BuildChildName(i, NodeName, parent != null);
-                    StreamedNode child = new StreamedNode(this, model, childName, childSource, geometryData, geometryAssets, materials, materialBindings, animationRigs, animation, materialFlags);
+                    StreamedNode child = new StreamedNode(this, model, childName, childSource, textureSources, geometryAssets, materials, materialBindings, matrixSources, animation, materialFlags);
                     if (childSource.hasBoundingBoxOnly)
                     {
                         bboxOnlyChildren.Add(child);
@@ -775,7 +775,7 @@ namespace App.Materials
             return children != null && children.Count > 0 || boundingBoxOnlyChildren != null && boundingBoxOnlyChildren.Count > 0;
         }
 
-        public double GetDistanceTo(Vector3 point)
+        public double GetSquaredDistanceTo(Vector3 point)
         {
             return BoundsQuery.SquaredDistance(this, point);
         }
@@ -786,7 +786,7 @@ namespace App.Materials
             {
                 return true;
             }
-            return (double)GetLocalBounds().Distance(point) < (double)boundingBoxOnlyConfig.leafDistanceThreshold;
+            return GetLocalBounds().Distance(point) < boundingBoxOnlyConfig.leafDistanceThreshold;
         }
 
         public Mesh BuildBoundingBoxMesh(bool merge = true, float inflate = -1f)
@@ -808,7 +808,7 @@ namespace App.Materials
             stateChanged?.Invoke();
         }
 
-        public long GetLodIndexCount(int lod)
+        public long GetLodResourceCost(int lod)
         {
             if (!IsValidLod(lod))
             {
@@ -845,7 +845,7 @@ namespace App.Materials
             MeshLoader geometry = LodLevels[lod].Geometry;
             // Geometry whose view holds fewer than MinGeometrySize bytes is skipped as not worth
             // drawing.
-            if (geometry != null && geometry.Release().Length < MinGeometrySize)
+            if (geometry != null && geometry.GetView().Length < MinGeometrySize)
             {
                 return false;
             }
@@ -854,7 +854,7 @@ namespace App.Materials
 
         private void ApplyMaterial(Material material)
         {
-            if (HasRenderableMeshes)
+            if (HasInstancedLod)
             {
                 if (instancedRenderer != null)
                 {
@@ -885,7 +885,7 @@ namespace App.Materials
             // Teardown resets the selected LOD to -1, so the LOD being loaded is worked out first
             // and put back after Teardown, with the old value restored just for the teardown.
             int previousLod = GetSelectedLod();
-            SetSelectedLod(resources != null ? resources.count : -1);
+            SetSelectedLod(resources != null ? resources.lod : -1);
             int newLod = GetSelectedLod();
             SetSelectedLod(previousLod);
             // Teardown runs on every call, so calling Initialize again drops the previous scene
@@ -903,7 +903,7 @@ namespace App.Materials
             // once. A null resources object is counted under -1.
             if (resources == null || resources.meshes == null)
             {
-                int failedLod = resources != null ? resources.count : -1;
+                int failedLod = resources != null ? resources.lod : -1;
                 if (IsBlacklisted(failedLod))
                 {
                     SetSelectedLod(-1);
@@ -922,9 +922,9 @@ namespace App.Materials
                 return false;
             }
             // A good load resets the failure count, so only failures in a row lead to a blacklist.
-            if (loadFailures.ContainsKey(resources.count))
+            if (loadFailures.ContainsKey(resources.lod))
             {
-                loadFailures[resources.count] = 0;
+                loadFailures[resources.lod] = 0;
             }
             if (ReferenceEquals(model.GeometryTransform, null))
             {
@@ -1040,9 +1040,9 @@ namespace App.Materials
                 }
             }
             bool hideProxy = isMorphProxy && hasBlendShapes && !expressionAlreadyRegistered;
-            NodeObject.name = hideProxy ? StringTable.Text64() : string.Format(StringTable.Text63(), NodeName, resources.count);
-            bool hasInstances = resources.boneMatrices != null && resources.boneMatrices.Value != null && resources.boneMatrices.Value.Length != 0;
-            if (HasRenderableMeshes)
+            NodeObject.name = hideProxy ? StringTable.Text64() : string.Format(StringTable.Text63(), NodeName, resources.lod);
+            bool hasInstances = resources.instanceMatrices != null && resources.instanceMatrices.Value != null && resources.instanceMatrices.Value.Length != 0;
+            if (HasInstancedLod)
             {
                 NodeObject.name += StringTable.Text65();
             }
@@ -1084,7 +1084,7 @@ namespace App.Materials
                 // the material held by resources.
                 resources.materials.Value.enableInstancing = true;
                 instancedRenderer = NodeObject.AddComponent<InstancedMeshRenderer>();
-                instancedRenderer.SetInstances(mesh, resources.materials.Value, resources.boneMatrices.Value, flags);
+                instancedRenderer.SetInstances(mesh, resources.materials.Value, resources.instanceMatrices.Value, flags);
             }
             else
             {
@@ -1100,7 +1100,7 @@ namespace App.Materials
                     renderer.lightProbeUsage = LightProbeUsage.Off;
                 }
             }
-            // For instanced nodes nodeRenderer is null, so this relies on HasRenderableMeshes to
+            // For instanced nodes nodeRenderer is null, so this relies on HasInstancedLod to
             // pick the InstancedMeshRenderer path.
             ApplyMaterial(renderResources.materials.Value);
 
@@ -1134,7 +1134,7 @@ namespace App.Materials
                     PlayAnimation(animation, animationControl);
                 }
             }
-            // GetSelectedLod() here is resources.count set at the top of this method, so it must
+            // GetSelectedLod() here is resources.lod set at the top of this method, so it must
             // index a valid entry in LodLevels.
             if (occlusionCulling && LodLevels[GetSelectedLod()].TriangleCount > OcclusionTriangleThreshold && !hasGlbParent && !hasInstances && !IsTransparentMaterial(resources.shaderMaterial) && layer != -1)
             {
@@ -1264,8 +1264,8 @@ namespace App.Materials
 
         internal static bool IsTransparentMaterial(XrgcMaterial material)
         {
-            // Any alpha mode other than 0 counts as transparent and is left out of occlusion.
-            return material != null && material.alphaMode != 0;
+            // Any alpha mode other than opaque counts as transparent and is left out of occlusion.
+            return material != null && material.alphaMode != (byte)AlphaMode.Opaque;
         }
 
         public void Teardown()
